@@ -1,0 +1,434 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+using Selmetra.Thermography.IRAccess.Utilities;
+using Selmetra.Thermography.IRAccess.ProtocolBuffers;
+
+namespace Selmetra.Thermography.IRAccess.OAImageImplementation
+{
+    /// <summary>
+    /// Palette view over an image's source dictionary. Mode state is read from the default single
+    /// frame's palette data, and the settings are delegated to an IRPaletteSettings_Implementation
+    /// that shares the same dictionary.
+    /// </summary>
+    public class IRPalette_Implementation : IRPalette3
+    {
+        #region data members
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private Dictionary<string, object> _sourceData = null;
+        private IRPaletteSettings_Implementation _paletteSettings = null;
+        private ColorEngine _operatingColorEngine = null;
+        private const int SATURATION_COLOR_ROWCOUNT = 2;
+
+        #endregion
+
+        #region Constructor and Factory helpers
+
+        /// <summary>
+        /// Returns null when either argument is null. Otherwise the new object holds the dictionary
+        /// reference the caller passed in.
+        /// </summary>
+        public static IRPalette_Implementation New(ref Dictionary<string, object> sourceData, CalibrationInfo calInfo)
+        {
+            IRPalette_Implementation newPalette = null;
+
+            if (sourceData != null && calInfo != null)
+            {
+                newPalette = new IRPalette_Implementation();
+                newPalette.LoadFrom(ref sourceData, calInfo);
+            }
+
+            return newPalette;
+        }
+
+        /// <summary>
+        /// calInfo is known to be non-null here, so the settings object is always created. Its
+        /// PropertyChanged events are not relayed through this object's event.
+        /// </summary>
+        private bool LoadFrom(ref Dictionary<string, object> sourceData, CalibrationInfo calInfo)
+        {
+            _sourceData = sourceData;
+
+            _paletteSettings = IRPaletteSettings_Implementation.New(sourceData, calInfo);
+
+            return true;
+        }
+
+        /// <summary>
+        /// Fetched from the dictionary on every access, so this always reflects writes made through
+        /// the settings object.
+        /// </summary>
+        private IR_PALETTE_DATA_VGPB PaletteData
+        {
+            get
+            {
+                IR_PALETTE_DATA_VGPB paletteData = null;
+                DictionaryBufferHelpers.GetPaletteData(DictionaryBufferHelpers.DEFAULT_SINGLE_FRAME_INDEX, ref _sourceData, out paletteData);
+
+                return paletteData;
+            }
+        }
+        #endregion
+
+        #region IRPalette Implementation & Helpers
+
+        /// <summary>
+        /// May be null; GetPaletteColorForTemp then returns black.
+        /// </summary>
+        public ColorEngine OperatingColorEngine
+        {
+            get { return _operatingColorEngine; }
+            set { this._operatingColorEngine = value; }
+        }
+
+        public IRPaletteSettings Settings
+        {
+            get { return _paletteSettings; }
+        }
+        #endregion
+
+        #region IRPalette2 Implementation
+
+        /// <summary>
+        /// Returns null.
+        /// </summary>
+        public IRImg IRImage
+        {
+            get { return null; }
+        }
+
+        /// <summary>
+        /// Gets the isotherm settings
+        /// </summary>
+        public Selmetra.Thermography.IRAccess.IRIsothermSettings IsothermSettings
+        {
+            get { return this._paletteSettings.IsothermSettings; }
+        }
+
+        /// <summary>
+        /// Gets the color alarm settings
+        /// </summary>
+        public Selmetra.Thermography.IRAccess.IRColorAlarmSettings ColorAlarmSettings
+        {
+            get { return this._paletteSettings.ColorAlarmSettings; }
+        }
+
+        /// <summary>
+        /// Indicates whether Isotherms are enabled
+        /// </summary>
+        public bool IsIsothermsEnabled
+        {
+            // Isotherms and color alarms share tempAlarmMode, so at most one of them is active at
+            // a time.
+            get
+            {
+                if (PaletteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM)
+                {
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Indicates whether ColorAlarms are enabled
+        /// </summary>
+        public bool IsColorAlarmsEnabled
+        {
+            get
+            {
+                // Every other mode, including disabled and isotherm, reads as no color alarms.
+                switch (PaletteData.tempAlarmMode)
+                {
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_ABOVE_MAX_THRESHOLD:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS:
+
+                        return true;
+
+                    default:
+                        return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Enables or disables the Isotherms in the palette
+        /// </summary>
+        ///
+        public bool EnableIsotherms(bool enable)
+        {
+            bool anyChange = false;
+            // Disabling clears the mode only if isotherms are the active mode, so an active color
+            // alarm mode is left alone.
+            if (enable)
+            {
+                if (PaletteData.tempAlarmMode != TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM)
+                {
+                    PaletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM; ;
+                    anyChange = true;
+                }
+            }
+
+            else
+            {
+                if (PaletteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM)
+                {
+                    PaletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_DISABLED;
+                    anyChange = true;
+                }
+            }
+
+            if (anyChange && (PropertyChanged != null))
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs("IsothermsEnabled"));
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Enables or disables the ColorAlarms in the palette
+        /// </summary>
+        public bool EnableColorAlarms(bool enable)
+        {
+            bool anyChange = false;
+            IR_PALETTE_DATA_VGPB paletteData = null;
+
+            DictionaryBufferHelpers.GetPaletteData(
+                DictionaryBufferHelpers.DEFAULT_SINGLE_FRAME_INDEX,
+                ref this._sourceData, out paletteData);
+
+            // Every listed mode, including another threshold mode or isotherm, is replaced by
+            // BETWEEN_MIN_MAX, which switches isotherms off. A value outside these members is left
+            // unchanged and raises no event.
+            if (enable)
+            {
+                switch (PaletteData.tempAlarmMode)
+                {
+                    case TEMP_ALARM_MODE.TEMP_ALARM_DISABLED:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_ABOVE_MAX_THRESHOLD:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM:
+                        paletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS;
+                        anyChange = true;
+                        break;
+
+                    default:
+                        break;
+                }
+            }
+            else
+            {
+                // Disabling always writes DISABLED, which also turns off isotherms if they were
+                // active.
+                paletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_DISABLED;
+                anyChange = true;
+            }
+
+            if (anyChange && (PropertyChanged != null))
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs("ColorAlarmsEnabled"));
+            }
+
+            return false;
+        }
+        #endregion
+
+        #region Other Methods
+
+        /// <summary>
+        /// Maps through the color map of frame 0 after converting the temperature to Celsius as a
+        /// float. Returns black when there is no engine or no color map.
+        /// </summary>
+        public System.Drawing.Color GetPaletteColorForTemp([In] double dblTemp, [In] Selmetra.Thermography.IRAccess.TEMP_UNIT tu)
+        {
+            Color returnColor = Color.Black;
+            if (this.OperatingColorEngine != null)
+            {
+                ColorMapper colorMap = this.OperatingColorEngine.GetColorMap(0);
+                if (colorMap != null)
+                {
+                    float tempInC = (float)TemperatureMath.ConvertTemperatureUnits(dblTemp, tu, Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS);
+                    returnColor = colorMap.MapTemperature(tempInC);
+                }
+            }
+            return returnColor;
+        }
+
+        /// <summary>
+        /// returns the Palette Bar Bitmap
+        /// </summary>
+        public object GetPaletteBarBitmap([In] BITMAP_OBJECT_TYPE bmpType,
+                                                bool vertical,
+                                                [In] System.Drawing.Color borderColor,
+                                                [In] System.Drawing.Color transparentColor,
+                                                [In] int requiredWidth,
+                                                [In] int requiredHeight)
+        {
+            int frameIndex = 0;
+
+            this._operatingColorEngine.GetColorMap(frameIndex);
+
+            // The image is built from the stored scheme at 256 entries and the requested size.
+            IRPaletteDef iRPaletteDef = IRPaletteDef.GetIRPaletteDefinition(
+                PaletteData.paletteScheme, 256);
+
+            object bitmapObj = iRPaletteDef.GetPaletteImage(false, requiredWidth, requiredHeight);
+
+            return bitmapObj;
+        }
+
+        #endregion
+
+        #region IRPalette extension for .NET
+        public bool IsAssociatedWithIRImage
+        {
+            get
+            {
+                return true;
+            }
+        }
+
+        public int PaletteEntriesCount
+        {
+            get { return 0; }
+        }
+
+        public float[] GetPaletteTemperatureEntries(int numEntries, TEMP_UNIT desiredTempUnits)
+        {
+            return null;
+        }
+
+        [CLSCompliant(false)]
+        public uint[] GetPaletteARGBEntries(int numEntries, bool useIsothermSettings, bool useColorAlarmsSettings)
+        {
+            return null;
+        }
+
+        public System.Drawing.Color[] GetPaletteColorEntries(int numEntries, bool useIsothermSettings, bool useColorAlarmsSettings)
+        {
+            return null;
+        }
+
+        public Bitmap BuildIRPaletteBarBitmap(
+                bool horizontalBmp,
+                int borderWidthPixels,
+                int saturationAreaLengthPixels,
+                int saturationAreaDividerWidthPixels,
+                int paletteAreaWidthPixels,
+                int paletteAreaHeightPixels,
+                Color borderColor,
+                bool invertedDirection,
+                bool useIsothermSettings,
+                bool useColorAlarmsSettings)
+        {
+            return null;
+        }
+
+        public void AutoScale(TEMP_UNIT desiredTempUnits, ref float rangeMin, ref float rangeMax)
+        {
+            return;
+        }
+
+        #region These Methods and Properties are undefined for now
+        public ColorAlarmMode AlarmMode
+        {
+            get
+            {
+                return ColorAlarmMode.ABSOLUTE;
+            }
+            set
+            {
+                return;
+            }
+        }
+        #endregion
+
+        #endregion
+
+        #region Helpers
+        /// <summary>
+        /// Of the custom schemes, only IR_RAINBOW_CUSTOM passes, and only when allowCustom is true.
+        /// IR_ARCTIC_CUSTOM, IR_IRONBOW_CUSTOM and any unlisted value always return false.
+        /// </summary>
+        public static bool IsValidIRPaletteScheme(IR_PALETTE scheme, bool allowCustom)
+        {
+            switch (scheme)
+            {
+                case IR_PALETTE.IRP_ARTIC_OR:
+                case IR_PALETTE.IRP_FUSION_XR:
+                case IR_PALETTE.IRP_GRAYSCALE_BW:
+                case IR_PALETTE.IRP_IRONBOW_OR:
+                case IR_PALETTE.IRP_USER_DEF_OR:
+                case IR_PALETTE.IRP_INVERTED_RAINBOW_OR:
+                case IR_PALETTE.IRP_RAINBOW_OR:
+                case IR_PALETTE.IRP_GRAYSCALE_WB:
+                case IR_PALETTE.IR_GRAYSCALE_BW_CUSTOM:
+                case IR_PALETTE.IR_SELMETRA_NTSC:
+                case IR_PALETTE.IR_SELMETRA_NTSC_CUSTOM:
+                case IR_PALETTE.IR_SELMETRA_NTSC_SNOW_CUSTOM:
+                    return true;
+
+                //Custom
+                case IR_PALETTE.IR_ARCTIC_CUSTOM:
+                case IR_PALETTE.IR_IRONBOW_CUSTOM:
+                case IR_PALETTE.IR_RAINBOW_CUSTOM:
+                default:
+                    if (scheme == IR_PALETTE.IR_RAINBOW_CUSTOM && allowCustom)
+                    {
+                        return true;
+                    }
+                    return false;
+
+            }
+        }
+
+        /// <summary>
+        /// Values outside the four named modes, such as an integer cast to the enum, return false.
+        /// </summary>
+        public static bool IsValidPaletteScaleMode(PaletteScaleMode mode)
+        {
+            switch (mode)
+            {
+                case PaletteScaleMode.PSM_AUTO:
+                case PaletteScaleMode.PSM_FIX_MAX:
+                case PaletteScaleMode.PSM_FIX_MIN:
+                case PaletteScaleMode.PSM_FIX_BOTH:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Any value outside the five named choices returns false.
+        /// </summary>
+        public static bool IsValidPaletteSaturationColorChoice(PaletteSaturationColorChoice choice)
+        {
+            switch (choice)
+            {
+                case PaletteSaturationColorChoice.PSCC_OFF:
+                case PaletteSaturationColorChoice.PSCC_STANDARD:
+                case PaletteSaturationColorChoice.PSCC_WHITEBLACK:
+                case PaletteSaturationColorChoice.PSCC_REDBLUE:
+                case PaletteSaturationColorChoice.PSCC_CUSTOM:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+        #endregion
+    }
+}
