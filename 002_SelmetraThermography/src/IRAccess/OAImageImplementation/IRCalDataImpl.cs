@@ -95,7 +95,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             }
             // The conversion runs even on the fallback, so with no buffer or no ranges this
             // returns 0 °C in the asked unit, for example 32 in Fahrenheit.
-            minCalTemp = TemperatureMath.ConvertTemperatureUnits(minCalTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            minCalTemp = TemperatureMath.ConvertTemperatureUnits(minCalTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minCalTemp);
         }
@@ -108,7 +108,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 maxCalTemp = this._calDataBuffer.calRangesInfo[this._calDataBuffer.calRangesInfo.Count - 1].calRangeMaxTempC;
             }
-            maxCalTemp = TemperatureMath.ConvertTemperatureUnits(maxCalTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            maxCalTemp = TemperatureMath.ConvertTemperatureUnits(maxCalTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxCalTemp);
         }
@@ -121,7 +121,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 minDisplayTemp = this._calDataBuffer.calRangesInfo[0].minDisplayableTempC;
             }
-            minDisplayTemp = TemperatureMath.ConvertTemperatureUnits(minDisplayTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            minDisplayTemp = TemperatureMath.ConvertTemperatureUnits(minDisplayTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minDisplayTemp);
         }
@@ -134,7 +134,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 maxDisplayTemp = this._calDataBuffer.calRangesInfo[this._calDataBuffer.calRangesInfo.Count - 1].maxDisplayableTempC;
             }
-            maxDisplayTemp = TemperatureMath.ConvertTemperatureUnits(maxDisplayTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            maxDisplayTemp = TemperatureMath.ConvertTemperatureUnits(maxDisplayTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxDisplayTemp);
         }
@@ -151,7 +151,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 minBackgroundTemp = this._calDataBuffer.calRangesInfo[0].calRangeMinTempC;
             }
-            minBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(minBackgroundTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            minBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(minBackgroundTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minBackgroundTemp);
         }
@@ -164,7 +164,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 maxBackgroundTemp = this._calDataBuffer.calRangesInfo[this._calDataBuffer.calRangesInfo.Count - 1].calRangeMaxTempC;
             }
-            maxBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(maxBackgroundTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            maxBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(maxBackgroundTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxBackgroundTemp);
         }
@@ -205,42 +205,42 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         /// </summary>
         public double GetCalibrationRangeMinTemp([In] TEMP_UNIT desiredTempUnits)
         {
-            double minCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.calRangeData.calRangeMinTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double minCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.calRangeData.calRangeMinTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minCalTemp);
         }
 
         public double GetCalibrationRangeMaxTemp([In] TEMP_UNIT desiredTempUnits)
         {
-            double maxCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.calRangeData.calRangeMaxTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double maxCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.calRangeData.calRangeMaxTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxCalTemp);
         }
 
         public double GetDisplayRangeMinTemp([In] TEMP_UNIT desiredTempUnits)
         {
-            double minDisplayTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMinTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double minDisplayTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMinTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minDisplayTemp);
         }
 
         public double GetDisplayRangeMaxTemp([In] TEMP_UNIT desiredTempUnits)
         {
-            double maxDisplayTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMaxTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double maxDisplayTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMaxTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxDisplayTemp);
         }
 
         public double GetBackgroundTemp_Min([In] TEMP_UNIT desiredTempUnits)
         {
-            double minBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMinTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double minBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMinTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minBackgroundTemp);
         }
 
         public double GetBackgroundTemp_Max([In] TEMP_UNIT desiredTempUnits)
         {
-            double maxBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMaxTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double maxBackgroundTemp = TemperatureMath.ConvertTemperatureUnits(this._calDataBuffer.calRangeData.calRangeMaxTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxBackgroundTemp);
         }
@@ -269,14 +269,14 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
         public double GetCalibrationRangeMinTemp([In] TEMP_UNIT desiredTempUnits)
         {
-            double minCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.minModelTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double minCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.minModelTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minCalTemp);
         }
 
         public double GetCalibrationRangeMaxTemp([In] TEMP_UNIT desiredTempUnits)
         {
-            double maxCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.maxModelTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double maxCalTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.maxModelTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxCalTemp);
         }
@@ -287,7 +287,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // stored minimum of -40 gives -39.99 and a stored maximum of 1500 gives 1499.99,
             // applied before unit conversion.
             double adjustTemp = this._calDataBuffer.overallCalData.minDisplayableTempC + 0.01;
-            double minDisplayTemp = TemperatureMath.ConvertTemperatureUnits(adjustTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double minDisplayTemp = TemperatureMath.ConvertTemperatureUnits(adjustTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minDisplayTemp);
         }
@@ -295,7 +295,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public double GetDisplayRangeMaxTemp([In] TEMP_UNIT desiredTempUnits)
         {
             double adjustTemp = this._calDataBuffer.overallCalData.maxDisplayableTempC - 0.01;
-            double maxDisplayTemp = TemperatureMath.ConvertTemperatureUnits(adjustTemp, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double maxDisplayTemp = TemperatureMath.ConvertTemperatureUnits(adjustTemp, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxDisplayTemp);
         }
@@ -306,14 +306,14 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         /// </summary>
         public double GetBackgroundTemp_Min([In] TEMP_UNIT desiredTempUnits)
         {
-            double minBackgroundTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.lowestCalTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double minBackgroundTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.lowestCalTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (minBackgroundTemp);
         }
 
         public double GetBackgroundTemp_Max([In] TEMP_UNIT desiredTempUnits)
         {
-            double maxBackgroundTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.highestCalTempC, TEMP_UNIT.TEMP_C, desiredTempUnits);
+            double maxBackgroundTemp = TemperatureMath.ConvertTemperatureUnits((double)this._calDataBuffer.overallCalData.highestCalTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
 
             return (maxBackgroundTemp);
         }

@@ -27,7 +27,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         /// <summary>
         /// TEMP_UNIT value used for returning temp values to the caller
         /// </summary>
-        private TEMP_UNIT _tempUnits = TEMP_UNIT.SELMETRA_TU_C;
+        private TEMP_UNIT _tempUnits = TEMP_UNIT.CELSIUS;
 
         /// <summary>
         /// CalibrationInfo object used to determine absolute temp ranges based on current
@@ -262,7 +262,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double lowBoundary = (double)PaletteData.tempAlarmRangeMinTempC;
             // The value is stored in Celsius and converted to the caller's units on every read.
-            return TemperatureMath.ConvertTemperatureUnits(lowBoundary, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(lowBoundary, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Boundaries are kept in Celsius as float, whatever TempUnits is. For example, with
             // Fahrenheit units 212 is stored as 100. The narrowing cast can drop precision, so the
             // check below compares the rounded value.
-            float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, _tempUnits, TEMP_UNIT.SELMETRA_TU_C);
+            float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, _tempUnits, TEMP_UNIT.CELSIUS);
 
             bool modified = false;
             // The compare runs after conversion and rounding, so a request that lands on the
@@ -293,7 +293,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             // This re-reads the stored value and converts it back, so the caller gets what was
             // actually kept. After the float round trip that can differ slightly from newTemp.
-            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMinTempC, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMinTempC, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double highBoundary = (double)PaletteData.tempAlarmRangeMaxTempC;
             // The value is stored in Celsius and converted to the caller's units on every read.
-            return TemperatureMath.ConvertTemperatureUnits(highBoundary, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(highBoundary, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public double SetHighBoundaryTemp(double newTemp)
         {
             float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, 
-                _tempUnits, TEMP_UNIT.SELMETRA_TU_C);
+                _tempUnits, TEMP_UNIT.CELSIUS);
 
             bool modified = true;
             if (PaletteData.tempAlarmRangeMaxTempC != newTempAsC)
@@ -333,7 +333,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             // This returns the stored value after the Celsius float round trip, which is not
             // always exactly newTemp.
-            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMaxTempC, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMaxTempC, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         /// <summary>
         /// TEMP_UNIT value used for returning temp values to the caller
         /// </summary>
-        private TEMP_UNIT _tempUnits = TEMP_UNIT.SELMETRA_TU_C;
+        private TEMP_UNIT _tempUnits = TEMP_UNIT.CELSIUS;
 
         /// <summary>
         /// CalibrationInfo object used to determine absolute temp ranges based on current
@@ -239,7 +239,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // These boundaries are the same tempAlarmRangeMinTempC and tempAlarmRangeMaxTempC
             // palette fields that the color alarm settings use.
             double lowBoundary = (double)PaletteData.tempAlarmRangeMinTempC;
-            return TemperatureMath.ConvertTemperatureUnits(lowBoundary, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(lowBoundary, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Kept in Celsius as float. For example, with Fahrenheit units 32 is stored as 0. The
             // compare below uses the rounded value, so a request that rounds to the stored value
             // raises no event.
-            float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, _tempUnits, TEMP_UNIT.SELMETRA_TU_C);
+            float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, _tempUnits, TEMP_UNIT.CELSIUS);
 
             bool modified = false;
             if (PaletteData.tempAlarmRangeMinTempC != newTempAsC)
@@ -270,7 +270,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             // Returns the stored value after the Celsius float round trip, which may differ
             // slightly from newTemp.
-            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMinTempC, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMinTempC, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public double GetHighBoundaryTemp()
         {
             double highBoundary = (double)PaletteData.tempAlarmRangeMaxTempC;
-            return TemperatureMath.ConvertTemperatureUnits(highBoundary, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(highBoundary, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -295,7 +295,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Same conversion as the low boundary; an unchanged float raises no HighBoundaryTemp
             // event.
             float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp,
-                _tempUnits, TEMP_UNIT.SELMETRA_TU_C);
+                _tempUnits, TEMP_UNIT.CELSIUS);
 
             bool modified = false;
             if (PaletteData.tempAlarmRangeMaxTempC != newTempAsC)
@@ -309,7 +309,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 PropertyChanged(this, new PropertyChangedEventArgs("Isotherm.HighBoundaryTemp"));
             }
 
-            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMaxTempC, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMaxTempC, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>

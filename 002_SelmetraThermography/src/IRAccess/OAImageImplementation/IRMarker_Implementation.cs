@@ -282,7 +282,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             if (_commonCharacteristics.useImageEBT || 0.0 == _commonCharacteristics.markerEmissivity) {
                 return ((EmissivityBGTempTransmission)_parent).GetBackgroundTemp(desiredTempUnits);
             }
-            return TemperatureMath.ConvertTemperatureUnits(_commonCharacteristics.markerBackgroundTempC, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(_commonCharacteristics.markerBackgroundTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             _commonCharacteristics.useImageEBT = false;
             // The marker stores its background in Celsius; the K in this local's name does not
             // match its contents.
-            float newBgTempK = (float)TemperatureMath.ConvertTemperatureUnits(newBgTemp, newBgTempUnits, TEMP_UNIT.TEMP_UNIT_CELSIUS);
+            float newBgTempK = (float)TemperatureMath.ConvertTemperatureUnits(newBgTemp, newBgTempUnits, TEMP_UNIT.CELSIUS);
             if (_commonCharacteristics.markerBackgroundTempC != newBgTempK) {
                 _commonCharacteristics.markerBackgroundTempC = newBgTempK;
                 // All frames are invalidated because each cached result used the old background
@@ -304,7 +304,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
                 _markerStats.ClearCachedStats(-1);
             }
             // Convert the Celsius result to the caller's requested units...
-            return TemperatureMath.ConvertTemperatureUnits(_commonCharacteristics.markerBackgroundTempC, TEMP_UNIT.TEMP_UNIT_CELSIUS, newBgTempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(_commonCharacteristics.markerBackgroundTempC, TEMP_UNIT.CELSIUS, newBgTempUnits);
         }
 
 
@@ -758,7 +758,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             double minTempC = _markerStats.Stat_MinTempC(frameIndex);
 
             // Convert the Celsius result to the caller's requested desiredTempUnits...
-            return TemperatureMath.ConvertTemperatureUnits(minTempC, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(minTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public bool ClearMarkerStatisticsCache(int frameIndex) {
@@ -784,7 +784,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             double maxTempC = _markerStats.Stat_MaxTempC(frameIndex);
 
             // Convert the Celsius result to the caller's requested desiredTempUnits...
-            return TemperatureMath.ConvertTemperatureUnits(maxTempC, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(maxTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         /// <summary>
@@ -802,7 +802,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             double avgTempC = _markerStats.Stat_AvgTempC(frameIndex);
 
             // Convert the Celsius result to the caller's requested desiredTempUnits...
-            return TemperatureMath.ConvertTemperatureUnits(avgTempC, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(avgTempC, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         protected Rectangle GetBoundingBox(int frameIndex) {
@@ -1064,7 +1064,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             // whatever the marker's shape.
             if (cameraFamily == IR_CAMERA_FAMILY.IRCAMERAFAMILY_THERMOVIEWERGEN3 || cameraFamily == IR_CAMERA_FAMILY.IRCAMERAFAMILY_9205) {
                 Rectangle markerRect = GetPointRectEllipseCoordinates(0, true);
-                double oneTemp = _parent.GetIRSensorTemp(frameIndex, markerRect.X, markerRect.Y, TEMP_UNIT.TEMP_UNIT_CELSIUS);
+                double oneTemp = _parent.GetIRSensorTemp(frameIndex, markerRect.X, markerRect.Y, TEMP_UNIT.CELSIUS);
                 ok = _markerStats.CacheStatistics(frameIndex, oneTemp, oneTemp, oneTemp, 0f, 1, minTempLocation, maxTempLocation, iter);
             } else {
                 // Stats are computed and cached inside one lock so a concurrent reader never sees
@@ -1139,12 +1139,12 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             // and need no conversion.
             if (0.0001 < Math.Abs(stdDev)) {
                 switch (desiredTempUnits) {
-                    case TEMP_UNIT.TEMP_UNIT_KELVIN:
-                    case TEMP_UNIT.TEMP_UNIT_CELSIUS:
+                    case TEMP_UNIT.KELVIN:
+                    case TEMP_UNIT.CELSIUS:
                         return stdDev;
 
-                    case TEMP_UNIT.TEMP_UNIT_FAHRENHEIT:
-                        return TemperatureMath.ConvertStdDeviationTemperatureUnits(stdDev, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+                    case TEMP_UNIT.FAHRENHEIT:
+                        return TemperatureMath.ConvertStdDeviationTemperatureUnits(stdDev, TEMP_UNIT.CELSIUS, desiredTempUnits);
                 }
             }
             // Units other than the three listed give zero.

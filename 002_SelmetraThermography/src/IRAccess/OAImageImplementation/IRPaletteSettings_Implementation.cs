@@ -20,7 +20,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         /// Celsius. It is kept only in this object, is not written to the image data, and changing
         /// it raises no event.
         /// </summary>
-        private Selmetra.Thermography.IRAccess.TEMP_UNIT _tempUnits = TEMP_UNIT.TU_CELSIUS;
+        private Selmetra.Thermography.IRAccess.TEMP_UNIT _tempUnits = TEMP_UNIT.CELSIUS;
 
         private Dictionary<string, object> _sourceData = null;
         private CalibrationInfo _calData = null;
@@ -521,7 +521,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             return TemperatureMath.ConvertTemperatureUnits(
                 PaletteData.paletteRangeMinTempC,
-                Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS,
+                Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS,
                 _tempUnits);
         }
 
@@ -533,7 +533,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public double SetLowBoundaryTemp(double newTemp)
         {
             double celsiusTemp = TemperatureMath.ConvertTemperatureUnits(
-                newTemp, _tempUnits, Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS);
+                newTemp, _tempUnits, Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS);
 
             bool anyChange = false;
             if (PaletteData.paletteRangeMinTempC != (float)celsiusTemp)
@@ -549,7 +549,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             return TemperatureMath.ConvertTemperatureUnits(
                 PaletteData.paletteRangeMinTempC,
-                Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS,
+                Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS,
                 _tempUnits);
         }
 
@@ -557,7 +557,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             return TemperatureMath.ConvertTemperatureUnits(
                 PaletteData.paletteRangeMaxTempC,
-                Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS,
+                Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS,
                 _tempUnits);
         }
 
@@ -568,7 +568,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public double SetHighBoundaryTemp(double newTemp)
         {
             double celsiusTemp = TemperatureMath.ConvertTemperatureUnits(
-                newTemp, _tempUnits, Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS);
+                newTemp, _tempUnits, Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS);
 
             bool anyChange = (PaletteData.paletteRangeMaxTempC != (float)celsiusTemp);
             PaletteData.paletteRangeMaxTempC = (float)celsiusTemp;
@@ -580,7 +580,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             return TemperatureMath.ConvertTemperatureUnits(
                 PaletteData.paletteRangeMaxTempC,
-                Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS,
+                Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS,
                 _tempUnits);
         }
 

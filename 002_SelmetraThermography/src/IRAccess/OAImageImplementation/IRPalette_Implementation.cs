@@ -260,7 +260,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 ColorMapper colorMap = this.OperatingColorEngine.GetColorMap(0);
                 if (colorMap != null)
                 {
-                    float tempInC = (float)TemperatureMath.ConvertTemperatureUnits(dblTemp, tu, Selmetra.Thermography.IRAccess.TEMP_UNIT.TU_CELSIUS);
+                    float tempInC = (float)TemperatureMath.ConvertTemperatureUnits(dblTemp, tu, Selmetra.Thermography.IRAccess.TEMP_UNIT.CELSIUS);
                     returnColor = colorMap.MapTemperature(tempInC);
                 }
             }

@@ -93,7 +93,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             else
             {
                 float em = (float)ebtInfo.GetEmissivity();
-                float bgtempC = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.TEMP_UNIT_CELSIUS);
+                float bgtempC = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.CELSIUS);
                 float ix = (float)ebtInfo.GetTransmissionCorrectionCoefficient();
 
                 float energyBG = GraybodyEnergyForTemperature(bgtempC, currentCalRange);
@@ -449,14 +449,14 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             if (Single.IsNaN(minFrameValue))
             {
-                minFrameValue = (float)_cal.GetDisplayRangeMinTemp(TEMP_UNIT.TEMP_UNIT_CELSIUS);
+                minFrameValue = (float)_cal.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS);
             }
             if (Single.IsNaN(maxFrameValue))
             {
-                maxFrameValue = (float)_cal.GetDisplayRangeMaxTemp(TEMP_UNIT.TEMP_UNIT_CELSIUS);
+                maxFrameValue = (float)_cal.GetDisplayRangeMaxTemp(TEMP_UNIT.CELSIUS);
             }
-            minFrameValue = (float)Math.Max((double)minFrameValue, _cal.GetDisplayRangeMinTemp(TEMP_UNIT.TEMP_UNIT_CELSIUS));
-            maxFrameValue = (float)Math.Min((double)maxFrameValue, _cal.GetDisplayRangeMaxTemp(TEMP_UNIT.TEMP_UNIT_CELSIUS));
+            minFrameValue = (float)Math.Max((double)minFrameValue, _cal.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS));
+            maxFrameValue = (float)Math.Min((double)maxFrameValue, _cal.GetDisplayRangeMaxTemp(TEMP_UNIT.CELSIUS));
 
 
             return retVal;
@@ -583,7 +583,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             if (ebtInfo != null)
             {
                 kb.Append(ebtInfo.GetEmissivity().ToString("0.00") + ",");
-                kb.Append(ebtInfo.GetBackgroundTemp(TEMP_UNIT.TEMP_UNIT_CELSIUS).ToString("0000.00") + ",");
+                kb.Append(ebtInfo.GetBackgroundTemp(TEMP_UNIT.CELSIUS).ToString("0000.00") + ",");
                 kb.Append(ebtInfo.GetTransmissionCorrectionCoefficient().ToString("0.00"));
             }
 

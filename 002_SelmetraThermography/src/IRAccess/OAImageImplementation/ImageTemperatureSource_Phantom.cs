@@ -76,7 +76,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             StringBuilder aStringBuilder = new StringBuilder();
             aStringBuilder.Append(frameIndex.ToString("0000000") + "_");
             aStringBuilder.Append(ebtInfo.GetEmissivity().ToString("F2") + "_");
-            aStringBuilder.Append(ebtInfo.GetBackgroundTemp(TEMP_UNIT.kelvin).ToString("F2") + "_");
+            aStringBuilder.Append(ebtInfo.GetBackgroundTemp(TEMP_UNIT.KELVIN).ToString("F2") + "_");
             aStringBuilder.Append(ebtInfo.GetTransmissionCorrectionCoefficient().ToString("F2"));
 
             return aStringBuilder.ToString();
@@ -169,7 +169,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     vcIrHeader.Emissivity = (float)ebtInfo.GetEmissivity();
                     // The native header takes ambient temperature in Celsius, while the cache key
                     // above uses Kelvin.
-                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.celsius);
+                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.CELSIUS);
                     vcIrHeader.TauP = ebtInfo.GetTransmissionCorrectionCoefficient();
 
                     // Each call opens a native algorithm handle that must be released with
@@ -186,7 +186,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     PhantomWrapper.IRBW_vc_tempalg_gettemps_fromimage(ptrTempAlg, ref pixelFrame, out flatTemperatureFrame);
 
                     // Algorithms return temperatures in Celsius.  We if need be accomodate the request to retrieve values in Kelvin.
-                    flatTemperatureFrame = TemperatureMath.ConvertTemperatureUnits(flatTemperatureFrame, TEMP_UNIT.celsius, TEMP_UNIT.kelvin);
+                    flatTemperatureFrame = TemperatureMath.ConvertTemperatureUnits(flatTemperatureFrame, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
 
                     // Unflatten (2D) the array of temperatures using the height and width of the image it was derived from.
                     aReturn = PixelUtilities.Unflatten(flatTemperatureFrame, (int)vcIrHeader.ImgWidth, (int)vcIrHeader.ImgHeight);
@@ -335,7 +335,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 StringBuilder aStringBuilder = new StringBuilder();
                 aStringBuilder.Append(ebtInfo.GetEmissivity().ToString("0.00") + ",");
-                aStringBuilder.Append(ebtInfo.GetBackgroundTemp(TEMP_UNIT.kelvin).ToString("0000.00") + ",");
+                aStringBuilder.Append(ebtInfo.GetBackgroundTemp(TEMP_UNIT.KELVIN).ToString("0000.00") + ",");
                 aStringBuilder.Append(ebtInfo.GetTransmissionCorrectionCoefficient().ToString("0.00"));
                 dataKey = aStringBuilder.ToString();
             }
@@ -477,15 +477,15 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // usable.
             if (float.IsNaN(minFrameValue))
             {
-                minFrameValue = (float)_cal.GetDisplayRangeMinTemp(TEMP_UNIT.kelvin);
+                minFrameValue = (float)_cal.GetDisplayRangeMinTemp(TEMP_UNIT.KELVIN);
             }
             if (float.IsNaN(maxFrameValue))
             {
-                maxFrameValue = (float)_cal.GetDisplayRangeMaxTemp(TEMP_UNIT.kelvin);
+                maxFrameValue = (float)_cal.GetDisplayRangeMaxTemp(TEMP_UNIT.KELVIN);
             }
 
-            minFrameValue = (float)Math.Max(minFrameValue, _cal.GetDisplayRangeMinTemp(TEMP_UNIT.kelvin));
-            maxFrameValue = (float)Math.Min(maxFrameValue, _cal.GetDisplayRangeMaxTemp(TEMP_UNIT.kelvin));
+            minFrameValue = (float)Math.Max(minFrameValue, _cal.GetDisplayRangeMinTemp(TEMP_UNIT.KELVIN));
+            maxFrameValue = (float)Math.Min(maxFrameValue, _cal.GetDisplayRangeMaxTemp(TEMP_UNIT.KELVIN));
 
             return aReturn;
         }
@@ -628,7 +628,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 if (ebtInfo != null)
                 {
                     vcIrHeader.Emissivity = (float)ebtInfo.GetEmissivity();
-                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.celsius); ;
+                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.CELSIUS); ;
                     vcIrHeader.TauP = ebtInfo.GetTransmissionCorrectionCoefficient(); ;
                 }
 

@@ -254,7 +254,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get 
 			{
-				return TEMP_UNIT.TEMP_UNIT_CELSIUS;
+				return TEMP_UNIT.CELSIUS;
 			}
 			set
 			{
@@ -615,7 +615,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		public double GetIRSensorTemp(int frameIndex, int sensorCol, int sensorRow, TEMP_UNIT desiredTempUnits)
 		{
 			// No sensor data available, report absolute zero
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double GetIRSensorTempEx(int sensorCol, int sensorRow, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits)
@@ -625,29 +625,29 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public double GetIRSensorTempEx(int frameIndex, int sensorCol, int sensorRow, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits)
 		{
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double GetIRImageBitmapTemp(int bitmapCol, int bitmapRow, TEMP_UNIT desiredTempUnits)
 		{
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double GetIRImageBitmapTempEx(int bitmapCol, int bitmapRow, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits)
 		{
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double[] GetTempMapOfIRSensor(Rectangle rectOnSensor, out double average, out int minTempArrayIndex, out int maxTempArrayIndex, TEMP_UNIT desiredTempUnits)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;
 		}
 
 		public double[] GetTempMapOfIRSensorEx(Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, out double average, out int minTempArrayIndex, out int maxTempArrayIndex, TEMP_UNIT desiredTempUnits)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;
 		}
@@ -841,7 +841,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			// Both ends of the range are absolute zero in the requested unit. Example: in Kelvin
 			// both come out as 0.
-			double absoluteZero = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			double absoluteZero = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			rangeMin = (float)absoluteZero;
 			rangeMax = (float)absoluteZero;
 		}
@@ -1597,7 +1597,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2(bool tempsInDoubles, Rectangle rectOnSensor, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object
@@ -1605,7 +1605,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2Ex(bool tempsInDoubles, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
             return null;	// Always fails on the nonImage derived object
@@ -1613,7 +1613,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2(int frameIndex, bool tempsInDoubles, Rectangle rectOnSensor, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object
@@ -1621,7 +1621,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2Ex(int frameIndex, bool tempsInDoubles, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
             return null;	// Always fails on the nonImage derived object
@@ -1629,7 +1629,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor3Ex(bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object
@@ -1637,7 +1637,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor3Ex(int frameIndex, bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object

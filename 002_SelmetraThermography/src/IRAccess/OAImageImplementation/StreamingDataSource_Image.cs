@@ -368,7 +368,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             get
             {
                 // Temperatures are always reported in Celsius; the setter ignores the value.
-                return TEMP_UNIT.TEMP_CENTIGRADE;
+                return TEMP_UNIT.CELSIUS;
             }
             set
             {
@@ -897,7 +897,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Placeholder: absolute zero converted to the requested unit, so callers always get a
             // value that cannot be a real reading.
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double GetIRSensorTempEx(
@@ -924,7 +924,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double GetIRImageBitmapTemp(
@@ -933,7 +933,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double GetIRImageBitmapTempEx(
@@ -944,7 +944,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         // with average, minTempArrayIndex, maxTempArrayIndex
@@ -957,7 +957,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             // The out values are always set, but no map is produced; null is returned.
             average = TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
             minTempArrayIndex = maxTempArrayIndex = 0;
             return null;
         }
@@ -974,7 +974,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE, 
+                                        TEMP_UNIT.CELSIUS, 
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             minTempArrayIndex = maxTempArrayIndex = 0;
@@ -1080,7 +1080,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
 
             // Both ends of the range are absolute zero in the requested unit, so the range has
@@ -1850,7 +1850,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // the requested unit, stdDev and the indexes are 0, and no data block is returned.
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1872,7 +1872,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1892,7 +1892,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1915,7 +1915,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE, 
+                                        TEMP_UNIT.CELSIUS, 
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1937,7 +1937,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1960,7 +1960,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE, 
+                                        TEMP_UNIT.CELSIUS, 
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;

@@ -497,7 +497,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 }
             }
 
-            returnVal = TemperatureMath.ConvertTemperatureUnits(returnVal, TEMP_UNIT.DEGREE_KELVIN, desiredTempUnits);
+            returnVal = TemperatureMath.ConvertTemperatureUnits(returnVal, TEMP_UNIT.KELVIN, desiredTempUnits);
 
             return returnVal;
         }
@@ -513,7 +513,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string response = string.Empty;
             
             // For example, 25 °C is sent as ":envtemp 298.15".
-            double kelvinBgTemp = TemperatureMath.ConvertTemperatureUnits(newBgTemp, newBgTempUnits, TEMP_UNIT.DEGREE_KELVIN); // Normalize for Phantom since command accepts only this unit
+            double kelvinBgTemp = TemperatureMath.ConvertTemperatureUnits(newBgTemp, newBgTempUnits, TEMP_UNIT.KELVIN); // Normalize for Phantom since command accepts only this unit
             
             string cmdString = ":envtemp " + (kelvinBgTemp).ToString(_usCulture);
             lock (CurrentConnectedDevice)
@@ -531,7 +531,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                             returnVal = double.Parse(responseWords[1], _usCulture);
 
                             // Convert from Kelvins, which the camera reports, to the requested units:
-                            returnVal = TemperatureMath.ConvertTemperatureUnits(returnVal, TEMP_UNIT.DEGREE_KELVIN, newBgTempUnits);
+                            returnVal = TemperatureMath.ConvertTemperatureUnits(returnVal, TEMP_UNIT.KELVIN, newBgTempUnits);
                         }
                     }
                     catch { }
@@ -1061,7 +1061,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             get 
             {
-                return TemperatureMath.ConvertTemperatureUnits(_TminKelvin, TEMP_UNIT.DEGREE_KELVIN, TEMP_UNIT.DEGREE_CELSIUS);
+                return TemperatureMath.ConvertTemperatureUnits(_TminKelvin, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
             }
         }
 
@@ -1069,7 +1069,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             get 
             {
-                return TemperatureMath.ConvertTemperatureUnits(_TmaxKelvin, TEMP_UNIT.DEGREE_KELVIN, TEMP_UNIT.DEGREE_CELSIUS);
+                return TemperatureMath.ConvertTemperatureUnits(_TmaxKelvin, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
             }
         }
 
@@ -1077,7 +1077,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             get 
             {
-                double displayMinTempC = TemperatureMath.ConvertTemperatureUnits(_TminKelvin, TEMP_UNIT.DEGREE_KELVIN, TEMP_UNIT.DEGREE_CELSIUS);
+                double displayMinTempC = TemperatureMath.ConvertTemperatureUnits(_TminKelvin, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
 
                 // Clamps the minimum so the display range always includes 0 °C, for example a
                 // range from 20 °C displays from 0 °C.
@@ -1094,7 +1094,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             get 
             {
-                double displayMaxTempC = TemperatureMath.ConvertTemperatureUnits(_TmaxKelvin, TEMP_UNIT.DEGREE_KELVIN, TEMP_UNIT.DEGREE_CELSIUS);
+                double displayMaxTempC = TemperatureMath.ConvertTemperatureUnits(_TmaxKelvin, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
 
                 return displayMaxTempC;
             }
@@ -1234,8 +1234,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
         public string GetDisplayLabel(TEMP_UNIT units)
         {
-            double minTemp = TemperatureMath.ConvertTemperatureUnits(this.TminKelvin, TEMP_UNIT.DEGREE_KELVIN, units);
-            double maxTemp = TemperatureMath.ConvertTemperatureUnits(this.TmaxKelvin, TEMP_UNIT.DEGREE_KELVIN, units);
+            double minTemp = TemperatureMath.ConvertTemperatureUnits(this.TminKelvin, TEMP_UNIT.KELVIN, units);
+            double maxTemp = TemperatureMath.ConvertTemperatureUnits(this.TmaxKelvin, TEMP_UNIT.KELVIN, units);
 
             // For example, ranges of 253.15 K to 393.15 K in Celsius give "(-20..120)". F0 uses
             // the current culture.

@@ -795,10 +795,10 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             switch (desiredTempUnits)
             {
-                case TEMP_UNIT.Celcius:
-                    return TemperatureMath.ConvertTemperatureUnits(_backgroundTempK, TEMP_UNIT.Kelvin, TEMP_UNIT.Celcius);
-                case TEMP_UNIT.Fahrenheit:
-                    return TemperatureMath.ConvertTemperatureUnits(_backgroundTempK, TEMP_UNIT.Kelvin, TEMP_UNIT.Fahrenheit);
+                case TEMP_UNIT.CELSIUS:
+                    return TemperatureMath.ConvertTemperatureUnits(_backgroundTempK, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
+                case TEMP_UNIT.FAHRENHEIT:
+                    return TemperatureMath.ConvertTemperatureUnits(_backgroundTempK, TEMP_UNIT.KELVIN, TEMP_UNIT.FAHRENHEIT);
                 default://assume Kelvin
                     return _backgroundTempK;
             }
@@ -811,11 +811,11 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             switch (newBgTempUnits)
             {
-                case TEMP_UNIT.Celcius:
-                    _backgroundTempK = TemperatureMath.ConvertTemperatureUnits(newBgTemp, TEMP_UNIT.Celcius, TEMP_UNIT.Kelvin);
+                case TEMP_UNIT.CELSIUS:
+                    _backgroundTempK = TemperatureMath.ConvertTemperatureUnits(newBgTemp, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
                     return newBgTemp;
-                case TEMP_UNIT.Fahrenheit:
-                    _backgroundTempK = TemperatureMath.ConvertTemperatureUnits(newBgTemp, TEMP_UNIT.Fahrenheit, TEMP_UNIT.Kelvin);
+                case TEMP_UNIT.FAHRENHEIT:
+                    _backgroundTempK = TemperatureMath.ConvertTemperatureUnits(newBgTemp, TEMP_UNIT.FAHRENHEIT, TEMP_UNIT.KELVIN);
                     return newBgTemp;
                 default://assume Kelvin
                     _backgroundTempK = newBgTemp;

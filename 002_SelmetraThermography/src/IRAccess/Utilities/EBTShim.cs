@@ -40,13 +40,13 @@ namespace Selmetra.Thermography.IRAccess.Utilities
         public double GetBackgroundTemp(TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(_backgroundTempInCelsius,
-                TEMP_UNIT.C, desiredTempUnits);
+                TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double SetBackgroundTemp(double newBgTemp, TEMP_UNIT newBgTempUnits)
         {
             _backgroundTempInCelsius = TemperatureMath.ConvertTemperatureUnits(newBgTemp,
-                newBgTempUnits, TEMP_UNIT.C);
+                newBgTempUnits, TEMP_UNIT.CELSIUS);
 
             return newBgTemp;
         }

@@ -26,42 +26,42 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             }
             switch (srcTU)
             {
-                case TEMP_UNIT.TEMPUNIT_CELSIUS: // source units are Celsius
+                case TEMP_UNIT.CELSIUS: // source units are Celsius
                     switch (desiredTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_KELVIN:
+                        case TEMP_UNIT.KELVIN:
                             result = Math.Max(0.0, temp + 273.15);
                             break;
 
-                        default: // case TEMP_UNIT.TEMPUNIT_FAHRENHEIT:
+                        default: // case TEMP_UNIT.FAHRENHEIT:
                             result = Math.Max(-459.67, temp * (Double)1.8f + 32.0);
                             break;
                     }
                     break;
 
 
-                case TEMP_UNIT.TEMPUNIT_KELVIN: // source units are Kelvin
+                case TEMP_UNIT.KELVIN: // source units are Kelvin
                     switch (desiredTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_CELSIUS:
+                        case TEMP_UNIT.CELSIUS:
                             result = Math.Max(-273.15, temp - 273.15);
                             break;
 
-                        default:  // case TEMP_UNIT.TEMPUNIT_FAHRENHEIT:
+                        default:  // case TEMP_UNIT.FAHRENHEIT:
                             result = Math.Max(-459.67, temp * (Double)1.8f - 459.67);
                             break;
                     }
                     break;
 
 
-                default:// case TEMP_UNIT.TEMPUNIT_FAHRENHEIT: // source is Fahrenheit
+                default:// case TEMP_UNIT.FAHRENHEIT: // source is Fahrenheit
                     switch (desiredTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_CELSIUS:
+                        case TEMP_UNIT.CELSIUS:
                             result = Math.Max(-273.15, (temp - 32.0) * 5.0 / 9.0);
                             break;
 
-                        default:  // case TEMP_UNIT.TEMPUNIT_KELVIN:
+                        default:  // case TEMP_UNIT.KELVIN:
                             result = Math.Max(0.0, (temp + 459.67) * 5.0 / 9.0);
                             break;
                     }
@@ -88,42 +88,42 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             }
             switch (srcTU)
             {
-                case TEMP_UNIT.TEMPUNIT_CELSIUS: // source units are Celsius
+                case TEMP_UNIT.CELSIUS: // source units are Celsius
                     switch (desiredTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_KELVIN:
+                        case TEMP_UNIT.KELVIN:
                             result = temp;
                             break;
 
-                        default: // case TEMP_UNIT.TEMPUNIT_FAHRENHEIT:
+                        default: // case TEMP_UNIT.FAHRENHEIT:
                             result = temp * (Double)1.8f;
                             break;
                     }
                     break;
 
 
-                case TEMP_UNIT.TEMPUNIT_KELVIN: // source units are Kelvin
+                case TEMP_UNIT.KELVIN: // source units are Kelvin
                     switch (desiredTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_CELSIUS:
+                        case TEMP_UNIT.CELSIUS:
                             result = temp;
                             break;
 
-                        default:  // case TEMP_UNIT.TEMPUNIT_FAHRENHEIT:
+                        default:  // case TEMP_UNIT.FAHRENHEIT:
                             result = temp * (Double)1.8f;
                             break;
                     }
                     break;
 
 
-                default:// case TEMP_UNIT.TEMPUNIT_FAHRENHEIT: // source is Fahrenheit
+                default:// case TEMP_UNIT.FAHRENHEIT: // source is Fahrenheit
                     switch (desiredTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_CELSIUS:
+                        case TEMP_UNIT.CELSIUS:
                             result = temp * 5.0 / 9.0;
                             break;
 
-                        default:  // case TEMP_UNIT.TEMPUNIT_KELVIN:
+                        default:  // case TEMP_UNIT.KELVIN:
                             result = temp * 5.0 / 9.0;
                             break;
                     }
@@ -158,42 +158,42 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                 {
                     switch (srcTU)
                     {
-                        case TEMP_UNIT.TEMPUNIT_CELSIUS: // source units are Celsius
+                        case TEMP_UNIT.CELSIUS: // source units are Celsius
                             switch (desiredTU)
                             {
-                                case TEMP_UNIT.TEMPUNIT_KELVIN:
+                                case TEMP_UNIT.KELVIN:
                                     result[i] = (Single)Math.Max(0.0, temp[i] + 273.15);
                                     break;
 
-                                default: // case TEMP_UNIT.TEMPUNIT_FAHRENHEIT:
+                                default: // case TEMP_UNIT.FAHRENHEIT:
                                     result[i] = (Single)Math.Max(-459.67, (Double)(temp[i] * 1.8f + 32f));
                                     break;
                             }
                             break;
 
 
-                        case TEMP_UNIT.TEMPUNIT_KELVIN: // source units are Kelvin
+                        case TEMP_UNIT.KELVIN: // source units are Kelvin
                             switch (desiredTU)
                             {
-                                case TEMP_UNIT.TEMPUNIT_CELSIUS:
+                                case TEMP_UNIT.CELSIUS:
                                     result[i] = (Single)Math.Max(-273.15, temp[i] - 273.15);
                                     break;
 
-                                default:  // case TEMP_UNIT.TEMPUNIT_FAHRENHEIT:
+                                default:  // case TEMP_UNIT.FAHRENHEIT:
                                     result[i] = (Single)Math.Max(-459.67, temp[i] * 1.8f - 459.67);
                                     break;
                             }
                             break;
 
 
-                        default:// case TEMP_UNIT.TEMPUNIT_FAHRENHEIT: // source is Fahrenheit
+                        default:// case TEMP_UNIT.FAHRENHEIT: // source is Fahrenheit
                             switch (desiredTU)
                             {
-                                case TEMP_UNIT.TEMPUNIT_CELSIUS:
+                                case TEMP_UNIT.CELSIUS:
                                     result[i] = (Single)Math.Max(-273.15, (Double)((temp[i] - 32f) * 5f / 9f));
                                     break;
 
-                                default:  // case TEMP_UNIT.TEMPUNIT_KELVIN:
+                                default:  // case TEMP_UNIT.KELVIN:
                                     result[i] = (Single)Math.Max(0.0, (temp[i] + 459.67) * 5.0 / 9.0);
                                     break;
                             }
