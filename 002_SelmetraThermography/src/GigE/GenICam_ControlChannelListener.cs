@@ -260,7 +260,7 @@ namespace Selmetra.Thermography.GigE
                 {
                     byte[] resultChunk = null;
                     GenICam_Utils.CMD_HEADER_READMEM_ACK memChunkResult = this.ReadMem(addressStart, bytesPerMemRead, true);
-                    if (memChunkResult.ack == (ushort)GenICam_Utils.Command.READMEM_ACK )
+                    if (memChunkResult.ack == GenICam_Utils.GVCP_ACK_READMEM)
                     {
                         resultChunk = memChunkResult.data;
                     }
