@@ -159,8 +159,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             get
             {
                 // Modes with no matching selection, such as disabled or isotherm, fall through to
-                // this default, so InsideMinMax is also reported when no range alarm is active.
-                ColorAlarmRangeSelection rangeSelection = ColorAlarmRangeSelection.InsideMinMax;
+                // this default, so ColorAlarmRangeInside is also reported when no range alarm is active.
+                ColorAlarmRangeSelection rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeInside;
                 IR_PALETTE_DATA_VGPB currentPalleteData = null;
                 DictionaryBufferHelpers.GetPaletteData(
                     DictionaryBufferHelpers.DEFAULT_SINGLE_FRAME_INDEX, ref _sourceData, out currentPalleteData
@@ -168,19 +168,19 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_ABOVE_MAX_THRESHOLD)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.AboveMax;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeAbove;
                 }
                 else if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.BelowMin;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeBelow;
                 }
                 else if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.InsideMinMax;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeInside;
                 }
                 else if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.OutsideMinMax;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeOutside;
                 }
 
                 return rangeSelection;
@@ -195,16 +195,16 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 switch(value)
                 {
-                    case ColorAlarmRangeSelection.AboveMax:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeAbove:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_ABOVE_MAX_THRESHOLD;
                         break;
-                    case ColorAlarmRangeSelection.BelowMin:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeBelow:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD;
                         break;
-                    case ColorAlarmRangeSelection.InsideMinMax:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeInside:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS;
                         break;
-                    case ColorAlarmRangeSelection.OutsideMinMax:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeOutside:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS;
                         break;
                     // A value outside the four named selections leaves the stored mode unchanged.

@@ -223,7 +223,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             switch (_imageType)
             {
-                case ImageTypes.IS2Image:
+                case ImageTypes.Image2:
                     if (ImageEnergySource != null)
                     {
                         irFrameDataCallback = new GetIRDataFrame(ImageEnergySource.GetIRDataFrameForSingleFrame);
@@ -238,7 +238,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     }
                     vlFrameDataCallback = new GetControlImageMetaData(_movie.GetControlImageMetaDataForSingleFrame);
                     break;
-                case ImageTypes.IS3Image:
+                case ImageTypes.VideoEmbedded:
                     if (ImageEnergySource != null)
                     {
                         irFrameDataCallback = new GetIRDataFrame(ImageEnergySource.GetIRDataFrameForSingleFrame);
@@ -477,13 +477,13 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Each optional value has its own try, so a missing marker or a failure drops only
             // that key. The ".0" format gives 23.46 as "23.5" and 0.5 as ".5", with no leading
             // zero.
-            try { jsonDict[IRPROP_THERMAL_IMAGE_MIN_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_MINPOINT).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
+            try { jsonDict[IRPROP_THERMAL_IMAGE_MIN_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
             catch { }
-            try { jsonDict[IRPROP_THERMAL_IMAGE_MAX_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_MAXPOINT).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
+            try { jsonDict[IRPROP_THERMAL_IMAGE_MAX_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
             catch { }
-            try { jsonDict[IRPROP_THERMAL_IMAGE_CENTER_POINT_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_CENTERPOINT).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
+            try { jsonDict[IRPROP_THERMAL_IMAGE_CENTER_POINT_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
             catch { }
-            try { jsonDict[IRPROP_THERMAL_IMAGE_AVG_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_IMAGESTATS).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
+            try { jsonDict[IRPROP_THERMAL_IMAGE_AVG_TEMP_C] = Markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX).GetAvgTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
             catch { }
             try { jsonDict[IRPROP_THERMAL_IMAGE_BG_TEMP_C] = GetBackgroundTemp(TEMP_UNIT.CELSIUS).ToString(".0"); }
             catch { }
@@ -821,7 +821,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             get
             {
                 // Only IS2 still images expose themselves here; IS3 images return null.
-                if (ImageTypes.IS2Image == ImageType)
+                if (ImageTypes.Image2 == ImageType)
                 {
                     return this;
                 }
@@ -918,7 +918,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 ImageTypes imageType = ImageType;
                 // Only IS2, IS2 movie and IS3 can report an embedded visual image, and only when
                 // frame 0 has VL metadata.
-                if ((imageType == ImageTypes.IS2Image) || (imageType == ImageTypes.IS2MovieImage) || (imageType == ImageTypes.IS3Image))
+                if ((imageType == ImageTypes.Image2) || (imageType == ImageTypes.IS2MovieImage) || (imageType == ImageTypes.VideoEmbedded))
                 {
                     VL_IMAGE_METADATA_VGPB vlMetaData = GetControlImageMetaDataForSingleFrame(DEFAULT_SINGLE_FRAME_INDEX);
                     if (vlMetaData != null)
@@ -2361,7 +2361,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     {
                         ret = new Size(vlMetaData.pipModeAreaWidth * 2, vlMetaData.pipModeAreaHeight * 2);
                     }
-                    else if ((IR_CAMERA_FAMILY.PHANTOM == CameraInfo.IRCameraFamily) && (ImageTypes.IS2Image == ImageType) && (320 == vlMetaData.vlDataWidth))
+                    else if ((IR_CAMERA_FAMILY.PHANTOM == CameraInfo.IRCameraFamily) && (ImageTypes.Image2 == ImageType) && (320 == vlMetaData.vlDataWidth))
                     {
                         ret = new Size(vlMetaData.pipModeAreaWidth * 2, vlMetaData.pipModeAreaHeight * 2);
                     }
@@ -3555,7 +3555,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             wrapper.markerPoint.markerPixelIndex.Y = icd.irSensorHeight / 2;
                             o = wrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_CENTERPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_CENTERPOINT, o, _imageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED, o, _imageTemperatureSource);
                     }
                     catch { };
                     ///GEMINI's don't do "Centroid"markers
@@ -3606,7 +3606,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                                     fetchedCentroid.markerPixelIndexLR.Y = defaultCentroidBotRight.Y;
                                 }
                             }
-                            _standardMarkers[(int)IR_MARKER_TYPE.MARKER_CENTROID] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_CENTROID, o, _imageTemperatureSource);
+                            _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN, o, _imageTemperatureSource);
                         }
                     }
                     catch { };
@@ -3629,7 +3629,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                                 wrapper.markerPoint.markerPixelIndex.Y = -1;
                                 o = wrapper.markerPoint;
                             }
-                            _standardMarkers[(int)IR_MARKER_TYPE.MARKER_MAXPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_MAXPOINT, o, _imageTemperatureSource);
+                            _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX, o, _imageTemperatureSource);
                         }
                     }
                     catch { };
@@ -3650,7 +3650,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                                 wrapper.markerPoint.markerPixelIndex.Y = -1;
                                 o = wrapper.markerPoint;
                             }
-                            _standardMarkers[(int)IR_MARKER_TYPE.MARKER_MINPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_MINPOINT, o, _imageTemperatureSource);
+                            _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN, o, _imageTemperatureSource);
                         }
                     }
                     catch { };
@@ -3669,7 +3669,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     statistics.markerPixelIndexUL.Y = 0;
                     statistics.markerPixelIndexLR.X = CameraInfo.IRSensorSize.Width;
                     statistics.markerPixelIndexLR.Y = CameraInfo.IRSensorSize.Height;
-                    _standardMarkers[(int)IR_MARKER_TYPE.MARKER_IMAGESTATS] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_IMAGESTATS, statistics, _imageTemperatureSource);
+                    _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX, statistics, _imageTemperatureSource);
                 }
                 Dictionary<string, object> userDefined = null;
                 markers.TryGetValue(ZipFileLoader.GetKeyFor("UserDefined"), out tmp);
@@ -3816,7 +3816,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             MARKER_COMMON_CHARACTERISTICS characteristics = null;
             switch (markerType)
             {
-                case IR_MARKER_TYPE.MARKER_USER_POINT:
+                case IR_MARKER_TYPE.MARKER_TYPE_POINT_USER:
                     wrapper = CreateMarkerPoint();
                     // A point marker is placed at the rectangle's centre, so (10,20,6,4) gives
                     // (13,22).
@@ -3824,7 +3824,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     wrapper.markerPoint.markerPixelIndex.Y = markerLocation.Y + (markerLocation.Height / 2);
                     characteristics = wrapper.markerPoint.characteristics;
                     break;
-                case IR_MARKER_TYPE.MARKER_USER_RECTANGLE:
+                case IR_MARKER_TYPE.MARKER_TYPE_RECT_USER:
                     wrapper = CreateMarkerRectangle();
                     wrapper.markerRectangle.markerPixelIndexUL.X = markerLocation.Left;
                     wrapper.markerRectangle.markerPixelIndexUL.Y = markerLocation.Top;
@@ -3832,7 +3832,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     wrapper.markerRectangle.markerPixelIndexLR.Y = markerLocation.Bottom;
                     characteristics = wrapper.markerRectangle.characteristics;
                     break;
-                case IR_MARKER_TYPE.MARKER_USER_ELLIPSE:
+                case IR_MARKER_TYPE.MARKER_TYPE_ELLIPSE_USER:
                     wrapper = CreateMarkerEllipse();
                     wrapper.markerEllipse.markerPixelIndexUL.X = markerLocation.Left;
                     wrapper.markerEllipse.markerPixelIndexUL.Y = markerLocation.Top;

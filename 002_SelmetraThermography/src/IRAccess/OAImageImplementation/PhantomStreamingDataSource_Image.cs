@@ -93,7 +93,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			_palette = irPalette;
 
 			// Get the Energy Source object
-			ImageEnergySource_Phantom_Realtime.New(ImageTypes.PHANTOM_MOVIE, null, ref _sourceData);
+			ImageEnergySource_Phantom_Realtime.New(ImageTypes.StreamingRealtime, null, ref _sourceData);
 			_imageEnergySource = ImageEnergySource_Factory.New(sourceDescriptor.FullPath, _imageType, ref _sourceData, null, this);
 
 			// Get the Temperature-Source for the EnergySource object
@@ -461,7 +461,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get
 			{
-				return IMAGE_SHARPENING_MODE.IMAGE_SHARPENING_MODE_NONE;
+				return IMAGE_SHARPENING_MODE.NONE;
 			}
 			set
 			{
@@ -764,7 +764,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get
 			{
-				return IR_CAMERA_FAMILY.IR_CAMERA_FAMILY_PHANTOM;
+				return IR_CAMERA_FAMILY.PHANTOM;
 			}
 		}
 
@@ -912,8 +912,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get
 			{
-				// This reports IS2_IMAGE, not the _imageType passed to LoadFrom.
-				return ImageTypes.IS2_IMAGE;
+				// This reports Image2, not the _imageType passed to LoadFrom.
+				return ImageTypes.Image2;
 			}
 		}
 
@@ -969,7 +969,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             markerWrapper.markerPoint.markerPixelIndex.Y = cameraInfo.irSensorHeight / 2;
                             markerObject = markerWrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_CENTERPOINT, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED, markerObject, this.ImageTemperatureSource);
                     }
                     catch { }
 
@@ -999,7 +999,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         // This value is computed but never read. Reading CameraInfo and ImageInfo
                         // here still creates the cached camera info object as a side effect.
                         bool of_a_3_2_aspect = (this.CameraInfo.IRSensorSize != this.ImageInfo.ModelIRSensorSize);
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERBOX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_CENTERBOX, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN, markerObject, this.ImageTemperatureSource);
                     }
                     catch { }
 
@@ -1020,7 +1020,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             markerWrapper.markerPoint.markerPixelIndex.Y = -1;
                             markerObject = markerWrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_HOTPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_HOTPOINT, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX, markerObject, this.ImageTemperatureSource);
 
                     }
                     catch { }
@@ -1040,7 +1040,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             markerWrapper.markerPoint.markerPixelIndex.Y = -1;
                             markerObject = markerWrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_COLDPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_COLDPOINT, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN, markerObject, this.ImageTemperatureSource);
                     }
                     catch { }
 
@@ -1067,7 +1067,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 					markerRect.markerPixelIndexLR.X			= this.ModelIRSensorSize.Width;
 					markerRect.markerPixelIndexLR.Y			= this.ModelIRSensorSize.Height;
 
-					_standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_TEMPORARY_SPOTMETER] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_TEMPORARY_SPOTMETER, markerRect, this.ImageTemperatureSource);
+					_standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX, markerRect, this.ImageTemperatureSource);
 				}
 
 				//
@@ -1133,10 +1133,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     // The save loop dereferences every slot of the five-slot standard array, so a
                     // slot left null by a failed load throws here; only the four named markers are
                     // written back, never the temporary spotmeter.
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERPOINT].State;
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerbox")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERBOX].State;
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Hotpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_HOTPOINT].State;
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Coldpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_COLDPOINT].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerbox")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Hotpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Coldpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN].State;
                 }
 
                 // The user-defined marker map is rebuilt from _userDefinedMarkers on every save,
@@ -1299,7 +1299,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			
 			switch (markerType)
 			{
-				case IR_MARKER_TYPE.IMAGE_MARKER_POINT:
+				case IR_MARKER_TYPE.MARKER_TYPE_POINT_USER:
                     markerWrapper = CreateMarkerPoint();
 					// A point marker uses the centre of the given rectangle. Example: X=10 with
 					// Width=5 gives 12.
@@ -1308,7 +1308,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     markerCharacteristic = markerWrapper.markerPoint.characteristics;
 					break;
 
-				case IR_MARKER_TYPE.IMAGE_MARKER_RECTANGLE:
+				case IR_MARKER_TYPE.MARKER_TYPE_RECT_USER:
                     markerWrapper = CreateMarkerRectangle();
 					markerWrapper.markerRectangle.markerPixelIndexUL.X = markerLocation.Left;
 					markerWrapper.markerRectangle.markerPixelIndexUL.Y = markerLocation.Top;
@@ -1319,7 +1319,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 					markerCharacteristic = markerWrapper.markerRectangle.characteristics;
 					break;
 
-				case IR_MARKER_TYPE.IMAGE_MARKER_ELLIPSE:
+				case IR_MARKER_TYPE.MARKER_TYPE_ELLIPSE_USER:
                     markerWrapper = CreateMarkerEllipse();
 					markerWrapper.markerEllipse.markerPixelIndexUL.X = markerLocation.Left;
 					markerWrapper.markerEllipse.markerPixelIndexUL.Y = markerLocation.Top;

@@ -572,7 +572,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                return IMAGE_SHARPENING_MODE.eNoSharpening;
+                return IMAGE_SHARPENING_MODE.NONE;
             }
             set
             {
@@ -665,9 +665,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         private IRCameraInfo_Implementation _cameraInfo;
         		private ImageTypes                      _imageType;
 		/// <summary>
-		/// Not assigned anywhere in this file, so IRCameraFamily always reports eUninitialized.
+		/// Not assigned anywhere in this file, so IRCameraFamily always reports T_IR_CAMERA_FAMILY_UNKNOWN.
 		/// </summary>
-		private IR_CAMERA_FAMILY                _camFam = IR_CAMERA_FAMILY.eUninitialized;
+		private IR_CAMERA_FAMILY                _camFam = IR_CAMERA_FAMILY.T_IR_CAMERA_FAMILY_UNKNOWN;
 		private ImageSourceDescriptor           _sourceDescriptor;
         
         
@@ -988,7 +988,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                // See _camFam: always eUninitialized.
+                // See _camFam: always T_IR_CAMERA_FAMILY_UNKNOWN.
                 return _camFam;
             }
         }
@@ -1184,8 +1184,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                // Always reports Radiometric, whatever image type was passed to Load.
-                return ImageTypes.Radiometric;
+                // Always reports Image2, whatever image type was passed to Load.
+                return ImageTypes.Image2;
             }
         }
 
@@ -1249,7 +1249,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         }
                         // If any step throws, the exception is swallowed and slot 0 stays null.
                         // The same applies to slots 1 to 3 below.
-                        this._standardMarkers[0] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.ePointer, markerProperties, this.ImageTemperatureSource);
+                        this._standardMarkers[0] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED, markerProperties, this.ImageTemperatureSource);
                     }
                     catch (Exception)
                     {
@@ -1283,7 +1283,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         this._standardMarkers[1] = IRMarker_Implementation.New(
                             this,
                             true,
-                            IR_MARKER_TYPE.eBox,
+                            IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN,
                             markerProperties,
                             this.ImageTemperatureSource);
                     }
@@ -1309,7 +1309,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             hotpoint.markerPoint.markerPixelIndex.Y = -1;
                             markerProperties = hotpoint.markerPoint;
                         }
-                        this._standardMarkers[2] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.eHot, markerProperties, this.ImageTemperatureSource);
+                        this._standardMarkers[2] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX, markerProperties, this.ImageTemperatureSource);
                     }
                     catch (Exception)
                     {
@@ -1332,7 +1332,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             coldpoint.markerPoint.markerPixelIndex.Y = -1;
                             markerProperties = coldpoint.markerPoint;
                         }
-                        this._standardMarkers[3] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.eCold, markerProperties, this.ImageTemperatureSource);
+                        this._standardMarkers[3] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN, markerProperties, this.ImageTemperatureSource);
                     }
                     catch (Exception)
                     {
@@ -1355,7 +1355,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     // class.
                     fullFrame.markerPixelIndexLR.X = this.ModelIRSensorSize.Width;
                     fullFrame.markerPixelIndexLR.Y = this.ModelIRSensorSize.Height;
-                    this._standardMarkers[4] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.eFrame, fullFrame, this.ImageTemperatureSource);
+                    this._standardMarkers[4] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX, fullFrame, this.ImageTemperatureSource);
                 }
 
                 // Load the User-defined Markers
@@ -1574,7 +1574,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             MARKER_COMMON_CHARACTERISTICS markerCharacteristics = null;
             switch (markerType)
             {
-                case IR_MARKER_TYPE.eMarkerPoint:
+                case IR_MARKER_TYPE.MARKER_TYPE_POINT_USER:
                     markerObject = CreateMarkerPoint();
                     // The point is the centre of the rectangle, rounded down by integer division,
                     // e.g. (10, 20, 6, 4) gives (13, 22).
@@ -1583,7 +1583,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     markerCharacteristics = markerObject.markerPoint.characteristics;
                     break;
 
-                case IR_MARKER_TYPE.eMarkerRectangle:
+                case IR_MARKER_TYPE.MARKER_TYPE_RECT_USER:
                     markerObject = CreateMarkerRectangle();
                     markerObject.markerRectangle.markerPixelIndexUL.X = markerLocation.Left;
                     markerObject.markerRectangle.markerPixelIndexUL.Y = markerLocation.Top;
@@ -1594,7 +1594,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     markerCharacteristics = markerObject.markerRectangle.characteristics;
                     break;
 
-                case IR_MARKER_TYPE.eMarkerEllipse:
+                case IR_MARKER_TYPE.MARKER_TYPE_ELLIPSE_USER:
                     markerObject = CreateMarkerEllipse();
                     markerObject.markerEllipse.markerPixelIndexUL.X = markerLocation.Left;
                     markerObject.markerEllipse.markerPixelIndexUL.Y = markerLocation.Top;

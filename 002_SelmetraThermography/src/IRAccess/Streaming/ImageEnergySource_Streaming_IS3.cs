@@ -54,7 +54,7 @@ namespace IRAccess.Streaming
         int _maxFrameIndex = 1;
         
         /// <summary>
-        /// True only for streaming-family StrmingIS images whose source data carries
+        /// True only for streaming-family VideoEmbedded images whose source data carries
         /// "MovieFrameData"; GeminiTemperature and every other type are refused.
         /// </summary>
         public static bool CanHandleThis(ImageTypes imageType, Dictionary<string, object> sourceData)
@@ -66,7 +66,7 @@ namespace IRAccess.Streaming
                 case ImageTypes.GeminiTemperature:
                     canHandleThis = false;
                     break;
-                case ImageTypes.StrmingIS:
+                case ImageTypes.VideoEmbedded:
 
                         THERMAL_IMAGER_INFO_DATA_GPB cameraInfo = DictionaryBufferHelpers.GetCameraInfo(sourceData);
                         if (cameraInfo != null)

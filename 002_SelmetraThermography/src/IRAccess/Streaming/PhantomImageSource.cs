@@ -472,7 +472,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         CALIBRATION_DATA_VGPB calData = getCalibrationData(frame.IrbIRHeader);
                         _sourceData["CalibrationData.gpbenc"] = calData;
 
-                        _phantomImg = PhantomStreamingDataSource_Image.Load(ImageTypes.IS2, string.Empty, 0, _sourceData)
+                        _phantomImg = PhantomStreamingDataSource_Image.Load(ImageTypes.Image2, string.Empty, 0, _sourceData)
                             as PhantomStreamingDataSource_Image;
 
                         _frameStorage = _phantomImg.ImageEnergySource as ImageEnergySource_Phantom_Realtime;
@@ -699,7 +699,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 CALIBRATION_DATA_VGPB calData = getCalibrationData(frame.IrbIRHeader);
                 _sourceData["CalibrationData.gpbenc"] = calData;
 
-                _phantomImg = PhantomStreamingDataSource_Image.Load(ImageTypes.IS2, string.Empty, 0, _sourceData)
+                _phantomImg = PhantomStreamingDataSource_Image.Load(ImageTypes.Image2, string.Empty, 0, _sourceData)
                     as PhantomStreamingDataSource_Image;
 
                 _frameStorage = _phantomImg.ImageEnergySource as ImageEnergySource_Phantom_Realtime;

@@ -627,7 +627,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     case IR_CAMERA_FAMILY.Dongle:
                         lsRet.Add(StreamMode.IrOnly);
                         break;
-                    case IR_CAMERA_FAMILY.Gemini:
+                    case IR_CAMERA_FAMILY.GEMINI:
                     case IR_CAMERA_FAMILY.Orion:
                         lsRet.Add(StreamMode.IrOnly);
                         lsRet.Add(StreamMode.Fusion);
@@ -943,7 +943,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         {
             get
             {
-                return IMAGE_SHARPENING_MODE.OFF;
+                return IMAGE_SHARPENING_MODE.NONE;
             }
             set
             {

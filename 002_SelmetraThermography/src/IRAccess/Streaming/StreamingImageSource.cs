@@ -668,7 +668,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         _sourceData["CalibrationData.gpbenc"] = data;//Add Updated Calibration Range through Calibration Data
 
                         _irImg = (Selmetra.Thermography.IRAccess.OAImageImplementation.StreamingDataSource_Image)OAImageImplementation.StreamingDataSource_Image.Load
-                        (ImageTypes.T_IMAGE_TYPE_IS2, string.Empty, 0, this._sourceData);
+                        (ImageTypes.Image2, string.Empty, 0, this._sourceData);
 
                         _frameStorage =
                         this._irImg.ImageEnergySource as OAImageImplementation.ImageEnergySource_Streaming_Realtime;
@@ -952,7 +952,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 _sourceData["CalibrationData.gpbenc"] = data;//Add Updated Calibration Range through Calibration Data
 
                 _irImg = (Selmetra.Thermography.IRAccess.OAImageImplementation.StreamingDataSource_Image)OAImageImplementation.StreamingDataSource_Image.Load
-                (ImageTypes.T_IMAGE_TYPE_IS2, string.Empty, 0, this._sourceData);
+                (ImageTypes.Image2, string.Empty, 0, this._sourceData);
 
                 _frameStorage =
                 this._irImg.ImageEnergySource as OAImageImplementation.ImageEnergySource_Streaming_Realtime;

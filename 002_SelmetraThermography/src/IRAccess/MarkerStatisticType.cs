@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// Statistic asked of a marker.
+    /// </summary>
+    public enum MarkerStatisticType
+    {
+    }
+}
