@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// Settings for generating an image's bitmaps.
+    /// </summary>
+    public interface IIRBitmapGenerationSettings
+    {
+    }
+}

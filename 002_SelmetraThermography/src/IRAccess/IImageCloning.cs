@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// Makes copies of loaded images.
+    /// </summary>
+    public interface IImageCloning
+    {
+    }
+}

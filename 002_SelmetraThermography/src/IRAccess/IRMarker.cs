@@ -1,0 +1,11 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// A marker on an IR image.
+    /// </summary>
+    public interface IRMarker
+    {
+        /// <summary>Average temperature of the marker's pixels in the current frame.</summary>
+        double GetAvgTemp(TEMP_UNIT desiredTempUnits);
+    }
+}

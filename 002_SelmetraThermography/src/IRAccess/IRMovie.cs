@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// The movie held by an image.
+    /// </summary>
+    public interface IRMovie
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// An image that can hold a movie.
+    /// </summary>
+    public interface IRMovieObject
+    {
+    }
+}

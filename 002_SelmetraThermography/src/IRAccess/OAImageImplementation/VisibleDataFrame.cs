@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess.OAImageImplementation
+{
+    /// <summary>
+    /// One visible-light frame.
+    /// </summary>
+    public interface VisibleDataFrame
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Selmetra.Thermography.IRAccess
+{
+    /// <summary>
+    /// One reading of a wireless meter.
+    /// </summary>
+    public interface SelmetraWirelessMeterMeasurement
+    {
+    }
+}
