@@ -209,7 +209,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                return this._srcBuffer.cameraFamily;
+                return (IR_CAMERA_FAMILY)this._srcBuffer.cameraFamily;
             }
         }
 

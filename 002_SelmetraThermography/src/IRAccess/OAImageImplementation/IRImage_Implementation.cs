@@ -1210,7 +1210,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 THERMAL_IMAGER_INFO_DATA_GPB cameraInfo = GetCameraInfo();
                 if (cameraInfo != null)
                 {
-                    return cameraInfo.cameraFamily;
+                    return (IR_CAMERA_FAMILY)cameraInfo.cameraFamily;
                 }
                 // Without camera info the family defaults to VULCAN, which then drives sizes and
                 // thumbnail paths.

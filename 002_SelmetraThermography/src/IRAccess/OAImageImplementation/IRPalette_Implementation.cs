@@ -369,12 +369,12 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             {
                 case IR_PALETTE.IRP_ARTIC_OR:
                 case IR_PALETTE.IRP_FUSION_XR:
-                case IR_PALETTE.IRP_GRAYSCALE_BW:
-                case IR_PALETTE.IRP_IRONBOW_OR:
-                case IR_PALETTE.IRP_USER_DEF_OR:
+                case IR_PALETTE.IR_PALETTE_GRAY_SCALE:
+                case IR_PALETTE.IR_PALETTE_IRON_BOW:
+                case IR_PALETTE.IR_PALETTE_USER:
                 case IR_PALETTE.IRP_INVERTED_RAINBOW_OR:
-                case IR_PALETTE.IRP_RAINBOW_OR:
-                case IR_PALETTE.IRP_GRAYSCALE_WB:
+                case IR_PALETTE.IR_PALETTE_RAINBOW:
+                case IR_PALETTE.IR_PALETTE_REVERSE_GRAY_SCALE:
                 case IR_PALETTE.IR_GRAYSCALE_BW_CUSTOM:
                 case IR_PALETTE.IR_SELMETRA_NTSC:
                 case IR_PALETTE.IR_SELMETRA_NTSC_CUSTOM:

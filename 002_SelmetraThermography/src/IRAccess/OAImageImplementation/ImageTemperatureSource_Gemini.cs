@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Text;
-using IR_NET;
-using Selmetra.Thermography.IRAccess.OAImageInterface;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 
 namespace Selmetra.Thermography.IRAccess.OAImageImplementation

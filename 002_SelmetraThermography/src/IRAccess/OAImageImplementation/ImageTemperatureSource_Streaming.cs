@@ -1,4 +1,3 @@
-using Selmetra.Thermography.IRAccess.OAImageInterfaces;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -7,7 +6,6 @@ using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 using System;
 using Selmetra.Thermography.IRAccess.Streaming;
 using Selmetra.Thermography.IRAccess.Utilities;
-using Selmetra.Thermography.IRAccess.ThermalEngine;
 
 namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 {

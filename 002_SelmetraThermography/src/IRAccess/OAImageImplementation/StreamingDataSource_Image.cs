@@ -9,12 +9,7 @@ using System.IO;
 
 using Selmetra.Thermography.IRAccess.Utilities;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
-using Selmetra.Thermography.IRAccess.CameraFamilyInterface;
-using Selmetra.Thermography.IRAccess.CameraFamilyInterfaceHelpers;
-using Selmetra.Thermography.IRAccess.Calibration;
-using Selmetra.Thermography.IRAccess.IRPaletteImplementation;
 
-using Selmetra.Camera.DeviceCommunication;
 using System.Xml.Serialization;
 using System.Runtime.InteropServices;
 

@@ -443,7 +443,7 @@ namespace IRAccess.Streaming
             return result;
         }
 
-        public void NotifyEBTChanged()
+        public void NotifyEBTChanged(string propertyName)
         {
         }
 
