@@ -8,7 +8,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
 
         public static bool CanHandle(DataFormatType dft)
         {
-            if (dft == DataFormatType.Thermacam_IR_U16)
+            if (dft == DataFormatType.Phantom_IR_U16)
                 return true;
             return false;
         }
@@ -39,7 +39,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             LosslessHighCompressionStandardHeader header = new LosslessHighCompressionStandardHeader();
             int headerSize = HeaderSize;
             
-            if (dataFormatType == DataFormatType.Thermacam_IR_U16)
+            if (dataFormatType == DataFormatType.Phantom_IR_U16)
             {
                 header.DataFormatType = DataFormatType.Phantom_IR_U16;
                 header.KeyFrame = (byte)0;
