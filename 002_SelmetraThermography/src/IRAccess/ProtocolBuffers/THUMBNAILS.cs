@@ -1,0 +1,26 @@
+using System;
+using ProtoBuf;
+using System.Collections.Generic;
+
+namespace Selmetra.Thermography.IRAccess.ProtocolBuffers
+{
+    /// <summary>
+    /// The thumbnails of an image.
+    /// </summary>
+    [Serializable]
+    [ProtoContract(Name="THUMBNAILS")]
+    public class THUMBNAILS : IExtensible
+    {
+        private readonly List<IMAGE_DATA> _images = new List<IMAGE_DATA>();
+        /// <summary>The thumbnails.</summary>
+        [ProtoMember(1, Name=@"images", DataFormat = DataFormat.Default)]
+        public List<IMAGE_DATA> images
+        {
+            get { return _images; }
+        }
+
+        IExtension IExtensible.GetExtensionObject(bool createIfMissing)
+        { return Extensible.GetExtensionObject(ref extensionObject, createIfMissing);}
+        private IExtension extensionObject;
+    }
+}
