@@ -173,7 +173,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
     public class IRCalData_Nemesis : CalibrationInfo
     {
         private bool _initialized = false;
-        private NEMESIS_CALIBRATION_DATA_V1 _calDataBuffer = null;
+        private NEMESIS_CALIBRATION_DATA_V1 _calDataBuffer;
 
         /// <summary>
         /// The direct cast throws InvalidCastException on a wrong type. IRCalData_Factory relies on
@@ -248,11 +248,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
     public class IRCalData_Romulus : CalibrationInfo
     {
-        private ROMULUS_CALIBRATION_DATA_V3 _calDataBuffer = null;
+        private ROMULUS_CALIBRATION_DATA_V3 _calDataBuffer;
 
         /// <summary>
-        /// The source is stored without any check. It must be non-null, because every getter
-        /// dereferences overallCalData.
+        /// The source is stored without any check.
         /// </summary>
         public static new IRCalData_Romulus New(ROMULUS_CALIBRATION_DATA_V3 calDataSrc)
         {

@@ -13,7 +13,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
     internal class ImageTemperatureSource_Romulus : ImageTemperatureSource
     {
         private ImageEnergySource _energyDataSource = null;
-        private ROMULUS_CALIBRATION_DATA_V3 _calibrationData = null;
+        private ROMULUS_CALIBRATION_DATA_V3 _calibrationData;
 
         // Define the set of energy values we will compute tempearatures for.
         private int _minEnergy = 0;

@@ -113,7 +113,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public int frameIndex = 0;
         public int irDataWidth = 0;
         public int irDataHeight = 0;
-        public Selmetra.Thermography.IRAccess.LegacyIS2.IR_DATA_FORMAT irDataFormat;
+        public Selmetra.Thermography.IRAccess.ProtocolBuffers.IR_DATA_FORMAT irDataFormat;
         public int irScaleFactor;
         public float capturedEmissivity = 0.0f;
         public float capturedBackgroundTempC = 0.0f;
