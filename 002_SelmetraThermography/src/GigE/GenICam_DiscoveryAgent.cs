@@ -11,7 +11,7 @@ namespace Selmetra.Thermography.GigE
 {
     /// <summary>
     /// Keeps one discovery listener per local IPv4 adapter. A 2 s timer rescans adapters, drops
-    /// devices not seen for 6 s, and broadcasts search requests.
+    /// devices not seen for 6 s, and sends search requests to DiscoveryAddress.
     /// </summary>
     public class GenICam_DiscoveryAgent
     {
@@ -42,6 +42,14 @@ namespace Selmetra.Thermography.GigE
             // The setter replaces the shared dictionary for every user of this static state.
             set { _availableGenICamDevices = value; }
         }
+
+        /// <summary>
+        /// Where search requests go: the limited broadcast 255.255.255.255 unless a host sets
+        /// another address before discovery starts (one camera, or a stand-in camera on this
+        /// machine). A loopback address makes discovery listen on loopback only, so nothing is
+        /// sent to the network.
+        /// </summary>
+        public static IPAddress DiscoveryAddress { get; set; } = IPAddress.Broadcast;
 
         public GenICam_DiscoveryAgent()
         {
@@ -198,6 +206,13 @@ namespace Selmetra.Thermography.GigE
         public static List<IPAddress> GetListofLocalNetworkAddresses()
         {
             List<IPAddress> ret = new List<IPAddress>();
+            // The adapter scan below leaves loopback out, so discovery pointed at this machine
+            // listens on 127.0.0.1 alone.
+            if (IPAddress.IsLoopback(DiscoveryAddress))
+            {
+                ret.Add(IPAddress.Loopback);
+                return ret;
+            }
 
             try
             {

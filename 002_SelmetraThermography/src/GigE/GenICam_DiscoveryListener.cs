@@ -19,10 +19,11 @@ namespace Selmetra.Thermography.GigE
         private Socket GenICam_Discovery_ReceiveSocket { get; set; }
 
         /// <summary>
-        /// Discovery requests go to the limited broadcast address; the socket needs the Broadcast
-        /// option set before sending.
+        /// Discovery requests go to GenICam_DiscoveryAgent.DiscoveryAddress, read at each send: the
+        /// limited broadcast address unless a host sets another. The socket needs the Broadcast
+        /// option set before broadcasting.
         /// </summary>
-        readonly IPAddress _multicastAddress = IPAddress.Parse("255.255.255.255");
+        IPAddress _multicastAddress => GenICam_DiscoveryAgent.DiscoveryAddress;
         readonly byte[] _broadcastMessage = Encoding.UTF8.GetBytes("M-SEARCH * HTTP/1.1\r\n" +
                                                                    "Host: 239.255.255.250:1900\r\n" +
                                                                    "Man: \"ssdp:discover\"\r\n" +
