@@ -1,8 +1,8 @@
 /*
  * Stand-in of the Phantom camera device SDK TiX_sdk_32.dll, not the real SDK: the live camera
  * (vc_irbonline_*). The "camera" runs in this library and answers at whatever address it is
- * given; nothing is sent on a network. It keeps its settings as set, answers the text commands
- * from them, and grabs 640x480 frames of a made-up scene at 30 frames a second:
+ * given; nothing is sent on a network. Each address is a camera of its own that keeps its
+ * settings as set, also across reconnections; it answers the text commands from them, and grabs 640x480 frames of a made-up scene at 30 frames a second:
  * a horizontal temperature wave (20..35 C) drifting to the right and a hot spot (up to +40 K)
  * circling the image centre, converted to counts by the current calibration range.
  */
@@ -38,7 +38,8 @@ static const struct
 
 typedef struct
 {
-    int used;
+    int used, connected;
+    char address[64];
     double emissivity, tau, envtempK, focusM, rangeFinderM;
     int alpha, range;        /* range: index into RANGES */
     unsigned cam, liveMode;  /* ":cam" selection, set_livemode mode bits */
@@ -61,7 +62,7 @@ static double now_seconds(void)
 static CAMERA *camera_of(void *handle)
 {
     intptr_t slot = (intptr_t)handle - 1;
-    return (slot >= 0 && slot < MAX_CAMERAS && cameras[slot].used) ? &cameras[slot] : NULL;
+    return (slot >= 0 && slot < MAX_CAMERAS && cameras[slot].connected) ? &cameras[slot] : NULL;
 }
 
 /* Distance of the made-up scene in metres, slowly changing. */
@@ -160,29 +161,44 @@ EXPORT int vc_irbonline_enumerate_cameras(CAMERA_INFO *found, uint32_t max, uint
     return (max > 0 && vc_irbonline_get_camera_info(0, found) == VC_RES_OK) ? 1 : 0;
 }
 
-/* Connects to the stand-in camera at any address; its settings start at the defaults. */
+/*
+ * Connects to the stand-in camera at any address: the one that answered there before, with its
+ * settings, or a new one with the default settings (reusing a disconnected one when all are taken).
+ */
 EXPORT void *vc_irbonline_connect(const char *address)
 {
-    void *handle = NULL;
-    (void)address;
+    int slot = -1;
+    if (!address)
+        return NULL;
     pthread_mutex_lock(&lock);
-    for (int i = 0; i < MAX_CAMERAS && !handle; i++)
+    for (int pass = 0; pass < 3 && slot < 0; pass++)
     {
-        if (!cameras[i].used)
+        for (int i = 0; i < MAX_CAMERAS && slot < 0; i++)
         {
             CAMERA *c = &cameras[i];
+            if (pass == 0 ? c->used && !strncmp(c->address, address, sizeof c->address - 1) : pass == 1 ? !c->used : !c->connected)
+                slot = i;
+        }
+        if (slot >= 0 && pass > 0)
+        {
+            CAMERA *c = &cameras[slot];
             memset(c, 0, sizeof *c);
             c->used = 1;
+            snprintf(c->address, sizeof c->address, "%s", address);
             c->emissivity = c->tau = 1.0;
             c->envtempK = 293.15;
             c->alpha = 0xFF;
             c->cam = c->liveMode = LIVEMODE_IR;
             c->rangeFinderM = c->focusM = scene_distance(now_seconds());
-            handle = (void *)(intptr_t)(i + 1);
         }
     }
+    if (slot >= 0)
+    {
+        cameras[slot].connected = 1;
+        cameras[slot].grabbing = 0;
+    }
     pthread_mutex_unlock(&lock);
-    return handle;
+    return (void *)(intptr_t)(slot + 1);
 }
 
 EXPORT int vc_irbonline_disconnect(void *handle)
@@ -190,7 +206,7 @@ EXPORT int vc_irbonline_disconnect(void *handle)
     pthread_mutex_lock(&lock);
     CAMERA *c = camera_of(handle);
     if (c)
-        c->used = 0;
+        c->connected = c->grabbing = 0;
     pthread_mutex_unlock(&lock);
     return c ? VC_RES_OK : VC_RES_NO_CONNECTION;
 }
