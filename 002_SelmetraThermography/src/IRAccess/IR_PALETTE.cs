@@ -2,7 +2,8 @@ namespace Selmetra.Thermography.IRAccess
 {
     /// <summary>
     /// Palette schemes. The colour engine renders the IR_PALETTE_* schemes; any other value is
-    /// rendered blue-red.
+    /// rendered blue-red. The first nineteen have the values of the same schemes in the stored
+    /// palette data (ProtocolBuffers.PaletteSchemes).
     /// </summary>
     public enum IR_PALETTE
     {
@@ -10,18 +11,18 @@ namespace Selmetra.Thermography.IRAccess
         IR_PALETTE_BLUE_RED = 0,
         /// <summary>Black to white.</summary>
         IR_PALETTE_GRAY_SCALE = 1,
-        /// <summary>Iron bow.</summary>
-        IR_PALETTE_IRON_BOW = 2,
         /// <summary>White to black.</summary>
-        IR_PALETTE_REVERSE_GRAY_SCALE = 3,
-        /// <summary>High contrast.</summary>
-        IR_PALETTE_HIGH_CONTRAST = 4,
-        /// <summary>Hot metal.</summary>
-        IR_PALETTE_HOT_METAL = 5,
+        IR_PALETTE_REVERSE_GRAY_SCALE = 2,
+        /// <summary>Iron bow.</summary>
+        IR_PALETTE_IRON_BOW = 3,
         /// <summary>Amber.</summary>
-        IR_PALETTE_AMBER = 6,
+        IR_PALETTE_AMBER = 4,
         /// <summary>Amber, reversed.</summary>
-        IR_PALETTE_AMBER_REVERSE = 7,
+        IR_PALETTE_AMBER_REVERSE = 5,
+        /// <summary>High contrast.</summary>
+        IR_PALETTE_HIGH_CONTRAST = 6,
+        /// <summary>Hot metal.</summary>
+        IR_PALETTE_HOT_METAL = 7,
         /// <summary>Phantom camera palette: vario.</summary>
         IR_PALETTE_THERMOVISION_VARIO = 8,
         /// <summary>Phantom camera palette: black-white.</summary>

@@ -126,7 +126,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                return PaletteData.paletteScheme;
+                return (IR_PALETTE)PaletteData.paletteScheme;
             }
 
             set
@@ -140,9 +140,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     DictionaryBufferHelpers.DEFAULT_SINGLE_FRAME_INDEX,
                     ref _sourceData, out paletteData);
 
-                if (paletteData.paletteScheme != value)
+                if (paletteData.paletteScheme != (PaletteSchemes)value)
                 {
-                    paletteData.paletteScheme = value;
+                    paletteData.paletteScheme = (PaletteSchemes)value;
                     anyChange = true;
                 }
 

@@ -583,7 +583,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 {
                     try
                     {
-                        _palette.Settings.PaletteScheme = Palette.PaletteScheme;
+                        _palette.Settings.PaletteScheme = (IR_PALETTE)Palette.PaletteScheme;
                         _palette.Settings.TempRange.TempUnits = TempUnit;
                         _palette.Settings.AutoscaleMode = IsAutoScale;
 

@@ -794,7 +794,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         // Palette settings are pushed onto the engine palette each render, so UI
                         // changes to scheme, unit, autoscale and saturation take effect on the
                         // next frame without a rebuild.
-                        this._palette.Settings.PaletteScheme = this.Palette.PaletteScheme;
+                        this._palette.Settings.PaletteScheme = (IR_PALETTE)this.Palette.PaletteScheme;
                         this._palette.Settings.TempRange.TempUnits = TempUnit;
                         this._palette.Settings.AutoscaleMode = this.IsAutoScale;
                         switch (this.Saturation.Type)
