@@ -1623,7 +1623,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             short ultraContrastParamB = 933;
 
             Selmetra.Thermography.IRAccess.ProtocolBuffers.IR_PALETTE_DATA_VGPB palData = null;
-            Selmetra.Thermography.IRAccess.DictionaryBufferHelpers.GetPaletteData(frameIndex, ref this._sourceData, out palData);
+            DictionaryBufferHelpers.GetPaletteData(frameIndex, ref this._sourceData, out palData);
             // Values from the frame's palette data replace the built-in defaults. palData is
             // dereferenced without a null check.
             if (palData.ultracontrastRomulus != null)
