@@ -5,7 +5,7 @@ namespace Selmetra.Thermography.IRAccess
     /// </summary>
     public interface IRMarker
     {
-        /// <summary>Average temperature of the marker's pixels in the current frame.</summary>
+        /// <summary>Average temperature of the marker's pixels in frame 0.</summary>
         double GetAvgTemp(TEMP_UNIT desiredTempUnits);
     }
 }

@@ -3,12 +3,12 @@ using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 {
     /// <summary>
-    /// One IR frame: its pixels and the values captured with it.
+    /// One IR frame of an image.
     /// </summary>
     public interface IRDataFrame
     {
         /// <summary>Index of the calibration range the frame was taken in.</summary>
-        int CalRangeIndex { get; set; }
+        int CalRangeIndex { get; }
 
         /// <summary>Distance reading taken with the frame, or null.</summary>
         DISTANCE_READING DistanceReading { get; }
