@@ -27,7 +27,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         /// <summary>
         /// TEMP_UNIT value used for returning temp values to the caller
         /// </summary>
-        private TEMP_UNIT _tempUnits = TEMP_UNIT.SELMETRA_TU_C;
+        private TEMP_UNIT _tempUnits = TEMP_UNIT.CELSIUS;
 
         /// <summary>
         /// CalibrationInfo object used to determine absolute temp ranges based on current
@@ -159,8 +159,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             get
             {
                 // Modes with no matching selection, such as disabled or isotherm, fall through to
-                // this default, so InsideMinMax is also reported when no range alarm is active.
-                ColorAlarmRangeSelection rangeSelection = ColorAlarmRangeSelection.InsideMinMax;
+                // this default, so ColorAlarmRangeInside is also reported when no range alarm is active.
+                ColorAlarmRangeSelection rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeInside;
                 IR_PALETTE_DATA_VGPB currentPalleteData = null;
                 DictionaryBufferHelpers.GetPaletteData(
                     DictionaryBufferHelpers.DEFAULT_SINGLE_FRAME_INDEX, ref _sourceData, out currentPalleteData
@@ -168,19 +168,19 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_ABOVE_MAX_THRESHOLD)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.AboveMax;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeAbove;
                 }
                 else if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.BelowMin;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeBelow;
                 }
                 else if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.InsideMinMax;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeInside;
                 }
                 else if (currentPalleteData.tempAlarmMode == TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS)
                 {
-                    rangeSelection = ColorAlarmRangeSelection.OutsideMinMax;
+                    rangeSelection = ColorAlarmRangeSelection.ColorAlarmRangeOutside;
                 }
 
                 return rangeSelection;
@@ -195,16 +195,16 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 switch(value)
                 {
-                    case ColorAlarmRangeSelection.AboveMax:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeAbove:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_ABOVE_MAX_THRESHOLD;
                         break;
-                    case ColorAlarmRangeSelection.BelowMin:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeBelow:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD;
                         break;
-                    case ColorAlarmRangeSelection.InsideMinMax:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeInside:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS;
                         break;
-                    case ColorAlarmRangeSelection.OutsideMinMax:
+                    case ColorAlarmRangeSelection.ColorAlarmRangeOutside:
                         currentPalleteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS;
                         break;
                     // A value outside the four named selections leaves the stored mode unchanged.
@@ -262,7 +262,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double lowBoundary = (double)PaletteData.tempAlarmRangeMinTempC;
             // The value is stored in Celsius and converted to the caller's units on every read.
-            return TemperatureMath.ConvertTemperatureUnits(lowBoundary, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(lowBoundary, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Boundaries are kept in Celsius as float, whatever TempUnits is. For example, with
             // Fahrenheit units 212 is stored as 100. The narrowing cast can drop precision, so the
             // check below compares the rounded value.
-            float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, _tempUnits, TEMP_UNIT.SELMETRA_TU_C);
+            float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, _tempUnits, TEMP_UNIT.CELSIUS);
 
             bool modified = false;
             // The compare runs after conversion and rounding, so a request that lands on the
@@ -293,7 +293,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             // This re-reads the stored value and converts it back, so the caller gets what was
             // actually kept. After the float round trip that can differ slightly from newTemp.
-            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMinTempC, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMinTempC, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double highBoundary = (double)PaletteData.tempAlarmRangeMaxTempC;
             // The value is stored in Celsius and converted to the caller's units on every read.
-            return TemperatureMath.ConvertTemperatureUnits(highBoundary, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits(highBoundary, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         public double SetHighBoundaryTemp(double newTemp)
         {
             float newTempAsC = (float)TemperatureMath.ConvertTemperatureUnits(newTemp, 
-                _tempUnits, TEMP_UNIT.SELMETRA_TU_C);
+                _tempUnits, TEMP_UNIT.CELSIUS);
 
             bool modified = true;
             if (PaletteData.tempAlarmRangeMaxTempC != newTempAsC)
@@ -333,7 +333,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             // This returns the stored value after the Celsius float round trip, which is not
             // always exactly newTemp.
-            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMaxTempC, TEMP_UNIT.SELMETRA_TU_C, _tempUnits);
+            return TemperatureMath.ConvertTemperatureUnits((double)PaletteData.tempAlarmRangeMaxTempC, TEMP_UNIT.CELSIUS, _tempUnits);
         }
 
         /// <summary>

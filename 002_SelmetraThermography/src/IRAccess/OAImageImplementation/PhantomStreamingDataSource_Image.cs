@@ -93,7 +93,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			_palette = irPalette;
 
 			// Get the Energy Source object
-			ImageEnergySource_Phantom_Realtime.New(ImageTypes.PHANTOM_MOVIE, null, ref _sourceData);
+			ImageEnergySource_Phantom_Realtime.New(ImageTypes.StreamingRealtime, null, ref _sourceData);
 			_imageEnergySource = ImageEnergySource_Factory.New(sourceDescriptor.FullPath, _imageType, ref _sourceData, null, this);
 
 			// Get the Temperature-Source for the EnergySource object
@@ -254,7 +254,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get 
 			{
-				return TEMP_UNIT.TEMP_UNIT_CELSIUS;
+				return TEMP_UNIT.CELSIUS;
 			}
 			set
 			{
@@ -461,7 +461,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get
 			{
-				return IMAGE_SHARPENING_MODE.IMAGE_SHARPENING_MODE_NONE;
+				return IMAGE_SHARPENING_MODE.NONE;
 			}
 			set
 			{
@@ -615,7 +615,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		public double GetIRSensorTemp(int frameIndex, int sensorCol, int sensorRow, TEMP_UNIT desiredTempUnits)
 		{
 			// No sensor data available, report absolute zero
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double GetIRSensorTempEx(int sensorCol, int sensorRow, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits)
@@ -625,29 +625,29 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public double GetIRSensorTempEx(int frameIndex, int sensorCol, int sensorRow, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits)
 		{
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double GetIRImageBitmapTemp(int bitmapCol, int bitmapRow, TEMP_UNIT desiredTempUnits)
 		{
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double GetIRImageBitmapTempEx(int bitmapCol, int bitmapRow, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits)
 		{
-			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			return TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 		}
 
 		public double[] GetTempMapOfIRSensor(Rectangle rectOnSensor, out double average, out int minTempArrayIndex, out int maxTempArrayIndex, TEMP_UNIT desiredTempUnits)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;
 		}
 
 		public double[] GetTempMapOfIRSensorEx(Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, out double average, out int minTempArrayIndex, out int maxTempArrayIndex, TEMP_UNIT desiredTempUnits)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;
 		}
@@ -764,7 +764,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get
 			{
-				return IR_CAMERA_FAMILY.IR_CAMERA_FAMILY_PHANTOM;
+				return IR_CAMERA_FAMILY.PHANTOM;
 			}
 		}
 
@@ -841,7 +841,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			// Both ends of the range are absolute zero in the requested unit. Example: in Kelvin
 			// both come out as 0.
-			double absoluteZero = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			double absoluteZero = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			rangeMin = (float)absoluteZero;
 			rangeMax = (float)absoluteZero;
 		}
@@ -912,8 +912,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 		{
 			get
 			{
-				// This reports IS2_IMAGE, not the _imageType passed to LoadFrom.
-				return ImageTypes.IS2_IMAGE;
+				// This reports Image2, not the _imageType passed to LoadFrom.
+				return ImageTypes.Image2;
 			}
 		}
 
@@ -969,7 +969,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             markerWrapper.markerPoint.markerPixelIndex.Y = cameraInfo.irSensorHeight / 2;
                             markerObject = markerWrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_CENTERPOINT, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED, markerObject, this.ImageTemperatureSource);
                     }
                     catch { }
 
@@ -999,7 +999,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         // This value is computed but never read. Reading CameraInfo and ImageInfo
                         // here still creates the cached camera info object as a side effect.
                         bool of_a_3_2_aspect = (this.CameraInfo.IRSensorSize != this.ImageInfo.ModelIRSensorSize);
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERBOX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_CENTERBOX, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN, markerObject, this.ImageTemperatureSource);
                     }
                     catch { }
 
@@ -1020,7 +1020,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             markerWrapper.markerPoint.markerPixelIndex.Y = -1;
                             markerObject = markerWrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_HOTPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_HOTPOINT, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX, markerObject, this.ImageTemperatureSource);
 
                     }
                     catch { }
@@ -1040,7 +1040,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             markerWrapper.markerPoint.markerPixelIndex.Y = -1;
                             markerObject = markerWrapper.markerPoint;
                         }
-                        _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_COLDPOINT] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_COLDPOINT, markerObject, this.ImageTemperatureSource);
+                        _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN, markerObject, this.ImageTemperatureSource);
                     }
                     catch { }
 
@@ -1067,7 +1067,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 					markerRect.markerPixelIndexLR.X			= this.ModelIRSensorSize.Width;
 					markerRect.markerPixelIndexLR.Y			= this.ModelIRSensorSize.Height;
 
-					_standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_TEMPORARY_SPOTMETER] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.IMAGE_MARKER_TEMPORARY_SPOTMETER, markerRect, this.ImageTemperatureSource);
+					_standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX, markerRect, this.ImageTemperatureSource);
 				}
 
 				//
@@ -1133,10 +1133,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     // The save loop dereferences every slot of the five-slot standard array, so a
                     // slot left null by a failed load throws here; only the four named markers are
                     // written back, never the temporary spotmeter.
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERPOINT].State;
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerbox")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_CENTERBOX].State;
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Hotpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_HOTPOINT].State;
-                    standardMarkersList[ZipFileLoader.GetKeyFor("Coldpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.IMAGE_MARKER_COLDPOINT].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Centerbox")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Hotpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX].State;
+                    standardMarkersList[ZipFileLoader.GetKeyFor("Coldpoint")] = _standardMarkers[(int)IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN].State;
                 }
 
                 // The user-defined marker map is rebuilt from _userDefinedMarkers on every save,
@@ -1299,7 +1299,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			
 			switch (markerType)
 			{
-				case IR_MARKER_TYPE.IMAGE_MARKER_POINT:
+				case IR_MARKER_TYPE.MARKER_TYPE_POINT_USER:
                     markerWrapper = CreateMarkerPoint();
 					// A point marker uses the centre of the given rectangle. Example: X=10 with
 					// Width=5 gives 12.
@@ -1308,7 +1308,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     markerCharacteristic = markerWrapper.markerPoint.characteristics;
 					break;
 
-				case IR_MARKER_TYPE.IMAGE_MARKER_RECTANGLE:
+				case IR_MARKER_TYPE.MARKER_TYPE_RECT_USER:
                     markerWrapper = CreateMarkerRectangle();
 					markerWrapper.markerRectangle.markerPixelIndexUL.X = markerLocation.Left;
 					markerWrapper.markerRectangle.markerPixelIndexUL.Y = markerLocation.Top;
@@ -1319,7 +1319,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 					markerCharacteristic = markerWrapper.markerRectangle.characteristics;
 					break;
 
-				case IR_MARKER_TYPE.IMAGE_MARKER_ELLIPSE:
+				case IR_MARKER_TYPE.MARKER_TYPE_ELLIPSE_USER:
                     markerWrapper = CreateMarkerEllipse();
 					markerWrapper.markerEllipse.markerPixelIndexUL.X = markerLocation.Left;
 					markerWrapper.markerEllipse.markerPixelIndexUL.Y = markerLocation.Top;
@@ -1597,7 +1597,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2(bool tempsInDoubles, Rectangle rectOnSensor, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object
@@ -1605,7 +1605,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2Ex(bool tempsInDoubles, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
             return null;	// Always fails on the nonImage derived object
@@ -1613,7 +1613,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2(int frameIndex, bool tempsInDoubles, Rectangle rectOnSensor, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object
@@ -1621,7 +1621,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor2Ex(int frameIndex, bool tempsInDoubles, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
             return null;	// Always fails on the nonImage derived object
@@ -1629,7 +1629,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor3Ex(bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object
@@ -1637,7 +1637,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
 		public Selmetra.Thermography.LibSupport.IDisposableDataBlock GetTempMapOfIRSensor3Ex(int frameIndex, bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex)
 		{
-			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.TEMP_UNIT_CELSIUS, desiredTempUnits);
+			average = TemperatureMath.ConvertTemperatureUnits(-273.15, TEMP_UNIT.CELSIUS, desiredTempUnits);
 			stdDev = 0;
 			minTempArrayIndex = maxTempArrayIndex = 0;
 			return null;	// Always fails on the nonImage derived object

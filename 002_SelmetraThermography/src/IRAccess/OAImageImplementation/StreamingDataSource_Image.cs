@@ -9,12 +9,7 @@ using System.IO;
 
 using Selmetra.Thermography.IRAccess.Utilities;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
-using Selmetra.Thermography.IRAccess.CameraFamilyInterface;
-using Selmetra.Thermography.IRAccess.CameraFamilyInterfaceHelpers;
-using Selmetra.Thermography.IRAccess.Calibration;
-using Selmetra.Thermography.IRAccess.IRPaletteImplementation;
 
-using Selmetra.Camera.DeviceCommunication;
 using System.Xml.Serialization;
 using System.Runtime.InteropServices;
 
@@ -368,7 +363,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             get
             {
                 // Temperatures are always reported in Celsius; the setter ignores the value.
-                return TEMP_UNIT.TEMP_CENTIGRADE;
+                return TEMP_UNIT.CELSIUS;
             }
             set
             {
@@ -572,7 +567,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                return IMAGE_SHARPENING_MODE.eNoSharpening;
+                return IMAGE_SHARPENING_MODE.NONE;
             }
             set
             {
@@ -665,9 +660,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         private IRCameraInfo_Implementation _cameraInfo;
         		private ImageTypes                      _imageType;
 		/// <summary>
-		/// Not assigned anywhere in this file, so IRCameraFamily always reports eUninitialized.
+		/// Not assigned anywhere in this file, so IRCameraFamily always reports T_IR_CAMERA_FAMILY_UNKNOWN.
 		/// </summary>
-		private IR_CAMERA_FAMILY                _camFam = IR_CAMERA_FAMILY.eUninitialized;
+		private IR_CAMERA_FAMILY                _camFam = IR_CAMERA_FAMILY.T_IR_CAMERA_FAMILY_UNKNOWN;
 		private ImageSourceDescriptor           _sourceDescriptor;
         
         
@@ -897,7 +892,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Placeholder: absolute zero converted to the requested unit, so callers always get a
             // value that cannot be a real reading.
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double GetIRSensorTempEx(
@@ -924,7 +919,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double GetIRImageBitmapTemp(
@@ -933,7 +928,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         public double GetIRImageBitmapTempEx(
@@ -944,7 +939,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             TEMP_UNIT desiredTempUnits)
         {
             return TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
         }
 
         // with average, minTempArrayIndex, maxTempArrayIndex
@@ -957,7 +952,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             // The out values are always set, but no map is produced; null is returned.
             average = TemperatureMath.ConvertTemperatureUnits(
-                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.TEMP_CENTIGRADE, desiredTempUnits);
+                        IRMarkerBase.kABSOLUTE_ZERO, TEMP_UNIT.CELSIUS, desiredTempUnits);
             minTempArrayIndex = maxTempArrayIndex = 0;
             return null;
         }
@@ -974,7 +969,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE, 
+                                        TEMP_UNIT.CELSIUS, 
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             minTempArrayIndex = maxTempArrayIndex = 0;
@@ -988,7 +983,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                // See _camFam: always eUninitialized.
+                // See _camFam: always T_IR_CAMERA_FAMILY_UNKNOWN.
                 return _camFam;
             }
         }
@@ -1080,7 +1075,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
 
             // Both ends of the range are absolute zero in the requested unit, so the range has
@@ -1184,8 +1179,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             get
             {
-                // Always reports Radiometric, whatever image type was passed to Load.
-                return ImageTypes.Radiometric;
+                // Always reports Image2, whatever image type was passed to Load.
+                return ImageTypes.Image2;
             }
         }
 
@@ -1249,7 +1244,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         }
                         // If any step throws, the exception is swallowed and slot 0 stays null.
                         // The same applies to slots 1 to 3 below.
-                        this._standardMarkers[0] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.ePointer, markerProperties, this.ImageTemperatureSource);
+                        this._standardMarkers[0] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED, markerProperties, this.ImageTemperatureSource);
                     }
                     catch (Exception)
                     {
@@ -1283,7 +1278,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         this._standardMarkers[1] = IRMarker_Implementation.New(
                             this,
                             true,
-                            IR_MARKER_TYPE.eBox,
+                            IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN,
                             markerProperties,
                             this.ImageTemperatureSource);
                     }
@@ -1309,7 +1304,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             hotpoint.markerPoint.markerPixelIndex.Y = -1;
                             markerProperties = hotpoint.markerPoint;
                         }
-                        this._standardMarkers[2] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.eHot, markerProperties, this.ImageTemperatureSource);
+                        this._standardMarkers[2] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX, markerProperties, this.ImageTemperatureSource);
                     }
                     catch (Exception)
                     {
@@ -1332,7 +1327,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             coldpoint.markerPoint.markerPixelIndex.Y = -1;
                             markerProperties = coldpoint.markerPoint;
                         }
-                        this._standardMarkers[3] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.eCold, markerProperties, this.ImageTemperatureSource);
+                        this._standardMarkers[3] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN, markerProperties, this.ImageTemperatureSource);
                     }
                     catch (Exception)
                     {
@@ -1355,7 +1350,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     // class.
                     fullFrame.markerPixelIndexLR.X = this.ModelIRSensorSize.Width;
                     fullFrame.markerPixelIndexLR.Y = this.ModelIRSensorSize.Height;
-                    this._standardMarkers[4] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.eFrame, fullFrame, this.ImageTemperatureSource);
+                    this._standardMarkers[4] = IRMarker_Implementation.New(this, true, IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX, fullFrame, this.ImageTemperatureSource);
                 }
 
                 // Load the User-defined Markers
@@ -1574,7 +1569,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             MARKER_COMMON_CHARACTERISTICS markerCharacteristics = null;
             switch (markerType)
             {
-                case IR_MARKER_TYPE.eMarkerPoint:
+                case IR_MARKER_TYPE.MARKER_TYPE_POINT_USER:
                     markerObject = CreateMarkerPoint();
                     // The point is the centre of the rectangle, rounded down by integer division,
                     // e.g. (10, 20, 6, 4) gives (13, 22).
@@ -1583,7 +1578,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     markerCharacteristics = markerObject.markerPoint.characteristics;
                     break;
 
-                case IR_MARKER_TYPE.eMarkerRectangle:
+                case IR_MARKER_TYPE.MARKER_TYPE_RECT_USER:
                     markerObject = CreateMarkerRectangle();
                     markerObject.markerRectangle.markerPixelIndexUL.X = markerLocation.Left;
                     markerObject.markerRectangle.markerPixelIndexUL.Y = markerLocation.Top;
@@ -1594,7 +1589,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     markerCharacteristics = markerObject.markerRectangle.characteristics;
                     break;
 
-                case IR_MARKER_TYPE.eMarkerEllipse:
+                case IR_MARKER_TYPE.MARKER_TYPE_ELLIPSE_USER:
                     markerObject = CreateMarkerEllipse();
                     markerObject.markerEllipse.markerPixelIndexUL.X = markerLocation.Left;
                     markerObject.markerEllipse.markerPixelIndexUL.Y = markerLocation.Top;
@@ -1850,7 +1845,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // the requested unit, stdDev and the indexes are 0, and no data block is returned.
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1872,7 +1867,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1892,7 +1887,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1915,7 +1910,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE, 
+                                        TEMP_UNIT.CELSIUS, 
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1937,7 +1932,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE,
+                                        TEMP_UNIT.CELSIUS,
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;
@@ -1960,7 +1955,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             double kABSOLUTE_ZERO = TemperatureMath.ConvertTemperatureUnits(
                                         IRMarkerBase.kABSOLUTE_ZERO,
-                                        TEMP_UNIT.TEMP_CENTIGRADE, 
+                                        TEMP_UNIT.CELSIUS, 
                                         desiredTempUnits);
             average = kABSOLUTE_ZERO;
             stdDev = 0;

@@ -668,7 +668,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         _sourceData["CalibrationData.gpbenc"] = data;//Add Updated Calibration Range through Calibration Data
 
                         _irImg = (Selmetra.Thermography.IRAccess.OAImageImplementation.StreamingDataSource_Image)OAImageImplementation.StreamingDataSource_Image.Load
-                        (ImageTypes.T_IMAGE_TYPE_IS2, string.Empty, 0, this._sourceData);
+                        (ImageTypes.Image2, string.Empty, 0, this._sourceData);
 
                         _frameStorage =
                         this._irImg.ImageEnergySource as OAImageImplementation.ImageEnergySource_Streaming_Realtime;
@@ -794,7 +794,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         // Palette settings are pushed onto the engine palette each render, so UI
                         // changes to scheme, unit, autoscale and saturation take effect on the
                         // next frame without a rebuild.
-                        this._palette.Settings.PaletteScheme = this.Palette.PaletteScheme;
+                        this._palette.Settings.PaletteScheme = (IR_PALETTE)this.Palette.PaletteScheme;
                         this._palette.Settings.TempRange.TempUnits = TempUnit;
                         this._palette.Settings.AutoscaleMode = this.IsAutoScale;
                         switch (this.Saturation.Type)
@@ -952,7 +952,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 _sourceData["CalibrationData.gpbenc"] = data;//Add Updated Calibration Range through Calibration Data
 
                 _irImg = (Selmetra.Thermography.IRAccess.OAImageImplementation.StreamingDataSource_Image)OAImageImplementation.StreamingDataSource_Image.Load
-                (ImageTypes.T_IMAGE_TYPE_IS2, string.Empty, 0, this._sourceData);
+                (ImageTypes.Image2, string.Empty, 0, this._sourceData);
 
                 _frameStorage =
                 this._irImg.ImageEnergySource as OAImageImplementation.ImageEnergySource_Streaming_Realtime;
