@@ -37,8 +37,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 PaletteIcon.EndInit();
             }
 
-            // Row 0 is read as the coldest colour and the last row as the hottest, but they are
-            // stored in HotColor and ColdColor respectively.
+            // Row 0 holds the hottest colour and the last row the coldest (the palette image has
+            // hot on top), so HotColor and ColdColor get the right ends despite the local names.
             var coldestColor = bmp.GetPixel(0, 0);
             var hotestcolor = bmp.GetPixel(0, bmp.Height - 1);
             this.HotColor = System.Windows.Media.Color.FromArgb(coldestColor.A, coldestColor.R, coldestColor.G, coldestColor.B);
