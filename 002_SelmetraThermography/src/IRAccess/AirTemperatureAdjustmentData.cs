@@ -5,5 +5,7 @@ namespace Selmetra.Thermography.IRAccess
     /// </summary>
     public interface AirTemperatureAdjustmentData
     {
+        /// <summary>Air temperature (Celsius) the camera used, or NaN.</summary>
+        double GetAirTemperatureAdjustment(int frameIndex);
     }
 }

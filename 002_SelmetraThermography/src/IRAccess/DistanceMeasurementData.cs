@@ -5,5 +5,7 @@ namespace Selmetra.Thermography.IRAccess
     /// </summary>
     public interface DistanceMeasurementData
     {
+        /// <summary>Distance to the target in millimetres, or NaN.</summary>
+        double GetDistanceInMillimeters(int frameIndex);
     }
 }

@@ -5,5 +5,7 @@ namespace Selmetra.Thermography.IRAccess
     /// </summary>
     public interface HumidityAdjustmentData
     {
+        /// <summary>Relative humidity (percent) the camera used, or NaN.</summary>
+        double GetHumidityAdjustment(int frameIndex);
     }
 }
