@@ -6,6 +6,10 @@ namespace Selmetra.Thermography.IRAccess
     public enum FILE_TYPE
     {
         /// <summary>No valid movie file.</summary>
-        FILE_TYPE_NOTVALID = 0
+        FILE_TYPE_NOTVALID = 0,
+        /// <summary>An .IS2 file.</summary>
+        FILE_TYPE_IS2 = 1,
+        /// <summary>An .IS3 (Matroska) file.</summary>
+        FILE_TYPE_IS3 = 2
     }
 }
