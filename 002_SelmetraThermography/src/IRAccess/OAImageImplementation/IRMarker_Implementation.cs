@@ -671,6 +671,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             RasterizedIRMarkerIterator_Implementation ret = new RasterizedIRMarkerIterator_Implementation();
 
             Rectangle rect = GetPointRectEllipseCoordinates(frameIndex, true);
+            // The raster takes the box's corners as covered pixels, so a point's 1x1 box shrinks
+            // to its one pixel.
+            if (null != _bufferData.markerPoint) {
+                rect.Size = Size.Empty;
+            }
             sensorSize = ((IRImageRenderingInfo)_parent).CameraInfo.IRSensorSize;
             // Intersecting with a box one pixel smaller than the sensor keeps indexes within
             // 0..size-1.
