@@ -217,9 +217,9 @@ namespace Selmetra.Thermography.IRAccess
                         return _loadable;
                     }
                 }
-                else if (IS2V2FileLoader.CanHandleThisFile(fileName))
+                else if (ZipFileLoader.CanHandleThisFile(fileName))
                 {
-                    _loader = new IS2V2FileLoader(null);
+                    _loader = new ZipFileLoader(null);
                     Dictionary<string, object> imageFileContents = _loader.Deserialize(fileName);
 
                     if (imageFileContents != null)
@@ -470,9 +470,8 @@ namespace Selmetra.Thermography.IRAccess
             {
                 if (imageFileContents != null)
                 {
-                    // Keys decide the loader: movie frames go to Matroska, Romulus or Nemesis
-                    // calibration go to the IS2 v2 loader, and everything else goes to the zip
-                    // loader.
+                    // Keys decide the loader: movie frames go to Matroska, and everything else,
+                    // IS2 v2 files with Romulus or Nemesis calibration too, to the zip loader.
                     if(imageFileContents.ContainsKey("MovieFrameData"))
                     {
                         _loader = new MatroskaFileLoader(imageFileContents);
@@ -490,7 +489,7 @@ namespace Selmetra.Thermography.IRAccess
                     }
                     else if (imageFileContents.ContainsKey("CalibrationData.Romulus"))
                     {
-                        _loader = new IS2V2FileLoader(imageFileContents);
+                        _loader = new ZipFileLoader(imageFileContents);
                         if (imageFileContents != null)
                         {
                             IRImage_Implementation image = IRImage_Implementation.Load(ImageTypes.Image2, fileName, 0, imageFileContents);
@@ -501,7 +500,7 @@ namespace Selmetra.Thermography.IRAccess
                     }
                     else if (imageFileContents.ContainsKey("CalibrationData.Nemesis"))
                     {
-                        _loader = new IS2V2FileLoader(imageFileContents);
+                        _loader = new ZipFileLoader(imageFileContents);
                         if (imageFileContents != null)
                         {
                             IRImage_Implementation image = IRImage_Implementation.Load(ImageTypes.Image2, fileName, 0, imageFileContents);
