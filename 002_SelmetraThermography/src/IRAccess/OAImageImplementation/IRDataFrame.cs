@@ -7,6 +7,12 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
     /// </summary>
     public interface IRDataFrame
     {
+        /// <summary>The frame's pixels (sensor counts), indexed [column, row].</summary>
+        int[,] PixelData { get; }
+
+        /// <summary>Counts per degree of the pixels.</summary>
+        int IRScaleFactor { get; }
+
         /// <summary>Index of the calibration range the frame was taken in.</summary>
         int CalRangeIndex { get; }
 

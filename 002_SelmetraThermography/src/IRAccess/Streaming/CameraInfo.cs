@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Selmetra.Thermography.PublicDataModel;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Selmetra.Thermography.IRAccess.Streaming

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Windows.Forms;
-using Selmetra.Thermography.PublicDataModel;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;

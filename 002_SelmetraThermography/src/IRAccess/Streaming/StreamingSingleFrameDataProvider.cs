@@ -1,6 +1,5 @@
 using System;
 using Selmetra.Thermography.IRAccess.OAImageImplementation;
-using Selmetra.Thermography.IRAccess.CameraControls;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 using Selmetra.Thermography.IRAccess.Utilities;
 
