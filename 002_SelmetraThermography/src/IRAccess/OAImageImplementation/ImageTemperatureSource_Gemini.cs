@@ -327,7 +327,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                             U2x4 = U1Squared - Four_U2 * U0;
                         }
-                        float temp = (NegU1 + (float)Math.Sqrt((double)(U2x4 + Four_U2 * energyIndex))) / Two_U2;
+                        // A curve with U2 = 0 is the line E = U1*T + U0 (the default calibration),
+                        // inverted as such.
+                        float temp = Two_U2 != 0 ? (NegU1 + (float)Math.Sqrt((double)(U2x4 + Four_U2 * energyIndex))) / Two_U2 : (energyIndex - U0) / U1;
                         // A negative value under the square root gives NaN. That entry then takes
                         // the current curve's start temperature.
                         if (Single.IsNaN(temp))
@@ -387,7 +389,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     float Four_U2 = 4 * U2;
 
                     float U2x4 = U1Squared - Four_U2 * U0;
-                    temperatureValue = (float)((NegU1 + (float)Math.Sqrt((double)(U2x4 + Four_U2 * energyValue))) / Two_U2);
+                    temperatureValue = Two_U2 != 0 ? (float)((NegU1 + (float)Math.Sqrt((double)(U2x4 + Four_U2 * energyValue))) / Two_U2) : (energyValue - U0) / U1;
 
                     break;
                 }
