@@ -354,7 +354,7 @@ namespace IRAccess.Streaming
                 minEnergy, maxEnergy, calIREntry);
         }
 
-        public int[,] GetEnergyValues(int frameIndex, bool scaledToPIPDimensions, out int irScaleFactor, out int calRangeIndex)
+        public override int[,] GetEnergyValues(int frameIndex, bool scaledToPIPDimensions, out int irScaleFactor, out int calRangeIndex)
         {
             int[,] result = null;
             int[,] irFrameEnergyData = GetEnergyFrame(frameIndex, out irScaleFactor, out calRangeIndex);
@@ -386,15 +386,15 @@ namespace IRAccess.Streaming
             return result;
         }
 
-        public int[,] GetEnergyValues(int frameIndex, Rectangle region, 
+        public override int[,] GetEnergyValues(int frameIndex, Rectangle region, 
             EmissivityBGTempTransmission ebtInfo, out int irScaleFactor, out int calRangeIndex)
         {
             int[,] result = null;
             int[,] irFrameEnergyData = GetEnergyFrame(frameIndex, out irScaleFactor, out calRangeIndex);
             if (irFrameEnergyData != null)
             {
-                // The ebtInfo parameter is ignored; the instance _ebtInfo is applied.
-                AdjustForEBT(calRangeIndex, ref irFrameEnergyData, _ebtInfo);
+                // A null ebtInfo falls back to the instance _ebtInfo.
+                AdjustForEBT(calRangeIndex, ref irFrameEnergyData, ebtInfo);
 
                 // Only negative width and height together mean the whole frame. Exact size returns
                 // it unchanged, both dimensions larger rescale, and anything else crops.
@@ -424,7 +424,7 @@ namespace IRAccess.Streaming
             return result;
         }
 
-        public int GetEnergyValue(int frameIndex, System.Drawing.Point p, EmissivityBGTempTransmission ebtInfo, 
+        public override int GetEnergyValue(int frameIndex, System.Drawing.Point p, EmissivityBGTempTransmission ebtInfo, 
             out int irScaleFactor, out int calRangeIndex)
         {
             // int.MaxValue signals that no frame data was available. EBT is applied only when
@@ -443,10 +443,6 @@ namespace IRAccess.Streaming
             return result;
         }
 
-        public void NotifyEBTChanged(string propertyName)
-        {
-        }
-
         /// <summary>
         /// Delta-compressed frames depend on the frame before, so decoding starts at the nearest
         /// index frame, or the nearest cached frame after it, and runs forward to the requested
@@ -457,10 +453,11 @@ namespace IRAccess.Streaming
             bool found = false;
 
             DateTime start = DateTime.Now;
+            byte[] dataBytes = null;
 
             {
                 // see if bytes are in cache or are cached
-                byte[] outBytes = null, dataBytes = null;
+                byte[] outBytes = null;
 
                 // If the open fails the error is only logged, and the method returns null.
                 if (_is3Reader == null)
@@ -494,9 +491,10 @@ namespace IRAccess.Streaming
                         }
                         else
                         {
-                            // Decoding resumes right after the cached frame; _previousData is
-                            // relied on to hold the state for the delta chain.
+                            // Decoding resumes right after the cached frame, whose bytes are the
+                            // previous frame of the delta chain.
                             lookupFrameNumber = cachedFrameData.FrameNumber + 1;
+                            _previousData = dataBytes;
                         }
                     }
 
