@@ -167,9 +167,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                     // Ideally we would cache these various temp algs (and their handles) based on the values being input.
                     vcIrHeader.Emissivity = (float)ebtInfo.GetEmissivity();
-                    // The native header takes ambient temperature in Celsius, while the cache key
-                    // above uses Kelvin.
-                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.CELSIUS);
+                    // The native header takes ambient temperature in Kelvin, as the cache key above.
+                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.KELVIN);
                     vcIrHeader.TauP = ebtInfo.GetTransmissionCorrectionCoefficient();
 
                     // Each call opens a native algorithm handle that must be released with
@@ -184,9 +183,6 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     // Get a flat array of temperatures (in Celsius) for all of the points in this supplied power image.
                     float[] flatTemperatureFrame;
                     PhantomWrapper.IRBW_vc_tempalg_gettemps_fromimage(ptrTempAlg, ref pixelFrame, out flatTemperatureFrame);
-
-                    // Algorithms return temperatures in Celsius.  We if need be accomodate the request to retrieve values in Kelvin.
-                    flatTemperatureFrame = TemperatureMath.ConvertTemperatureUnits(flatTemperatureFrame, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
 
                     // Unflatten (2D) the array of temperatures using the height and width of the image it was derived from.
                     aReturn = PixelUtilities.Unflatten(flatTemperatureFrame, (int)vcIrHeader.ImgWidth, (int)vcIrHeader.ImgHeight);
@@ -446,8 +442,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         }
 
         /// <summary>
-        /// Uses the null-EBT default table. The results are in the table's units and are then
-        /// clamped to the calibration display range in Kelvin.
+        /// Uses the null-EBT default table. The results are in the table's units (Celsius) and are
+        /// then clamped to the calibration display range in Celsius.
         /// </summary>
         public bool GetMinMax(int frameIndex, out float minFrameValue, out float maxFrameValue)
         {
@@ -477,15 +473,15 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // usable.
             if (float.IsNaN(minFrameValue))
             {
-                minFrameValue = (float)_cal.GetDisplayRangeMinTemp(TEMP_UNIT.KELVIN);
+                minFrameValue = (float)_cal.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS);
             }
             if (float.IsNaN(maxFrameValue))
             {
-                maxFrameValue = (float)_cal.GetDisplayRangeMaxTemp(TEMP_UNIT.KELVIN);
+                maxFrameValue = (float)_cal.GetDisplayRangeMaxTemp(TEMP_UNIT.CELSIUS);
             }
 
-            minFrameValue = (float)Math.Max(minFrameValue, _cal.GetDisplayRangeMinTemp(TEMP_UNIT.KELVIN));
-            maxFrameValue = (float)Math.Min(maxFrameValue, _cal.GetDisplayRangeMaxTemp(TEMP_UNIT.KELVIN));
+            minFrameValue = (float)Math.Max(minFrameValue, _cal.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS));
+            maxFrameValue = (float)Math.Min(maxFrameValue, _cal.GetDisplayRangeMaxTemp(TEMP_UNIT.CELSIUS));
 
             return aReturn;
         }
@@ -628,7 +624,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 if (ebtInfo != null)
                 {
                     vcIrHeader.Emissivity = (float)ebtInfo.GetEmissivity();
-                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.CELSIUS); ;
+                    vcIrHeader.AmbTemp = (float)ebtInfo.GetBackgroundTemp(TEMP_UNIT.KELVIN); ;
                     vcIrHeader.TauP = ebtInfo.GetTransmissionCorrectionCoefficient(); ;
                 }
 

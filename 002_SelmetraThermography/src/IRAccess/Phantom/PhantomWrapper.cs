@@ -3011,6 +3011,27 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             return rc;
         }
 
+        /// <summary>
+        /// Object temperatures, in Celsius, of a whole image of counts (row by row), one per pixel
+        /// of the image size in the header the algorithm was initialised with.
+        /// </summary>
+        public static unsafe int IRBW_vc_tempalg_gettemps_fromimage(/* in */ IntPtr ta, /* in */ ref ushort[] pixels16, /* out */ out float[] temperatures)
+        {
+            int rc;
+            temperatures = new float[pixels16.Length];
+            try
+            {
+                fixed (ushort* pPixels = pixels16)
+                fixed (float* pTemperatures = temperatures)
+                {
+                    rc = INTERNAL_vc_tempalg_gettemps_fromimage(ta, new IntPtr(pPixels), new IntPtr(pTemperatures));
+                }
+            }
+            catch { rc = PhantomWrapper.VC_RES_RE_CALCULATION_ERROR; }
+
+            return rc;
+        }
+
         public static unsafe int IRBW_vc_tempalg_getpixel_fromtemp(/* in */ IntPtr ta, double Temp, /* out */ ref int Pixel)
         {
             int result = -1;
