@@ -601,7 +601,7 @@ namespace Selmetra.Thermography.IRAccess
                 try
                 {
                     // The visual-light buffer is optional. If the file is missing or unreadable
-                    // the buffer stays null, and that null is written as every VL frame.
+                    // the buffer stays null, and no VL frames are written.
                     cfTableGenericBuffer = System.IO.File.ReadAllBytes(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\TemporaryVisualLightData.BIN");
                 }
                 catch
@@ -695,7 +695,8 @@ namespace Selmetra.Thermography.IRAccess
                             System.Buffer.BlockCopy(headerBuffer, 0, combinedBuffer, 0, headerBuffer.Length);
                             System.Buffer.BlockCopy(irDataBuffer, 0, combinedBuffer, headerBuffer.Length, 2 * irDataBuffer.Length);
                             //write VL
-                            videoRec.WriteVLFrameOfData(imgTime, cfTableGenericBuffer);
+                            if (cfTableGenericBuffer != null)
+                                videoRec.WriteVLFrameOfData(imgTime, cfTableGenericBuffer);
                             //write IR
                             videoRec.WriteIRFrameOfData(imgTime, combinedBuffer);
 

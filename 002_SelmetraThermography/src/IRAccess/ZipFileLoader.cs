@@ -383,7 +383,7 @@ namespace Selmetra.Thermography.IRAccess
                     imageInfo.irDataFormat = IR_DATA_FORMAT.IR_DATA_FORMAT_TOP_DOWN_FIXEDPOINTTEMPERATURE;
                     imageInfo.irScaleFactor = 100;  //UINT16 scaled temperature is Celsius * 100
                     imageInfo.capturedEmissivity = irHeader.Emissivity;
-                    imageInfo.capturedBackgroundTempC = (float)TemperatureMath.ConvertTemperatureUnits(irHeader.AmbTemp, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
+                    imageInfo.capturedBackgroundTempC = (float)TemperatureMath.ConvertTemperatureUnits(irHeader.AmbTemp, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
                     imageInfo.capturedTransmissionFactor = irHeader.TauP;
 
                     //Set these preset values for now
@@ -398,8 +398,8 @@ namespace Selmetra.Thermography.IRAccess
                     imageInfo.irPaletteSetup.paletteScaleMode = PaletteScaleMode.PSM_FIX_BOTH;
                     imageInfo.irPaletteSetup.paletteSaturationColorsChoice = PaletteSaturationColorChoice.PSCC_OFF;
                     imageInfo.irPaletteSetup.ultraContrastMode = PaletteModeType.LINEAR;
-                    double paletteRangeMinTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level - irHeader.Span / 2, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
-                    double paletteRangeMaxTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level + irHeader.Span / 2, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
+                    double paletteRangeMinTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level - irHeader.Span / 2, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
+                    double paletteRangeMaxTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level + irHeader.Span / 2, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
 
                     if (paletteRangeMinTempC != Double.NaN)
                         imageInfo.irPaletteSetup.paletteRangeMinTempC = (float)paletteRangeMinTempC;
@@ -434,7 +434,7 @@ namespace Selmetra.Thermography.IRAccess
                         imageInfo.humidityAdjustment.humidityAdjustment = 0;
                     }
                     imageInfo.airTemperatureAdjustment = new AIR_TEMPERATURE_ADJUSTMENT();
-                    imageInfo.airTemperatureAdjustment.airTemperatureAdjustment = TemperatureMath.ConvertTemperatureUnits(irHeader.PathTemp, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
+                    imageInfo.airTemperatureAdjustment.airTemperatureAdjustment = TemperatureMath.ConvertTemperatureUnits(irHeader.PathTemp, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
                     imagesSubDictionary.Add(imageInfoKey, imageInfo);
                 }
                 return;

@@ -3372,7 +3372,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             int reqWidth = sz.Width;
             int reqHeight = sz.Height;
-            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format16bppRgb565;
+            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format32bppRgb;
             int w, h;
             bmpReturn = GetFusedBitmap(-1,
                                         -1,
@@ -3387,7 +3387,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             w = bmpReturn.Width;
             h = bmpReturn.Height;
 
-            if ((reqWidth != w) || (reqHeight != h) || (bmpReturn.PixelFormat != System.Drawing.Imaging.PixelFormat.Format16bppRgb565))
+            if ((reqWidth != w) || (reqHeight != h) || (bmpReturn.PixelFormat != reqPixelFormat))
             {
                 System.Drawing.Bitmap bmp2 = new System.Drawing.Bitmap(reqWidth, reqHeight, reqPixelFormat);
                 using (var g = System.Drawing.Graphics.FromImage(bmp2))
