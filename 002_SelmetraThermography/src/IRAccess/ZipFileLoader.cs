@@ -2000,31 +2000,34 @@ namespace Selmetra.Thermography.IRAccess
             Dictionary<string, object> photoNotes = Sample_CreateIRPhotoNotesImages(3, 1920, 1280);
 
             Root.Add("CameraInfo.gpbenc", camInfo);
-            Root.Add("ImageInfo.gpbenc", imgInfo);
-            Root.Add("Palette.gpbenc", palette);
+            imgInfo.irPaletteSetup = palette;
             Root.Add("CalibrationData.gpbenc", calData);
             Dictionary<string, object> thumbnailDictionary = new Dictionary<string, object>();
             foreach (Bitmap b in thumbnails)
             {
                 SizeF f = b.PhysicalDimension;
-                string imageResolution = f.Width.ToString() + "x" + f.Height.ToString() + ".jpg";
+                string imageResolution = StringUtilities.EncodingSizeIntoFilename(new Size((int)f.Width, (int)f.Height), ".jpg");
                 thumbnailDictionary.Add(imageResolution, b);
             }
 
             Root.Add(GetKeyFor("Thumbnails"), thumbnailDictionary);
 
             Dictionary<string, object> images = new Dictionary<string,object>();
-            images.Add("Main/FWCS"+".gpbenc",fwcs);
+            Dictionary<string, object> main = new Dictionary<string, object>();
+            main.Add("FWCS"+".gpbenc",fwcs);
 
-            images.Add("Main/IR.data", prawData);
+            main.Add("IR.data", prawData);
 
-            images.Add("Main/VLImageMetaData.gpbenc", fusionImageMetaData);
+            main.Add("VLImageInfo.gpbenc", fusionImageMetaData);
+            main.Add("IRImageInfo.gpbenc", imgInfo);
+            main.Add(StringUtilities.EncodingSizeIntoFilename(fusionImage.Size, ".jpg"), fusionImage);
+            images.Add("Main", main);
             Root.Add(GetKeyFor("Images"), images);
 
             Root.Add(GetKeyFor("Markers"), markers);
             Root.Add(GetKeyFor("PhotoNotes"), photoNotes);
 
-            SaveToZip(filename, Root);
+            retVal = SaveToZip(filename, Root);
             return retVal;
         }
 
@@ -2046,25 +2049,28 @@ namespace Selmetra.Thermography.IRAccess
             Dictionary<string, object> photoNotes = Sample_CreateIRPhotoNotesImages(3, 1920, 1280);
 
             Root.Add("CameraInfo.gpbenc", camInfo);
-            Root.Add("ImageInfo.gpbenc", imgInfo);
-            Root.Add("Palette.gpbenc", palette);
+            imgInfo.irPaletteSetup = palette;
             Root.Add("CalibrationData.gpbenc", calData);
             Dictionary<string, object> thumbnailDictionary = new Dictionary<string, object>();
             foreach (Bitmap b in thumbnails)
             {
                 SizeF f = b.PhysicalDimension;
-                string imageResolution = f.Width.ToString() + "x" + f.Height.ToString() + ".jpg";
+                string imageResolution = StringUtilities.EncodingSizeIntoFilename(new Size((int)f.Width, (int)f.Height), ".jpg");
                 thumbnailDictionary.Add(imageResolution, b);
             }
 
             Root.Add(GetKeyFor("Thumbnails"), thumbnailDictionary);
 
             Dictionary<string, object> images = new Dictionary<string, object>();
-            images.Add("Main/FWCS" + ".gpbenc", fwcs);
+            Dictionary<string, object> main = new Dictionary<string, object>();
+            main.Add("FWCS" + ".gpbenc", fwcs);
 
-            images.Add("Main/IR.data", prawData);
+            main.Add("IR.data", prawData);
 
-            images.Add("Main/VLImageMetaData.gpbenc", fusionImageMetaData);
+            main.Add("VLImageInfo.gpbenc", fusionImageMetaData);
+            main.Add("IRImageInfo.gpbenc", imgInfo);
+            main.Add(StringUtilities.EncodingSizeIntoFilename(fusionImage.Size, ".jpg"), fusionImage);
+            images.Add("Main", main);
             Root.Add(GetKeyFor("Images"), images);
 
             Root.Add(GetKeyFor("Markers"), markers);
@@ -2202,7 +2208,7 @@ namespace Selmetra.Thermography.IRAccess
                         {
                             for (int i = 0; i < h/2; i++)
                             {
-                                variance = (int)(Math.Abs((Math.Sin(k * ((Math.Sqrt(i * i + s * s) / h) / 2.0) * pi + tIterator) + 1.0) * maxTemp / 2.0) * 25.0);
+                                variance = (int)(Math.Abs((Math.Sin(k * ((Math.Sqrt(i * i + s * s) / h) / 2.0) * pi + tIterator) + 1.0) * maxTemp / 2.0) * 25.0) + 1000;
                                 irData[i, s] = (UInt16)variance;
 
                                 irData[(int)h - i - 1, s] = (UInt16)variance;
@@ -2216,13 +2222,18 @@ namespace Selmetra.Thermography.IRAccess
                         }
                         break;
                 }
+                // One hot spot (120 °C) and one cold spot (-10 °C) beyond the rings' 0..100 °C,
+                // where the sample's Hotpoint and Coldpoint markers stand.
+                irData[79, 59] = 4120;
+                irData[239, 59] = 805;
             }
             #endregion
-            iRData.BigEndian = true;
-            iRData.Write(irData);
+            // The header row comes first, then the pixels, little-endian, as GeminiSingleFrameData reads them.
+            iRData.BigEndian = false;
             UInt16 zero = 0;
             for (int i = 0; i < 320; i++)
                 iRData.Write(zero);
+            iRData.Write(irData);
             Byte[] ret = internalIRData.ToArray();
             var time = Environment.TickCount - tickCount;
             return ret;
@@ -2269,16 +2280,21 @@ namespace Selmetra.Thermography.IRAccess
                 info.calRangeIndex = i;
                 info.maxCalRangeIndex = 3;
                 info.calRangeMinTempC = sensorTempF;
-                sensorTempF += 100;
+                sensorTempF += 200;
                 info.calRangeMaxTempC = sensorTempF;
+                info.minDisplayableTempC = info.calRangeMinTempC;
+                info.maxDisplayableTempC = info.calRangeMaxTempC;
                 info.geminiUInverseCurves.Clear();
 
                 for (int j = 0; j < (int)1; j++)
                 {
                     GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB desc = new GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB();
-                    desc.startTempC = 0;
+                    // Counts E(T) = 0.05·T² + 20·T + 1000: 0 °C gives 1000, 100 °C gives 3500.
+                    desc.startTempC = info.calRangeMinTempC;
                     desc.endTempC = sensorTempF;
-                    desc.U0 = desc.U1 = desc.U2 = 0.0f;
+                    desc.U0 = 1000;
+                    desc.U1 = 20;
+                    desc.U2 = 0.05f;
                     info.geminiUInverseCurves.Add(desc);
 
                 }
@@ -2321,6 +2337,9 @@ namespace Selmetra.Thermography.IRAccess
             pFlags.showLogo = false;
             pFlags.showRadiometricAnnotations = true;
             imageInfo.basicPresentationFlags = pFlags;
+            imageInfo.capturedEmissivity = 1.0f;
+            imageInfo.capturedBackgroundTempC = 20.0f;
+            imageInfo.capturedTransmissionFactor = 1.0f;
             return imageInfo;
         }
         private static THERMAL_IMAGER_INFO_DATA_GPB Sample_CreateCameraInfo()
