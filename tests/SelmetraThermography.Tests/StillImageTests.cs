@@ -6,6 +6,7 @@ using Selmetra.Thermography.IRAccess;
 using Selmetra.Thermography.IRAccess.OAImageImplementation;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 using Selmetra.Thermography.IRAccess.Utilities;
+using Selmetra.Thermography.LibSupport;
 using Xunit;
 
 namespace Selmetra.Thermography.Tests
@@ -50,6 +51,39 @@ namespace Selmetra.Thermography.Tests
             CALIBRATION_RANGE_INFO_VGPB range = DictionaryBufferHelpers.GetCalibrationData_Gemini(contents).calRangesInfo[0];
             Assert.Equal(ImageTemperatureSource_Gemini.GraybodyEnergyForTemperature(120, range), counts[79, 59]);
             Assert.Equal(ImageTemperatureSource_Gemini.GraybodyEnergyForTemperature(-10, range), counts[239, 59]);
+        }
+
+        [Fact]
+        public void OpenedSampleReadsTheTemperaturesItsCountsAndCalibrationGiveInEachUnit()
+        {
+            IRImg image = (IRImg)new IRFileExObject().Load(NewSample());
+
+            Assert.Equal(120.0, image.GetIRSensorTemp(0, 79, 59, TEMP_UNIT.CELSIUS), 3);
+            Assert.Equal(263.15, image.GetIRSensorTemp(0, 239, 59, TEMP_UNIT.KELVIN), 3);
+            Assert.Equal(248.0, image.GetIRSensorTemp(0, 79, 59, TEMP_UNIT.FAHRENHEIT), 3);
+            // A ring pixel at count 2250: 0.05·T² + 20·T + 1000 = 2250.
+            Assert.Equal((-20 + Math.Sqrt(400 + 0.2 * 1250)) / 0.1, image.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), 3);
+
+            double average, stdDev;
+            int coldest, hottest;
+            Rectangle sensor = new Rectangle(0, 0, 320, 240);
+            using (IDisposableDataBlock map = image.GetTempMapOfIRSensor2(0, false, sensor, TEMP_UNIT.KELVIN, out average, out stdDev, out coldest, out hottest))
+            {
+                Assert.Equal(59 * 320 + 239, coldest);
+                Assert.Equal(59 * 320 + 79, hottest);
+                Assert.Equal(393.15, ((float[,])map.Data)[79, 59], 2);
+            }
+            // Seen with emissivity 0.9 before 20 °C (count 1420): 0.9·E(T) + 0.1·1420 = 4120 gives E(T) = 4420.
+            using (IDisposableDataBlock map = image.GetTempMapOfIRSensor2Ex(0, true, sensor, 0.9, 20, TEMP_UNIT.CELSIUS, out average, out stdDev, out coldest, out hottest))
+            {
+                Assert.Equal((-20 + Math.Sqrt(400 + 0.2 * 3420)) / 0.1, ((double[,])map.Data)[79, 59], 2);
+            }
+            Assert.Equal(-20.0, image.CalInfo.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS), 3);
+            Assert.Equal(853.15, image.CalInfo.GetCalibrationRangeMaxTemp(TEMP_UNIT.KELVIN), 3);
+
+            string notAnImage = NewFile(".is2");
+            File.WriteAllText(notAnImage, "not an image");
+            Assert.Null(new IRFileExObject().Load(notAnImage));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using Selmetra.Thermography.LibSupport;
 
 namespace Selmetra.Thermography.IRAccess
 {
@@ -18,5 +19,23 @@ namespace Selmetra.Thermography.IRAccess
 
         /// <summary>Temperature of one sensor pixel of a frame, in the given unit.</summary>
         double GetIRSensorTemp(int frameIndex, int sensorCol, int sensorRow, TEMP_UNIT desiredTempUnits);
+
+        /// <summary>Calibration and display ranges of the camera that took the image.</summary>
+        CalibrationInfo CalInfo { get; }
+
+        /// <summary>
+        /// Temperatures of the sensor's pixels in a frame, with the image's emissivity and background,
+        /// with their average, standard deviation and the row-major indices of the coldest and hottest.
+        /// </summary>
+        IDisposableDataBlock GetTempMapOfIRSensor2(int frameIndex, bool tempsInDoubles, Rectangle rectOnSensor, TEMP_UNIT desiredTempUnits,
+            out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex);
+
+        /// <summary>As GetTempMapOfIRSensor2, with the given emissivity and background temperature.</summary>
+        IDisposableDataBlock GetTempMapOfIRSensor2Ex(int frameIndex, bool tempsInDoubles, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius,
+            TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex);
+
+        /// <summary>As GetTempMapOfIRSensor2Ex; getPIPScaledData is passed for the picture-in-picture offset.</summary>
+        IDisposableDataBlock GetTempMapOfIRSensor3Ex(int frameIndex, bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity,
+            double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex);
     }
 }
