@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using Selmetra.Thermography.IRAccess;
+using Selmetra.Thermography.IRAccess.OAImageImplementation;
+using Selmetra.Thermography.IRAccess.ProtocolBuffers;
+using Selmetra.Thermography.IRAccess.Utilities;
+using Selmetra.Thermography.LibSupport;
+using Xunit;
+
+namespace Selmetra.Thermography.Tests
+{
+    /// <summary>
+    /// Still images made by ZipFileLoader.CreateSampleIS2: rings of 0..100 °C, a 120 °C hot spot at
+    /// (79, 59) and a -10 °C cold spot at (239, 59), on counts E(T) = 0.05·T² + 20·T + 1000.
+    /// </summary>
+    public class StillImageTests : IDisposable
+    {
+        private readonly List<string> _files = new List<string>();
+
+        private string NewFile(string extension)
+        {
+            _files.Add(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + extension));
+            return _files[_files.Count - 1];
+        }
+
+        private string NewSample()
+        {
+            string path = NewFile(".is2");
+            Assert.True(ZipFileLoader.CreateSampleIS2(path));
+            return path;
+        }
+
+        public void Dispose()
+        {
+            _files.ForEach(File.Delete);
+        }
+
+        [Fact]
+        public void SampleImageHoldsItsEntriesWhereTheLoaderReadsThem()
+        {
+            Dictionary<string, object> contents = new ZipFileLoader(null).Deserialize(NewSample());
+
+            Assert.NotNull(DictionaryBufferHelpers.GetImageInfo(0, contents).irPaletteSetup);
+            Assert.NotNull(DictionaryBufferHelpers.GetControlImageForSingleFrame(0, IR_CAMERA_FAMILY.GEMINI, true, false, contents));
+            Size size;
+            Assert.All(((Dictionary<string, object>)contents["Thumbnails"]).Keys, name => Assert.True(StringUtilities.ParseSizeEncodingFilename(name, out size)));
+            // The hot and cold spots' counts, read as GeminiSingleFrameData reads them, on the calibration's curve.
+            int[,] counts = GeminiSingleFrameData.New((byte[])DictionaryBufferHelpers.GetDatasetForSingleFrame(0, contents)["IR.data"], null).GetIRDataFrameForSingleFrame(0).PixelData;
+            CALIBRATION_RANGE_INFO_VGPB range = DictionaryBufferHelpers.GetCalibrationData_Gemini(contents).calRangesInfo[0];
+            Assert.Equal(ImageTemperatureSource_Gemini.GraybodyEnergyForTemperature(120, range), counts[79, 59]);
+            Assert.Equal(ImageTemperatureSource_Gemini.GraybodyEnergyForTemperature(-10, range), counts[239, 59]);
+        }
+
+        [Fact]
+        public void OpenedSampleReadsTheTemperaturesItsCountsAndCalibrationGiveInEachUnit()
+        {
+            IRImg image = (IRImg)new IRFileExObject().Load(NewSample());
+
+            Assert.Equal(120.0, image.GetIRSensorTemp(0, 79, 59, TEMP_UNIT.CELSIUS), 3);
+            Assert.Equal(263.15, image.GetIRSensorTemp(0, 239, 59, TEMP_UNIT.KELVIN), 3);
+            Assert.Equal(248.0, image.GetIRSensorTemp(0, 79, 59, TEMP_UNIT.FAHRENHEIT), 3);
+            // A ring pixel at count 2250: 0.05·T² + 20·T + 1000 = 2250.
+            Assert.Equal((-20 + Math.Sqrt(400 + 0.2 * 1250)) / 0.1, image.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), 3);
+
+            double average, stdDev;
+            int coldest, hottest;
+            Rectangle sensor = new Rectangle(0, 0, 320, 240);
+            using (IDisposableDataBlock map = image.GetTempMapOfIRSensor2(0, false, sensor, TEMP_UNIT.KELVIN, out average, out stdDev, out coldest, out hottest))
+            {
+                Assert.Equal(59 * 320 + 239, coldest);
+                Assert.Equal(59 * 320 + 79, hottest);
+                Assert.Equal(393.15, ((float[,])map.Data)[79, 59], 2);
+            }
+            // Seen with emissivity 0.9 before 20 °C (count 1420): 0.9·E(T) + 0.1·1420 = 4120 gives E(T) = 4420.
+            using (IDisposableDataBlock map = image.GetTempMapOfIRSensor2Ex(0, true, sensor, 0.9, 20, TEMP_UNIT.CELSIUS, out average, out stdDev, out coldest, out hottest))
+            {
+                Assert.Equal((-20 + Math.Sqrt(400 + 0.2 * 3420)) / 0.1, ((double[,])map.Data)[79, 59], 2);
+            }
+            Assert.Equal(-20.0, image.CalInfo.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS), 3);
+            Assert.Equal(853.15, image.CalInfo.GetCalibrationRangeMaxTemp(TEMP_UNIT.KELVIN), 3);
+
+            string notAnImage = NewFile(".is2");
+            File.WriteAllText(notAnImage, "not an image");
+            Assert.Null(new IRFileExObject().Load(notAnImage));
+        }
+    }
+}
