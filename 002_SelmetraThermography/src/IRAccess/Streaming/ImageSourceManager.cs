@@ -294,8 +294,8 @@ private void SaveStreamingIs2(StreamingImageSource sis, IRDataFrame_Streaming df
                 irImageInfo.imageDateTime.millisecondsSinceStartOfTheDay = (int)dt.TimeOfDay.TotalMilliseconds;
             }
             // A visible image is stored only when a bitmap exists and the streaming mode is not
-            // NONE_MSX.
-            if (vl?.GetBitmap != null && bmp != null && sis.CurrentStreamingMode.Mode != StreamingMode.NONE_MSX)
+            // IrOnly (no visible stream).
+            if (vl?.GetBitmap != null && bmp != null && sis.CurrentStreamingMode.Mode != StreamMode.IrOnly)
             {
                 Size vlImageSize = new Size(bmp.Width, bmp.Height);
                 var metaData = dictMain["VLImageInfo.gpbenc"] as VL_IMAGE_METADATA_VGPB;

@@ -6,10 +6,8 @@ using Selmetra.Thermography.IRAccess.Phantom;
 using Selmetra.Thermography.IRAccess.Utilities;
 using System.Drawing.Imaging;
 using System.Windows;
-using Selmetra.Thermography.IRAccess.GEV;
 using Selmetra.Thermography.IRAccess.OAImageImplementation;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
-using Selmetra.Thermography.IRAccess.HTTP;
 using Selmetra.Thermography.IRAccess.Streaming;
 
 namespace Selmetra.Thermography.IRAccess.Streaming
@@ -162,7 +160,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     // Updating IR Image
                     if (((UInt32)RequestedImageType & (UInt32)StreamingFrameType.IRFrame) == (UInt32)StreamingFrameType.IRFrame)
                     {
-                        IRDataFrame_Phantom image = PhantomWrapper.vc_irbonline_grab_ir(_engine.CurrentConnectedDevice.CameraHandle);
+                        IRDataFrame_Phantom image = PhantomWrapper.vc_irbonline_grab_ir(_engine.CurrentConnectedDevice.CameraHandle, true);
                         if (image != null)
                         {
                             if (IRImageReceived != null)
@@ -173,7 +171,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     //Updating Live Image
                     if (((UInt32)RequestedImageType & (UInt32)StreamingFrameType.VisibleFrame) == (UInt32)StreamingFrameType.VisibleFrame)
                     {
-                        VisibleDataFrame_Phantom image = PhantomWrapper.vc_irbonline_grab_visible_frame(_engine.CurrentConnectedDevice.CameraHandle);
+                        VisibleDataFrame_Phantom image = PhantomWrapper.vc_irbonline_grab_visible_frame(_engine.CurrentConnectedDevice.CameraHandle, true);
                         if (image != null)
                         {
                             if (this.VisibleImageReceived != null)
@@ -182,12 +180,12 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     }
 
                     //Updating missing Overlay Text/Numbers and MMC Marker
-                    if (((UInt32)this._requestedImageType & (UInt32)StreamingFrameType.RGBFrame) == (UInt32)StreamingFrameType.RGBFrame)
+                    if (((UInt32)this._requestedImageType & (UInt32)StreamingFrameType.ScreenShotFrame) == (UInt32)StreamingFrameType.ScreenShotFrame)
                     {
                         byte[] overlayImagedata = null;
                         UInt32 width = 0;
                         UInt32 height = 0;
-                        int retval = PhantomWrapper.vc_irbonline_image_grab_latest_rgb(_engine.CurrentConnectedDevice.CameraHandle, out overlayImagedata, out width, out height);
+                        int retval = PhantomWrapper.vc_irbonline_image_grab_latest_rgb(_engine.CurrentConnectedDevice.CameraHandle, out overlayImagedata, out width, out height, true);
                         // Only a return value of 0 counts as a frame, and the bitmap is built only
                         // when someone listens.
                         if (retval == 0)

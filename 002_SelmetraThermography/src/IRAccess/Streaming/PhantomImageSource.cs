@@ -1,5 +1,5 @@
 using Selmetra.Thermography.IRAccess.OAImageImplementation;
-using Selmetra.Thermography.IRAccess.Phantom.PhantomWrapper;
+using static Selmetra.Thermography.IRAccess.Phantom.PhantomWrapper;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 using Selmetra.Thermography.IRAccess.Utilities;
 using ProtoBuf;

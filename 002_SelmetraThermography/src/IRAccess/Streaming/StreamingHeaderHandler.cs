@@ -204,6 +204,17 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         }
 
         /// <summary>
+        /// Palette codes of the header's palette byte, in the camera's order (as
+        /// PhantomWrapper.PhantomPaletteToOpenAccessPalette maps them).
+        /// </summary>
+        public enum PaletteType : byte
+        {
+            eRainbow, eGrayscale, eIronBow, eColor, eColor_with_White_Clip_Left, eRainbow_with_White_Clip_Left,
+            eRainbow_with_Black_Clip_Left, eGrayscale_with_Iron_Clip_Both, eIronBow_with_Black_Clip_Left, eMenthol,
+            eSepia, eInverted_Rainbow
+        }
+
+        /// <summary>
         /// Returns false and null bytes if marshalling or protobuf serialization throws.
         /// </summary>
         public static bool HeaderToByteArray(StreamingHeader hdr, out byte[] bytes)

@@ -418,7 +418,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     _engine.CurrentStreamMode = CurrentStreamingMode.Mode;
                     switch (CurrentStreamingMode.Mode)
                     {
-                        case StreamMode.IR_STREAM_ONLY:
+                        case StreamMode.IrOnly:
                             // IR-only streaming forces full IR opacity, since there is no visible
                             // image to blend with.
                             BlendingLevel = 255;
@@ -722,7 +722,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                                 visibleFrameData._visibleHeader.irHeight));
                         }
                         else if (this._temporaryVLData != null &&
-                            this._engine.CurrentStreamMode == StreamMode.IR_STREAM_ONLY)
+                            this._engine.CurrentStreamMode == StreamMode.IrOnly)
                         {
                             this._videoRecorder.WriteVLFrameOfData(frameData.FrameReceivedTime,
                                 this._temporaryVLData);
@@ -989,7 +989,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 {
                     this._videoRecorder.WriteVLFrameOfData(visibleFrameData.FrameReceivedTime, visibleFrameData.PixelDataInBytes);
                 }
-                else if (this._temporaryVLData != null && this._engine.CurrentStreamMode == StreamMode.IR_STREAM_ONLY)
+                else if (this._temporaryVLData != null && this._engine.CurrentStreamMode == StreamMode.IrOnly)
                 {
                     this._videoRecorder.WriteVLFrameOfData(frameData.FrameReceivedTime,
                         this._temporaryVLData);

@@ -16,7 +16,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
         /// <param name="srcTU">units of the temp parameter</param>
         /// <param name="desiredTU">the units that the temp parameter should be converted to</param>
         /// <returns>temp converted from source units to desired units</returns>
-        public static Double ConvertTemperatureUnits(Double temp, TEMP_UNIT srcTU, TEMP_UNIT desiredTU)
+        public static Double ConvertTemperatureUnits(this Double temp, TEMP_UNIT srcTU, TEMP_UNIT desiredTU)
         {
             Double result = temp;
 
