@@ -32,7 +32,13 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             public ushort       headerSize;
             public ushort       irWidth;
             public ushort       irHeight;
-            public DateTime     timestamp;
+            /// <summary>
+            /// The capture time as the 8-byte OLE Automation date (DATE) that the marshaller lays
+            /// out for a DateTime field; Mono cannot marshal a DateTime field, so the struct holds
+            /// that form and timestamp converts.
+            /// </summary>
+            private double      timestampOADate;
+            public DateTime     timestamp { get { return DateTime.FromOADate(timestampOADate); } set { timestampOADate = value.ToOADate(); } }
             public ushort       visWidth;
             public ushort       visHeight;
             public ushort       currentRange;
@@ -74,11 +80,18 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             , SizeConst = 16)]
             public char[]       lens_sn;
 
+            /// <summary>
+            /// Laid out as an interface pointer, as the .NET marshaller lays out a class field by
+            /// default (Mono only when told); HeaderToByteArray zeroes that slot and appends the
+            /// calibration data itself.
+            /// </summary>
+            [MarshalAs(UnmanagedType.IUnknown)]
             public CALIBRATION_RANGE_INFO_VGPB calibrationRangeInfo;
 
             /// <summary>
-            /// Fixed length of the calibration block read back after the struct; ByteArrayToHeader
-            /// always reads exactly this many bytes.
+            /// A fixed length for the calibration block after the struct. Its protobuf bytes vary
+            /// in length with their values, so ByteArrayToHeader reads all the bytes that follow
+            /// the struct, as HeaderToByteArray appends them, instead.
             /// </summary>
             public const int CAL_RANGE_SIZE = 0xC4;
 
@@ -226,9 +239,10 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     size += cal_range.Length;
                 }
 
-                // Clears the first byte and the last four bytes of the struct before the size is
-                // written.
+                // Clears the first byte and the calibration pointer that ends the struct (four
+                // bytes in a 32-bit process, eight in a 64-bit one) before the size is written.
                 rawData[0] = rawData[rawData.Length - 4] = rawData[rawData.Length - 3] = rawData[rawData.Length - 2] = rawData[rawData.Length - 1] = (byte)0;
+                Array.Clear(rawData, rawData.Length - IntPtr.Size, IntPtr.Size);
                 // The size is stored in two bytes, little-endian; sizes above 65,535 lose their
                 // upper bits. For example, a total size of 0x0234 writes 0x34 then 0x02.
                 rawData[0] = (byte)(size);
@@ -273,10 +287,10 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         hdr = (StreamingHeader)ConvertBufferToObject(ref dataPtr, typeof(StreamingHeader), true);
 
                         //Test for cal range size
-                        byte[] cal_range = new byte[StreamingHeader.CAL_RANGE_SIZE];
-                        // Throws when fewer than CAL_RANGE_SIZE bytes follow the struct, so a
-                        // header without calibration data is rejected by the catch below.
-                        System.Buffer.BlockCopy(bytes, (int)dataSize, cal_range, 0, StreamingHeader.CAL_RANGE_SIZE);
+                        byte[] cal_range = new byte[bytes.Length - dataSize];
+                        // The calibration data is the rest of the message. A buffer shorter than
+                        // the struct is rejected by the catch below.
+                        System.Buffer.BlockCopy(bytes, (int)dataSize, cal_range, 0, cal_range.Length);
                         var ms = new System.IO.MemoryStream(cal_range);
                         var cri = (CALIBRATION_RANGE_INFO_VGPB)ProtoBuf.Serializer.NonGeneric.Deserialize(typeof(CALIBRATION_RANGE_INFO_VGPB), ms);
                         hdr.calibrationRangeInfo = cri;
