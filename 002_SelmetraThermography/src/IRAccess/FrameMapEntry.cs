@@ -23,5 +23,8 @@ namespace Selmetra.Thermography.IRAccess
             /// <summary>A high-compression key frame.</summary>
             StillIrVLIR = (int)CompressionAlgorithm.LosslessHighCompressionKeyFrame
         }
+
+        /// <summary>Milliseconds from the start of the movie.</summary>
+        int GetMSReading();
     }
 }

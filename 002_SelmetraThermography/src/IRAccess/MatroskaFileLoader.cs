@@ -209,10 +209,9 @@ namespace Selmetra.Thermography.IRAccess {
                         mainDictionary.Add(IRImageInfo_gpbenc, selmetraAttachmentsGPB.imageInfo);
                         dataDictionary.Add(CalibrationData_gpbenc, selmetraAttachmentsGPB.calibrationData);
 
-                        // ProcessMarkerCollection reads markers without a null check, so an
-                        // attachment with no marker collection throws here. Everything after this
-                        // point, including the frame map, is then skipped.
-                        Dictionary<String, Object> markerCollectionDictionary = this.ProcessMarkerCollection(selmetraAttachmentsGPB.markers);
+                        // The live recorders write no marker collection; such an attachment
+                        // loads with empty Standard and UserDefined groups.
+                        Dictionary<String, Object> markerCollectionDictionary = this.ProcessMarkerCollection(selmetraAttachmentsGPB.markers ?? new USER_DEFINED_MARKER_COLLECTION());
                         dataDictionary.Add(Markers, markerCollectionDictionary);
 
                         mainDictionary.Add(VLImageInfo_gpbenc, selmetraAttachmentsGPB.vlImageMetadata);

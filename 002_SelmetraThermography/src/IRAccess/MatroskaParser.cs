@@ -392,7 +392,7 @@ namespace Selmetra.Thermography.IRAccess
                     string newAttachFileName = newFileName;
                     if (System.IO.Path.GetFullPath(sourceFileName).Equals(System.IO.Path.GetFullPath(newFileName)))
                     {
-                        newAttachFileName = System.IO.Path.GetDirectoryName(newFileName) + @"\" + 
+                        newAttachFileName = System.IO.Path.GetDirectoryName(newFileName) + System.IO.Path.DirectorySeparatorChar + 
                         System.IO.Path.GetFileNameWithoutExtension(newFileName) + "_new" + System.IO.Path.GetExtension(newFileName) + "-tmp";
                     }
 
@@ -509,7 +509,7 @@ namespace Selmetra.Thermography.IRAccess
         private bool CopyNewFileToOriginal(string newAttachFileName, string originalFileName)
         {
             bool success = false;
-            string tmpFileName = System.IO.Path.GetDirectoryName(originalFileName) + @"\" + 
+            string tmpFileName = System.IO.Path.GetDirectoryName(originalFileName) + System.IO.Path.DirectorySeparatorChar + 
                     System.IO.Path.GetFileNameWithoutExtension(originalFileName) + 
                     "_save" + System.IO.Path.GetExtension(originalFileName);
             try

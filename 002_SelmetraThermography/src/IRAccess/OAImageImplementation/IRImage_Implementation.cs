@@ -265,7 +265,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // each receives it by ref.
             _ebtInfo = EBT_Implementation.New(ref _sourceData);
 
-            if ((_movie == null) && (ImageTypes.IS2MovieImage == imageType))
+            // IS3 movies load as VideoEmbedded; they have a movie (frame map, frame rate) too.
+            if ((_movie == null) && ((ImageTypes.IS2MovieImage == imageType) || (ImageTypes.VideoEmbedded == imageType)))
             {
                 _movie = Movie_Implementation.New(sourceDescriptor.FullPath, ref _sourceData, this);
             }

@@ -34,7 +34,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
     }
 
     /// <summary>
-    /// Field order and sizes set the header layout: four bytes, then four ushorts, 12 bytes in all.
+    /// Field order and sizes set the header layout: four bytes, then three ushorts, 10 bytes in all.
     /// </summary>
     public struct LosslessHighCompressionStandardHeader
     {
