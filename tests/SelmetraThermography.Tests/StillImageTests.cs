@@ -85,5 +85,55 @@ namespace Selmetra.Thermography.Tests
             File.WriteAllText(notAnImage, "not an image");
             Assert.Null(new IRFileExObject().Load(notAnImage));
         }
+
+        [Fact]
+        public void EmissivityBackgroundAndTransmissionChangeTemperaturesAsTheModelSaysAndSaveKeepsThem()
+        {
+            string path = NewSample();
+            IRFileExObject file = new IRFileExObject();
+            IRImg image = (IRImg)file.Load(path);
+            Assert.Equal(120.0, image.GetIRSensorTemp(0, 79, 59, TEMP_UNIT.CELSIUS), 3);
+
+            image.SetEmissivity(0.8);
+            image.SetBackgroundTemp(68, TEMP_UNIT.FAHRENHEIT);
+            image.SetTransmissionCorrectionCoefficient(0.9f);
+            file.Save();
+
+            // count = τ·(ε·E(T) + (1 − ε)·E(bg)) + (1 − τ)·E(bg), E(20 °C) = 1420: 4120 = 0.72·E(T) + 0.28·1420 gives E(T) = 5170.
+            double expected = (-20 + Math.Sqrt(400 + 0.2 * 4170)) / 0.1;
+            foreach (IRImg read in new[] { image, (IRImg)new IRFileExObject().Load(path) })
+            {
+                Assert.Equal(0.8, read.GetEmissivity(), 5);
+                Assert.Equal(20.0, read.GetBackgroundTemp(TEMP_UNIT.CELSIUS), 3);
+                Assert.Equal(0.9, read.GetTransmissionCorrectionCoefficient(), 5);
+                Assert.Equal(expected, read.GetIRSensorTemp(0, 79, 59, TEMP_UNIT.CELSIUS), 2);
+            }
+        }
+
+        [Fact]
+        public void SaveAsAndClonesGiveCopiesThatReadTheSameAndChangeOnTheirOwn()
+        {
+            string path = NewSample();
+            IRFileExObject file = new IRFileExObject();
+            IRImg image = (IRImg)file.Load(path);
+            image.SetEmissivity(0.8);
+            double ring = image.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS);
+            string copyPath = NewFile(".is2");
+            file.SaveAs(copyPath);
+
+            Assert.Equal(1.0, ((IRImg)new IRFileExObject().Load(path)).GetEmissivity(), 5);
+            IRImg clone = (IRImg)new IRCloneObject().Clone((IRLoadable)image);
+            foreach (IRImg copy in new[] { (IRImg)new IRFileExObject().Load(copyPath), clone, (IRImg)new IRCloneObject().LoadFromClone((IRLoadable)image) })
+            {
+                Assert.Equal(0.8, copy.GetEmissivity(), 5);
+                Assert.Equal(ring, copy.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), 3);
+            }
+
+            clone.SetEmissivity(0.5);
+            image.SetBackgroundTemp(30, TEMP_UNIT.CELSIUS);
+            Assert.Equal(0.8, image.GetEmissivity(), 5);
+            Assert.Equal(20.0, clone.GetBackgroundTemp(TEMP_UNIT.CELSIUS), 3);
+            Assert.NotEqual(image.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), clone.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), 3);
+        }
     }
 }

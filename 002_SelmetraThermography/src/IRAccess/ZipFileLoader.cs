@@ -2114,6 +2114,8 @@ namespace Selmetra.Thermography.IRAccess
             vliMetaData.pipModeFOVWindowHeight = 240;
             vliMetaData.fsModeFOVWindowWidth = 640;   
             vliMetaData.fsModeFOVWindowHeight = 480;  
+            vliMetaData.fovImageWidth = 640;
+            vliMetaData.fovImageHeight = 480;
 
             bmp = CreateVLFusionImage(vliMetaData.vlDataWidth, vliMetaData.vlDataHeight);
 

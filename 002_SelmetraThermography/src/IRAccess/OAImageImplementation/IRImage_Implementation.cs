@@ -3372,7 +3372,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             int reqWidth = sz.Width;
             int reqHeight = sz.Height;
-            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format16bppRgb565;
+            // 24 bpp: GDI+ under Mono (libgdiplus) draws on no 16 bpp bitmap, and the thumbnail is
+            // stored as JPEG either way.
+            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format24bppRgb;
             int w, h;
             bmpReturn = GetFusedBitmap(-1,
                                         -1,
