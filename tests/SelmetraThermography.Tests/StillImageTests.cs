@@ -78,6 +78,7 @@ namespace Selmetra.Thermography.Tests
             {
                 Assert.Equal((-20 + Math.Sqrt(400 + 0.2 * 3420)) / 0.1, ((double[,])map.Data)[79, 59], 2);
             }
+            Assert.Equal((-20 + Math.Sqrt(400 + 0.2 * 3420)) / 0.1, ((IRImage_Implementation)image).GetIRSensorTempEx(0, 79, 59, 0.9, 20, TEMP_UNIT.CELSIUS), 2);
             Assert.Equal(-20.0, image.CalInfo.GetDisplayRangeMinTemp(TEMP_UNIT.CELSIUS), 3);
             Assert.Equal(853.15, image.CalInfo.GetCalibrationRangeMaxTemp(TEMP_UNIT.KELVIN), 3);
 

@@ -2096,9 +2096,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             double ret = -274.0;
             if (_imageTemperatureSource != null)
             {
-                // A null context is passed here, so the emissivity and background arguments are
-                // not applied.
-                ret = _imageTemperatureSource.GetTemperatureValueCelsius(frameIndex, new Point(sensorCol, sensorRow), null);
+                ret = _imageTemperatureSource.GetTemperatureValueCelsius(frameIndex, new Point(sensorCol, sensorRow), Utilities.EBTShim.New(emissivity, backgroundTempCelsius, 1.0D));
                 ret = TemperatureMath.ConvertTemperatureUnits(ret, TEMP_UNIT.CELSIUS, desiredTempUnits);
             }
             return ret;
