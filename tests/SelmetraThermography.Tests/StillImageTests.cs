@@ -136,5 +136,81 @@ namespace Selmetra.Thermography.Tests
             Assert.Equal(20.0, clone.GetBackgroundTemp(TEMP_UNIT.CELSIUS), 3);
             Assert.NotEqual(image.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), clone.GetIRSensorTemp(0, 0, 0, TEMP_UNIT.CELSIUS), 3);
         }
+
+        [Fact]
+        public void CameraInfoAndTheReadingsAFileHoldsComeBack()
+        {
+            Dictionary<string, object> contents = ZipFileLoader.CreateSampleIS2Data();
+            THERMAL_IMAGE_INFO_DATA_VGPB info = DictionaryBufferHelpers.GetImageInfo(0, contents);
+            var position = new Dictionary<string, string> { ["Latitude"] = "48.1173", ["Longitude"] = "-11.5167", ["Altitude"] = "545.4" };
+            info.gpsReading = new GPS_READING { gpsReading = GPSUtilities.GetGPSReadingNMEAString(position), readingValid = 1 };
+            info.compassReading = new COMPASS_READING();
+            info.humidityAdjustment = new HUMIDITY_ADJUSTMENT { humidityAdjustment = 45 };
+            info.airTemperatureAdjustment = new AIR_TEMPERATURE_ADJUSTMENT { airTemperatureAdjustment = 23.5 };
+            info.distanceReading = new DISTANCE_READING { distanceInMillimeters = 2500 };
+            string path = NewFile(".is2");
+            Assert.True(ZipFileLoader.SaveToZip(path, contents));
+
+            IRImg image = (IRImg)new IRFileExObject().Load(path);
+            IRCameraInfo camera = image.CameraInfo;
+            Assert.Equal("Ti200", camera.ModelName);
+            Assert.Equal("Ti200-12120001", camera.SerialNumber);
+            Assert.Equal(IR_CAMERA_FAMILY.GEMINI, camera.IRCameraFamily);
+            Assert.Equal(new DateTime(2012, 12, 3), camera.CalibrationDate);
+            Assert.Equal(new Size(320, 240), camera.IRSensorSize);
+            Assert.Equal(new Size(640, 480), camera.VLSensorSize);
+            Assert.Equal(new Size(320, 240), image.ModelIRSensorSize);
+            Assert.Equal(48.1173, image.GPSInfo.GetLatitude(0), 4);
+            Assert.Equal(-11.5167, image.GPSInfo.GetLongitude(0), 4);
+            Assert.Equal(545.4, image.GPSInfo.GetAltitude(0), 3);
+            Assert.NotNull(image.CompassInfo);
+            Assert.Equal(45, image.HumidityAdjustmentInfo.GetHumidityAdjustment(0));
+            Assert.Equal(23.5, image.AirTemperatureAdjustmentInfo.GetAirTemperatureAdjustment(0));
+            Assert.Equal(2500, image.GetDistanceMeasurement(0).GetDistanceInMillimeters(0));
+            Assert.Equal("device info string", Assert.Single(image.MeterData.GetDeviceInfoList()).DeviceInfo);
+            Assert.Equal("empty", Assert.Single(image.MeterData.GetMeasurementList(0)).PrettifiedMeasurementString);
+        }
+
+        [Fact]
+        public void TitleCommentsPrivatePropertiesAndAudioThatAreSetAreSaved()
+        {
+            string path = NewSample();
+            IRFileExObject file = new IRFileExObject();
+            IRImage_Implementation image = (IRImage_Implementation)file.Load(path);
+            image.Title = "Pump 3";
+            image.Comments = "Bearing runs hot";
+            ((IPrivatePropertiesContainer)image).SetPrivateProperty("Inspector", "J. Doe");
+            byte[] mono = Wave(1, 8000, 16);
+            image.setAudioAnnotation(mono);
+            image.setAudioAnnotation(Wave(2, 44100, 16));   // not a format the cameras record: refused
+            file.Save();
+
+            IRImg reopened = (IRImg)new IRFileExObject().Load(path);
+            Assert.Equal("Pump 3", reopened.Title);
+            Assert.Equal("Bearing runs hot", reopened.Comments);
+            Assert.Equal("J. Doe", ((IPrivatePropertiesContainer)reopened).GetPrivateProperty("Inspector"));
+            Assert.Equal(mono, DictionaryBufferHelpers.GetDatasetForSingleFrame(0, new ZipFileLoader(null).Deserialize(path))["Audio.wav"]);
+        }
+
+        /// <summary>A RIFF wave file of PCM samples.</summary>
+        private static byte[] Wave(ushort channels, uint samplesPerSecond, ushort bitsPerSample)
+        {
+            var wave = new MemoryStream();
+            var writer = new BinaryWriter(wave);
+            writer.Write("RIFF".ToCharArray());
+            writer.Write(44);
+            writer.Write("WAVEfmt ".ToCharArray());
+            writer.Write(16);
+            writer.Write((ushort)1);
+            writer.Write(channels);
+            writer.Write(samplesPerSecond);
+            writer.Write(samplesPerSecond * channels * bitsPerSample / 8);
+            writer.Write((ushort)(channels * bitsPerSample / 8));
+            writer.Write(bitsPerSample);
+            writer.Write("data".ToCharArray());
+            writer.Write(8);
+            writer.Write(0x0102030405060708L);
+            return wave.ToArray();
+        }
     }
 }

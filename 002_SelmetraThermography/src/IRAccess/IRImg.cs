@@ -37,5 +37,29 @@ namespace Selmetra.Thermography.IRAccess
         /// <summary>As GetTempMapOfIRSensor2Ex; getPIPScaledData is passed for the picture-in-picture offset.</summary>
         IDisposableDataBlock GetTempMapOfIRSensor3Ex(int frameIndex, bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity,
             double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex);
+
+        /// <summary>Title of the image.</summary>
+        string Title { get; set; }
+
+        /// <summary>Comments on the image.</summary>
+        string Comments { get; set; }
+
+        /// <summary>The compass reading stored with the image, or null.</summary>
+        CompassData CompassInfo { get; }
+
+        /// <summary>The GPS position stored with the image, or null.</summary>
+        GPSData GPSInfo { get; }
+
+        /// <summary>The air temperature adjustment stored with the image, or null.</summary>
+        AirTemperatureAdjustmentData AirTemperatureAdjustmentInfo { get; }
+
+        /// <summary>The humidity adjustment stored with the image, or null.</summary>
+        HumidityAdjustmentData HumidityAdjustmentInfo { get; }
+
+        /// <summary>The distance to the target stored with a frame, or null.</summary>
+        DistanceMeasurementData GetDistanceMeasurement(int frameIndex);
+
+        /// <summary>Readings of wireless meters stored with the image, or null.</summary>
+        ISelmetraWirelessMeterData MeterData { get; }
     }
 }

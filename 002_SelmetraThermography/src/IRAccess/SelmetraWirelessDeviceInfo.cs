@@ -5,5 +5,10 @@ namespace Selmetra.Thermography.IRAccess
     /// </summary>
     public interface SelmetraWirelessDeviceInfo
     {
+        /// <summary>Number of the meter.</summary>
+        int DeviceNumber { get; }
+
+        /// <summary>What the meter reports of itself.</summary>
+        string DeviceInfo { get; }
     }
 }

@@ -2369,6 +2369,8 @@ namespace Selmetra.Thermography.IRAccess
             camInfo.irEngineSerialNumber32Chars = "GemEng-12120001";
             camInfo.irSensorHeight = 240;
             camInfo.irSensorWidth = 320;
+            camInfo.effectiveIRResolutionWidth = 320;
+            camInfo.effectiveIRResolutionHeight = 240;
             camInfo.maximumCenterBoxHeight = camInfo.irSensorHeight / 2;
             camInfo.maximumCenterBoxWidth = camInfo.irSensorWidth / 2;
             camInfo.minimumCenterBoxHeight = camInfo.irSensorHeight / 8;

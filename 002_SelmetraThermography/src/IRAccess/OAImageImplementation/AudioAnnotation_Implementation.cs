@@ -39,7 +39,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             uint bitsPerSample = 0;
             uint channels = 1;
             uint samplesPerSec = 8;
-            this._parent.getWaveFileProperties(this._waveFileData, ref bitsPerSample, ref channels, ref samplesPerSec);
+            this._parent.getWaveFileProperties(this._waveFileData, ref samplesPerSec, ref channels, ref bitsPerSample);
 
             String tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 Guid.NewGuid().ToString());

@@ -1655,7 +1655,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             string propVal = string.Empty;
             if (_privateProperties != null)
             {
-                string propertyKeyString = string.Empty;
+                string propertyKeyString = propertyIdentifier;
 
                 // The GUID key is tried first and the plain name second, so values stored under
                 // either form are found.
