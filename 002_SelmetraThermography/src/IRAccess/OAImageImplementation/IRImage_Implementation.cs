@@ -3370,9 +3370,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             int reqWidth = sz.Width;
             int reqHeight = sz.Height;
-            // 24 bpp: GDI+ under Mono (libgdiplus) draws on no 16 bpp bitmap, and the thumbnail is
-            // stored as JPEG either way.
-            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format24bppRgb;
+            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format32bppRgb;
             int w, h;
             bmpReturn = GetFusedBitmap(-1,
                                         -1,
@@ -3387,7 +3385,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             w = bmpReturn.Width;
             h = bmpReturn.Height;
 
-            if ((reqWidth != w) || (reqHeight != h) || (bmpReturn.PixelFormat != System.Drawing.Imaging.PixelFormat.Format16bppRgb565))
+            if ((reqWidth != w) || (reqHeight != h) || (bmpReturn.PixelFormat != reqPixelFormat))
             {
                 System.Drawing.Bitmap bmp2 = new System.Drawing.Bitmap(reqWidth, reqHeight, reqPixelFormat);
                 using (var g = System.Drawing.Graphics.FromImage(bmp2))
