@@ -2114,6 +2114,8 @@ namespace Selmetra.Thermography.IRAccess
             vliMetaData.pipModeFOVWindowHeight = 240;
             vliMetaData.fsModeFOVWindowWidth = 640;   
             vliMetaData.fsModeFOVWindowHeight = 480;  
+            vliMetaData.fovImageWidth = 640;
+            vliMetaData.fovImageHeight = 480;
 
             bmp = CreateVLFusionImage(vliMetaData.vlDataWidth, vliMetaData.vlDataHeight);
 
@@ -2367,6 +2369,8 @@ namespace Selmetra.Thermography.IRAccess
             camInfo.irEngineSerialNumber32Chars = "GemEng-12120001";
             camInfo.irSensorHeight = 240;
             camInfo.irSensorWidth = 320;
+            camInfo.effectiveIRResolutionWidth = 320;
+            camInfo.effectiveIRResolutionHeight = 240;
             camInfo.maximumCenterBoxHeight = camInfo.irSensorHeight / 2;
             camInfo.maximumCenterBoxWidth = camInfo.irSensorWidth / 2;
             camInfo.minimumCenterBoxHeight = camInfo.irSensorHeight / 8;
