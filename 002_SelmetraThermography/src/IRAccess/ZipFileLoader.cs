@@ -383,7 +383,7 @@ namespace Selmetra.Thermography.IRAccess
                     imageInfo.irDataFormat = IR_DATA_FORMAT.IR_DATA_FORMAT_TOP_DOWN_FIXEDPOINTTEMPERATURE;
                     imageInfo.irScaleFactor = 100;  //UINT16 scaled temperature is Celsius * 100
                     imageInfo.capturedEmissivity = irHeader.Emissivity;
-                    imageInfo.capturedBackgroundTempC = (float)TemperatureMath.ConvertTemperatureUnits(irHeader.AmbTemp, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
+                    imageInfo.capturedBackgroundTempC = (float)TemperatureMath.ConvertTemperatureUnits(irHeader.AmbTemp, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
                     imageInfo.capturedTransmissionFactor = irHeader.TauP;
 
                     //Set these preset values for now
@@ -398,8 +398,8 @@ namespace Selmetra.Thermography.IRAccess
                     imageInfo.irPaletteSetup.paletteScaleMode = PaletteScaleMode.PSM_FIX_BOTH;
                     imageInfo.irPaletteSetup.paletteSaturationColorsChoice = PaletteSaturationColorChoice.PSCC_OFF;
                     imageInfo.irPaletteSetup.ultraContrastMode = PaletteModeType.LINEAR;
-                    double paletteRangeMinTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level - irHeader.Span / 2, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
-                    double paletteRangeMaxTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level + irHeader.Span / 2, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
+                    double paletteRangeMinTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level - irHeader.Span / 2, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
+                    double paletteRangeMaxTempC = TemperatureMath.ConvertTemperatureUnits(irHeader.Level + irHeader.Span / 2, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
 
                     if (paletteRangeMinTempC != Double.NaN)
                         imageInfo.irPaletteSetup.paletteRangeMinTempC = (float)paletteRangeMinTempC;
@@ -434,7 +434,7 @@ namespace Selmetra.Thermography.IRAccess
                         imageInfo.humidityAdjustment.humidityAdjustment = 0;
                     }
                     imageInfo.airTemperatureAdjustment = new AIR_TEMPERATURE_ADJUSTMENT();
-                    imageInfo.airTemperatureAdjustment.airTemperatureAdjustment = TemperatureMath.ConvertTemperatureUnits(irHeader.PathTemp, TEMP_UNIT.CELSIUS, TEMP_UNIT.KELVIN);
+                    imageInfo.airTemperatureAdjustment.airTemperatureAdjustment = TemperatureMath.ConvertTemperatureUnits(irHeader.PathTemp, TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
                     imagesSubDictionary.Add(imageInfoKey, imageInfo);
                 }
                 return;
@@ -2000,31 +2000,34 @@ namespace Selmetra.Thermography.IRAccess
             Dictionary<string, object> photoNotes = Sample_CreateIRPhotoNotesImages(3, 1920, 1280);
 
             Root.Add("CameraInfo.gpbenc", camInfo);
-            Root.Add("ImageInfo.gpbenc", imgInfo);
-            Root.Add("Palette.gpbenc", palette);
+            imgInfo.irPaletteSetup = palette;
             Root.Add("CalibrationData.gpbenc", calData);
             Dictionary<string, object> thumbnailDictionary = new Dictionary<string, object>();
             foreach (Bitmap b in thumbnails)
             {
                 SizeF f = b.PhysicalDimension;
-                string imageResolution = f.Width.ToString() + "x" + f.Height.ToString() + ".jpg";
+                string imageResolution = StringUtilities.EncodingSizeIntoFilename(new Size((int)f.Width, (int)f.Height), ".jpg");
                 thumbnailDictionary.Add(imageResolution, b);
             }
 
             Root.Add(GetKeyFor("Thumbnails"), thumbnailDictionary);
 
             Dictionary<string, object> images = new Dictionary<string,object>();
-            images.Add("Main/FWCS"+".gpbenc",fwcs);
+            Dictionary<string, object> main = new Dictionary<string, object>();
+            main.Add("FWCS"+".gpbenc",fwcs);
 
-            images.Add("Main/IR.data", prawData);
+            main.Add("IR.data", prawData);
 
-            images.Add("Main/VLImageMetaData.gpbenc", fusionImageMetaData);
+            main.Add("VLImageInfo.gpbenc", fusionImageMetaData);
+            main.Add("IRImageInfo.gpbenc", imgInfo);
+            main.Add(StringUtilities.EncodingSizeIntoFilename(fusionImage.Size, ".jpg"), fusionImage);
+            images.Add("Main", main);
             Root.Add(GetKeyFor("Images"), images);
 
             Root.Add(GetKeyFor("Markers"), markers);
             Root.Add(GetKeyFor("PhotoNotes"), photoNotes);
 
-            SaveToZip(filename, Root);
+            retVal = SaveToZip(filename, Root);
             return retVal;
         }
 
@@ -2046,25 +2049,28 @@ namespace Selmetra.Thermography.IRAccess
             Dictionary<string, object> photoNotes = Sample_CreateIRPhotoNotesImages(3, 1920, 1280);
 
             Root.Add("CameraInfo.gpbenc", camInfo);
-            Root.Add("ImageInfo.gpbenc", imgInfo);
-            Root.Add("Palette.gpbenc", palette);
+            imgInfo.irPaletteSetup = palette;
             Root.Add("CalibrationData.gpbenc", calData);
             Dictionary<string, object> thumbnailDictionary = new Dictionary<string, object>();
             foreach (Bitmap b in thumbnails)
             {
                 SizeF f = b.PhysicalDimension;
-                string imageResolution = f.Width.ToString() + "x" + f.Height.ToString() + ".jpg";
+                string imageResolution = StringUtilities.EncodingSizeIntoFilename(new Size((int)f.Width, (int)f.Height), ".jpg");
                 thumbnailDictionary.Add(imageResolution, b);
             }
 
             Root.Add(GetKeyFor("Thumbnails"), thumbnailDictionary);
 
             Dictionary<string, object> images = new Dictionary<string, object>();
-            images.Add("Main/FWCS" + ".gpbenc", fwcs);
+            Dictionary<string, object> main = new Dictionary<string, object>();
+            main.Add("FWCS" + ".gpbenc", fwcs);
 
-            images.Add("Main/IR.data", prawData);
+            main.Add("IR.data", prawData);
 
-            images.Add("Main/VLImageMetaData.gpbenc", fusionImageMetaData);
+            main.Add("VLImageInfo.gpbenc", fusionImageMetaData);
+            main.Add("IRImageInfo.gpbenc", imgInfo);
+            main.Add(StringUtilities.EncodingSizeIntoFilename(fusionImage.Size, ".jpg"), fusionImage);
+            images.Add("Main", main);
             Root.Add(GetKeyFor("Images"), images);
 
             Root.Add(GetKeyFor("Markers"), markers);
@@ -2108,6 +2114,8 @@ namespace Selmetra.Thermography.IRAccess
             vliMetaData.pipModeFOVWindowHeight = 240;
             vliMetaData.fsModeFOVWindowWidth = 640;   
             vliMetaData.fsModeFOVWindowHeight = 480;  
+            vliMetaData.fovImageWidth = 640;
+            vliMetaData.fovImageHeight = 480;
 
             bmp = CreateVLFusionImage(vliMetaData.vlDataWidth, vliMetaData.vlDataHeight);
 
@@ -2202,7 +2210,7 @@ namespace Selmetra.Thermography.IRAccess
                         {
                             for (int i = 0; i < h/2; i++)
                             {
-                                variance = (int)(Math.Abs((Math.Sin(k * ((Math.Sqrt(i * i + s * s) / h) / 2.0) * pi + tIterator) + 1.0) * maxTemp / 2.0) * 25.0);
+                                variance = (int)(Math.Abs((Math.Sin(k * ((Math.Sqrt(i * i + s * s) / h) / 2.0) * pi + tIterator) + 1.0) * maxTemp / 2.0) * 25.0) + 1000;
                                 irData[i, s] = (UInt16)variance;
 
                                 irData[(int)h - i - 1, s] = (UInt16)variance;
@@ -2216,13 +2224,18 @@ namespace Selmetra.Thermography.IRAccess
                         }
                         break;
                 }
+                // One hot spot (120 °C) and one cold spot (-10 °C) beyond the rings' 0..100 °C,
+                // where the sample's Hotpoint and Coldpoint markers stand.
+                irData[79, 59] = 4120;
+                irData[239, 59] = 805;
             }
             #endregion
-            iRData.BigEndian = true;
-            iRData.Write(irData);
+            // The header row comes first, then the pixels, little-endian, as GeminiSingleFrameData reads them.
+            iRData.BigEndian = false;
             UInt16 zero = 0;
             for (int i = 0; i < 320; i++)
                 iRData.Write(zero);
+            iRData.Write(irData);
             Byte[] ret = internalIRData.ToArray();
             var time = Environment.TickCount - tickCount;
             return ret;
@@ -2269,16 +2282,21 @@ namespace Selmetra.Thermography.IRAccess
                 info.calRangeIndex = i;
                 info.maxCalRangeIndex = 3;
                 info.calRangeMinTempC = sensorTempF;
-                sensorTempF += 100;
+                sensorTempF += 200;
                 info.calRangeMaxTempC = sensorTempF;
+                info.minDisplayableTempC = info.calRangeMinTempC;
+                info.maxDisplayableTempC = info.calRangeMaxTempC;
                 info.geminiUInverseCurves.Clear();
 
                 for (int j = 0; j < (int)1; j++)
                 {
                     GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB desc = new GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB();
-                    desc.startTempC = 0;
+                    // Counts E(T) = 0.05·T² + 20·T + 1000: 0 °C gives 1000, 100 °C gives 3500.
+                    desc.startTempC = info.calRangeMinTempC;
                     desc.endTempC = sensorTempF;
-                    desc.U0 = desc.U1 = desc.U2 = 0.0f;
+                    desc.U0 = 1000;
+                    desc.U1 = 20;
+                    desc.U2 = 0.05f;
                     info.geminiUInverseCurves.Add(desc);
 
                 }
@@ -2321,6 +2339,9 @@ namespace Selmetra.Thermography.IRAccess
             pFlags.showLogo = false;
             pFlags.showRadiometricAnnotations = true;
             imageInfo.basicPresentationFlags = pFlags;
+            imageInfo.capturedEmissivity = 1.0f;
+            imageInfo.capturedBackgroundTempC = 20.0f;
+            imageInfo.capturedTransmissionFactor = 1.0f;
             return imageInfo;
         }
         private static THERMAL_IMAGER_INFO_DATA_GPB Sample_CreateCameraInfo()
@@ -2348,6 +2369,8 @@ namespace Selmetra.Thermography.IRAccess
             camInfo.irEngineSerialNumber32Chars = "GemEng-12120001";
             camInfo.irSensorHeight = 240;
             camInfo.irSensorWidth = 320;
+            camInfo.effectiveIRResolutionWidth = 320;
+            camInfo.effectiveIRResolutionHeight = 240;
             camInfo.maximumCenterBoxHeight = camInfo.irSensorHeight / 2;
             camInfo.maximumCenterBoxWidth = camInfo.irSensorWidth / 2;
             camInfo.minimumCenterBoxHeight = camInfo.irSensorHeight / 8;

@@ -1656,7 +1656,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             string propVal = string.Empty;
             if (_privateProperties != null)
             {
-                string propertyKeyString = string.Empty;
+                string propertyKeyString = propertyIdentifier;
 
                 // The GUID key is tried first and the plain name second, so values stored under
                 // either form are found.
@@ -2097,9 +2097,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             double ret = -274.0;
             if (_imageTemperatureSource != null)
             {
-                // A null context is passed here, so the emissivity and background arguments are
-                // not applied.
-                ret = _imageTemperatureSource.GetTemperatureValueCelsius(frameIndex, new Point(sensorCol, sensorRow), null);
+                ret = _imageTemperatureSource.GetTemperatureValueCelsius(frameIndex, new Point(sensorCol, sensorRow), Utilities.EBTShim.New(emissivity, backgroundTempCelsius, 1.0D));
                 ret = TemperatureMath.ConvertTemperatureUnits(ret, TEMP_UNIT.CELSIUS, desiredTempUnits);
             }
             return ret;
@@ -3373,7 +3371,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             int reqWidth = sz.Width;
             int reqHeight = sz.Height;
-            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format16bppRgb565;
+            System.Drawing.Imaging.PixelFormat reqPixelFormat = System.Drawing.Imaging.PixelFormat.Format32bppRgb;
             int w, h;
             bmpReturn = GetFusedBitmap(-1,
                                         -1,
@@ -3388,7 +3386,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             w = bmpReturn.Width;
             h = bmpReturn.Height;
 
-            if ((reqWidth != w) || (reqHeight != h) || (bmpReturn.PixelFormat != System.Drawing.Imaging.PixelFormat.Format16bppRgb565))
+            if ((reqWidth != w) || (reqHeight != h) || (bmpReturn.PixelFormat != reqPixelFormat))
             {
                 System.Drawing.Bitmap bmp2 = new System.Drawing.Bitmap(reqWidth, reqHeight, reqPixelFormat);
                 using (var g = System.Drawing.Graphics.FromImage(bmp2))
