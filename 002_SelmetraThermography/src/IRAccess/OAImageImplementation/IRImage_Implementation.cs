@@ -265,7 +265,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // each receives it by ref.
             _ebtInfo = EBT_Implementation.New(ref _sourceData);
 
-            if ((_movie == null) && (ImageTypes.IS2MovieImage == imageType))
+            // IS3 movies load as VideoEmbedded; they have a movie (frame map, frame rate) too.
+            if ((_movie == null) && ((ImageTypes.IS2MovieImage == imageType) || (ImageTypes.VideoEmbedded == imageType)))
             {
                 _movie = Movie_Implementation.New(sourceDescriptor.FullPath, ref _sourceData, this);
             }
@@ -1655,7 +1656,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             string propVal = string.Empty;
             if (_privateProperties != null)
             {
-                string propertyKeyString = string.Empty;
+                string propertyKeyString = propertyIdentifier;
 
                 // The GUID key is tried first and the plain name second, so values stored under
                 // either form are found.
@@ -2096,9 +2097,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             double ret = -274.0;
             if (_imageTemperatureSource != null)
             {
-                // A null context is passed here, so the emissivity and background arguments are
-                // not applied.
-                ret = _imageTemperatureSource.GetTemperatureValueCelsius(frameIndex, new Point(sensorCol, sensorRow), null);
+                ret = _imageTemperatureSource.GetTemperatureValueCelsius(frameIndex, new Point(sensorCol, sensorRow), Utilities.EBTShim.New(emissivity, backgroundTempCelsius, 1.0D));
                 ret = TemperatureMath.ConvertTemperatureUnits(ret, TEMP_UNIT.CELSIUS, desiredTempUnits);
             }
             return ret;
