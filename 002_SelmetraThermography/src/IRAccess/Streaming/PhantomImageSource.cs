@@ -504,11 +504,12 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                         {
                             _videoRecorder.WriteVLFrameOfData(vlframe.FrameReceivedTime, vlframe.PixelDataInBytes);
                         }
-                        else
+                        else if (_temporaryVLData != null)
                         {
                             // When no visible frame came with this IR frame, placeholder visible
-                            // data is written so the recording still gets its visible track entry
-                            // for each frame.
+                            // data (TemporaryVisualLightData.BIN, when it is found beside the
+                            // program) is written so the recording still gets its visible track
+                            // entry for each frame.
                             _videoRecorder.WriteVLFrameOfData(frame.FrameReceivedTime, _temporaryVLData);
                         }
 
@@ -719,7 +720,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     _startRecordingTime = DateTime.Now;
                 }
 
-                _videoRecorder.WriteVLFrameOfData(frame.FrameReceivedTime, _temporaryVLData);
+                if (_temporaryVLData != null)
+                    _videoRecorder.WriteVLFrameOfData(frame.FrameReceivedTime, _temporaryVLData);
 
                 int VC_IRB_IRDATA_HEADER_SIZE = Marshal.SizeOf(frame.IrbIRHeader.InternalStructure.GetType());
                 byte[] headerData = new byte[VC_IRB_IRDATA_HEADER_SIZE];
