@@ -20,6 +20,9 @@ namespace Selmetra.Thermography.IRAccess
         /// <summary>Temperature of one sensor pixel of a frame, in the given unit.</summary>
         double GetIRSensorTemp(int frameIndex, int sensorCol, int sensorRow, TEMP_UNIT desiredTempUnits);
 
+        /// <summary>The image's standard and user markers.</summary>
+        MarkersCollection Markers { get; }
+
         /// <summary>Calibration and display ranges of the camera that took the image.</summary>
         CalibrationInfo CalInfo { get; }
 
