@@ -3977,6 +3977,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     stdMarker.ClearMarkerStatisticsCache(frameIndex);
                 }
             }
+            // User markers that follow the image's values are measured anew as well.
+            _userDefinedMarkers.ForEach(userMarker => userMarker.ClearMarkerStatisticsCache(frameIndex));
             return true;
         }
         #endregion

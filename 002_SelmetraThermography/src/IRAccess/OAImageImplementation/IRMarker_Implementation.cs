@@ -259,7 +259,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
         /// <returns>Returns the Emissivity value now set for the marker.</returns>
         public double SetEmissivity(double newEmissivity) {
             // Setting any marker-level value switches the marker off image-wide EBT for all
-            // parameters at once.
+            // parameters at once; the background it reads now becomes its own.
+            _commonCharacteristics.markerBackgroundTempC = (float)GetBackgroundTemp(TEMP_UNIT.CELSIUS);
+            _commonCharacteristics.markerEmissivity = (float)GetEmissivity();
             _commonCharacteristics.useImageEBT = false;
             // The compare is done after the float cast, so a change smaller than float precision
             // does not clear the cache.
@@ -293,6 +295,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
         /// <param name="newBgTempUnits">The [TEMP_UNIT] to be used when interpreting the value the user has supplied.</param>
         /// <returns>The Background Temperature now set, in the indicated newBgTempUnits units.</returns>
         public double SetBackgroundTemp([In] double newBgTemp, [In] TEMP_UNIT newBgTempUnits) {
+            // The emissivity it reads now becomes its own, as in SetEmissivity.
+            _commonCharacteristics.markerBackgroundTempC = (float)GetBackgroundTemp(TEMP_UNIT.CELSIUS);
+            _commonCharacteristics.markerEmissivity = (float)GetEmissivity();
             _commonCharacteristics.useImageEBT = false;
             // The marker stores its background in Celsius; the K in this local's name does not
             // match its contents.
@@ -954,7 +959,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
 
         protected bool RecomputeStatistics_General(int frameIndex, out double avgTempC, out double minTempC, out double maxTempC, out double stdDeviationK, out int pixelCount, out Point maxTempLocation, out Point minTempLocation, ref IRasterizedIRMarkerIterator rasterizedIterator) {
             // NOTE: All temperature values until late in the function body are in Celsius...
-            avgTempC = 0.0;
+            // A marker with no pixel on the sensor has nothing worth reporting, as below.
+            avgTempC = -274.15;
             minTempC = 10000.0;
             maxTempC = -274.15;
             stdDeviationK = 0.0;
@@ -983,6 +989,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
                 // into a length; for corners (2,3) and (5,7) the box grows from 3x4 to 4x5 pixels.
                 ++markerBoundingBox.Width; // Increment one pixel more than rightmost pixel such that this is a tempmarker length rather than a max pixel index
                 ++markerBoundingBox.Height; // Increment one pixel more than bottomMost pixel such that this is a tempmarker length rather than a max pixel index
+                // Cut to the sensor: a box of the sensor's size or larger would fetch the whole frame,
+                // or a rescaled one, instead of the pixels under it.
+                markerBoundingBox.Intersect(new Rectangle(0, 0, sensorSize.Width, sensorSize.Height));
                 Point bboxUpperLeftCorner = new Point(markerBoundingBox.Left, markerBoundingBox.Top);
                 // The temperature block is indexed relative to this corner, so it is clamped into
                 // the sensor just as the block fetched for the box is assumed to start inside it.
