@@ -130,8 +130,9 @@ namespace Selmetra.Thermography.IRAccess.ProtocolBuffers
             set { _irSensorHeight = value; }
         }
 
-        private int _effectiveIRResolutionWidth;
-        /// <summary>Effective IR resolution, width.</summary>
+        private int _effectiveIRResolutionWidth = -1;
+        /// <summary>Effective IR resolution, width; -1 when unset (the model's size applies).</summary>
+        [global::System.ComponentModel.DefaultValue(-1)]
         [ProtoMember(14, IsRequired = false, Name=@"effectiveIRResolutionWidth", DataFormat = DataFormat.TwosComplement)]
         public int effectiveIRResolutionWidth
         {
@@ -139,8 +140,9 @@ namespace Selmetra.Thermography.IRAccess.ProtocolBuffers
             set { _effectiveIRResolutionWidth = value; }
         }
 
-        private int _effectiveIRResolutionHeight;
-        /// <summary>Effective IR resolution, height.</summary>
+        private int _effectiveIRResolutionHeight = -1;
+        /// <summary>Effective IR resolution, height; -1 when unset (the model's size applies).</summary>
+        [global::System.ComponentModel.DefaultValue(-1)]
         [ProtoMember(15, IsRequired = false, Name=@"effectiveIRResolutionHeight", DataFormat = DataFormat.TwosComplement)]
         public int effectiveIRResolutionHeight
         {
