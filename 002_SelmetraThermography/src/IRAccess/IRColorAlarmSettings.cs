@@ -9,6 +9,6 @@ namespace Selmetra.Thermography.IRAccess
         IRTempRange TempRange { get; }
 
         /// <summary>Which temperatures, relative to the boundaries, are marked.</summary>
-        ColorAlarmRangeSelection AlarmRange { get; }
+        ColorAlarmRangeSelection AlarmRange { get; set; }
     }
 }

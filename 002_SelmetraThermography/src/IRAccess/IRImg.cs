@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using Selmetra.Thermography.LibSupport;
 
 namespace Selmetra.Thermography.IRAccess
@@ -22,6 +24,22 @@ namespace Selmetra.Thermography.IRAccess
 
         /// <summary>Calibration and display ranges of the camera that took the image.</summary>
         CalibrationInfo CalInfo { get; }
+
+        /// <summary>Palette the image is drawn with, with its isotherm and colour alarm.</summary>
+        IRPalette Palette { get; }
+
+        /// <summary>True when the image holds a visible-light picture.</summary>
+        bool HasEmbeddedControlImage { get; }
+
+        /// <summary>Frame 0 drawn with the palette, at BlendingLevel alpha; colour-alarm pixels are transparent.</summary>
+        Bitmap GetIRBitmap(int requiredWidth, int requiredHeight, PixelFormat requiredPixelFormat, InterpolationMode requiredInterpolation);
+
+        /// <summary>The visible picture with the IR bitmap drawn over it at the given blending level (0..255).</summary>
+        Bitmap GetFusedBitmap(int requiredWidth, int requiredHeight, int requiredBlendingLevel, bool requiredPIP, PixelFormat requiredPixelFormat,
+            InterpolationMode requiredIRInterpolation, InterpolationMode requiredVLInterpolation);
+
+        /// <summary>ARGB palette colours of a frame's sensor pixels, seen with the given emissivity and background.</summary>
+        IDisposableDataBlock GetColorMapOfIRSensor3Ex(int frameIndex, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius);
 
         /// <summary>
         /// Temperatures of the sensor's pixels in a frame, with the image's emissivity and background,

@@ -213,6 +213,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         //Don't change the state
                         return;
                 }
+
+                if (PropertyChanged != null)
+                {
+                    PropertyChanged(this, new PropertyChangedEventArgs("ColorAlarm.AlarmRange"));
+                }
             }
         }
 
@@ -328,7 +333,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             if (modified && PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs("ColorAlarm.LowBoundaryTemp"));
+                PropertyChanged(this, new PropertyChangedEventArgs("ColorAlarm.HighBoundaryTemp"));
             }
 
             // This returns the stored value after the Celsius float round trip, which is not

@@ -4242,7 +4242,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             double backgroundTempCelsius
         )
         {
-            return null;
+            return GetColorMapOfIRSensor3Ex(DEFAULT_SINGLE_FRAME_INDEX, getPIPScaledData, rectOnSensor, emissivity, backgroundTempCelsius);
         }
 
         /// <summary>

@@ -575,7 +575,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             if (anyChange && PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs("Palette.LowBoundaryTemp"));
+                PropertyChanged(this, new PropertyChangedEventArgs("Palette.HighBoundaryTemp"));
             }
 
             return TemperatureMath.ConvertTemperatureUnits(

@@ -285,7 +285,12 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             IRPaletteDef iRPaletteDef = IRPaletteDef.GetIRPaletteDefinition(
                 PaletteData.paletteScheme, 256);
 
-            object bitmapObj = iRPaletteDef.GetPaletteImage(false, requiredWidth, requiredHeight);
+            // A horizontal bar is the vertical one turned a quarter clockwise, hot end to the right.
+            Bitmap bitmapObj = vertical ? iRPaletteDef.GetPaletteImage(false, requiredWidth, requiredHeight) : iRPaletteDef.GetPaletteImage(false, requiredHeight, requiredWidth);
+            if (!vertical)
+            {
+                bitmapObj.RotateFlip(RotateFlipType.Rotate90FlipNone);
+            }
 
             return bitmapObj;
         }
@@ -306,20 +311,55 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             get { return 0; }
         }
 
+        /// <summary>
+        /// The temperatures of numEntries palette entries, coldest first: the middles of numEntries
+        /// equal steps from the low to the high boundary of the palette range.
+        /// </summary>
         public float[] GetPaletteTemperatureEntries(int numEntries, TEMP_UNIT desiredTempUnits)
         {
-            return null;
+            double low = PaletteData.paletteRangeMinTempC;
+            double step = (PaletteData.paletteRangeMaxTempC - low) / numEntries;
+            float[] temps = new float[numEntries];
+            for (int i = 0; i < numEntries; i++)
+            {
+                temps[i] = (float)TemperatureMath.ConvertTemperatureUnits(low + ((i + 0.5) * step), TEMP_UNIT.CELSIUS, desiredTempUnits);
+            }
+            return temps;
         }
 
+        /// <summary>
+        /// GetPaletteColorEntries as ARGB values.
+        /// </summary>
         [CLSCompliant(false)]
         public uint[] GetPaletteARGBEntries(int numEntries, bool useIsothermSettings, bool useColorAlarmsSettings)
         {
-            return null;
+            return Array.ConvertAll(GetPaletteColorEntries(numEntries, useIsothermSettings, useColorAlarmsSettings), color => (uint)color.ToArgb());
         }
 
+        /// <summary>
+        /// The scheme's ramp over numEntries entries, coldest first. Where the image shows the
+        /// temperature of an entry (GetPaletteTemperatureEntries) in the isotherm colour or as a
+        /// colour alarm, the entry takes that colour when its flag asks: the isotherm colour
+        /// opaque, the alarm transparent.
+        /// </summary>
         public System.Drawing.Color[] GetPaletteColorEntries(int numEntries, bool useIsothermSettings, bool useColorAlarmsSettings)
         {
-            return null;
+            Palette palette = CommonPalettes.GetPalette(PaletteData.paletteScheme) ?? CommonPalettes.GetPalette(PaletteSchemes.PALSCHEME_BLUERED);
+            int[] ramp = palette.Generate32bppLookupTable(numEntries + 2);
+            float[] temps = GetPaletteTemperatureEntries(numEntries, TEMP_UNIT.CELSIUS);
+            bool overlay = (useIsothermSettings && IsIsothermsEnabled) || (useColorAlarmsSettings && IsColorAlarmsEnabled);
+            System.Drawing.Color[] colors = new System.Drawing.Color[numEntries];
+            for (int i = 0; i < numEntries; i++)
+            {
+                colors[i] = Color.FromArgb(ramp[i + 1]);
+                // The colour engine's isotherm and alarm entries are the ones with alpha 0.
+                Color shown = overlay ? GetPaletteColorForTemp(temps[i], TEMP_UNIT.CELSIUS) : colors[i];
+                if (shown.A == 0)
+                {
+                    colors[i] = (shown.ToArgb() == 0) ? shown : Color.FromArgb(255, shown);
+                }
+            }
+            return colors;
         }
 
         public Bitmap BuildIRPaletteBarBitmap(
@@ -334,7 +374,48 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 bool useIsothermSettings,
                 bool useColorAlarmsSettings)
         {
-            return null;
+            // Along the bar, coldest first: the low saturation area, a divider, the palette area
+            // with one entry of GetPaletteColorEntries per pixel, a divider, the high saturation
+            // area. Without saturation colours the areas take the palette's end colours.
+            int length = horizontalBmp ? paletteAreaWidthPixels : paletteAreaHeightPixels;
+            int thickness = horizontalBmp ? paletteAreaHeightPixels : paletteAreaWidthPixels;
+            int divider = (saturationAreaLengthPixels > 0) ? saturationAreaDividerWidthPixels : 0;
+            Color[] colors = GetPaletteColorEntries(length, useIsothermSettings, useColorAlarmsSettings);
+            Color lowColor = colors[0];
+            Color highColor = colors[length - 1];
+            if (Settings.AreSaturationColorsInUse)
+            {
+                Settings.GetLowTempSaturationColor(out lowColor);
+                Settings.GetHighTempSaturationColor(out highColor);
+            }
+
+            Color[] strip = new Color[length + (2 * (saturationAreaLengthPixels + divider))];
+            for (int i = 0; i < strip.Length; i++)
+            {
+                int p = i - saturationAreaLengthPixels - divider;
+                strip[i] = (p < -divider) ? lowColor : (p < 0) ? borderColor : (p < length) ? colors[p] : (p < length + divider) ? borderColor : highColor;
+            }
+
+            // Hot end at the top of a vertical bar and at the right of a horizontal one, unless
+            // inverted; the border frames it all.
+            int barWidth = (horizontalBmp ? strip.Length : thickness) + (2 * borderWidthPixels);
+            int barHeight = (horizontalBmp ? thickness : strip.Length) + (2 * borderWidthPixels);
+            Bitmap bar = new Bitmap(barWidth, barHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            for (int x = 0; x < barWidth; x++)
+            {
+                for (int y = 0; y < barHeight; y++)
+                {
+                    int along = (horizontalBmp ? x : barHeight - 1 - y) - borderWidthPixels;
+                    int across = (horizontalBmp ? y : x) - borderWidthPixels;
+                    if (invertedDirection)
+                    {
+                        along = strip.Length - 1 - along;
+                    }
+                    bool inside = (along >= 0) && (along < strip.Length) && (across >= 0) && (across < thickness);
+                    bar.SetPixel(x, y, inside ? strip[along] : borderColor);
+                }
+            }
+            return bar;
         }
 
         public void AutoScale(TEMP_UNIT desiredTempUnits, ref float rangeMin, ref float rangeMax)

@@ -270,6 +270,16 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             return (succeeded);
         }
 
+        /// <summary>
+        /// The low or high boundary of a range in Celsius, the unit of the tables, whatever unit
+        /// the range's owner reads and writes it in.
+        /// </summary>
+        private static double BoundaryTempCelsius(IRTempRange range, bool high)
+        {
+            double boundary = high ? range.GetHighBoundaryTemp() : range.GetLowBoundaryTemp();
+            return TemperatureMath.ConvertTemperatureUnits(boundary, range.TempUnits, TEMP_UNIT.CELSIUS);
+        }
+
         private int[] GetColorTable(IR_PALETTE palScheme)
         {
             return this.GetColorTable(palScheme, this._paletteBucketCount);
@@ -554,8 +564,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
 
             // ============ GENERATE INITIAL TEMP --> COLOR TABLE ==============
-            float minTemperature_int = (float)this._palette.Settings.TempRange.GetLowBoundaryTemp();
-            float maxTemperature_int = (float)this._palette.Settings.TempRange.GetHighBoundaryTemp();
+            float minTemperature_int = (float)BoundaryTempCelsius(this._palette.Settings.TempRange, false);
+            float maxTemperature_int = (float)BoundaryTempCelsius(this._palette.Settings.TempRange, true);
 
             // In autoscale mode the range comes from the frame's coldest and hottest pixel
             // temperatures rather than the palette settings.
@@ -647,8 +657,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 int alarmColor = Color.FromArgb(0, 0, 0, 0).ToArgb();
                 // The low boundary is stored in alarmMaxTemp and the high boundary in
                 // alarmMinTemp, so the "Min" index names below refer to the low boundary.
-                double alarmMaxTemp = this._palette.ColorAlarmSettings.TempRange.GetLowBoundaryTemp();
-                double alarmMinTemp = this._palette.ColorAlarmSettings.TempRange.GetHighBoundaryTemp();
+                double alarmMaxTemp = BoundaryTempCelsius(this._palette.ColorAlarmSettings.TempRange, false);
+                double alarmMinTemp = BoundaryTempCelsius(this._palette.ColorAlarmSettings.TempRange, true);
 
                 int calcIndexAlarmMinTemp = (int)((alarmMaxTemp - minTemperature) * temperatureScalingFactor);
                 // Only the low-boundary index is clamped here. OverrideColors clamps the rest.
@@ -661,13 +671,15 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
              
                     switch (_palette.ColorAlarmSettings.AlarmRange)
                     {
-                        case ColorAlarmRangeSelection.ColorAlarmRangeInside:
+                        // Each record covers the temperatures that break the alarm, up to the
+                        // table's end (the temperatures beyond the scale) where the alarm is open.
+                        case ColorAlarmRangeSelection.ColorAlarmRangeOutside:
                             {
                                 alarmRanges = new ColorOverrideRecord[2];
                                 alarmRanges[0].firstBucketIndex = 0;
                                 alarmRanges[0].lastBucketIndex = calcIndexAlarmMinTemp;
                                 alarmRanges[1].firstBucketIndex = calcIndexAlarmMaxTemp;
-                                alarmRanges[1].lastBucketIndex = temperatureToColorTable.Length - 1;
+                                alarmRanges[1].lastBucketIndex = temperatureToColorTable.Length;
                                 alarmRanges[1].colorValue = alarmColor;
                                 break;
                             }
@@ -675,8 +687,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         case ColorAlarmRangeSelection.ColorAlarmRangeAbove:
                             {
                                 alarmRanges = new ColorOverrideRecord[1];
-                                alarmRanges[0].firstBucketIndex = calcIndexAlarmMinTemp;
-                                alarmRanges[0].lastBucketIndex = calcIndexAlarmMaxTemp;
+                                alarmRanges[0].firstBucketIndex = calcIndexAlarmMaxTemp;
+                                alarmRanges[0].lastBucketIndex = temperatureToColorTable.Length;
                                 break;
                             }
 
@@ -684,20 +696,20 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                             {
                                 alarmRanges = new ColorOverrideRecord[1];
                                 alarmRanges[0].firstBucketIndex = 0;
-                                alarmRanges[0].lastBucketIndex = calcIndexAlarmMaxTemp - 1;
+                                alarmRanges[0].lastBucketIndex = calcIndexAlarmMinTemp;
                                 break;
                             }
 
-                        case ColorAlarmRangeSelection.ColorAlarmRangeOutside:
+                        case ColorAlarmRangeSelection.ColorAlarmRangeInside:
                             {
                                 alarmRanges = new ColorOverrideRecord[1];
                                 alarmRanges[0].firstBucketIndex = calcIndexAlarmMinTemp;
-                                alarmRanges[0].lastBucketIndex = temperatureToColorTable.Length - 1;
+                                alarmRanges[0].lastBucketIndex = calcIndexAlarmMaxTemp;
                                 break;
                             }
                     }
 
-                // Sets the color of the first record for every selection. The "inside" case also
+                // Sets the color of the first record for every selection. The "outside" case also
                 // sets its second record explicitly.
                 alarmRanges[0].colorValue = alarmColor;
             }
@@ -709,8 +721,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 // palette entries by their alpha alone.
                 isothermColor &= 0x00FFFFFF; // force alpha channel to 0
 
-                double isoThermMaxTemp = this._palette.IsothermSettings.TempRange.GetLowBoundaryTemp();
-                double isoThermMinTemp = this._palette.IsothermSettings.TempRange.GetHighBoundaryTemp();
+                double isoThermMaxTemp = BoundaryTempCelsius(this._palette.IsothermSettings.TempRange, false);
+                double isoThermMinTemp = BoundaryTempCelsius(this._palette.IsothermSettings.TempRange, true);
                 int calcIsoThermMinTemp = (int)((isoThermMaxTemp - minTemperature) * temperatureScalingFactor);
                 int calcIsoThermMaxTemp = (int)((isoThermMinTemp - minTemperature) * temperatureScalingFactor);
 
