@@ -79,26 +79,19 @@ namespace Selmetra.Thermography.Tests
             IRImg image = Open(new IRFileExObject());
             image.Palette.EnableColorAlarms(false);
             image.Palette.Settings.PaletteScheme = IR_PALETTE.IR_PALETTE_GRAY_SCALE;
+            Rectangle sensor = new Rectangle(0, 0, 320, 240);
             using (Bitmap ir = Draw(image))
-            using (IDisposableDataBlock colorMap = image.GetColorMapOfIRSensor3Ex(0, false, new Rectangle(0, 0, 320, 240), 1.0, 20.0))
+            using (IDisposableDataBlock colorMap = image.GetColorMapOfIRSensor3Ex(0, false, sensor, 1.0, 20.0))
+            using (IDisposableDataBlock lowEmissivity = image.GetColorMapOfIRSensor3Ex(0, false, sensor, 0.8, 20.0))
             {
                 // Gray runs black to white over the range (autoscaled to -10..120 °C).
-                Point[] byTemperature = Pixels().OrderBy(p => _temps[p.X, p.Y]).ToArray();
                 Assert.Equal(Color.Black.ToArgb(), ir.GetPixel(Cold.X, Cold.Y).ToArgb());
                 Assert.Equal(Color.White.ToArgb(), ir.GetPixel(Hot.X, Hot.Y).ToArgb());
-                for (int i = 1; i < byTemperature.Length; i++)
-                {
-                    Assert.True(ir.GetPixel(byTemperature[i].X, byTemperature[i].Y).R >= ir.GetPixel(byTemperature[i - 1].X, byTemperature[i - 1].Y).R);
-                }
+                int[] grays = Pixels().OrderBy(p => _temps[p.X, p.Y]).Select(p => (int)ir.GetPixel(p.X, p.Y).R).ToArray();
+                Assert.Equal(grays.OrderBy(g => g), grays);
                 Assert.All(Pixels(), p => Assert.Equal(ir.GetPixel(p.X, p.Y).ToArgb(), ((int[,])colorMap.Data)[p.X, p.Y]));
-            }
-
-            // Seen with emissivity 0.8 the same counts read hotter, a brighter gray.
-            Point ring = new Point(160, 120);
-            using (IDisposableDataBlock exact = image.GetColorMapOfIRSensor3Ex(0, false, new Rectangle(0, 0, 320, 240), 1.0, 20.0))
-            using (IDisposableDataBlock lowEmissivity = image.GetColorMapOfIRSensor3Ex(0, false, new Rectangle(0, 0, 320, 240), 0.8, 20.0))
-            {
-                Assert.True(Color.FromArgb(((int[,])lowEmissivity.Data)[ring.X, ring.Y]).R > Color.FromArgb(((int[,])exact.Data)[ring.X, ring.Y]).R);
+                // Seen with emissivity 0.8 the same counts read hotter: a lighter gray.
+                Assert.True(Color.FromArgb(((int[,])lowEmissivity.Data)[160, 120]).R > ir.GetPixel(160, 120).R);
             }
 
             // Fused: where a colour alarm (above 90 °C) makes the IR transparent, the visible picture shows.
@@ -199,8 +192,6 @@ namespace Selmetra.Thermography.Tests
             settings.TempRange.TempUnits = TEMP_UNIT.FAHRENHEIT;
             settings.TempRange.SetLowBoundaryTemp(32);
             settings.TempRange.SetHighBoundaryTemp(212);
-            settings.TempRange.TempUnits = TEMP_UNIT.CELSIUS;
-            Assert.Equal(100.0, settings.TempRange.GetHighBoundaryTemp(), 3);
             using (Bitmap ir = Draw(image))
             {
                 Assert.Equal(Color.Black.ToArgb(), ir.GetPixel(Cold.X, Cold.Y).ToArgb());

@@ -348,7 +348,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             int[] ramp = palette.Generate32bppLookupTable(numEntries + 2);
             float[] temps = GetPaletteTemperatureEntries(numEntries, TEMP_UNIT.CELSIUS);
             bool overlay = (useIsothermSettings && IsIsothermsEnabled) || (useColorAlarmsSettings && IsColorAlarmsEnabled);
-            System.Drawing.Color[] colors = new System.Drawing.Color[numEntries];
+            Color[] colors = new Color[numEntries];
             for (int i = 0; i < numEntries; i++)
             {
                 colors[i] = Color.FromArgb(ramp[i + 1]);
