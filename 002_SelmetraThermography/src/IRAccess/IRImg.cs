@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using Selmetra.Thermography.LibSupport;
 
 namespace Selmetra.Thermography.IRAccess
@@ -26,6 +28,22 @@ namespace Selmetra.Thermography.IRAccess
         /// <summary>Calibration and display ranges of the camera that took the image.</summary>
         CalibrationInfo CalInfo { get; }
 
+        /// <summary>Palette the image is drawn with, with its isotherm and colour alarm.</summary>
+        IRPalette Palette { get; }
+
+        /// <summary>True when the image holds a visible-light picture.</summary>
+        bool HasEmbeddedControlImage { get; }
+
+        /// <summary>Frame 0 drawn with the palette, at BlendingLevel alpha; colour-alarm pixels are transparent.</summary>
+        Bitmap GetIRBitmap(int requiredWidth, int requiredHeight, PixelFormat requiredPixelFormat, InterpolationMode requiredInterpolation);
+
+        /// <summary>The visible picture with the IR bitmap drawn over it at the given blending level (0..255).</summary>
+        Bitmap GetFusedBitmap(int requiredWidth, int requiredHeight, int requiredBlendingLevel, bool requiredPIP, PixelFormat requiredPixelFormat,
+            InterpolationMode requiredIRInterpolation, InterpolationMode requiredVLInterpolation);
+
+        /// <summary>ARGB palette colours of a frame's sensor pixels, seen with the given emissivity and background.</summary>
+        IDisposableDataBlock GetColorMapOfIRSensor3Ex(int frameIndex, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity, double backgroundTempCelsius);
+
         /// <summary>
         /// Temperatures of the sensor's pixels in a frame, with the image's emissivity and background,
         /// with their average, standard deviation and the row-major indices of the coldest and hottest.
@@ -40,5 +58,29 @@ namespace Selmetra.Thermography.IRAccess
         /// <summary>As GetTempMapOfIRSensor2Ex; getPIPScaledData is passed for the picture-in-picture offset.</summary>
         IDisposableDataBlock GetTempMapOfIRSensor3Ex(int frameIndex, bool tempsInDoubles, bool getPIPScaledData, Rectangle rectOnSensor, double emissivity,
             double backgroundTempCelsius, TEMP_UNIT desiredTempUnits, out double average, out double stdDev, out int minTempArrayIndex, out int maxTempArrayIndex);
+
+        /// <summary>Title of the image.</summary>
+        string Title { get; set; }
+
+        /// <summary>Comments on the image.</summary>
+        string Comments { get; set; }
+
+        /// <summary>The compass reading stored with the image, or null.</summary>
+        CompassData CompassInfo { get; }
+
+        /// <summary>The GPS position stored with the image, or null.</summary>
+        GPSData GPSInfo { get; }
+
+        /// <summary>The air temperature adjustment stored with the image, or null.</summary>
+        AirTemperatureAdjustmentData AirTemperatureAdjustmentInfo { get; }
+
+        /// <summary>The humidity adjustment stored with the image, or null.</summary>
+        HumidityAdjustmentData HumidityAdjustmentInfo { get; }
+
+        /// <summary>The distance to the target stored with a frame, or null.</summary>
+        DistanceMeasurementData GetDistanceMeasurement(int frameIndex);
+
+        /// <summary>Readings of wireless meters stored with the image, or null.</summary>
+        ISelmetraWirelessMeterData MeterData { get; }
     }
 }
