@@ -1352,8 +1352,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 }
 
                 // The model prefix is taken only from a serial with exactly one '-', such as
-                // "tis20-xxxx"; matching ignores case.
-                string[] serialParts = cameraInfo.cameraSerialNumber32Chars.Split(new char[] { '-' });
+                // "tis20-xxxx"; matching ignores case. A camera without a serial has no prefix.
+                string[] serialParts = (cameraInfo.cameraSerialNumber32Chars ?? string.Empty).Split(new char[] { '-' });
                 if (2 == serialParts.Length)
                 {
                     string model = serialParts[0].ToLower();
