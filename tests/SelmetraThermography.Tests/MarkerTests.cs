@@ -152,7 +152,7 @@ namespace Selmetra.Thermography.Tests
         [Fact]
         public void MarkersSurviveSaveAndReopeningInIS2AndIS3()
         {
-            foreach (string path in new[] { ImportIRB("still", 1), ImportIRB("movie", 3) })
+            foreach (string path in new[] { NewSample(), ImportIRB("movie", 3) })
             {
                 IRFileExObject file = new IRFileExObject();
                 IRImg image = (IRImg)file.Load(path);
@@ -167,7 +167,7 @@ namespace Selmetra.Thermography.Tests
                 markers.CreatePolygonMarker(new[] { new Point(200, 30), new Point(240, 30), new Point(200, 70) }, "G", true, true);
                 markers.DeleteMarker(markers.CreateLineMarker(new Point(0, 0), new Point(9, 9), "Deleted", true, true));
                 markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED).SetPointRectEllipseCoordinates(true, new Rectangle(100, 30, 0, 0));
-                markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN).SetPointRectEllipseCoordinates(true, new Rectangle(300, 200, 40, 30));
+                markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN)?.SetPointRectEllipseCoordinates(true, new Rectangle(300, 200, 40, 30));
                 List<string> before = Describe(markers, frames);
 
                 file.Save();
@@ -176,13 +176,14 @@ namespace Selmetra.Thermography.Tests
             }
         }
 
-        // Each user marker (name, kind, geometry, own EBT, average per frame), the centre point and box.
+        // Each user marker (name, kind, geometry, own EBT, average per frame), the centre point and
+        // the centre box (Gemini images have none).
         private static List<string> Describe(ISimpleMarkerCollection markers, int frames)
         {
             List<IRMarker2> all = Enumerable.Range(0, markers.GetUserDefinedMarkerCount()).Select(i => markers.GetMarkerByIndex(IR_MARKER_TYPE.DUMMY, i)).ToList();
             all.Add((IRMarker2)markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED));
             all.Add((IRMarker2)markers.GetStdMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN));
-            return all.Select(m =>
+            return all.Where(m => m != null).Select(m =>
             {
                 Point start = Point.Empty, end = Point.Empty;
                 if (m.Type == IR_MARKER_TYPE.MARKER_TYPE_LINE_USER)
