@@ -580,8 +580,8 @@ namespace Selmetra.Thermography.GigE
         }
 
         /// <summary>
-        /// The finalizer runs CloseConnection, which queues a release-control write. The timer is
-        /// disposed right after, so that write may never be sent.
+        /// The finalizer runs CloseConnection, which sends the release-control write before the
+        /// timer stops.
         /// </summary>
         ~GenICam_ControlChannelListener()
         {
@@ -596,6 +596,9 @@ namespace Selmetra.Thermography.GigE
         public bool CloseConnection()
         {
             this.ReleaseControl();
+            // The timer sends what is queued; the release waits for it (a few ticks at most).
+            for (int tick = 0; tick < 10 && _checkProtocolProgressTimer != null && (!_outboundRequests.IsEmpty || _currentRequest != null); tick++)
+                Thread.Sleep(TimerIntervalInMilliseconds);
 
             this.StopThread();
 

@@ -5,13 +5,13 @@ using System.Runtime.Serialization.Formatters.Binary;
 namespace Selmetra.Thermography.IRAccess.Streaming
 {
     /// <summary>
-    /// A plain base class; its properties are not virtual, so CameraInfo's members hide them rather
-    /// than override them.
+    /// A plain base class; CameraInfo overrides its properties, so callers holding the base read
+    /// CameraInfo's values.
     /// </summary>
     public class CameraInfo_Interface
     {
-        public string CameraSerialNumber { get; set; }
-        public bool IsConnected { get; set; }
+        public virtual string CameraSerialNumber { get; set; }
+        public virtual bool IsConnected { get; set; }
     }
 
     public class CameraInfo : CameraInfo_Interface
@@ -32,11 +32,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             this.cameraSerialNumber = cameraSerialNumber;
         }
 
-        /// <summary>
-        /// Hides the base property; code that holds the object as CameraInfo_Interface reads the
-        /// base field, not this one.
-        /// </summary>
-        public string CameraSerialNumber
+        public override string CameraSerialNumber
         {
             get
             {
@@ -47,7 +43,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 this.cameraSerialNumber = value;
             }
         }
-        public bool IsConnected
+        public override bool IsConnected
         {
             get
             {

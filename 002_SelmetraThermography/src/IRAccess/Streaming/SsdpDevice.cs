@@ -21,8 +21,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         public GEVCamera(GenICam_DiscoveredDevice device)
         {
             Device = device;
-            // CameraSerial is filled from the discovery model name, not from a serial field.
-            CameraSerial = device.DiscoveryInfo.ModelName;
+            CameraSerial = device.DiscoveryInfo.SerialNumber;
             TimeStamp = System.DateTime.Now;
             UserDefinedName = device.DiscoveryInfo.UserDefinedName;
             IsConnected = false;

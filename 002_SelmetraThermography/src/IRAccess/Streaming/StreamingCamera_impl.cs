@@ -247,13 +247,13 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
             if (_streamListener != null)
             {
-                GenICam_StreamChannelAgent.CloseCameraConnection(_streamListener.GenICam_ConnectedCamera_IPAddress);
+                GenICam_StreamChannelAgent.CloseCameraConnection(_streamListener.GenICam_Host_IPAddress);
                 _streamListener = null;
             }
 
             if (_controlListener != null)
             {
-                GenICam_ControlChannelAgent.CloseCameraConnection(_controlListener.GenICam_ConnectedCamera_IPAddress);
+                GenICam_ControlChannelAgent.CloseCameraConnection(_controlListener.GenICam_Host_IPAddress);
                 _controlListener = null;
             }
 

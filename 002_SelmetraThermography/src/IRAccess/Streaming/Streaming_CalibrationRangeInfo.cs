@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Selmetra.Thermography.IRAccess.CameraControls;
 using System.Drawing;
 using Selmetra.Thermography.IRAccess.Utilities;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
