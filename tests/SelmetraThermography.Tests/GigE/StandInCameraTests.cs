@@ -14,6 +14,7 @@ namespace Selmetra.Thermography.Tests.GigE
     /// Discovery and the control channel against the stand-in camera (stubs/gige-camera) on
     /// loopback; nothing is sent to the network.
     /// </summary>
+    [Collection("GigE discovery")]
     public class StandInCameraTests
     {
         [Fact]

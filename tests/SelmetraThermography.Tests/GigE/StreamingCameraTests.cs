@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Selmetra.Thermography.GigE;
+using Selmetra.Thermography.IRAccess;
+using Selmetra.Thermography.IRAccess.OAImageImplementation;
+using Selmetra.Thermography.IRAccess.ProtocolBuffers;
+using Selmetra.Thermography.IRAccess.Streaming;
+using Selmetra.Thermography.Stubs;
+using Xunit;
+
+namespace Selmetra.Thermography.Tests.GigE
+{
+    /// <summary>
+    /// The streaming engine as a host drives it, against one stand-in camera on 127.0.0.12: discover,
+    /// connect, receive frames, close. The engine and its discovery are process-wide state, so the
+    /// camera and the engine are started once for these tests.
+    /// </summary>
+    [Collection("GigE discovery")]
+    public class StreamingCameraTests : IClassFixture<StreamingCameraTests.StandInEngine>
+    {
+        public sealed class StandInEngine : IDisposable
+        {
+            public readonly GigeCameraStandIn Camera = new GigeCameraStandIn(IPAddress.Parse("127.0.0.12"));
+
+            public StandInEngine()
+            {
+                GenICam_DiscoveryAgent.DiscoveryAddress = Camera.Address;
+                if (StreamingCameraEngine.Instance == null)
+                {
+                    StreamingCameraEngine.Start();
+                }
+            }
+
+            /// <summary>
+            /// The engine keeps scanning: StreamingCameraEngine.Stop would stop discovery for
+            /// good in this process.
+            /// </summary>
+            public void Dispose()
+            {
+                StreamingCameraEngine.Instance.CloseCameraConnection();
+                Camera.Dispose();
+            }
+        }
+
+        private readonly GigeCameraStandIn _camera;
+        private readonly EngineManager _engine = StreamingCameraEngine.Instance;
+
+        public StreamingCameraTests(StandInEngine fixture)
+        {
+            _camera = fixture.Camera;
+        }
+
+        /// <summary>
+        /// Runs a call that may wait on the camera without a timeout, giving up after 20 s.
+        /// </summary>
+        private static T Within20s<T>(Func<T> call)
+        {
+            Task<T> task = Task.Run(call);
+            Assert.True(task.Wait(TimeSpan.FromSeconds(20)), "timed out");
+            return task.Result;
+        }
+
+        private GEVCamera Discovered()
+        {
+            return Within20s(() =>
+            {
+                GEVCamera found = null;
+                while (found == null)
+                {
+                    Thread.Sleep(100);
+                    found = _engine.GetCurrentGevCameras().FirstOrDefault(c => c.CameraSerial == _camera.Serial);
+                }
+                return found;
+            });
+        }
+
+        private StreamingCamera_Interface Connect()
+        {
+            Assert.True(_engine.ConnectToDevice(Discovered().CameraSerial));
+            return Within20s(() => (StreamingCamera_Interface)_engine.Engine);
+        }
+
+        [Fact]
+        public void EngineListsTheStandInWithModelAndSerial()
+        {
+            GEVCamera camera = Discovered();
+
+            Assert.Equal("TiX580", camera.Device.DiscoveryInfo.ModelName);
+            Assert.Equal("TiX580-0012", camera.CameraSerial);
+        }
+
+        [Fact]
+        public void ConnectTakesControlReadsCalibrationAndStartsAcquisition()
+        {
+            StreamingCamera_Interface engine = Connect();
+            try
+            {
+                Assert.True(engine.EngineIsConnected);
+                Assert.Equal(2u, _camera.ReadRegister(GigeCameraStandIn.ControlRegister));
+                Assert.Equal(5000u, _camera.ReadRegister(GigeCameraStandIn.HeartbeatTimeoutRegister));
+                Assert.Equal(1u, _camera.ReadRegister(GigeCameraStandIn.StreamModeRegister));
+                Assert.Equal(0x7F000001u, _camera.ReadRegister(GigeCameraStandIn.StreamDestinationRegister));
+                Assert.NotEqual(0u, _camera.ReadRegister(GigeCameraStandIn.StreamPortRegister));
+                Assert.Equal(1u, _camera.ReadRegister(GigeCameraStandIn.AcquisitionStartRegister));
+                Assert.Equal(new[] { -20.0, 100.0 }, engine.RangeInfo.Select(r => Math.Round(r.CalRange_MinC, 3)));
+                Assert.Equal(new Size(320, 240), engine.CurrentRangeInfo.Resolution);
+                CameraInfo_Interface info = engine.GetCameraInfo();
+                Assert.Equal("TiX580-0012", info.CameraSerialNumber);
+                Assert.True(info.IsConnected);
+            }
+            finally
+            {
+                _engine.CloseCameraConnection();
+            }
+        }
+
+        [Fact]
+        public async Task FramesCarryTheStandInsCountsAndItsCalibrationsTemperatures()
+        {
+            StreamingCamera_Interface engine = Connect();
+            var received = new TaskCompletionSource<IRDataFrame_Streaming>();
+            engine.IRImageReceived += (sender, index, type, data) => received.TrySetResult((IRDataFrame_Streaming)data);
+            Task first = await Task.WhenAny(received.Task, Task.Delay(TimeSpan.FromSeconds(10)));
+            _engine.CloseCameraConnection();
+            Assert.Same(received.Task, first);
+            IRDataFrame_Streaming frame = await received.Task;
+
+            // As the live view converts: the frame's energies through the Gemini curves of the
+            // calibration range its header carries.
+            var calibration = new CALIBRATION_DATA_VGPB();
+            calibration.calRangesInfo.Add(frame.IrHeader.calibrationRangeInfo);
+            var sourceData = new Dictionary<string, object> { { "CalibrationData.gpbenc", calibration } };
+            var energies = ImageEnergySource_Streaming_Realtime.New(ImageTypes.StreamingRealtime, engine.EBT, ref sourceData);
+            energies.AddFrame(frame);
+            var temperatures = ImageTemperatureSource_Gemini.New(energies, calibration);
+
+            // The scene: 22 °C at the top rising to 26 °C at the bottom, and a spot 63 °C warmer circling.
+            Assert.Equal(320, frame.IRDataWidth);
+            Assert.Equal(ThermalScene.Counts(22, 0), frame.PixelData[0, 0]);
+            Assert.Equal(22f, temperatures.GetTemperatureValueCelsius(frame.FrameIndex, new Point(0, 0), engine.EBT), 1);
+            Assert.Equal(22f + 4f * 239 / 240, temperatures.GetTemperatureValueCelsius(frame.FrameIndex, new Point(0, 239), engine.EBT), 1);
+            Assert.InRange(temperatures.GetTemperatureValuesCelsius(frame.FrameIndex, false, engine.EBT).Cast<float>().Max(), 85f, 89f);
+        }
+
+        [Fact]
+        public void CloseReleasesControlAndStopsTheStream()
+        {
+            Connect();
+
+            _engine.CloseCameraConnection();
+
+            Assert.Equal(0u, _camera.ReadRegister(GigeCameraStandIn.ControlRegister));
+            Assert.Equal(0u, _camera.ReadRegister(GigeCameraStandIn.StreamPortRegister));
+            Assert.Null(GenICam_ControlChannelAgent.GetListener("127.0.0.1"));
+            Assert.Null(GenICam_StreamChannelAgent.GetListener("127.0.0.1"));
+        }
+    }
+}
