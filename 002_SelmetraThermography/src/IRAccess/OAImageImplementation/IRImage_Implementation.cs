@@ -1352,8 +1352,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 }
 
                 // The model prefix is taken only from a serial with exactly one '-', such as
-                // "tis20-xxxx"; matching ignores case.
-                string[] serialParts = cameraInfo.cameraSerialNumber32Chars.Split(new char[] { '-' });
+                // "tis20-xxxx"; matching ignores case. A camera without a serial has no prefix.
+                string[] serialParts = (cameraInfo.cameraSerialNumber32Chars ?? string.Empty).Split(new char[] { '-' });
                 if (2 == serialParts.Length)
                 {
                     string model = serialParts[0].ToLower();
@@ -3976,6 +3976,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     stdMarker.ClearMarkerStatisticsCache(frameIndex);
                 }
             }
+            // User markers that follow the image's values are measured anew as well.
+            _userDefinedMarkers.ForEach(userMarker => userMarker.ClearMarkerStatisticsCache(frameIndex));
             return true;
         }
         #endregion
@@ -4241,7 +4243,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             double backgroundTempCelsius
         )
         {
-            return null;
+            return GetColorMapOfIRSensor3Ex(DEFAULT_SINGLE_FRAME_INDEX, getPIPScaledData, rectOnSensor, emissivity, backgroundTempCelsius);
         }
 
         /// <summary>
