@@ -148,6 +148,61 @@ namespace Selmetra.Thermography.Tests.GigE
         }
 
         [Fact]
+        public async Task LiveImageOfTheFramesReadsTemperaturesColoursAndMarkersLikeTheSnapshot()
+        {
+            StreamingCamera_Interface engine = Connect();
+            var received = new TaskCompletionSource<IRDataFrame_Streaming>();
+            engine.IRImageReceived += (sender, index, type, data) => received.TrySetResult((IRDataFrame_Streaming)data);
+            Task first = await Task.WhenAny(received.Task, Task.Delay(TimeSpan.FromSeconds(10)));
+            _engine.CloseCameraConnection();
+            Assert.Same(received.Task, first);
+            IRDataFrame_Streaming frame = await received.Task;
+            StreamingHeaderHandler.StreamingHeader header = frame.IrHeader;
+
+            // The dictionary StreamingImageSource (WPF, not run here) builds from the frame's header.
+            var calibration = new CALIBRATION_DATA_VGPB();
+            calibration.calRangesInfo.Add(header.calibrationRangeInfo);
+            var sourceData = new Dictionary<string, object>
+            {
+                { "CameraInfo.gpbenc", new THERMAL_IMAGER_INFO_DATA_GPB { companyName32Chars = "Selmetra", cameraFamily = header.CameraFamily, irSensorWidth = header.irWidth, irSensorHeight = header.irHeight, vlSensorWidth = 640, vlSensorHeight = 480 } },
+                { "CalibrationData.gpbenc", calibration },
+                { "Images", new Dictionary<string, object> { { "Main", new Dictionary<string, object> { { "IRImageInfo.gpbenc", new THERMAL_IMAGE_INFO_DATA_VGPB
+                {
+                    irDataWidth = header.irWidth, irDataHeight = header.irHeight, irScaleFactor = 100, capturedEmissivity = header.emissivity, capturedBackgroundTempC = header.ambTemp - 273.15f, capturedTransmissionFactor = header.tauP,
+                    basicPresentationFlags = new THERMAL_IMAGE_BASIC_PRESENTATION_FLAGS_VGPB { presentationTempUnits = TEMP_UNIT.CELSIUS, showRadiometricAnnotations = true, irAlphaLevel = 255 },
+                    irPaletteSetup = new IR_PALETTE_DATA_VGPB { paletteSize = 256, paletteScaleMode = PaletteScaleMode.PSM_AUTO, paletteScheme = PaletteSchemes.PALSCHEME_IRONBOW },
+                } } } } } },
+                { "Markers", new Dictionary<string, object> { { "Standard", new Dictionary<string, object>() }, { "UserDefined", new Dictionary<string, object>() } } },
+            };
+            StreamingDataSource_Image live = StreamingDataSource_Image.Load(ImageTypes.Image2, string.Empty, 0, sourceData);
+            ImageEnergySource_Streaming_Realtime storage = (ImageEnergySource_Streaming_Realtime)live.ImageEnergySource;
+            storage.AddFrame(frame);
+            float[,] temperatures = live.ImageTemperatureSource.GetTemperatureValuesCelsius(frame.FrameIndex, false, live.EBT);
+            int[,] colours = ColorEngine_Implementation.New(storage, live.ImageTemperatureSource, live.Palette, ref sourceData).GetColorMap(frame.FrameIndex).MapEnergyGrid(frame.PixelData);
+            Rectangle box = new Rectangle(100, 80, 40, 30);
+            double boxAverage = live.CreatePointRectEllipseMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_USER, box, "box", true, true).GetAvgTemp(frame.FrameIndex, TEMP_UNIT.CELSIUS);
+
+            // The snapshot, as ImageSourceManager.SaveStreamingIs2 adds the frame and saves it.
+            var main = (Dictionary<string, object>)((Dictionary<string, object>)sourceData["Images"])["Main"];
+            main.Add("IR.data", frame.PixelDataInBytes);
+            main.Add("Streaming.Header", header);
+            string is2File = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "snapshot-" + Guid.NewGuid().ToString("N") + ".IS2");
+            Assert.True(ZipFileLoader.SaveToZip(is2File, sourceData));
+            IRImage_Implementation saved = (IRImage_Implementation)new IRFileExObject().Load(is2File);
+            System.IO.File.Delete(is2File);
+
+            for (int x = 0; x < 320; x += 37)
+            {
+                for (int y = 0; y < 240; y += 23)
+                {
+                    Assert.Equal(saved.GetIRSensorTemp(0, x, y, TEMP_UNIT.CELSIUS), temperatures[x, y], 2);
+                }
+            }
+            Assert.Equal((int[,])saved.GetColorMapOfIRSensor3Ex(0, false, new Rectangle(0, 0, 320, 240), header.emissivity, header.ambTemp - 273.15).Data, colours);
+            Assert.Equal(saved.CreatePointRectEllipseMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_USER, box, "box", true, true).GetAvgTemp(0, TEMP_UNIT.CELSIUS), boxAverage, 2);
+        }
+
+        [Fact]
         public void CloseReleasesControlAndStopsTheStream()
         {
             Connect();

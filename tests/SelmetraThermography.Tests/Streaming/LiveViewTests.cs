@@ -89,8 +89,8 @@ namespace Selmetra.Thermography.Tests.Streaming
             Assert.Equal(savedColours, liveColours);
 
             Rectangle box = new Rectangle(300, 200, 40, 30);
-            IRMarker_Implementation liveBox = (IRMarker_Implementation)live.CreatePointRectEllipseMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_USER, box, "box", true, true);
-            IRMarker_Implementation savedBox = (IRMarker_Implementation)saved.CreatePointRectEllipseMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_USER, box, "box", true, true);
+            IRMarker2 liveBox = live.CreatePointRectEllipseMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_USER, box, "box", true, true);
+            IRMarker2 savedBox = saved.CreatePointRectEllipseMarker(IR_MARKER_TYPE.MARKER_TYPE_RECT_USER, box, "box", true, true);
             Assert.Equal(savedBox.GetAvgTemp(0, TEMP_UNIT.CELSIUS), liveBox.GetAvgTemp(frame.FrameIndex, TEMP_UNIT.CELSIUS), 2);
         }
 

@@ -928,8 +928,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
         /// <summary>
         /// Handles one queued frame synchronously while a user stop drains the backlog. It differs
-        /// from the main loop: it writes visible bytes without YUV conversion, serializes the
-        /// header via Marshal, and rebuilds the image only on a marker or range change.
+        /// from the main loop: it writes visible bytes without YUV conversion and rebuilds the
+        /// image only on a marker or range change.
         /// </summary>
         private void ProcessFrame()
         {
@@ -999,14 +999,10 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 #region IRFrame
                 StreamingHeaderHandler.StreamingHeader header = frameData.IrHeader;
                 byte[] pixelDataInBytes = frameData.PixelDataInBytes;
-                // Copies the header struct's unmanaged layout into a byte array. The header is
-                // written ahead of the pixel bytes in the same layout expected by the recorder.
-                int size = Marshal.SizeOf(typeof(StreamingHeaderHandler.StreamingHeader));
-                byte[] headerBytes = new byte[size];
-                IntPtr ptr = Marshal.AllocHGlobal(size);
-                Marshal.StructureToPtr(header, ptr, true);
-                Marshal.Copy(ptr, headerBytes, 0, size);
-                Marshal.FreeHGlobal(ptr);
+                // The header is serialized as the main loop does (its size first, then the
+                // calibration range), the layout the movie reader splits the frame by.
+                byte[] headerBytes;
+                StreamingHeaderHandler.HeaderToByteArray(header, out headerBytes);
 
                 byte[] buffer = new byte[headerBytes.Length + pixelDataInBytes.Length];
                 Buffer.BlockCopy(headerBytes, 0, buffer, 0, headerBytes.Length);
