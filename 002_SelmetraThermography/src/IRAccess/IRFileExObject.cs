@@ -656,12 +656,13 @@ namespace Selmetra.Thermography.IRAccess
                             double dblImageTime = irDataHeader.ImgTime;
                             // The image time is an OLE Automation date: whole days since 30 Dec
                             // 1899 plus a fraction of a day. For example 45000.25 gives day 45000
-                            // plus 0.25 * 86,400,000 = 21,600,000 ms, which is 06:00.
+                            // plus 0.25 * 86,400,000 = 21,600,000 ms, which is 06:00; the header's
+                            // milliseconds beyond it follow, as in the live frames' times.
                             DateTime dtBase = new DateTime(1899, 12, 30);    //that is the base of the double !
                             DateTime dtOfDouble = dtBase.AddDays((int)dblImageTime);
                             dblImageTime -= (int)dblImageTime;
                             dblImageTime *= (1000 * 60 * 60 * 24.0);
-                            DateTime imgTime = dtOfDouble.AddMilliseconds(dblImageTime);
+                            DateTime imgTime = dtOfDouble.AddMilliseconds(dblImageTime + irDataHeader.ImgMilliTime);
                             // Recording starts lazily, stamped with the time of the first IR
                             // frame. If no frame is ever read, StopRecording still runs, with the
                             // time taken before the loop.

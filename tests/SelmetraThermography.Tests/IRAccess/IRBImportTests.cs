@@ -64,9 +64,13 @@ namespace Selmetra.Thermography.Tests.IRAccess
             Assert.Equal(Path.Combine(folder, "sequence.IS3"), movieFile);
             IRImg movie = (IRImg)new IRFileExObject().Load(movieFile);
 
+            PhantomWrapper.VC_IRB_IRDATA_HEADER first = frames[0].IrbIRHeader;
             for (int i = 0; i < frames.Length; i++)
             {
                 AssertTemperaturesOf(frames[i], movie, i);
+                // Its time: the header's whole seconds and the milliseconds beyond them.
+                PhantomWrapper.VC_IRB_IRDATA_HEADER header = frames[i].IrbIRHeader;
+                Assert.Equal((header.ImgTime - first.ImgTime) * 86400000 + header.ImgMilliTime - first.ImgMilliTime, ((IRMovie)movie).GetFrameMap()[i].GetMSReading(), 0);
             }
         }
 
