@@ -4241,7 +4241,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             double backgroundTempCelsius
         )
         {
-            return null;
+            return GetColorMapOfIRSensor3Ex(DEFAULT_SINGLE_FRAME_INDEX, getPIPScaledData, rectOnSensor, emissivity, backgroundTempCelsius);
         }
 
         /// <summary>
