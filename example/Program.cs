@@ -81,11 +81,12 @@ namespace Selmetra.Thermography.Example
             }
 
             string png = Path.ChangeExtension(path, ".png");
-            using (Bitmap bitmap = implementation.GetIRBitmap(size.Width, size.Height, PixelFormat.Format32bppArgb, InterpolationMode.Default))
+            image.BlendingLevel = 255; // opaque: the IR picture alone, not blended over the visible one
+            using (Bitmap bitmap = image.GetIRBitmap(size.Width, size.Height, PixelFormat.Format32bppArgb, InterpolationMode.Default))
             {
                 bitmap.Save(png, ImageFormat.Png);
             }
-            Console.WriteLine("PNG:     {0} ({1} palette)", png, implementation.Palette.Settings.PaletteScheme);
+            Console.WriteLine("PNG:     {0} ({1} palette)", png, image.Palette.Settings.PaletteScheme);
 
             if (movie != null && args.Length > 1)
             {
