@@ -6,7 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using Selmetra.Thermography.IRAccess;
-using Selmetra.Thermography.IRAccess.OAImageImplementation;
 using Selmetra.Thermography.IRAccess.Utilities;
 using Selmetra.Thermography.LibSupport;
 
@@ -53,7 +52,8 @@ namespace Selmetra.Thermography.Example
             Console.WriteLine("File:    " + path);
             Console.WriteLine("Camera:  {0} ({1}), serial {2}, IR sensor {3}x{4}", camera.ModelName, camera.IRCameraFamily, camera.SerialNumber, size.Width, size.Height);
             IRMovie movie = image as IRMovie;
-            if (movie != null && movie.GetFrameMap() != null)
+            bool isMovie = movie != null && movie.GetFrameMap() != null;
+            if (isMovie)
             {
                 Console.WriteLine("Movie:   {0} frames, {1} frames per second (values below: frame 0)", movie.GetFrameMap().Length, movie.GetFramesPerSecond());
             }
@@ -69,10 +69,10 @@ namespace Selmetra.Thermography.Example
                 Console.WriteLine("Max:     {0:F2} °C at ({1},{2})", temps[hottest % size.Width, hottest / size.Width], hottest % size.Width, hottest / size.Width);
             }
 
-            IRImage_Implementation implementation = (IRImage_Implementation)image;
-            foreach (IR_MARKER_TYPE type in new[] { IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED, IR_MARKER_TYPE.MARKER_TYPE_RECT_MIN, IR_MARKER_TYPE.MARKER_TYPE_POINT_MAX, IR_MARKER_TYPE.MARKER_TYPE_POINT_MIN, IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX })
+            // The five standard markers: centre point and box, hot and cold point, whole sensor.
+            for (IR_MARKER_TYPE type = IR_MARKER_TYPE.MARKER_TYPE_POINT_UNDEFINED; type <= IR_MARKER_TYPE.MARKER_TYPE_RECT_MAX; type++)
             {
-                IRMarker_Implementation marker = (IRMarker_Implementation)implementation.Markers.GetStdMarker(type);
+                IRMarker marker = image.Markers.GetStdMarker(type);
                 if (marker != null)
                 {
                     Console.WriteLine("Marker:  {0,-28} avg {1:F2}, min {2:F2}, max {3:F2}, std dev {4:F2} °C", type, marker.GetAvgTemp(TEMP_UNIT.CELSIUS),
@@ -88,7 +88,7 @@ namespace Selmetra.Thermography.Example
             }
             Console.WriteLine("PNG:     {0} ({1} palette)", png, image.Palette.Settings.PaletteScheme);
 
-            if (movie != null && args.Length > 1)
+            if (isMovie && args.Length > 1)
             {
                 // The AVI holds the movie's visible-light video, copied by ffmpeg.exe beside this program.
                 file.CloseIS3Reader();
