@@ -163,25 +163,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         }
 
         /// <summary>
-        /// VL metadata of a frame: "Images/&lt;frameIndex&gt;" when the movie stores frames apart,
-        /// else the shared "Images/Main"; null when neither holds any.
+        /// VL metadata of a frame, from the frame's dataset; null when it holds none.
         /// </summary>
         public VL_IMAGE_METADATA_VGPB GetControlImageMetaDataForSingleFrame(int frameIndex)
         {
-            object images = null;
-            object frameData = null;
-            object vlImageInfo = null;
-            _sourceData.TryGetValue("Images", out images);
-            Dictionary<string, object> imagesDict = images as Dictionary<string, object>;
-            if ((imagesDict != null) && (imagesDict.TryGetValue(frameIndex.ToString(), out frameData) || imagesDict.TryGetValue("Main", out frameData)))
-            {
-                Dictionary<string, object> frameDict = frameData as Dictionary<string, object>;
-                if (frameDict != null)
-                {
-                    frameDict.TryGetValue("VLImageInfo.gpbenc", out vlImageInfo);
-                }
-            }
-            return vlImageInfo as VL_IMAGE_METADATA_VGPB;
+            return DictionaryBufferHelpers.GetControlImageMetaDataForSingleFrame(frameIndex, _sourceData);
         }
     }
 }
