@@ -1928,7 +1928,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             return INTERNAL_vc_irbonline_disconnect(camHandle);
         }
 
-        public static int vc_irbonline_operate_command(IntPtr cameraHandle, string cmd, out string answ, UInt32 timeOut)
+        public static int vc_irbonline_operate_command(IntPtr cameraHandle, string cmd, out string answ, UInt32 timeOut = 2000)
         {
             if (_simulatorActive >= 0)
             {

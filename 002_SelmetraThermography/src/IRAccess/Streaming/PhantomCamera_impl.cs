@@ -418,7 +418,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string cmdString = "?emissivity";
             lock (CurrentConnectedDevice)
             {
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -450,7 +450,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string cmdString = ":emissivity " + newEmissivity.ToString(_usCulture);
             lock (CurrentConnectedDevice)
             {
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -480,7 +480,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string cmdString = "?envtemp";
             lock (CurrentConnectedDevice)
             {
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -518,7 +518,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string cmdString = ":envtemp " + (kelvinBgTemp).ToString(_usCulture);
             lock (CurrentConnectedDevice)
             {
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -552,7 +552,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string cmdString = "?tau";
             lock (CurrentConnectedDevice)
             {
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -580,7 +580,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             string cmdString = ":tau " + transmissionCorrectionCoeff.ToString(_usCulture);
             lock (CurrentConnectedDevice)
             {
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -737,7 +737,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
                 string response = string.Empty;
                 string cmdString = "?alpha";
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -762,7 +762,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 // For example, 128 is sent as ":alpha 80". The echoed value is parsed but not
                 // used.
                 string cmdString = ":alpha " + value.ToString("X", _usCulture);
-                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+                int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
                 if (rc == 0)
                 {
@@ -874,7 +874,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 cmdString += "0";
             }
 
-            int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+            int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
             if (rc == 0)
             {
@@ -904,7 +904,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
             string cmdString = ":autofocus " + focusingMode.ToString(_usCulture);
 
-            int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response, 2000);
+            int rc = PhantomWrapper.vc_irbonline_operate_command(CurrentConnectedDevice.CameraHandle, cmdString, out response);
 
             if (rc == 0)
             {
