@@ -20,7 +20,6 @@ namespace Selmetra.Thermography.Tests.GigE
     /// connect, receive frames, close. The engine and its discovery are process-wide state, so the
     /// camera and the engine are started once for these tests.
     /// </summary>
-    [Collection("GigE discovery")]
     public class StreamingCameraTests : IClassFixture<StreamingCameraTests.StandInEngine>
     {
         public sealed class StandInEngine : IDisposable
@@ -92,6 +91,9 @@ namespace Selmetra.Thermography.Tests.GigE
 
             Assert.Equal("TiX580", camera.Device.DiscoveryInfo.ModelName);
             Assert.Equal("TiX580-0012", camera.CameraSerial);
+            Assert.Equal("127.0.0.12", camera.Device.DiscoveryInfo.DeviceIp);
+            // Pointed at loopback, discovery listens there: the channels open from 127.0.0.1.
+            Assert.Equal("127.0.0.1", camera.Device.HostAddress);
         }
 
         [Fact]
