@@ -40,11 +40,6 @@ namespace Selmetra.Thermography.Stubs
             new[] { new float[] { 4000f, 10f, 0.02f, -40f, 700f } },
         };
 
-        public static int RangeCount
-        {
-            get { return Ranges.Length; }
-        }
-
         /// <summary>
         /// Temperature of the scene at pixel (x, y) at the given time: 22 °C at the top rising to
         /// 26 °C at the bottom, plus a warm spot (85 °C at its centre) that circles once in 8 s.
