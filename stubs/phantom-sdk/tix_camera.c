@@ -132,18 +132,8 @@ static double clamp(double v, double lo, double hi)
     return v < lo ? lo : v > hi ? hi : v;
 }
 
-EXPORT int vc_irbonline_init(void)
-{
-    return VC_RES_OK;
-}
-
-EXPORT int vc_irbonline_exit(void)
-{
-    return VC_RES_OK;
-}
-
 /* The one stand-in camera. */
-EXPORT int vc_irbonline_get_camera_info(uint32_t camNr, CAMERA_INFO *info)
+static int vc_irbonline_get_camera_info(uint32_t camNr, CAMERA_INFO *info)
 {
     if (camNr != 0 || !info)
         return VC_RES_NO_CAMERA;

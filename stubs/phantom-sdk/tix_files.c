@@ -43,12 +43,6 @@ EXPORT int vc_irb_get_irdata16(const char *path, IR_HEADER *hdr, uint16_t **data
     return rc;
 }
 
-EXPORT int vc_irb_get_irpreview(const char *path, void *prvHeader, uint8_t *prvData, uint32_t prvLen)
-{
-    (void)path; (void)prvHeader; (void)prvData; (void)prvLen;
-    return VC_RES_IMAGE_NO_DATA_FOUND;
-}
-
 /* The visible image (RGB24); *rgb = NULL when the file has none. *rgb is freed by vc_release_image. */
 EXPORT int vc_irb_get_vis(const char *path, VIS_HEADER *hdr, uint8_t **rgb)
 {
@@ -69,12 +63,6 @@ EXPORT int vc_irb_get_vis(const char *path, VIS_HEADER *hdr, uint8_t **rgb)
     return rc;
 }
 
-EXPORT int vc_irb_get_audio_data(const char *path, void *audioHeader, uint8_t *audioData, uint32_t audioLen)
-{
-    (void)path; (void)audioHeader; (void)audioData; (void)audioLen;
-    return VC_RES_AUDIO_NO_DATA_FOUND;
-}
-
 EXPORT int vc_irb_get_audio_wavefile(const char *irbPath, const char *wavPath)
 {
     IRB_INFO info;
@@ -89,7 +77,7 @@ EXPORT int vc_irb_get_definitions(const char *path, char *buf, uint32_t len)
 }
 
 /* Sequences with buffers of this library: *data is freed by vc_release_image. */
-EXPORT int vc_irb_sequence_getnext_irdata(void *seq, IR_HEADER *hdr, uint16_t **data, void **nextId)
+static int vc_irb_sequence_getnext_irdata(void *seq, IR_HEADER *hdr, uint16_t **data, void **nextId)
 {
     uint32_t bytes = seq_frame_bytes(seq);
     *data = bytes ? malloc(bytes) : NULL;

@@ -104,10 +104,3 @@ EXPORT int vc_tempalg_gettemps_fromimage(void *handle, const uint16_t *pixels, f
         tempsC[i] = (float)(kelvin_of(ta, pixels[i]) - 273.15);
     return VC_RES_OK;
 }
-
-/* Not provided by the stand-in: nothing in the library calls it. */
-EXPORT int vc_tempalg_img16bit_tovideoimage(void *ta, const uint16_t *img, uint8_t *video, double level, double range)
-{
-    (void)ta; (void)img; (void)video; (void)level; (void)range;
-    return VC_RES_RE_CALCULATION_ERROR;
-}
