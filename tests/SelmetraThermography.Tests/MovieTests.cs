@@ -128,7 +128,7 @@ namespace Selmetra.Thermography.Tests
             Assert.Equal(1, reopened.GetUserDefinedMarkerCount());
             var marker = (IRMarker_Implementation)reopened.GetUserDefinedMarkerByIndex(0);
             Assert.Equal("box", marker.Name);
-            Assert.Equal(new Rectangle(2, 3, 6, 4), marker.SensorLocation);
+            Assert.Equal(new Rectangle(2, 3, 6, 4), marker.GetSensorLocation(0));
             Assert.Equal(Frames, reopened.GetFrameMap().Length);
             Assert.Equal(SceneC(17, 9, 4), reopened.GetIRSensorTemp(4, 17, 9, TEMP_UNIT.CELSIUS), 0.02);
             reopened.CloseIS3Reader();
