@@ -217,19 +217,6 @@ namespace Selmetra.Thermography.IRAccess
                         return _loadable;
                     }
                 }
-                else if (ZipFileLoader.CanHandleThisFile(fileName))
-                {
-                    _loader = new ZipFileLoader(null);
-                    Dictionary<string, object> imageFileContents = _loader.Deserialize(fileName);
-
-                    if (imageFileContents != null)
-                    {
-                        IRImage_Implementation image = IRImage_Implementation.Load(ImageTypes.Image2, fileName, 0, imageFileContents);
-                        image.SetFileObject(this);
-                        _loadable = image;
-                        return _loadable;
-                    }
-                }
                 else if (MatroskaFileLoader.CanHandleThisFile(fileName))
                 {
                     _loader = new MatroskaFileLoader(null);
