@@ -9,7 +9,5 @@ namespace Selmetra.Thermography.IRAccess.LegacyIS2
     [Serializable, StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct ROMULUS_CALIBRATION_DATA_V2
     {
-        /// <summary>Version of the block.</summary>
-        public uint version;
     }
 }
