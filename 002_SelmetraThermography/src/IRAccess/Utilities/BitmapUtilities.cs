@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace Selmetra.Thermography.IRAccess.Utilities
 {
@@ -21,20 +19,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                 argb[i] = unchecked((int)0xFF000000) | (rgbData[3 * i] << 16) | (rgbData[3 * i + 1] << 8) | rgbData[3 * i + 2];
             }
 
-            bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-            BitmapData bmd = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-            try
-            {
-                // Row by row, since GDI+ may pad each row beyond width * 4 bytes.
-                for (int y = 0; y < height; y++)
-                {
-                    Marshal.Copy(argb, y * width, bmd.Scan0 + y * bmd.Stride, width);
-                }
-            }
-            finally
-            {
-                bitmap.UnlockBits(bmd);
-            }
+            bitmap = PixelUtilities.BitmapFromArgb(argb, width, height);
         }
     }
 }

@@ -360,7 +360,10 @@ namespace Selmetra.Thermography.IRAccess.Utilities
 
         #region Bitmaps
 
-        private static Bitmap BitmapFromArgb(int[] argb, int width, int height)
+        /// <summary>
+        /// A 32bpp ARGB bitmap of 0xAARRGGBB pixels stored row by row.
+        /// </summary>
+        internal static Bitmap BitmapFromArgb(int[] argb, int width, int height)
         {
             Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
             CopyArgbInto(argb, bitmap);
