@@ -121,16 +121,22 @@ namespace Selmetra.Thermography.Tests.GigE
             }
         }
 
-        [Fact]
-        public async Task FramesCarryTheStandInsCountsAndItsCalibrationsTemperatures()
+        /// <summary>The first frame the connected camera sends; the connection is closed after it.</summary>
+        private async Task<IRDataFrame_Streaming> ReceiveFrame(StreamingCamera_Interface engine)
         {
-            StreamingCamera_Interface engine = Connect();
             var received = new TaskCompletionSource<IRDataFrame_Streaming>();
             engine.IRImageReceived += (sender, index, type, data) => received.TrySetResult((IRDataFrame_Streaming)data);
             Task first = await Task.WhenAny(received.Task, Task.Delay(TimeSpan.FromSeconds(10)));
             _engine.CloseCameraConnection();
             Assert.Same(received.Task, first);
-            IRDataFrame_Streaming frame = await received.Task;
+            return await received.Task;
+        }
+
+        [Fact]
+        public async Task FramesCarryTheStandInsCountsAndItsCalibrationsTemperatures()
+        {
+            StreamingCamera_Interface engine = Connect();
+            IRDataFrame_Streaming frame = await ReceiveFrame(engine);
 
             // As the live view converts: the frame's energies through the Gemini curves of the
             // calibration range its header carries.
@@ -153,12 +159,7 @@ namespace Selmetra.Thermography.Tests.GigE
         public async Task LiveImageOfTheFramesReadsTemperaturesColoursAndMarkersLikeTheSnapshot()
         {
             StreamingCamera_Interface engine = Connect();
-            var received = new TaskCompletionSource<IRDataFrame_Streaming>();
-            engine.IRImageReceived += (sender, index, type, data) => received.TrySetResult((IRDataFrame_Streaming)data);
-            Task first = await Task.WhenAny(received.Task, Task.Delay(TimeSpan.FromSeconds(10)));
-            _engine.CloseCameraConnection();
-            Assert.Same(received.Task, first);
-            IRDataFrame_Streaming frame = await received.Task;
+            IRDataFrame_Streaming frame = await ReceiveFrame(engine);
             StreamingHeaderHandler.StreamingHeader header = frame.IrHeader;
 
             // The dictionary StreamingImageSource (WPF, not run here) builds from the frame's header.
