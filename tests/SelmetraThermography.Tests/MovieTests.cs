@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -132,25 +131,6 @@ namespace Selmetra.Thermography.Tests
             Assert.Equal(Frames, reopened.GetFrameMap().Length);
             Assert.Equal(SceneC(17, 9, 4), reopened.GetIRSensorTemp(4, 17, 9, TEMP_UNIT.CELSIUS), 0.02);
             reopened.CloseIS3Reader();
-        }
-
-        [Fact]
-        public void ExampleExportsTheMovieToAnAVIHoldingItsVideo()
-        {
-            // The example program runs the export with ffmpeg.exe (stubs/ffmpeg) beside itself.
-            string path = RecordStreamingMovie("export.is3"), avi = Path.Combine(_folder, "export.avi");
-            Assert.Equal(0, Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelmetraThermographyExample.exe") + "\" \"" + path + "\" \"" + avi + "\"").ExitCode);
-
-            // ffmpeg's own reader finds the movie's visible-light track in it, a packet per frame.
-            Process probe = Run("ffprobe", "-v error -count_packets -show_entries stream=codec_type,width,height,nb_read_packets -of csv=p=0 \"" + avi + "\"");
-            Assert.Equal("video,640,480," + Frames, probe.StandardOutput.ReadToEnd().Trim());
-        }
-
-        private static Process Run(string program, string arguments)
-        {
-            Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-            process.WaitForExit();
-            return process;
         }
 
         // A streaming camera's movie as StreamingImageSource records it: per frame the header

@@ -589,7 +589,7 @@ namespace Selmetra.Thermography.IRAccess
                 {
                     // The visual-light buffer is optional. If the file is missing or unreadable
                     // the buffer stays null, and no VL frames are written.
-                    cfTableGenericBuffer = System.IO.File.ReadAllBytes(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\TemporaryVisualLightData.BIN");
+                    cfTableGenericBuffer = System.IO.File.ReadAllBytes(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "TemporaryVisualLightData.BIN"));
                 }
                 catch
                 {

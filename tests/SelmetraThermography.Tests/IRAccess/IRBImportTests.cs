@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Selmetra.Thermography.IRAccess;
 using Selmetra.Thermography.IRAccess.OAImageImplementation;
@@ -52,12 +53,8 @@ namespace Selmetra.Thermography.Tests.IRAccess
         [Fact]
         public void SequenceIRBImportsAsAnIS3WithItsFrames()
         {
-            string irbFile = Path.Combine(folder, "sequence.irb");
             IRDataFrame_Phantom[] frames = GrabFrames(3);
-            foreach (IRDataFrame_Phantom frame in frames)
-            {
-                Assert.True(frame.WriteToFile(irbFile, null));
-            }
+            string irbFile = WriteSequence("sequence.irb", frames);
 
             string movieFile = Path.Combine(folder, "sequence.is2");
             Assert.True(new IRFileExObject().ImportIRBFile(irbFile, ref movieFile));
@@ -72,6 +69,36 @@ namespace Selmetra.Thermography.Tests.IRAccess
                 PhantomWrapper.VC_IRB_IRDATA_HEADER header = frames[i].IrbIRHeader;
                 Assert.Equal((header.ImgTime - first.ImgTime) * 86400000 + header.ImgMilliTime - first.ImgMilliTime, ((IRMovie)movie).GetFrameMap()[i].GetMSReading(), 0);
             }
+        }
+
+        [Fact]
+        public void ExampleExportsTheMovieToAnAVIHoldingItsVideo()
+        {
+            // The example imports the sequence and exports the movie with ffmpeg.exe (stubs/ffmpeg)
+            // beside itself; the import gives each frame the placeholder visible frame (H.264).
+            string irbFile = WriteSequence("export.irb", GrabFrames(3)), avi = Path.Combine(folder, "export.avi");
+            Assert.Equal(0, Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelmetraThermographyExample.exe") + "\" \"" + irbFile + "\" \"" + avi + "\"").ExitCode);
+
+            // ffmpeg decodes each of the movie's visible frames from the AVI.
+            Process probe = Run("ffprobe", "-v error -count_frames -show_entries stream=codec_name,width,height,nb_read_frames -of csv=p=0 \"" + avi + "\"");
+            Assert.Equal("h264,640,480,3", probe.StandardOutput.ReadToEnd().Trim());
+        }
+
+        private string WriteSequence(string name, IRDataFrame_Phantom[] frames)
+        {
+            string irbFile = Path.Combine(folder, name);
+            foreach (IRDataFrame_Phantom frame in frames)
+            {
+                Assert.True(frame.WriteToFile(irbFile, null));
+            }
+            return irbFile;
+        }
+
+        private static Process Run(string program, string arguments)
+        {
+            Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            process.WaitForExit();
+            return process;
         }
 
         private static void AssertTemperaturesOf(IRDataFrame_Phantom frame, IRImg image, int frameIndex)

@@ -1393,7 +1393,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     try
                     {
                         string assemblyDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                        _temporaryVLData = File.ReadAllBytes(assemblyDir + @"\TemporaryVisualLightData.BIN");
+                        _temporaryVLData = File.ReadAllBytes(Path.Combine(assemblyDir, "TemporaryVisualLightData.BIN"));
                     }
                     catch { }
                 }

@@ -469,7 +469,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     // The placeholder visible image is read from beside the entry executable. Any
                     // failure leaves _temporaryVLData null, so recording then writes no visible
                     // frames in IR-only mode.
-                    this._temporaryVLData = System.IO.File.ReadAllBytes(location + @"\TemporaryVisualLightData.BIN");
+                    this._temporaryVLData = System.IO.File.ReadAllBytes(System.IO.Path.Combine(location, "TemporaryVisualLightData.BIN"));
                 }
                 catch (Exception)
                 {

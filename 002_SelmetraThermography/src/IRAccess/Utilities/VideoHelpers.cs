@@ -44,9 +44,8 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             // build ffmpeg arguments from dictionary
             string trackMappings = buildFFMpegTrackMappingString(ref sourceData);
 
-            // build command for ffmpeg: the recorders write raw frames to the visible-light track
-            // (tagged AVC), which are read as such and copied, options before the output file
-            string args = "-vcodec rawvideo -i \"" + mangledFileName + "\" " + trackMappings + "-acodec copy -vcodec copy \"" + outputFile + "\"";
+            // build command for ffmpeg (options before the output file: ffmpeg ignores trailing ones)
+            string args = "-i \"" + mangledFileName + "\" " + trackMappings + "-acodec copy -vcodec copy \"" + outputFile + "\"";
             string fullPathInputFile = new FileInfo(inputFile).FullName;
 
             // build process to execute FFMPEG
