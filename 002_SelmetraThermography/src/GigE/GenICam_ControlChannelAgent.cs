@@ -15,12 +15,11 @@ namespace Selmetra.Thermography.GigE
         }
 
         /// <summary>
-        /// The finalizer stops the shared static listeners, so collecting any one instance shuts
-        /// down all connections.
+        /// The finalizer leaves the shared static listeners running; they are closed only by
+        /// StopThreads.
         /// </summary>
         ~GenICam_ControlChannelAgent()
         {
-            StopThreads();
         }
 
         static public void StopThreads()
@@ -64,8 +63,13 @@ namespace Selmetra.Thermography.GigE
             if (_stopRequested)
                 return null;
 
+            GenICam_ControlChannelListener oldListener;
+            if (GenICam_ControlChannel_ListenerList.TryRemove(hostAddr, out oldListener) && oldListener != null)
+            {
+                oldListener.CloseConnection();
+            }
             GenICam_ControlChannelListener genICamListener = new GenICam_ControlChannelListener(hostAddr, cameraAddr);
-            // Replaces any listener already held for hostAddr without closing the old one.
+            // Replaces any listener already held for hostAddr after closing the old one.
             GenICam_ControlChannel_ListenerList[hostAddr] = genICamListener;
             return hostAddr;
         }
