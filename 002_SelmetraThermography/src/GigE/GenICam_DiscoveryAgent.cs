@@ -53,20 +53,17 @@ namespace Selmetra.Thermography.GigE
 
         public GenICam_DiscoveryAgent()
         {
+            _stopRequested = false;
             CreateListenerThreads();
             _checkAvailableCamerasTimer = new Timer(CheckAvailableCamerasTimerEventProcessor, null, 0, TimerInterval);
         }
 
         /// <summary>
-        /// Everything is static, so one agent's finalizer stops discovery for all instances.
+        /// Everything is static, so the finalizer leaves discovery running for the other
+        /// instances; it is stopped only by StopThreads.
         /// </summary>
         ~GenICam_DiscoveryAgent()
         {
-            if (_checkAvailableCamerasTimer != null)
-            {
-                _checkAvailableCamerasTimer = null;
-            }
-            StopThreads();
         }
         
         /// <summary>
