@@ -20,7 +20,6 @@ namespace Selmetra.Thermography.GigE
 
         ~GenICam_StreamChannelAgent()
         {
-            StopThreads();
         }
 
         public static void StopThreads()
@@ -63,6 +62,9 @@ namespace Selmetra.Thermography.GigE
             if (_stopRequested)
                 return null;
 
+            GenICam_StreamChannelListener oldHandler;
+            if (GenICam_StreamChannel_ListenerList.TryRemove(hostAddr, out oldHandler) && oldHandler != null)
+                oldHandler.CloseConnection();
             var newHandler = new GenICam_StreamChannelListener(hostAddr, cameraAddr, cameraPort);
             GenICam_StreamChannel_ListenerList[hostAddr] = newHandler;
             return hostAddr;
@@ -136,6 +138,7 @@ namespace Selmetra.Thermography.GigE
                 {
                     return frame;
                 }
+                Thread.Sleep(1);
             }
             return frame; //otherwise return an empty value   
         }
@@ -308,7 +311,7 @@ namespace Selmetra.Thermography.GigE
             while (!_stopRequested)
             {
                 GenICam_Utils.CompleteFrame frame;
-                if (_completeFrames.TryDequeue(out frame))
+                if (ImageReceived != null && _completeFrames.TryDequeue(out frame))
                 {
                     if (ImageReceived != null)
                     {
