@@ -861,13 +861,13 @@ namespace Selmetra.Thermography.GigE
             public byte[] data;
 
             /// <summary>
-            /// Bit 0 of the combined word marks the extended-id packet form.
+            /// Bit 31 of the combined word marks the extended-id packet form.
             /// </summary>
             public bool EI
             {
                 get
                 {
-                    return (packet_flags_and_packet_id & 0x1u) == 0x1u;
+                    return (packet_flags_and_packet_id & 0x80000000u) == 0x80000000u;
                 }
             }
 
