@@ -92,7 +92,7 @@ namespace Selmetra.Thermography.GigE
 
             byte[] receiveBytes = null;
             CMD_HEADER_WRITEMEM writeMemCma = new CMD_HEADER_WRITEMEM();
-            writeMemCma.length = (UInt16)value.Length;
+            writeMemCma.length = (UInt16)(value.Length + 4);
             writeMemCma.hardKey = (byte)0x42;
             writeMemCma.flag = (byte)1; //acknowledge required
             writeMemCma.command = (UInt16)Selmetra.Thermography.GigE.GigEVision_Utils.COMMAND_ID.GEV_CMD_WRITEMEM;
@@ -939,11 +939,12 @@ namespace Selmetra.Thermography.GigE
 
                 lock (this)
                 {
-                    if (_currentRequest?.ReqId != cmdHeader.ackId)
+                    SendQueueRecord pending = _currentRequest;
+                    if (pending != null && pending.ReqId != cmdHeader.ackId)
                     {
                         //fix endianity
                         CMD_HEADER_GENERIC_ACK_HEADER corrected = (CMD_HEADER_GENERIC_ACK_HEADER)RawDeserialize(receiveBytes, 0, typeof(GigEVision_Utils.CMD_HEADER_GENERIC_ACK_HEADER), false);
-                        if (_currentRequest.ReqId == corrected.ackId)
+                        if (pending.ReqId == corrected.ackId)
                         {
                             cmdHeader = corrected;
                         }
@@ -1021,16 +1022,19 @@ namespace Selmetra.Thermography.GigE
         }
         private bool SendNextRequest()
         {
-            if (_currentRequest == null)
+            lock (this)
             {
-                SendQueueRecord sendRecord;
-                _outboundRequests.TryDequeue(out sendRecord);
-                if (sendRecord != null)
+                if (_currentRequest == null)
                 {
-                    _currentRequest = sendRecord;
-                }
+                    SendQueueRecord sendRecord;
+                    _outboundRequests.TryDequeue(out sendRecord);
+                    if (sendRecord != null)
+                    {
+                        _currentRequest = sendRecord;
+                    }
 
-                return ResendRequest();
+                    return ResendRequest();
+                }
             }
 
             return false;
