@@ -437,8 +437,9 @@ namespace Selmetra.Thermography.GigE {
 				// discarded.
 				if (_completeFrames.TryDequeue(out complete_frame)) {
 					// Display image.
-					if (ImageReceived != null) {
-						ImageReceived(this, complete_frame.BlockId, complete_frame);
+					FrameReceivedEventHandler handler = ImageReceived;
+					if (handler != null) {
+						handler(this, complete_frame.BlockId, complete_frame);
 					} else {
 						System.Threading.Thread.Sleep(1);
 					}
