@@ -287,9 +287,11 @@ namespace Selmetra.Thermography.IRAccess
                             {
                                 //we need to make sure that object is an image
 
-                                Load(newIS2FileName);
-                                SaveAs(destinationFileName);
-                                retVal = true;
+                                if (Load(newIS2FileName) != null)
+                                {
+                                    SaveAs(destinationFileName);
+                                    retVal = true;
+                                }
 
                             }
                             catch
@@ -615,7 +617,7 @@ namespace Selmetra.Thermography.IRAccess
                 UInt32 reportedOnIndex = 0;
                 int retSt = PhantomWrapper.IRBW_vc3_irb_get_data_length(sourceIRBFileName, ref embeddedIRBLowBidSignal, ref IRLowBidSignalDeadLine, ref visualRGB_GainCorrectionPresent, ref visualRGB_GainCorrectionApplied, ref IRBCoreDataFormatGenerationNumber, ref reportedOnIndex);
                 // A zero deadline from the length query skips the frame loop entirely. Attachments
-                // are still written and the method still returns true.
+                // are still written, but the method returns false.
                 if (retSt == 0 && IRLowBidSignalDeadLine != 0)
                 {
                     PhantomWrapper.VC_IRB_IRDATA_HEADER irDataHeader;
@@ -713,7 +715,7 @@ namespace Selmetra.Thermography.IRAccess
                 videoRec.CloseMatroskaFile();
                 GC.Collect(0);
                 GC.GetTotalMemory(true);
-                retVal = true;
+                retVal = firstIRPacketWritten;
             }
             return retVal;
         }
