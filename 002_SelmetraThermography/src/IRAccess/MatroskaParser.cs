@@ -710,7 +710,7 @@ namespace Selmetra.Thermography.IRAccess
         {
             try
             {
-                return(new BinaryReader(File.Open(fileName, FileMode.Open)));
+                return(new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)));
             }
             catch(System.Exception ex)
             {
