@@ -799,6 +799,13 @@ namespace Selmetra.Thermography.IRAccess
                                      this._irTrackSettings.CodecID, this._irTrackSettings.DefaultDuration, this._irTrackSettings.PixelWidth, this._irTrackSettings.PixelHeight);
             }
 
+            //  write a track entry for the audio track
+            if (this._audioTrackSettings != null)
+            {
+                this.writeTrackEntry(binaryWriter, this._audioTrackSettings.TrackNumber, this._audioTrackSettings.TrackUID, this._audioTrackSettings.TrackType,
+                                     this._audioTrackSettings.CodecID, 0, 0, 0);
+            }
+
             //  determine the size of the Tracks element, and write it at the location it was marked at for it
             buf = EBMLElement.buildSizeField(binaryWriter.BaseStream.Position - element_Offsets.Data_Position, (int)element_Offsets.Size_Length);
             updateFile(binaryWriter, element_Offsets.Size_Position, buf);
@@ -862,7 +869,8 @@ namespace Selmetra.Thermography.IRAccess
             //  write DefaultDuration
             Byte[] defaultDurationBuf = getIntAsBytes(defaultDuration);
             Byte[] defaultDurationbuf = this.buildElement(Matroska.IDNumbers.DefaultDuration, defaultDurationBuf);
-            binaryWriter.Write(defaultDurationbuf);
+            if (defaultDuration > 0)
+                binaryWriter.Write(defaultDurationbuf);
 
             //  write track specific data at end
             switch (trackType)
