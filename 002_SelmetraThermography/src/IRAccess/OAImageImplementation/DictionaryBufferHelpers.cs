@@ -291,9 +291,12 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			WIRELESS_FWCS_HEADER_VGPB meterData = null;
 			Dictionary<String, Object> imageNamedDataset = GetDatasetForSingleFrame(DictionaryBufferHelpers.DEFAULT_SINGLE_FRAME_INDEX, sourceData);
 			object obj = null;
-			// GetDatasetForSingleFrame can return null, and this call is made on its result
-			// without a check.
-			imageNamedDataset.TryGetValue(ZipFileLoader.GetKeyFor("FWCS"), out obj);
+			// GetDatasetForSingleFrame can return null, so this call is made only when it
+			// returns a dataset.
+			if (null != imageNamedDataset)
+			{
+				imageNamedDataset.TryGetValue(ZipFileLoader.GetKeyFor("FWCS"), out obj);
+			}
 			
 			if (obj != null)
 			{
@@ -439,6 +442,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			THERMAL_IMAGE_INFO_DATA_VGPB imageInfoDataObj = null;
 			Dictionary<String, Object> imageNamedDataset = GetDatasetForSingleFrame(frameIndex, sourceData);
 			Object datsetContentObj = null;
+			if (null == imageNamedDataset)
+			{
+				return null;
+			}
 			imageNamedDataset.TryGetValue(ZipFileLoader.GetKeyFor("IRImageInfo.gpbenc"), out datsetContentObj);
 			if (null != datsetContentObj)
 			{
@@ -563,7 +570,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 			Dictionary<string, string> thing = null;
 			Dictionary<String, Object> imageNamedDataset = GetDatasetForSingleFrame(frameIndex,sourceData);
 			Object datsetContentObj = null;
-			imageNamedDataset.TryGetValue("IRImageInfo.json", out datsetContentObj);
+			if (null != imageNamedDataset)
+			{
+				imageNamedDataset.TryGetValue("IRImageInfo.json", out datsetContentObj);
+			}
 			if (null != datsetContentObj)
 			{
 				thing = JsonConvert.DeserializeObject<Dictionary<string, string>>(datsetContentObj as string);
@@ -643,11 +653,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 															deviceInfo[propertyName] = propertyValue;
 														}
 														readResult	= reader.Read();
-														readResult	= reader.Read();
 													}
 
 													
 												}
+												readResult = reader.Read();
 											}
 										}
 										continue;
