@@ -132,7 +132,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 // skip 2-bytes for each row, we assume that the data is the same size as the base width,
                 // header is put at the beginning, and the raw data size is equal or greater than that. 
-                this._frameHeader = embr.ReadBytes(width * sizeof(UInt16));
+                if (rawData.Length > width * height * sizeof(UInt16))
+                    this._frameHeader = embr.ReadBytes(width * sizeof(UInt16));
                 // the rest is a pure IR pixel data array
                 rawDataFrameArray = embr.ReadUInt16Array(width, height);
             }
