@@ -503,9 +503,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
                 mappedRects = new Rectangle[1];
                 mappedRects[0] = new Rectangle(psEllipseCorner1.X, psEllipseCorner1.Y, psEllipseCorner2.X - psEllipseCorner1.X, psEllipseCorner2.Y - psEllipseCorner1.Y);
             }
-            // Throws when the marker has no point, rectangle or ellipse shape, because mappedRects
+            // Skipped when the marker has no point, rectangle or ellipse shape, because mappedRects
             // is still null.
-            mappedRects[0] = GeometryHelpers.MakeCanonical(mappedRects[0]);
+            if (null != mappedRects) {
+                mappedRects[0] = GeometryHelpers.MakeCanonical(mappedRects[0]);
+            }
 
             // If the user has requested the IRBitmap pixel space rather than the (default) IR Sensor pixel space then squeeze the rect
             // through IRAccess's coordinate space conversion.
