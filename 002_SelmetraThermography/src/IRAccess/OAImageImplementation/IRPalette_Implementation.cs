@@ -279,7 +279,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             int frameIndex = 0;
 
-            this._operatingColorEngine.GetColorMap(frameIndex);
+            if (this._operatingColorEngine != null)
+            {
+                this._operatingColorEngine.GetColorMap(frameIndex);
+            }
 
             // The image is built from the stored scheme at 256 entries and the requested size.
             IRPaletteDef iRPaletteDef = IRPaletteDef.GetIRPaletteDefinition(
