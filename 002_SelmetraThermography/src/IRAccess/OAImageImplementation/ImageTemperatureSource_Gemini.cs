@@ -269,10 +269,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 // and max 1005 gives 6 entries.
                 energyToTempTable = new float[maxEnergyValue - minEnergyValue + 1];
 
-                // Entry i holds energy min + i. The offset stays 0 when the minimum energy is zero
-                // or negative.
+                // Entry i holds energy min + i. The offset is the minimum energy, including when it
+                // is negative.
                 Int32 energyTableOffset = 0;
-                if (origMinEnergy > 0)
+                if (origMinEnergy != 0)
                 {
                     energyTableOffset = origMinEnergy;
                 }
