@@ -91,11 +91,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // Retrieve the energy to temp table for the correct calibration range.
             float[] aTempTable = EnergyToTempTable(irScaleFactor);
 
-            int shift = 0;
-            if (_minEnergy < 0)
-            {
-                shift = Math.Abs(_minEnergy);
-            }
+            int shift = -_minEnergy;
             int idx = pixelEnergyValue + shift;
             // Index 0 also takes this branch, which returns the same first entry.
             if (idx <= 0)
@@ -121,11 +117,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // The table is built on first use with the first scale factor seen. Later scale
             // factors are ignored because the table is never rebuilt.
             float[] aTempTable = EnergyToTempTable(irScaleFactor);
-            int lowestEnergy = 0;
-            if (_minEnergy < 0)
-            {
-                lowestEnergy = Math.Abs(_minEnergy);
-            }
+            int lowestEnergy = -_minEnergy;
             // Reads the length before the null check below, so a null table throws here.
             int tableLength = aTempTable.Length;
 
@@ -172,7 +164,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             if (_energyToTempTable == null)
             {
-                GetEnergyToCelsiusTemperatureTable(irScaleFactor, null, out _minEnergy, out _maxEnergy);
+                GetEnergyToCelsiusTemperatureTable(0, irScaleFactor, null, out _minEnergy, out _maxEnergy);
             }
             return _energyToTempTable;
         }
@@ -226,15 +218,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 _minEnergy = minEnergy = (int)(cameraMinTemp * divisor);
                 _maxEnergy = maxEnergy = (int)(cameraMaxTemp * divisor);
 
-                // The index is energy plus |minEnergy|, so the first entry maps to the lowest
+                // The index is energy minus minEnergy, so the first entry maps to the lowest
                 // energy.
                 aReturn = new float[maxEnergy - minEnergy + 1];
 
-                int shift = 0;
-                if (_minEnergy < 0)
-                {
-                    shift = Math.Abs(_minEnergy);
-                }
+                int shift = -_minEnergy;
                 for (int i = minEnergy; i <= maxEnergy; i++)
                 {
                     aReturn[i + shift] = (float)i / divisor;
