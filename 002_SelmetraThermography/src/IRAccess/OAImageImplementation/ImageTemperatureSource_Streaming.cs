@@ -15,6 +15,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         private int _maxEnergy = UInt16.MaxValue;
         private const int _MAXIMUM_CACHED_TEMPERATURE_FRAMES = 10;
         private Dictionary<string, float[]> _energyToTempTables = new Dictionary<string, float[]>();
+        private Dictionary<string, int> _energyToTempTableMinEnergies = new Dictionary<string, int>();
         private Dictionary<string, float[,]> _cachedFrameTemperatures = new Dictionary<string, float[,]>();        // Each item (keys) in the dictionary represents cached values for one frame
         private ImageEnergySource _energyDataSource = null;
         private ImageEnergySource_Streaming _downcastEnergyDataSource = null;
@@ -190,9 +191,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 for (int i = 0; i < refPixels.Length; i++)
                 {
-                    // Treats each raw value as sixteenths of a kelvin: 4688 / 16 = 293.0 K. The
+                    // Treats each raw value as hundredths of a kelvin: 29300 / 100 = 293.0 K. The
                     // header is not used, and the return code is ignored by the caller.
-                    fTemps[i] = (float)refPixels[i] / 16f;
+                    fTemps[i] = (float)refPixels[i] / 100f;
                 }
 
                 return 1;
@@ -214,19 +215,23 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             if (!_energyToTempTables.TryGetValue(key, out temperatureTable))
             {
                 int calRangeIndex = 0;
-                // The out parameters overwrite the shared _minEnergy/_maxEnergy, so every later
-                // lookup indexes from the bounds of the most recently built table, whatever its
-                // key.
+                // The out parameters overwrite the shared _minEnergy/_maxEnergy; a cached table
+                // restores its own minimum when it is reused.
                 temperatureTable = GetEnergyToCelsiusTemperatureTable(calRangeIndex, ebtInfo, out this._minEnergy, out this._maxEnergy);
                 // Tables of length 0 or 1 are not cached, and the TryGetValue below then sets
                 // temperatureTable to null, so callers get null rather than a degenerate table.
                 if (temperatureTable.Length > 1)
                 {
                     _energyToTempTables[key] = temperatureTable;
+                    _energyToTempTableMinEnergies[key] = this._minEnergy;
                 }
                 // Re-reads from the dictionary so the return value is either the cached table or
                 // null.
                 _energyToTempTables.TryGetValue(key, out temperatureTable);
+            }
+            else
+            {
+                this._minEnergy = _energyToTempTableMinEnergies[key];
             }
 
             return temperatureTable;
@@ -551,8 +556,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 int maxEnergy = 0;
 
                 //Convert K temps to raw energy
-                minEnergy = (int)minTemp * 100;
-                maxEnergy = (int)maxTemp * 100;
+                minEnergy = (int)(minTemp * 100);
+                maxEnergy = (int)(maxTemp * 100);
 
                 //################################################# Start of Streaming FW Hacks ########################################################
                 //HACKS FOR STREAMING FW slope
@@ -572,6 +577,12 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     maxEnergy = 5000;
                 }
                 
+                if (minEnergy > maxEnergy)
+                {
+                    minEnergy = 500;
+                    maxEnergy = 5000;
+                }
+
                 //################################################# End of HACK for Streaming FW slope ########################################################
 
                 if (ebtInfo != null && (header.emissivity != ebtInfo.GetEmissivity()))
