@@ -1382,8 +1382,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             markerWrapper.markerPolygon.characteristics.markerEnabledFlag = visible;
 
 
-            // The supplied points are added after the six starter points from CreateMarkerPolygon,
-            // which are not cleared first. A null array throws here.
+            // The six starter points from CreateMarkerPolygon are cleared before the supplied
+            // points are added. A null array throws here.
+            markerWrapper.markerPolygon.markerPixelXIndices.Clear();
             for (int i = 0; i < polygonPoints.Length; i++)
             {
                 PointStructure polyPoint = new PointStructure();
