@@ -1659,8 +1659,9 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             USER_DEFINED_MARKER_WRAPPER markerObject = CreateMarkerPolygon();
             markerObject.markerPolygon.characteristics.markerName = markerName;
             markerObject.markerPolygon.characteristics.markerEnabledFlag = visible;
-            // The caller's points are appended after the six seed points that CreateMarkerPolygon
-            // adds.
+            // The six seed points that CreateMarkerPolygon adds are replaced by the caller's
+            // points.
+            markerObject.markerPolygon.markerPixelXIndices.Clear();
             for (int i = 0; i < polygonPoints.Length; i++)
             {
                 PointStructure ps = new PointStructure();
