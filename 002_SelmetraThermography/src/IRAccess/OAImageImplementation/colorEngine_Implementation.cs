@@ -61,6 +61,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         private float _maxTemperature = 2000;
         private float _temperatureScalingFactor = 1;
         private ColorMapper _colorMapper;
+        private int _colorFrameIndex = -1;
         private int _minEnergyValueInTables = 0;
         private int _maxEnergyValueInTables = ushort.MaxValue;
         private Dictionary<String, Object> _sourceData;
@@ -177,6 +178,15 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 this._energyToColorTable = null;
             }
 
+            // In autoscale mode the color tables depend on the frame's own min and max, so they
+            // are rebuilt when a different frame is requested.
+            if (this._palette.Settings.AutoscaleMode && this._colorFrameIndex != frameIndex)
+            {
+                this._colorMapper = null;
+                this._temperatureToColorTable = null;
+                this._energyToColorTable = null;
+            }
+
             if (this._colorMapper == null)
             {
                 if (this._energyToTemperatureTable == null)
@@ -190,6 +200,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 if (this._temperatureToColorTable == null)
                 {
                     this._temperatureToColorTable = this.GetTemperatureToColorTable(frameIndex, out this._minTemperature, out this._maxTemperature, out this._temperatureScalingFactor);
+                    this._colorFrameIndex = frameIndex;
                 }
                 if (this._energyToColorTable == null)
                 {
@@ -257,8 +268,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         {
             bool succeeded = true;   // Out with Errors
 
-            // a negative first index is treated as unsigned and therefore skips the table
-            record.firstBucketIndex = (int)Math.Min((uint)record.firstBucketIndex, (uint)colorValueTable.Length);
+            // a negative first index is clipped to the start of the table
+            record.firstBucketIndex = Math.Min(Math.Max(record.firstBucketIndex, 0), colorValueTable.Length);
             // A negative end leaves the loop condition false, so nothing is written.
             record.lastBucketIndex = Math.Min(record.lastBucketIndex, colorValueTable.Length);// note that the last index could be larger, but these values are non-inclusive.
 
