@@ -1535,18 +1535,16 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                 {
                     // vc_irb_get_data_length()
                     rc = IRBW_vc3_irb_get_data_length(filename, ref record._lenIRPreview, ref record._lenIR, ref record._lenVIS, ref record._lenAudio, ref record._lenDefinitions, ref record._irFrameCount);
-                    rc = IRBW_vc_irb_get_irdata16(filename, out record._irHeader, out record._irDataArray, record._lenIR);
-                    rc = IRBW_vc_irb_get_vis(filename, out record._visHeader, out record._visDataArray, record._lenVIS);
+                    if (rc == VC_RES_OK) rc = IRBW_vc_irb_get_irdata16(filename, out record._irHeader, out record._irDataArray, record._lenIR);
+                    if (rc == VC_RES_OK) rc = IRBW_vc_irb_get_vis(filename, out record._visHeader, out record._visDataArray, record._lenVIS);
                     record._filename = filename;
-                    // This forces success once all three reads return without throwing. Their
-                    // individual return codes are overwritten, so a null record only comes from an
-                    // exception.
-                    rc = 0; // VC_RES_OK
+                    // Success needs all three reads to succeed and both data arrays to be filled.
+                    if (rc == VC_RES_OK && (record._irDataArray == null || record._visDataArray == null)) rc = VC_RES_FILE_READ_ERROR;
                 }
                 catch { }
 
-                // A null record tells StartSimulator to leave _sampleDataFiles empty. The
-                // simulator grab methods index entry 0 directly and will throw if it is missing.
+                // A null record makes StartSimulator fail, because the simulator grab methods
+                // index entry 0 directly.
                 return (rc != 0) ? (SampleDataFileRecord)null : record;
             }
 
@@ -1584,6 +1582,10 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                 if (sampleDataFileRecord != null)
                 {
                     _sampleDataFiles[0] = sampleDataFileRecord;
+                }
+                else
+                {
+                    error = true;
                 }
             }
             catch
@@ -2107,6 +2109,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
                 irFrame.FrameIndex = _currentFrameIndex++;
                 irFrame.PixelDataInBytes = pImgBytes;
+                irFrame.VisibleHeader = vis_header;
                 irFrame.FrameReceivedTime = DateTime.Now;
             }
             else
@@ -2210,12 +2213,12 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
                     IntPtr p_imgLen = new IntPtr(&imgLen);
 
-                    // This loop has no retry limit. It blocks until the camera returns VC_RES_OK,
-                    // for example until live mode delivers a frame.
+                    // This loop has no retry limit. It retries until the camera returns VC_RES_OK,
+                    // and stops early when live mode is off or the connection is lost.
                     do
                     {
                         retval = INTERNAL_vc_irbonline_image_grab_latest_vis(CamNr, ref phpImg, hVISHeader, OnlyNew ? 1 : 0);
-                        if (retval == VC_RES_OK)
+                        if (retval == VC_RES_OK || retval == VC_RES_NO_LIVE || retval == VC_RES_NO_CONNECTION)
                         {
                             break;
                         }
@@ -2278,12 +2281,12 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                     IntPtr p_imgLen = new IntPtr(&imgLen);
                     IntPtr p_imgWidth = new IntPtr(&imgWidth);
                     IntPtr p_imgHeight = new IntPtr(&imgHeight);
-                    // Like the vis variant, this loop retries every 10 ms with no limit until the
-                    // camera delivers an RGB frame.
+                    // Like the vis variant, this loop retries every 10 ms until the camera delivers
+                    // an RGB frame, and stops early when live mode is off or the connection is lost.
                     do
                     {
                         retval = INTERNAL_vc_irbonline_image_grab_latest_rgb(CamNr, ref phpImg, p_imgWidth, p_imgHeight, OnlyNew? 1 : 0);
-                        if (retval == VC_RES_OK)
+                        if (retval == VC_RES_OK || retval == VC_RES_NO_LIVE || retval == VC_RES_NO_CONNECTION)
                         {
                             break;
                         }
@@ -2573,11 +2576,11 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             try
             {
                 VC_IRB_VIS_HEADER vh = _sampleDataFiles[0].VisHeader;
-                // The image is zero-filled to the sample's visible size. retval stays -1 on
-                // success, because only the error path assigns a code.
+                // The image is zero-filled to the sample's visible size.
                 ImgData_InRGBBytes = new byte[3 * vh.visWidth * vh.visHeight]; // zero fill
                 imgWidth_Param = vh.visWidth;
                 imgHeight_Param = vh.visHeight;
+                retval = VC_RES_OK;
             }
             catch (Exception error)
             {
@@ -2724,8 +2727,8 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
         public static int vc_irb_get_audio_data(string fileName, out VC_IRB_WAVE_FMT_HDR audioHeader, out byte[] audioData, UInt32 audioDataLen)
         {
-            // The managed buffer holds half of audioDataLen, but the full audioDataLen is passed
-            // to the native reader as the capacity.
+            // The managed buffer holds half of audioDataLen, and its length is passed to the
+            // native reader as the capacity.
             byte[] retVal = new byte[audioDataLen / 2]; ;
 
             IntPtr hh;
@@ -2735,7 +2738,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                 fixed (byte* arBytes = &retVal[0])
                 {
                     IntPtr ph = new IntPtr(arBytes);
-                    INTERNAL_vc_irb_get_audio_data(fileName, hh, ph, (uint)audioDataLen);
+                    INTERNAL_vc_irb_get_audio_data(fileName, hh, ph, (uint)retVal.Length);
                 }
 
                 audioData = retVal;
