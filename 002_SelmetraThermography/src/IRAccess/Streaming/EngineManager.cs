@@ -72,7 +72,9 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 		private void CreateListenerThreads()
 		{
 			_listenerThread = new System.Threading.Thread(DiscoverLoop);
+			_stop = false;
 			_listenerThread.Name = "GigE Discover Thread";
+			_listenerThread.IsBackground = true;
 			_listenerThread.Start();
 			// Waits until the new thread is running before scanning is reported as active, so
 			// CameraScanningActive never reads true ahead of the loop.
@@ -256,18 +258,20 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 			// still sleeping.
 			_stop = true;
 			_listenerThread.Join(3000);
+			_cameraScanningActive = false;
 			CheckConnectionStatus(null, null);
 		}
 
 
 		public void StartScanning()
 		{
-			// _cameraScanningActive is never reset by StopScanning, so after a stop this call does
-			// not start a new thread.
+			// _cameraScanningActive is reset by StopScanning, so after a stop this call starts
+			// discovery and a new thread once the previous one has ended.
 			if (!_cameraScanningActive)
 			{
 				if (!_listenerThread.IsAlive)
 				{
+					_discoveryAgent = new GenICam_DiscoveryAgent();
 					 CreateListenerThreads();
 				}
 			}
@@ -315,8 +319,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 			string deviceModel = device.Device.DiscoveryInfo.ModelName.ToLower();
 
 			// Models with these name prefixes use the streaming engine; every other model falls
-			// back to the SSDP-based engine, which does not set device.IsConnected or
-			// _connectedDevice.
+			// back to the SSDP-based engine.
 			if (deviceModel.StartsWith("tix5") || deviceModel.StartsWith("ti4") || deviceModel.StartsWith("ti3") || deviceModel.StartsWith("ti2"))
 			{
 				StreamingCamera_Interface cam = new StreamingCamera_impl();
@@ -343,6 +346,9 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 				{
 					_engine = cam;
 					_engine.EngineState = EngineState.ENGINE_CONNECTED_ETHERNET;
+					device.IsConnected = true;
+
+					_connectedDevice = device;
 				}
 			}
 		}
