@@ -218,7 +218,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
       if (_pixelData != null && (_pixelData.GetLength(0) * _pixelData.GetLength(1)) != size)
         _pixelData = null;
 
-      readyToReturn = _heap_pixelDataFrame.TryPop(out _pixelData);
+      ConcurrentStack<int[,]> heap = _heap_pixelDataFrame;
+      readyToReturn = heap != null && heap.TryPop(out _pixelData);
       if (readyToReturn && _pixelData != null && _pixelData.Length != byteSize)
       {
         readyToReturn = false;
@@ -402,6 +403,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         /// </summary>
         public static IRDataFrame_Streaming Clone(IRDataFrame_Streaming src)
         {
+            if (src._pixelData16 == null)
+                src.ParseDataFrame();
             return IRDataFrame_Streaming.New(src._frameIndex, src._frameReceivedTime, src._irHeader, src._pixelData16);
         }
 
