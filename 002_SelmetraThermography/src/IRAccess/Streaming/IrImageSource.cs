@@ -327,12 +327,12 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             get { return _currentStreamingMode; }
             set
             {
-                // Notifies under "StreamingMode", not this property's name, plus IsFusion which
+                // Notifies under this property's name, plus IsFusion which
                 // depends on it.
                 if (_currentStreamingMode != value)
                 {
                     _currentStreamingMode = value;
-                    RaisePropertyChanged("StreamingMode");
+                    RaisePropertyChanged("CurrentStreamingMode");
                     RaisePropertyChanged("IsFusion");
                 }
             }

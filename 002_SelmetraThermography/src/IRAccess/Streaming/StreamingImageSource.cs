@@ -414,7 +414,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     _engine.ImageRendering.BlendingLevel = BlendingLevel;
                     break;
 
-                case "StreamingMode":
+                case "CurrentStreamingMode":
                     _engine.CurrentStreamMode = CurrentStreamingMode.Mode;
                     switch (CurrentStreamingMode.Mode)
                     {
