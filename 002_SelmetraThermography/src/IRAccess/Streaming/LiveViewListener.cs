@@ -136,10 +136,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 string commandBuf = ":cam " + ((UInt32)RequestedImageType).ToString();
                 UInt32 left = 0, top = 10, linewidth = 10;
                 bool streamModeSet = false;
-                // Retries without limit: each failure disconnects and reconnects, so an
-                // unreachable camera keeps this loop running and the stop flag is not checked
-                // here.
-                while (!streamModeSet)
+                // Retries until the stop flag is set: each failure disconnects and reconnects.
+                while (!streamModeSet && !_stopThread)
                 {
                     int ret = PhantomWrapper.vc_irbonline_operate_command(_engine.CurrentConnectedDevice.CameraHandle, commandBuf, out response, 2000);
                     if (ret != 0)
@@ -150,6 +148,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     else
                         streamModeSet = true;
                 }
+                if (!streamModeSet)
+                    return;
                 // Start image grabbing
                 int state = PhantomWrapper.vc_irbonline_set_livemode(_engine.CurrentConnectedDevice.CameraHandle, (UInt32)RequestedImageType, left, top, linewidth);
                 state = PhantomWrapper.vc_irbonline_image_grab(_engine.CurrentConnectedDevice.CameraHandle);
@@ -253,9 +253,9 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     byte green = dataParam_RGBEntries[byteCount + 1];
                     byte blue = dataParam_RGBEntries[byteCount + 2];
 
-                    *rgbEntry++ = red;
-                    *rgbEntry++ = green;
                     *rgbEntry++ = blue;
+                    *rgbEntry++ = green;
+                    *rgbEntry++ = red;
                     *rgbEntry++ = 255;
 
                     byteCount += 3;
