@@ -934,7 +934,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         /// <summary>
         /// Returns null unless the reply starts with "!calib". Records are split on "\n\r" and the
         /// first piece is skipped. Each record is "index,Tmin,Tmax,aperture,congruence[,label]"
-        /// with invariant-free double.Parse, and records with fewer than 5 fields are dropped. A
+        /// with invariant-culture double.Parse, and records with fewer than 5 fields are dropped. A
         /// bad number throws out of Load.
         /// </summary>
         public static List<Phantom_CalibrationRangeInfo_Interface> Load(Size cameraNativeResolution, string cameraResponseInfo)
@@ -982,13 +982,13 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
                         calRangeInfo._calibRangeIndex = int.Parse(rangeParams[0]);
 
-                        double minKelvinTemp = AdjustKelvinTemperature(double.Parse(rangeParams[1])); // if integer, adjust by a small fraction
-                        double maxKelvinTemp = AdjustKelvinTemperature(double.Parse(rangeParams[2])); // if integer, adjust by a small fraction
+                        double minKelvinTemp = AdjustKelvinTemperature(double.Parse(rangeParams[1], CultureInfo.InvariantCulture)); // if integer, adjust by a small fraction
+                        double maxKelvinTemp = AdjustKelvinTemperature(double.Parse(rangeParams[2], CultureInfo.InvariantCulture)); // if integer, adjust by a small fraction
 
                         calRangeInfo._TminKelvin = minKelvinTemp;
                         calRangeInfo._TmaxKelvin = maxKelvinTemp;
 
-                        calRangeInfo._apertureIndex = double.Parse(rangeParams[3]);
+                        calRangeInfo._apertureIndex = double.Parse(rangeParams[3], CultureInfo.InvariantCulture);
 
                         string congruence = rangeParams[4];
 
