@@ -382,11 +382,14 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 while (!_frameProcessingThread.IsAlive)
                     Thread.Sleep(50);
 
-                _queueCleaningThread = new Thread(() => CleanFrameQueue());
-                _queueCleaningThread.Name = "Queue Cleaning Thread";
-                _queueCleaningThread.Start();
-                while (!_queueCleaningThread.IsAlive)
-                    Thread.Sleep(50);
+                if (_queueCleaningThread == null || !_queueCleaningThread.IsAlive)
+                {
+                    _queueCleaningThread = new Thread(() => CleanFrameQueue());
+                    _queueCleaningThread.Name = "Queue Cleaning Thread";
+                    _queueCleaningThread.Start();
+                    while (!_queueCleaningThread.IsAlive)
+                        Thread.Sleep(50);
+                }
             }
             catch (Exception) { }
         }
@@ -486,9 +489,9 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                     if (frame != null && _frameStorage != null)
                         _frameStorage.AddFrame(frame);
 
-                    // Nothing here checks that frame is non-null. If only visible frames are
-                    // queued while recording, this dereference throws, and no catch surrounds it.
-                    if (_videoRecorder != null && _videoRecorder.IsRecording && _videoRecorder.MovieStartTime <= frame.FrameReceivedTime)
+                    // Recording needs an IR frame, so a pass that dequeued only a visible frame
+                    // records nothing.
+                    if (frame != null && _videoRecorder != null && _videoRecorder.IsRecording && _videoRecorder.MovieStartTime <= frame.FrameReceivedTime)
                     {
                         if (_startRecordingTime == DateTime.MinValue)
                         {
