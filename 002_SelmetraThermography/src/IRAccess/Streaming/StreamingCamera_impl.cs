@@ -34,6 +34,10 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             try
             {
                 Connect(device.Device);
+                if (!EngineIsConnected)
+                {
+                    return false;
+                }
 
                 _camInfo = new CameraInfo();
                 _camInfo.CameraSerialNumber = device.CameraSerial;
@@ -97,6 +101,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                                     LanguageLookup.GetString("STREAMING_ANOTHER_HOST_HAS_CONTROL") +
                                     "\n\n" +
                                     LanguageLookup.GetString("STREAMING_RECONNECT"));
+                    return;
                 }
 
                 bool configured = Configure();
@@ -258,6 +263,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             }
 
             _currentStreamMode = StreamMode.IrOnly;
+            _localFrame = null;
+            _rangeInfo = null;
             EngineIsConnected = false;
         }
 
@@ -622,7 +629,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             get
             {
                 List<StreamMode> lsRet = new List<StreamMode>();
-                switch (this.CameraInfo.IRCameraFamily)
+                switch (this.CameraInfo?.IRCameraFamily)
                 {
                     case IR_CAMERA_FAMILY.Dongle:
                         lsRet.Add(StreamMode.IrOnly);
