@@ -57,6 +57,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         private bool _testStart = false;
         private int _droppedFramesCount;
         private bool _shouldStop;
+        private volatile bool _disposed;
         //To help resume continuous recording.
         private int _continuousRecordingIndex;
         private string _continousRecordingFile;
@@ -545,8 +546,11 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             try
             {
                 //Add frame listeners
+                engine.IRImageReceived -= _listener_IRImageReceived;
+                engine.VisibleImageReceived -= _listener_VisibleImageReceived;
                 engine.IRImageReceived += _listener_IRImageReceived;
                 engine.VisibleImageReceived += _listener_VisibleImageReceived;
+                if (_frameProcessingThread != null && _frameProcessingThread.IsAlive) return;
 
                 _frameProcessingThread = new Thread(StartProcessing)
                 { Name = "Processing Thread" };
@@ -609,16 +613,17 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             const int MAX_THRESHOLD = 8; //Allow to accumulate 8 frames in buffer before cleaning
             // Polls with Thread.Yield rather than waiting on a signal, so this thread stays busy
             // for the life of the source.
-            while (_frameQueue != null)
+            ConcurrentQueue<FrameEventArgs> frameQueue;
+            while ((frameQueue = _frameQueue) != null)
             {
                 FrameEventArgs fe;
-                int count = _frameQueue.Count;
+                int count = frameQueue.Count;
                 if (count > MAX_THRESHOLD)
                 {
                     for (int i = count; i >= MIN_THRESHOLD + 1; i--)
                     {
                         _droppedFramesCount++;
-                        _frameQueue.TryDequeue(out fe);
+                        frameQueue.TryDequeue(out fe);
                     }
                 }
                 Thread.Yield();
@@ -631,7 +636,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
             // The loop runs until Dispose sets either queue to null; StopListener only empties the
             // queues, so this thread keeps running across recalibration.
-            while (this._queuedUpFrames != null && this._queuedUpFrames_Visible != null)
+            while (!this._disposed && this._queuedUpFrames != null && this._queuedUpFrames_Visible != null)
             {
                 IRDataFrame_Streaming frameData = null;
                 VisibleDataFrame_Streaming visibleFrameData = null;
@@ -987,7 +992,9 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
                 if (vlFrame)
                 {
-                    this._videoRecorder.WriteVLFrameOfData(visibleFrameData.FrameReceivedTime, visibleFrameData.PixelDataInBytes);
+                    this._videoRecorder.WriteVLFrameOfData(visibleFrameData.FrameReceivedTime, Selmetra.Thermography.IRAccess.Utilities.PixelUtilities.YUVY422_to_ABGR32_Scaled_Img(visibleFrameData.PixelDataInBytes,
+                        visibleFrameData.VisibleDataWidth, visibleFrameData.VisibleDataHeight, visibleFrameData._visibleHeader.irWidth,
+                        visibleFrameData._visibleHeader.irHeight));
                 }
                 else if (this._temporaryVLData != null && this._engine.CurrentStreamMode == StreamMode.IrOnly)
                 {
@@ -1793,8 +1800,11 @@ namespace Selmetra.Thermography.IRAccess.Streaming
         public override void Dispose()
         {
             //Dispose of listener
+            _disposed = true;
             if (_engine != null)
             {
+                _engine.IRImageReceived -= _listener_IRImageReceived;
+                _engine.VisibleImageReceived -= _listener_VisibleImageReceived;
                 _engine.Close();
             }
 
