@@ -73,12 +73,12 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
 
         /// <summary>
-        /// The clone gets the source's raw byte array itself, so both frames share it; disposing
-        /// one returns that buffer to the pool while the other still uses it.
+        /// The clone gets its own copy of the source's raw byte array, so disposing one frame
+        /// does not affect the buffer the other uses.
         /// </summary>
         public static VisibleDataFrame_Streaming Clone(VisibleDataFrame_Streaming src)
         {
-            return VisibleDataFrame_Streaming.New(src._frameIndex, src._frameReceivedTime, src._visibleHeader, src._pixelDataInBytes);
+            return VisibleDataFrame_Streaming.New(src._frameIndex, src._frameReceivedTime, src._visibleHeader, src._pixelDataInBytes == null ? null : (byte[])src._pixelDataInBytes.Clone());
         }
 
 
@@ -140,6 +140,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             bool readyToReturn = false;
             int size = width * height;
             int byteSize = size * 3; // YUV422 format, size must be 3x size
+            allocateFrameStacks();
 
             if (this._pixelDataInBytes != null && this._pixelDataInBytes.Length != byteSize)
                 this._pixelDataInBytes = null;
@@ -163,6 +164,7 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             int size = width * height;
             int byteSize = size * 3;
 
+            allocateFrameStacks();
             if (_pixelData != null && (_pixelData.GetLength(0) * _pixelData.GetLength(1)) != size)
                 _pixelData = null;
 
