@@ -25,6 +25,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
         private ReferenceCountingTemporaryFile(string preferredFileExtension)
         {
             _filepath = Path.GetTempFileName();
+            File.Delete(_filepath);
             string fullPath = Path.GetDirectoryName(_filepath);
             string filename = Path.GetFileNameWithoutExtension(_filepath) + "." + preferredFileExtension;
             _filepath = Path.Combine(fullPath, filename);
