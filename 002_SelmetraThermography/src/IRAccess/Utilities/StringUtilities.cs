@@ -113,7 +113,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             for (i = 0; i < len; i += 1)
             {
                 c = s[i];
-                if ((c == '\\') || (c == '"') || (c == '>'))
+                if ((c == '\\') || (c == '"'))
                 {
                     sb.Append('\\');
                     sb.Append(c);
@@ -164,15 +164,15 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             for (i = 0; i < len; i += 1)
             {
                 c = s[i];
-                c1 = s[i + 1];
+                c1 = (i + 1 < len) ? s[i + 1] : '\0';
                 if (c == '\\')
                 {
-                    if (c1 == '\b' || c1 == '\t' || c1 == '\n' || c1 == '\f' || c1 == '\r')
+                    if (c1 == 'b' || c1 == 't' || c1 == 'n' || c1 == 'f' || c1 == 'r')
                     {
-                        sb.Append(c1);
+                        sb.Append(c1 == 'b' ? '\b' : c1 == 't' ? '\t' : c1 == 'n' ? '\n' : c1 == 'f' ? '\f' : '\r');
                         i++;
                     }
-                    else if (c1 == '\\')
+                    else if (c1 == 'u')
                     {
                         StringBuilder sb1 = new StringBuilder();
                         i += 2;
@@ -183,11 +183,21 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                         }
                         int t = int.Parse(sb1.ToString(), System.Globalization.NumberStyles.HexNumber);
                         sb.Append((Char)t);
+                        i--;
+                    }
+                    else if (i + 1 < len)
+                    {
+                        sb.Append(c1);
+                        i++;
                     }
                     else
                     {
                         sb.Append(c);
                     }
+                }
+                else
+                {
+                    sb.Append(c);
                 }
             }
             sb.Append('"');
