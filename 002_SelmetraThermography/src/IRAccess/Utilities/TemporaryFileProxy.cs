@@ -121,7 +121,10 @@ namespace Selmetra.Thermography.IRAccess.Utilities
         public TemporaryFileProxy AddReference()
         {
             // Returns the same instance so a caller can hand out a share as proxy.AddReference().
-            _referenceCount++;
+            lock (this)
+            {
+                _referenceCount++;
+            }
             return this;
         }
 
