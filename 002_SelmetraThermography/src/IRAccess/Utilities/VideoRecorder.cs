@@ -92,8 +92,8 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                                                                       MatroskaWriter.TrackTypeEnum.Video,
                                                                       "V_SELMETRA/HUFF",
                                                                       50,
-                                                                      vlPixelWidth,
-                                                                      vlPixelHeight);
+                                                                      irPixelWidth,
+                                                                      irPixelHeight);
             }
 
             if (includeAudioTrack)
@@ -150,8 +150,8 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                                                                       MatroskaWriter.TrackTypeEnum.Video,
                                                                       "V_SELMETRA/HUFF",
                                                                       50,
-                                                                      vlPixelWidth,
-                                                                      vlPixelHeight);
+                                                                      irPixelWidth,
+                                                                      irPixelHeight);
             }
 
             if (includeAudioTrack)
