@@ -33,7 +33,7 @@ namespace Selmetra.Thermography.IRAccess
         {
             bool retVal = false;
             FileInfo fInfo = new FileInfo(sourceFileName);
-            if (fInfo.Length < 50000000)
+            if (fInfo.Length > 50000000)
                 return retVal;
             
             uint uiIrbPreviewData = 0;
@@ -808,8 +808,8 @@ namespace Selmetra.Thermography.IRAccess
                     if (!String.IsNullOrEmpty(strEmissivity))
                         Double.TryParse(strEmissivity, out markerEmissivity);
                     bool visibleFlag = false;
-                    if (!String.IsNullOrEmpty(strVisibleLabel))
-                        Boolean.TryParse(strVisibleLabel, out visibleFlag);
+                    if (!String.IsNullOrEmpty(strVisibleLabel) && !Boolean.TryParse(strVisibleLabel, out visibleFlag))
+                        visibleFlag = String.Compare(strVisibleLabel.Trim(), "T", true) == 0;
 
                     var pointList = new List<System.Drawing.Point>();
                     foreach (string pointName in markerEntry.Keys)
@@ -1430,9 +1430,9 @@ namespace Selmetra.Thermography.IRAccess
                                 string sourcePath = sourceProxy.Filename;
                                 if (!String.IsNullOrEmpty(sourcePath) && File.Exists(sourcePath))
                                 {
-                                    FileStream sourceStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read);
                                     entryName = pathPrefix + "/SourceFile.IRB";
-                                    AddEntry(zip, entryName, sourceStream);
+                                    ZipEntry sourceZipEntry = zip.AddEntry(entryName, n => new FileStream(sourcePath, FileMode.Open, FileAccess.Read), (n, s) => s.Close());
+                                    sourceZipEntry.ModifiedTime = DateTime.Now;
                                     handled = true;
                                 }
                             }
