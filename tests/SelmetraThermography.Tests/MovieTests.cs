@@ -10,6 +10,7 @@ using Selmetra.Thermography.IRAccess.Phantom;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 using Selmetra.Thermography.IRAccess.Streaming;
 using Selmetra.Thermography.IRAccess.Utilities;
+using Selmetra.Thermography.LibSupport;
 using Xunit;
 
 namespace Selmetra.Thermography.Tests
@@ -101,6 +102,15 @@ namespace Selmetra.Thermography.Tests
                 Assert.Equal(SceneC(0, 0, f), image.GetIRSensorTemp(f, 0, 0, TEMP_UNIT.CELSIUS), 0.02);
                 Assert.Equal(SceneC(17, 9, f), image.GetIRSensorTemp(f, 17, 9, TEMP_UNIT.CELSIUS), 0.02);
                 Assert.Equal(SceneC(31, 23, f), image.GetIRSensorTemp(f, 31, 23, TEMP_UNIT.CELSIUS), 0.02);
+            }
+            // Autoscaled gray runs black to white over each frame's own coldest and hottest pixel.
+            foreach (int f in new[] { 0, 4 })
+            {
+                using (IDisposableDataBlock colours = image.GetColorMapOfIRSensor3Ex(f, false, new Rectangle(0, 0, Width, Height), 1.0, 22.0))
+                {
+                    Assert.Equal(Color.Black.ToArgb(), ((int[,])colours.Data)[0, 0]);
+                    Assert.Equal(Color.White.ToArgb(), ((int[,])colours.Data)[Width - 1, Height - 1]);
+                }
             }
             file.CloseIS3Reader();
         }

@@ -36,8 +36,7 @@ namespace Selmetra.Thermography.Tests.GigE
             }
 
             /// <summary>
-            /// The engine keeps scanning: StreamingCameraEngine.Stop would stop discovery for
-            /// good in this process.
+            /// The engine keeps scanning for the tests of other classes.
             /// </summary>
             public void Dispose()
             {
@@ -94,6 +93,25 @@ namespace Selmetra.Thermography.Tests.GigE
             Assert.Equal("127.0.0.12", camera.Device.DiscoveryInfo.DeviceIp);
             // Pointed at loopback, discovery listens there: the channels open from 127.0.0.1.
             Assert.Equal("127.0.0.1", camera.Device.HostAddress);
+        }
+
+        [Fact]
+        public void DiscoveryResumesWhenTheEngineIsStartedAgain()
+        {
+            Discovered();
+            StreamingCameraEngine.Stop();
+            DateTime restarted = DateTime.Now;
+            StreamingCameraEngine.Start();
+
+            Within20s(() =>
+            {
+                GenICam_DiscoveredDevice device;
+                while (!GenICam_DiscoveryAgent.AvailableGenICamDevices.TryGetValue(_camera.Serial, out device) || device.TimeStamp <= restarted)
+                {
+                    Thread.Sleep(100);
+                }
+                return device;
+            });
         }
 
         [Fact]
