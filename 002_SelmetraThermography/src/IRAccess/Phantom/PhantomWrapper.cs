@@ -2988,7 +2988,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             return rc;
         }
 
-        public static unsafe int IRBW_vc_tempalg_gettemp_frompixel(/* in */ IntPtr ta, int Pixel, /* out */ ref bool withinCalRangeParam, /* out */ ref double pixelTemperature)
+        public static unsafe int IRBW_vc_tempalg_gettemp_frompixel(/* in */ IntPtr ta, int Pixel, /* out */ ref bool outOfCalRangeParam, /* out */ ref double pixelTemperature)
         {
             int rc;
             try
@@ -2996,17 +2996,17 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                 // These seeds are what the caller receives if the native call returns without
                 // writing through the pointers. Both locals are stack variables, so taking their
                 // addresses needs no pinning.
-                int rs_withinCalRange = 0xbeef;
+                int rs_outOfCalRange = 0xbeef;
                 double rs_pixelTemperature = -273.15;
 
-                IntPtr praw_withinCalRange = new IntPtr(&rs_withinCalRange);
+                IntPtr praw_outOfCalRange = new IntPtr(&rs_outOfCalRange);
                 IntPtr praw_pixelTemperature = new IntPtr(&rs_pixelTemperature);
-                rc = INTERNAL_vc_tempalg_gettemp_frompixel(ta, Pixel/* pixel value */, praw_withinCalRange, praw_pixelTemperature);
-                // The native call writes 0 into the in-range flag when the pixel lies inside the
+                rc = INTERNAL_vc_tempalg_gettemp_frompixel(ta, Pixel/* pixel value */, praw_outOfCalRange, praw_pixelTemperature);
+                // The native call writes 0 into the flag when the pixel lies inside the
                 // calibration range, so a zero result maps to false here and anything else maps to
                 // true. The flag starts at a non-zero sentinel, so it reads true if the call never
                 // writes it.
-                withinCalRangeParam = (rs_withinCalRange == PhantomWrapper.VC_RES_OK) ? false : true;
+                outOfCalRangeParam = (rs_outOfCalRange == PhantomWrapper.VC_RES_OK) ? false : true;
                 pixelTemperature = (double)rs_pixelTemperature;
             }
             catch { rc = PhantomWrapper.VC_RES_RE_CALCULATION_ERROR; }
