@@ -33,7 +33,7 @@ namespace Selmetra.Thermography.IRAccess
         {
             bool retVal = false;
             FileInfo fInfo = new FileInfo(sourceFileName);
-            if (fInfo.Length > 50000000)
+            if (fInfo.Length > MAX_REASONABLE_COMPONENT_SIZE)
                 return retVal;
             
             uint uiIrbPreviewData = 0;
