@@ -514,13 +514,13 @@ namespace Selmetra.Thermography.GigE
             {
                 uint IAddr = 0x0000A100;
 
-                GenICam_Utils.CMD_HEADER_READREGISTER_ACK band0 = this.ReadRegister(IAddr, true);
-                if ((band0.status == 0) && (band0.data.Length > 0))
+                GenICam_Utils.CMD_HEADER_READREGISTER_ACK lengthAck = this.ReadRegister(IAddr, true);
+                if ((lengthAck.status == 0) && (lengthAck.data.Length > 0))
                 {
                     uint calDataAddress = IAddr + 4;
 
                     // the cal data length comes from the data payload
-                    uint bigMemLengthInBytes = band0.data.Aggregate(0U, (current,u) => u + current);
+                    uint bigMemLengthInBytes = lengthAck.data.Aggregate(0U, (current,u) => u + current);
                     // The calibration block starts just after the length register.
                     calData = ReadBigMem(calDataAddress, (int)bigMemLengthInBytes);
                 }

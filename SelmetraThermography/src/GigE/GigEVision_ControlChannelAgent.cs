@@ -56,10 +56,10 @@ namespace Selmetra.Thermography.GigE
 
     public static GigEVision_ControlChannelListener GetListener(string hostAddr)
     {
-      GigEVision_ControlChannelListener gVLstnr = null;
-      _GigEVision_ControlChannel_ListenerList.TryGetValue(hostAddr, out gVLstnr);
+      GigEVision_ControlChannelListener listener = null;
+      _GigEVision_ControlChannel_ListenerList.TryGetValue(hostAddr, out listener);
 
-      return gVLstnr;
+      return listener;
     }
 
     public static string CreateCameraConnection(string hostAddr, string cameraAddr)

@@ -248,22 +248,22 @@ namespace Selmetra.Thermography.IRAccess
                 camInfo.irEngineSerialNumber32Chars = irHeader.LensSerialNumber;
                 camInfo.cameraFamily = TI_FAMILY.TI_FAMILY_PHANTOM;
 
-                string sPhantomFiction = "Selmetra Expert Series Camera";
+                string sModelName = "Selmetra Expert Series Camera";
                 switch (irHeader.ImgWidth)
                 {
                     case 1024:
                     case 2048:
                         camInfo.cameraModelNumber = 1024;
-                        sPhantomFiction = "Selmetra TiX1000";
+                        sModelName = "Selmetra TiX1000";
                         break;
                     default:
                         camInfo.cameraModelNumber = 660;
-                        sPhantomFiction = "Selmetra TiX640/660";
+                        sModelName = "Selmetra TiX640/660";
                         break;
                 }
                 camInfo.cameraCapabilityFlags = 0;
-                camInfo.cameraSerialNumber32Chars = sPhantomFiction + ", " + irHeader.LensSerialNumber;
-                camInfo.modelName32Chars = sPhantomFiction;		//use for showing in gui title bar
+                camInfo.cameraSerialNumber32Chars = sModelName + ", " + irHeader.LensSerialNumber;
+                camInfo.modelName32Chars = sModelName;		//use for showing in gui title bar
                 camInfo.endUserPresentationWidth = 960;
                 camInfo.endUserPresentationHeight = 720;
                 camInfo.thermalImagerEndianness = ENCODING_ENDIANNESS.T_ENCODING_LITTLE_ENDIAN;
@@ -669,9 +669,9 @@ namespace Selmetra.Thermography.IRAccess
                     Byte[] jpegData = m.ToArray();
 
                     String imageResolution = Utilities.StringUtilities.EncodingSizeIntoFilename(new Size((int)visHeader.visWidth, (int)visHeader.visHeight), ".jpg");
-                    Dictionary<string, object> imageLevelZone = new Dictionary<string, object>();
-                    imageLevelZone.Add(imageResolution, bMap);
-                    notesList.Add("0", imageLevelZone);
+                    Dictionary<string, object> noteImagesByResolution = new Dictionary<string, object>();
+                    noteImagesByResolution.Add(imageResolution, bMap);
+                    notesList.Add("0", noteImagesByResolution);
                     sourceDictionary.Add(photoNotesKey, notesList);
 
                 }

@@ -2898,7 +2898,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             // Edges are added onto a copy, so the caller's IR bitmap is left unchanged.
             ret = new Bitmap(irImage);
-            int[,] edges = _ed.WreckedImage;
+            int[,] edges = _ed.Edges;
             using (var g = Graphics.FromImage(ret))
             {
                 g.DrawImage(irImage, new Point(0, 0));
@@ -2947,18 +2947,18 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             bool ret = false;
             Dictionary<string, object> sourceDataToExport = null;
             byte[] theIrData = null;
-            MatroskaFileLoader gnm = null;
+            MatroskaFileLoader matroskaLoader = null;
             IRFileExObject irImp = _fileObject as IRFileExObject;
             if (null != irImp)
             {
-                gnm = irImp.MatroskaFileLoader;
+                matroskaLoader = irImp.MatroskaFileLoader;
             }
 
-            if (null != gnm)
+            if (null != matroskaLoader)
             {
                 // Export works on a copy of the state, so the loaded image is not altered by the
                 // edits below.
-                sourceDataToExport = gnm.CopyStateInfo(_sourceData);
+                sourceDataToExport = matroskaLoader.CopyStateInfo(_sourceData);
                 TemporaryFileProxy tempPhantomIRB = null;
                 string strIrDataKey = "IR.data";
                 if (sourceDataToExport.ContainsKey("MovieFrameData"))

@@ -438,17 +438,17 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     // Every NUL is skipped rather than stopping at the first one, so text after an
                     // embedded NUL is joined on.
                     for (int i = 0; i < (this.Camera_name.Length); i++)
                     {
                         if (this.Camera_name[i] != 0)
                         {
-                            remixed.Append(this.Camera_name[i]);
+                            name.Append(this.Camera_name[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -456,15 +456,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Lens_name.Length); i++)
                     {
                         if (this.Lens_name[i] != 0)
                         {
-                            remixed.Append(this.Lens_name[i]);
+                            name.Append(this.Lens_name[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -472,15 +472,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Lens_spec.Length); i++)
                     {
                         if (this.Lens_spec[i] != 0)
                         {
-                            remixed.Append(this.Lens_spec[i]);
+                            name.Append(this.Lens_spec[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -488,15 +488,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Lens_sn.Length); i++)
                     {
                         if (this.Lens_sn[i] != 0)
                         {
-                            remixed.Append(this.Lens_sn[i]);
+                            name.Append(this.Lens_sn[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -1013,15 +1013,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Camera_name.Length); i++)
                     {
                         if (this.Camera_name[i] != 0)
                         {
-                            remixed.Append(this.Camera_name[i]);
+                            name.Append(this.Camera_name[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -1029,15 +1029,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Lens_name.Length); i++)
                     {
                         if (this.Lens_name[i] != 0)
                         {
-                            remixed.Append(this.Lens_name[i]);
+                            name.Append(this.Lens_name[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -1045,15 +1045,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Lens_spec.Length); i++)
                     {
                         if (this.Lens_spec[i] != 0)
                         {
-                            remixed.Append(this.Lens_spec[i]);
+                            name.Append(this.Lens_spec[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -1061,15 +1061,15 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 get
                 {
-                    StringBuilder remixed = new StringBuilder();
+                    StringBuilder name = new StringBuilder();
                     for (int i = 0; i < (this.Lens_sn.Length); i++)
                     {
                         if (this.Lens_sn[i] != 0)
                         {
-                            remixed.Append(this.Lens_sn[i]);
+                            name.Append(this.Lens_sn[i]);
                         }
                     }
-                    return remixed.ToString();
+                    return name.ToString();
                 }
             }
 
@@ -3151,9 +3151,9 @@ namespace Selmetra.Thermography.IRAccess.Phantom
             {
                 // The values are copied as signed shorts, then reinterpreted as unsigned. For
                 // example, -1 becomes 65535, and no bits are lost.
-                short[] texasBased = new short[arrayElementCount];
-                Marshal.Copy(buffer, texasBased, 0, arrayElementCount);
-                retVal = Array.ConvertAll(texasBased, p => (ushort)p);
+                short[] signedValues = new short[arrayElementCount];
+                Marshal.Copy(buffer, signedValues, 0, arrayElementCount);
+                retVal = Array.ConvertAll(signedValues, p => (ushort)p);
             }
             catch
             {

@@ -983,8 +983,8 @@ namespace Selmetra.Thermography.IRAccess.Streaming
                 imageInfoData.irScaleFactor = 100;
                 imageInfoData.capturedEmissivity = irHeader.Emissivity;
                 double kelvinValue = irHeader.AmbTemp;
-                float CelInshiousValue = (float)kelvinValue.ConvertTemperatureUnits(TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
-                imageInfoData.capturedBackgroundTempC = CelInshiousValue;
+                float celsiusValue = (float)kelvinValue.ConvertTemperatureUnits(TEMP_UNIT.KELVIN, TEMP_UNIT.CELSIUS);
+                imageInfoData.capturedBackgroundTempC = celsiusValue;
                 imageInfoData.capturedTransmissionFactor = irHeader.TauP;
 
                 imageInfoData.basicPresentationFlags = new THERMAL_IMAGE_BASIC_PRESENTATION_FLAGS_VGPB();

@@ -456,7 +456,7 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             /// The edge values found by Process, indexed [x, y] over SourceImageWindow: what each
             /// colour channel of the IR pixel is raised (or, when negative, lowered) by.
             /// </summary>
-            public int[,] WreckedImage
+            public int[,] Edges
             {
                 get { return _edges; }
             }
