@@ -2275,15 +2275,15 @@ namespace Selmetra.Thermography.IRAccess
             calData.cameraCalibrationDate = cDate;
             calData.cameraCalibrationMethod = TI_CALIBRATION_METHOD.TI_CAL_METHOD_RC_THIEDE_20021114;
             calData.calRangesInfo.Clear();
-            float sensorTempF = -20.0f;
+            float sensorTempC = -20.0f;
             for (int i = 0; i < 3; i++)
             {
                 CALIBRATION_RANGE_INFO_VGPB info = new CALIBRATION_RANGE_INFO_VGPB();
                 info.calRangeIndex = i;
                 info.maxCalRangeIndex = 3;
-                info.calRangeMinTempC = sensorTempF;
-                sensorTempF += 200;
-                info.calRangeMaxTempC = sensorTempF;
+                info.calRangeMinTempC = sensorTempC;
+                sensorTempC += 200;
+                info.calRangeMaxTempC = sensorTempC;
                 info.minDisplayableTempC = info.calRangeMinTempC;
                 info.maxDisplayableTempC = info.calRangeMaxTempC;
                 info.geminiUInverseCurves.Clear();
@@ -2293,7 +2293,7 @@ namespace Selmetra.Thermography.IRAccess
                     GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB desc = new GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB();
                     // Counts E(T) = 0.05·T² + 20·T + 1000: 0 °C gives 1000, 100 °C gives 3500.
                     desc.startTempC = info.calRangeMinTempC;
-                    desc.endTempC = sensorTempF;
+                    desc.endTempC = sensorTempC;
                     desc.U0 = 1000;
                     desc.U1 = 20;
                     desc.U2 = 0.05f;

@@ -299,11 +299,10 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
             _commonCharacteristics.markerBackgroundTempC = (float)GetBackgroundTemp(TEMP_UNIT.CELSIUS);
             _commonCharacteristics.markerEmissivity = (float)GetEmissivity();
             _commonCharacteristics.useImageEBT = false;
-            // The marker stores its background in Celsius; the K in this local's name does not
-            // match its contents.
-            float newBgTempK = (float)TemperatureMath.ConvertTemperatureUnits(newBgTemp, newBgTempUnits, TEMP_UNIT.CELSIUS);
-            if (_commonCharacteristics.markerBackgroundTempC != newBgTempK) {
-                _commonCharacteristics.markerBackgroundTempC = newBgTempK;
+            // The marker stores its background in Celsius.
+            float newBgTempC = (float)TemperatureMath.ConvertTemperatureUnits(newBgTemp, newBgTempUnits, TEMP_UNIT.CELSIUS);
+            if (_commonCharacteristics.markerBackgroundTempC != newBgTempC) {
+                _commonCharacteristics.markerBackgroundTempC = newBgTempC;
                 // All frames are invalidated because each cached result used the old background
                 // temperature.
                 _markerStats.ClearCachedStats(-1);
@@ -894,17 +893,17 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
 
             // Standard markers scan the full frame using the image's own emissivity and background
             // settings, not the marker's.
-            float[,] temperatureValuesK = _temperatureSource.GetTemperatureValuesCelsius(frameIndex, false, ((IRImageRenderingInfo)_parent).EBT);
-            if (null == temperatureValuesK) {
+            float[,] temperatureValuesC = _temperatureSource.GetTemperatureValuesCelsius(frameIndex, false, ((IRImageRenderingInfo)_parent).EBT);
+            if (null == temperatureValuesC) {
                 return false;
             }
             // The array is indexed [x, y], so dimension 0 is the width and dimension 1 the height.
-            Rectangle bbox = new Rectangle(0, 0, temperatureValuesK.GetLength(0), temperatureValuesK.GetLength(1));
+            Rectangle bbox = new Rectangle(0, 0, temperatureValuesC.GetLength(0), temperatureValuesC.GetLength(1));
             StatisticsAccumulator sa = StatisticsAccumulator.GetEmpty();
             for (int y = 0; y < bbox.Height; ++y) {
                 for (int x = 0; x < bbox.Width; ++x) {
                     // Temperatures are in Celsius despite the K suffix on the array name.
-                    double tempTempC = temperatureValuesK[x, y];
+                    double tempTempC = temperatureValuesC[x, y];
                     if (tempTempC < minTempC) {
                         minTempC = tempTempC;
                         minTempLocation.X = x;
@@ -1002,14 +1001,14 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
                 if (_commonCharacteristics.useImageEBT) {
                     sourceForParameters = _parent;
                 }
-                float[,] temperatureValuesInK = _temperatureSource.GetTemperatureValuesCelsius(frameIndex, markerBoundingBox, sourceForParameters);
+                float[,] temperatureValuesC = _temperatureSource.GetTemperatureValuesCelsius(frameIndex, markerBoundingBox, sourceForParameters);
                 int currentLineNumber;
 
                 int[] rasterLine = iter.GetFirstRasterLine(out currentLineNumber);
                 bool done = (null == rasterLine);
                 // A null temperature block ends the loop at once, leaving the count at zero and
                 // the average at -274.15, yet the method still reports true.
-                while (!done && null != temperatureValuesInK) {
+                while (!done && null != temperatureValuesC) {
                     double currentSensorValue;
                     for (int rasterLineIndex = 0; rasterLineIndex < rasterLine.Length; ++rasterLineIndex) {
                         int currentXCoordinate = rasterLine[rasterLineIndex];
@@ -1024,7 +1023,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation {
 
                             int relativeIndexX = currentXCoordinate - bboxUpperLeftCorner.X;
                             int relativeIndexY = currentLineNumber - bboxUpperLeftCorner.Y;
-                            currentSensorValue = temperatureValuesInK[relativeIndexX, relativeIndexY];
+                            currentSensorValue = temperatureValuesC[relativeIndexX, relativeIndexY];
 
                             if (currentSensorValue < minTempC) {
                                 minTempC = currentSensorValue;

@@ -142,10 +142,10 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
 
 		/// <summary>
-		/// Only the manufacturer name is checked, and the match is case-sensitive; the second
-		/// argument is the model name and is not used.
+		/// Only the manufacturer name is checked, and the match is case-sensitive; the model name
+		/// is not used.
 		/// </summary>
-		private static bool IsSelmetraDevice(string manufactureName, string serialNumber)
+		private static bool IsSelmetraDevice(string manufactureName, string modelName)
 		{
 			if (manufactureName.Contains("Selmetra"))
 				return true;

@@ -38,11 +38,11 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             }
 
             // Row 0 holds the hottest colour and the last row the coldest (the palette image has
-            // hot on top), so HotColor and ColdColor get the right ends despite the local names.
-            var coldestColor = bmp.GetPixel(0, 0);
-            var hotestcolor = bmp.GetPixel(0, bmp.Height - 1);
-            this.HotColor = System.Windows.Media.Color.FromArgb(coldestColor.A, coldestColor.R, coldestColor.G, coldestColor.B);
-            this.ColdColor = System.Windows.Media.Color.FromArgb(hotestcolor.A, hotestcolor.R, hotestcolor.G, hotestcolor.B);
+            // hot on top).
+            var hottestColor = bmp.GetPixel(0, 0);
+            var coldestColor = bmp.GetPixel(0, bmp.Height - 1);
+            this.HotColor = System.Windows.Media.Color.FromArgb(hottestColor.A, hottestColor.R, hottestColor.G, hottestColor.B);
+            this.ColdColor = System.Windows.Media.Color.FromArgb(coldestColor.A, coldestColor.R, coldestColor.G, coldestColor.B);
 
             var saturationHighColor = irPaletteDef.StandardSaturationHighColor;
             this.StandardSaturationHighColor = System.Windows.Media.Color.FromArgb(saturationHighColor.A,

@@ -1246,24 +1246,24 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
                 // The low bound is level minus half the span, and the high bound is level plus
                 // half the span. For example, level 300 K and span 20 give 290 K (16.85 °C) and
-                // 310 K (36.85 °C). The variable names are the reverse of their use.
-                double hiLevel = irHeader.level - irHeader.span / 2f;
-                double lowLevel = irHeader.level + irHeader.span / 2f;
+                // 310 K (36.85 °C).
+                double lowLevel = irHeader.level - irHeader.span / 2f;
+                double hiLevel = irHeader.level + irHeader.span / 2f;
 
                 // NaN never compares equal to anything, NaN itself included, so this test is
                 // always true and the else branch never runs.
-                if (hiLevel != double.NaN)
+                if (lowLevel != double.NaN)
                 {
-                    imageInformation.irPaletteSetup.paletteRangeMinTempC = (float)hiLevel - 273.15f; /*Kelvin to C*/
+                    imageInformation.irPaletteSetup.paletteRangeMinTempC = (float)lowLevel - 273.15f; /*Kelvin to C*/
                 }
                 else
                 {
                     imageInformation.irPaletteSetup.paletteRangeMinTempC = 0;
                 }
 
-                if (lowLevel != double.NaN)
+                if (hiLevel != double.NaN)
                 {
-                    imageInformation.irPaletteSetup.paletteRangeMaxTempC = (float)lowLevel - 273.15f; /*Kelvin to C*/
+                    imageInformation.irPaletteSetup.paletteRangeMaxTempC = (float)hiLevel - 273.15f; /*Kelvin to C*/
                 }
                 else
                 {
