@@ -3306,7 +3306,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     {
                         // Pure-black RGB565 pixels are replaced with a non-zero value so that no
                         // thumbnail pixel is exactly 0x0000.
-                        if (*ptr == 0x0000) // Romulus can produce black pixels - ESB-984 interferes with test automation
+                        if (*ptr == 0x0000) // Romulus can produce black pixels, which interfere with test automation
                         {
                             *ptr = 0x0080;
                         }
@@ -3499,7 +3499,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // JSON info holds a centre temperature.
             if (_sourceData.TryGetValue(ZipFileLoader.GetKeyFor("Markers"), out tmp) == false)
             {
-                // ESB-1456: make provision so that navigation of a file that was created by IRPro without 
+                // Make provision so that navigation of a file that was created by IRPro without 
                 // membership in Markers succeeds
                 Dictionary<string, string> info2 = DictionaryBufferHelpers.GetImageInfo_Json(0, _sourceData);
                 if (info2 != null)
@@ -3558,7 +3558,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     }
                     catch { };
                     ///GEMINI's don't do "Centroid"markers
-                    // Cameras affected by GETM-600 only have onr "Std Centroid" - no "Std Centerbox"
+                    // Some cameras only have one "Std Centroid" - no "Std Centerbox"
                     // SDK Apps and automation confusion is a problem
                     try
                     {

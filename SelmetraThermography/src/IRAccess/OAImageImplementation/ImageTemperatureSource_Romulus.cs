@@ -212,8 +212,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
                 // One degree of padding on each end widens the table. For example, at divisor 64
                 // and a range of -20..120 C, the energies run -1344..7744, which is 9089 entries.
-                cameraMinTemp -= 1; // as per PFR600, pad the temperature
-                cameraMaxTemp += 1; // as per PFR600, pad the temperature
+                cameraMinTemp -= 1; // pad the temperature by one degree
+                cameraMaxTemp += 1; // pad the temperature by one degree
 
                 _minEnergy = minEnergy = (int)(cameraMinTemp * divisor);
                 _maxEnergy = maxEnergy = (int)(cameraMaxTemp * divisor);
