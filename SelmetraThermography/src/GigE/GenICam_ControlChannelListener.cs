@@ -43,7 +43,7 @@ namespace Selmetra.Thermography.GigE
         /// Control channel port on the camera, used as the destination of every request sent from
         /// the receive socket.
         /// </summary>
-        private int _deviceControlChannelPort = 3956;
+        private int _deviceControlChannelPort = GenICam_Utils.GVCP_PORT;
         /// <summary>
         /// Replaced by Configure with a fifth of the heartbeat timeout, so about five heartbeats
         /// reach the camera per timeout period.
@@ -58,7 +58,7 @@ namespace Selmetra.Thermography.GigE
         {
             // A read of this register serves as the heartbeat. With waitForResult false no
             // semaphore is attached, so the record is dropped once it is sent.
-            ReadRegister(0x00000938, waitForResult);
+            ReadRegister(GenICam_Utils.HeartbeatTimeout_REG, waitForResult);
         }
         /// <summary>
         /// Blocks until the ack arrives when waitForResult is true. On no reply or an unparsable
@@ -71,9 +71,9 @@ namespace Selmetra.Thermography.GigE
 
             GenICam_Utils.CMD_HEADER_READMEM readRegister = new GenICam_Utils.CMD_HEADER_READMEM();
             readRegister.length = 0x0008;
-            readRegister.hardKey = 0x42;
+            readRegister.hardKey = GenICam_Utils.HARD_GENI_HEADER_CONSTANT;
             readRegister.flag = 0x1;
-            readRegister.command = 0x0084;
+            readRegister.command = GenICam_Utils.GVCP_CMD_READMEM;
 
             readRegister.address = address;
             // The count field is 16 bits, so a byteCount above 65535 is cut to its low bits.
@@ -109,11 +109,11 @@ namespace Selmetra.Thermography.GigE
             
             GenICam_Utils.CMD_HEADER_READREGISTER readRegister = new GenICam_Utils.CMD_HEADER_READREGISTER();
             readRegister.length = 0x0004;
-            readRegister.hardKey = 0x42;
+            readRegister.hardKey = GenICam_Utils.HARD_GENI_HEADER_CONSTANT;
             // The flag asks the camera for an ack. Without it no reply comes, and the caller must
             // not wait.
             if (waitForResult) readRegister.flag = 0x1;
-            readRegister.command = 0x0080;
+            readRegister.command = GenICam_Utils.GVCP_CMD_READREG;
 
             readRegister.registerAddress = address;
 
@@ -151,9 +151,9 @@ namespace Selmetra.Thermography.GigE
             
             GenICam_Utils.CMD_HEADER_WRITEREGISTER writeRegister = new GenICam_Utils.CMD_HEADER_WRITEREGISTER();
             writeRegister.length = 0x0008;
-            writeRegister.hardKey = 0x42;
+            writeRegister.hardKey = GenICam_Utils.HARD_GENI_HEADER_CONSTANT;
             if (waitForResult) writeRegister.flag = 0x1;
-            writeRegister.command = 0x0082;
+            writeRegister.command = GenICam_Utils.GVCP_CMD_WRITEREG;
 
             writeRegister.registerAddress = address;
             writeRegister.registerValue = value;
@@ -309,23 +309,23 @@ namespace Selmetra.Thermography.GigE
 
             // Port and address are zeroed before the new values are written, so the camera never
             // pairs the old port with the new address.
-            if (0 != this.WriteRegister(0x0d00, 0, true).status) //SCPHn
+            if (0 != this.WriteRegister(GenICam_Utils.SCPx_REG, 0, true).status) //SCPHn
             {
                 return null;
             }
-            if (0 != this.WriteRegister(0x0d18, 0, true).status) //SCDA0
+            if (0 != this.WriteRegister(GenICam_Utils.SCDAx_REG, 0, true).status) //SCDA0
             {
                 return null;
             }
-            if (0 != this.WriteRegister(0x0d18, localStreamAddress, true).status) //SCDA0
+            if (0 != this.WriteRegister(GenICam_Utils.SCDAx_REG, localStreamAddress, true).status) //SCDA0
             {
                 return null;
             }
-            if (0 != this.WriteRegister(0x0d00, (uint)localStreamPort, true).status) 
+            if (0 != this.WriteRegister(GenICam_Utils.SCPx_REG, (uint)localStreamPort, true).status) 
             {
                 return null;
             }
-            GenICam_Utils.CMD_HEADER_READREGISTER_ACK bufferResult = this.ReadRegister(0x0d1c, true);
+            GenICam_Utils.CMD_HEADER_READREGISTER_ACK bufferResult = this.ReadRegister(GenICam_Utils.SCSPx_REG, true);
 
             // An empty payload means no ack was parsed, and indexing the last byte would throw.
             if (bufferResult.data.Length == 0)
@@ -356,13 +356,13 @@ namespace Selmetra.Thermography.GigE
 
             // Overwrites the destination set above with the listener's own address and port. On
             // failure the opened connection is closed so it does not leak.
-            if (0 != this.WriteRegister(0x0d18, result.ClientIp, true).status)
+            if (0 != this.WriteRegister(GenICam_Utils.SCDAx_REG, result.ClientIp, true).status)
             {
                 GenICam_StreamChannelAgent.CloseCameraConnection(device.HostAddress);
                 return null;
             }
 
-            if (0 != this.WriteRegister(0x0d00, (uint)result.ClientPort, true).status)
+            if (0 != this.WriteRegister(GenICam_Utils.SCPx_REG, (uint)result.ClientPort, true).status)
             {
                 GenICam_StreamChannelAgent.CloseCameraConnection(device.HostAddress);
                 return null;
@@ -379,7 +379,7 @@ namespace Selmetra.Thermography.GigE
         {
             try
             {
-                GenICam_Utils.CMD_HEADER_READREGISTER_ACK readStat = ReadRegister(0xa00, true);
+                GenICam_Utils.CMD_HEADER_READREGISTER_ACK readStat = ReadRegister(GenICam_Utils.CCP_REG, true);
                 if (readStat.data.Length == 0) return false;
 
                 uint rawStatus = readStat.data[readStat.data.Length - 1];
@@ -388,7 +388,7 @@ namespace Selmetra.Thermography.GigE
                 // host.
                 if ((rawStatus & 0x02) == 0x02) //already established control
                 {
-                    readStat = ReadRegister(0xa14, true);
+                    readStat = ReadRegister(GenICam_Utils.PrimAppIP_REG, true);
                     if (readStat.data.Length == 0)
                         return false;
 
@@ -406,7 +406,7 @@ namespace Selmetra.Thermography.GigE
                     return true;
                 }
 
-                if (0 != WriteRegister(0x0a00, 0x02, true).status)
+                if (0 != WriteRegister(GenICam_Utils.CCP_REG, 0x02, true).status)
                     return false;
 
                 return true;
@@ -427,7 +427,7 @@ namespace Selmetra.Thermography.GigE
             try
             {
                 //just blast to close... 
-                WriteRegister(0xa00, 0, false);
+                WriteRegister(GenICam_Utils.CCP_REG, 0, false);
                 return true;
             }
             catch (System.Exception ex)
@@ -449,7 +449,7 @@ namespace Selmetra.Thermography.GigE
                     packetSize = NegotiatePacketSize();
                 }
 
-                if (0 != WriteRegister(0x0938, heartbeatInMs, true).status)
+                if (0 != WriteRegister(GenICam_Utils.HeartbeatTimeout_REG, heartbeatInMs, true).status)
                     return false;
 
                 uint heartbeatMessagesPerTimeout = 5;
@@ -457,7 +457,7 @@ namespace Selmetra.Thermography.GigE
                 // heartbeat goes out on every idle tick.
                 _heartbeatIntervalInMilliseconds = (int)((uint)(heartbeatInMs / heartbeatMessagesPerTimeout));
 
-                if (0 != WriteRegister(0x0d04, packetSize, true).status)
+                if (0 != WriteRegister(GenICam_Utils.SCPSx_REG, packetSize, true).status)
                     return false;
 
                 return true;

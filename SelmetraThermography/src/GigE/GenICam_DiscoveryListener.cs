@@ -35,7 +35,7 @@ namespace Selmetra.Thermography.GigE
         /// GigE Vision control port, used both to bind the receiving socket and as the destination
         /// of search requests.
         /// </summary>
-        private const int MulticastPort = 3956;
+        private const int MulticastPort = GenICam_Utils.GVCP_PORT;
         private volatile bool _stopThread = false;
         private UdpClient _receivingUdpClient;
 
@@ -178,9 +178,9 @@ namespace Selmetra.Thermography.GigE
         {
             var request = new GenICam_Utils.CMD_HEADER
             {
-                hardKey = 0x42,
+                hardKey = GenICam_Utils.HARD_GENI_HEADER_CONSTANT,
                 flag = 0x11,
-                command = 0x02
+                command = GenICam_Utils.GVCP_CMD_DISCOVERY
             };
 
             request.length = 0;

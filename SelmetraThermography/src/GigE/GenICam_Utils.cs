@@ -509,7 +509,7 @@ namespace Selmetra.Thermography.GigE
                     this.length = inputReader.ReadUInt16();
                     this.ackId = inputReader.ReadUInt16();
 
-                    if (this.ack == 0x0081 && this.length > 0)
+                    if (this.ack == GVCP_ACK_READREG && this.length > 0)
                     {
                         // Math.Max keeps the count at zero when the buffer holds only the header
                         // or less.
