@@ -44,9 +44,9 @@ namespace Selmetra.Thermography.IRAccess
         private string get_EBML_DocType(BinaryReader reader, Int64 startPosition, Int64 endPosition)
         {
             // Read Header
-            EBMLElement header = get_ChildElementIDandSize(reader, 0x1A45DFA3, 0, reader.BaseStream.Length);
+            EBMLElement header = get_ChildElementIDandSize(reader, Matroska.IDNumbers.EBML, 0, reader.BaseStream.Length);
             if(header == null) {return(String.Empty);}
-            EBMLElement docType = this.get_ChildElement(reader, 0x4282, header.DataPosition, header.DataPosition + header.Size);
+            EBMLElement docType = this.get_ChildElement(reader, Matroska.IDNumbers.EBMLDocType, header.DataPosition, header.DataPosition + header.Size);
             if(docType == null) {return(String.Empty);}
             return(_encoding.GetString(docType.Data));
         }
@@ -76,15 +76,15 @@ namespace Selmetra.Thermography.IRAccess
             int frameNumber = 0;
             int trackNumber = getTrackNumber(reader, "V_SELMETRA");
             if(trackNumber == -1) {return(null);}
-            EBMLElement segment = get_ChildElementIDandSize(reader, 0x18538067, 0, reader.BaseStream.Length);   // Segment ref. 468
+            EBMLElement segment = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Segment, 0, reader.BaseStream.Length);   // Segment ref. 468
             if(segment == null) {return(null);}
             Int64 seekPosition = segment.DataPosition;
             Int64 endPosition = segment.DataPosition + segment.Size;
             while(seekPosition <= endPosition)
             {
-                EBMLElement cluster = get_ChildElementIDandSize(reader, 0x1F43B675, seekPosition, endPosition);
+                EBMLElement cluster = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Cluster, seekPosition, endPosition);
                 if(cluster == null) {break;}
-                EBMLElement childElement = get_ChildElement(reader, 0xE7, cluster.DataPosition, cluster.DataPosition+cluster.Size);
+                EBMLElement childElement = get_ChildElement(reader, Matroska.IDNumbers.TimeCode, cluster.DataPosition, cluster.DataPosition+cluster.Size);
                 if(childElement == null) {break;}
                 UInt32 timestamp = 0;
                 for(Int64 i=0; i<childElement.Size; i++)
@@ -101,7 +101,7 @@ namespace Selmetra.Thermography.IRAccess
                     if(elementIDandSize == null) {break;}
                     
                     //SimpleBlock's contain media data
-                    if(elementIDandSize.ID == 0xA3) //SimpleBlock
+                    if(elementIDandSize.ID == Matroska.IDNumbers.SimpleBlock) //SimpleBlock
                     {
                         elementIDandSize.ReadElementData(ref reader, elementIDandSize.Size);
                         SimpleBlock simpleBlock = new SimpleBlock(elementIDandSize.Data);
@@ -171,7 +171,7 @@ namespace Selmetra.Thermography.IRAccess
                     reader.BaseStream.Seek(position, SeekOrigin.Begin);
                     EBMLElement elementIDandSize = new EBMLElement();
                     elementIDandSize.ReadElement(ref reader, true);
-                    if(elementIDandSize.ID == 0xA3)  // SimpleBlock 
+                    if(elementIDandSize.ID == Matroska.IDNumbers.SimpleBlock)  // SimpleBlock 
                     {
                         SimpleBlock simpleBlock = new SimpleBlock(elementIDandSize.Data);
                         data = simpleBlock.Data;
@@ -222,21 +222,21 @@ namespace Selmetra.Thermography.IRAccess
         private int getTrackNumber(BinaryReader reader, string searchCodecID)
         {
             int trackNumber = -1;
-            Int64 seekPosition = this.getSegmentSeekPosition(reader, 0x1654AE6B);  // Track Byte ID
-            EBMLElement tracks = this.get_ChildElementIDandSize(reader, 0x1654AE6B, seekPosition, reader.BaseStream.Length);  // Track
+            Int64 seekPosition = this.getSegmentSeekPosition(reader, Matroska.IDNumbers.Tracks);  // Track Byte ID
+            EBMLElement tracks = this.get_ChildElementIDandSize(reader, Matroska.IDNumbers.Tracks, seekPosition, reader.BaseStream.Length);  // Track
             if(tracks == null) {return(-1);}
             bool foundTrackNumber = false;
             Int64 trackPosition = tracks.DataPosition;
             Int64 tracksEndPosition = tracks.DataPosition + tracks.Size;
             while(!foundTrackNumber)
             {
-                EBMLElement aTrack = this.get_ChildElementIDandSize(reader, 0xAE, trackPosition, tracksEndPosition);  // TrackEntry
+                EBMLElement aTrack = this.get_ChildElementIDandSize(reader, Matroska.IDNumbers.TrackEntry, trackPosition, tracksEndPosition);  // TrackEntry
                 if(aTrack == null) {return(-1);}
-                EBMLElement child = this.get_ChildElement(reader, 0x86, aTrack.DataPosition, aTrack.DataPosition + aTrack.Size);  // CodecID
+                EBMLElement child = this.get_ChildElement(reader, Matroska.IDNumbers.CodecID, aTrack.DataPosition, aTrack.DataPosition + aTrack.Size);  // CodecID
                 if(child == null) {return(-1);}
                 if(String.Compare(_encoding.GetString(child.Data), 0, searchCodecID, 0, searchCodecID.Length, true) == 0)
                 {
-                    EBMLElement aChild = this.get_ChildElement(reader, 0xD7, aTrack.DataPosition, aTrack.DataPosition + aTrack.Size);  // TrackNumber
+                    EBMLElement aChild = this.get_ChildElement(reader, Matroska.IDNumbers.TrackNumber, aTrack.DataPosition, aTrack.DataPosition + aTrack.Size);  // TrackNumber
                     if(aChild == null) {return(-1);}
                     trackNumber = aChild.Data[0];
                     foundTrackNumber = true;
@@ -273,15 +273,15 @@ namespace Selmetra.Thermography.IRAccess
             Dictionary<UInt32, byte[]> measurements = new Dictionary<uint, byte[]>();
             int trackNumber = getTrackNumber(reader, "S_SELMETRA");
             if(trackNumber == -1) {return(null);}
-            EBMLElement segment = get_ChildElementIDandSize(reader, 0x18538067, 0, reader.BaseStream.Length);   // Segment ref. 468
+            EBMLElement segment = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Segment, 0, reader.BaseStream.Length);   // Segment ref. 468
             if(segment == null) {return(null);}
             Int64 seekPosition = segment.DataPosition;
             Int64 endPosition = segment.DataPosition + segment.Size;
             while(seekPosition <= endPosition)
             {
-                EBMLElement cluster = get_ChildElementIDandSize(reader, 0x1F43B675, seekPosition, endPosition);
+                EBMLElement cluster = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Cluster, seekPosition, endPosition);
                 if(cluster == null) {break;}
-                EBMLElement childElement = get_ChildElement(reader, 0xE7, cluster.DataPosition, cluster.DataPosition+cluster.Size);
+                EBMLElement childElement = get_ChildElement(reader, Matroska.IDNumbers.TimeCode, cluster.DataPosition, cluster.DataPosition+cluster.Size);
                 if(childElement == null) {break;}
                 UInt32 timestamp = 0;
                 for(Int64 i=0; i<childElement.Size; i++)
@@ -295,7 +295,7 @@ namespace Selmetra.Thermography.IRAccess
                 {
                     elementIDandSize = this.get_NextElementIDandSize(ref reader, clusterPosition, clusterEndPosition);
                     if(elementIDandSize == null) {break;}
-                    if(elementIDandSize.ID == 0xA3) //SimpleBlock
+                    if(elementIDandSize.ID == Matroska.IDNumbers.SimpleBlock) //SimpleBlock
                     {
                         elementIDandSize.ReadElementData(ref reader, elementIDandSize.Size);
                         SimpleBlock simpleBlock = new SimpleBlock(elementIDandSize.Data);
@@ -345,21 +345,21 @@ namespace Selmetra.Thermography.IRAccess
         private Dictionary<string, object> getAttachments(BinaryReader reader)
         {
             Dictionary<string, object> attachments = new Dictionary<string, object>();
-            Int64 seekPosition = getSegmentSeekPosition(reader, 0x1941A469);
-            EBMLElement attachmentsElement = get_ChildElementIDandSize(reader, 0x1941A469, seekPosition, reader.BaseStream.Length);  // Attachments
+            Int64 seekPosition = getSegmentSeekPosition(reader, Matroska.IDNumbers.Attachments);
+            EBMLElement attachmentsElement = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Attachments, seekPosition, reader.BaseStream.Length);  // Attachments
             if(attachmentsElement == null) {return(null);}
             bool foundAll = false;
             Int64 position = attachmentsElement.DataPosition;
             Int64 endPosition = attachmentsElement.DataPosition + attachmentsElement.Size;
             while(!foundAll)
             {
-                EBMLElement attachedFile = get_ChildElementIDandSize(reader, 0x61A7, position, endPosition);  // AttachedFile
+                EBMLElement attachedFile = get_ChildElementIDandSize(reader, Matroska.IDNumbers.AttachedFile, position, endPosition);  // AttachedFile
                 if(attachedFile == null) {break;}
-                EBMLElement fileNameElement = get_ChildElement(reader, 0x466E, attachedFile.DataPosition, attachedFile.DataPosition + attachedFile.Size);  // FileName
+                EBMLElement fileNameElement = get_ChildElement(reader, Matroska.IDNumbers.AttachedFileName, attachedFile.DataPosition, attachedFile.DataPosition + attachedFile.Size);  // FileName
                 if(fileNameElement != null)
                 {
                     string fileName = _encoding.GetString(fileNameElement.Data);
-                    EBMLElement contents = get_ChildElement(reader, 0x465C, attachedFile.DataPosition, attachedFile.DataPosition + attachedFile.Size);  // FileData
+                    EBMLElement contents = get_ChildElement(reader, Matroska.IDNumbers.AttachedFileData, attachedFile.DataPosition, attachedFile.DataPosition + attachedFile.Size);  // FileData
                     if(contents != null)
                     {
                         attachments.Add(fileName, contents.Data);
@@ -480,20 +480,20 @@ namespace Selmetra.Thermography.IRAccess
 
         private bool getAttachmentPositions(BinaryReader reader, string attachedFileName, ref EBMLElement segmentElement, ref EBMLElement attachmentsElement, ref EBMLElement attachedFileElement)
         {
-            segmentElement = get_ChildElementIDandSize(reader, 0x18538067, 0, reader.BaseStream.Length);   // Segment ref. 468
+            segmentElement = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Segment, 0, reader.BaseStream.Length);   // Segment ref. 468
             if(segmentElement == null) {return(false);}
-            Int64 seekPosition = getSegmentSeekPosition(reader, 0x1941A469);
+            Int64 seekPosition = getSegmentSeekPosition(reader, Matroska.IDNumbers.Attachments);
             if(seekPosition <= 0) {return(false);}
-            attachmentsElement = get_ChildElementIDandSize(reader, 0x1941A469, seekPosition, reader.BaseStream.Length);  // Attachments
+            attachmentsElement = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Attachments, seekPosition, reader.BaseStream.Length);  // Attachments
             if(attachmentsElement == null) {return(false);}
             bool foundAll = false;
             Int64 position = attachmentsElement.DataPosition;
             Int64 endPosition = attachmentsElement.DataPosition + attachmentsElement.Size;
             while(!foundAll)
             {
-                attachedFileElement = get_ChildElementIDandSize(reader, 0x61A7, position, endPosition);  // AttachedFile
+                attachedFileElement = get_ChildElementIDandSize(reader, Matroska.IDNumbers.AttachedFile, position, endPosition);  // AttachedFile
                 if(attachedFileElement == null) {return(false);}
-                EBMLElement fileName = get_ChildElement(reader, 0x466E, attachedFileElement.DataPosition, attachedFileElement.DataPosition + attachedFileElement.Size);  // FileName
+                EBMLElement fileName = get_ChildElement(reader, Matroska.IDNumbers.AttachedFileName, attachedFileElement.DataPosition, attachedFileElement.DataPosition + attachedFileElement.Size);  // FileName
                 if(fileName != null)
                 {
                     if(String.Compare(_encoding.GetString(fileName.Data), attachedFileName, true) == 0)
@@ -536,26 +536,26 @@ namespace Selmetra.Thermography.IRAccess
             int offset = 0;
 
             // build FileName
-            byte[] fileTypeBytes = buildElement(0x466E, attachedFileName);
+            byte[] fileTypeBytes = buildElement(Matroska.IDNumbers.AttachedFileName, attachedFileName);
             int fileTypeOffset = offset + fileTypeBytes.Length;
 
             // build MimeType
-            byte[] mimeTypeBytes = buildElement(0x4660, mimeType);
+            byte[] mimeTypeBytes = buildElement(Matroska.IDNumbers.AttachedFileMimeType, mimeType);
             int mimeTypeOffset = fileTypeOffset + mimeTypeBytes.Length;
 
             // build FileData
-            byte[] fileContentBytes = buildElement(0x465C, attachmentData);
+            byte[] fileContentBytes = buildElement(Matroska.IDNumbers.AttachedFileData, attachmentData);
             int fileContentOffset = mimeTypeOffset + fileContentBytes.Length;
 
             // build FileUID
             byte[] fileUIDBytes = null;
             Guid identifierGUID = Guid.NewGuid();
             fileUIDBytes = identifierGUID.ToByteArray();
-            byte[] identifierBytes = buildElement(0x46AE, fileUIDBytes);
+            byte[] identifierBytes = buildElement(Matroska.IDNumbers.AttachedFileUID, fileUIDBytes);
             int identifierOffset = fileContentOffset + identifierBytes.Length;
 
             // build FileDscription
-            byte[] descriptionBytes = buildElement(0x467E, description);
+            byte[] descriptionBytes = buildElement(Matroska.IDNumbers.AttachedFileDescription, description);
             fileUIDBytes = new byte[identifierOffset + descriptionBytes.Length];
 
             // concatenate bytes
@@ -577,16 +577,16 @@ namespace Selmetra.Thermography.IRAccess
         private Int64 getSegmentSeekPosition(BinaryReader reader, Int64 searchID)
         {
             Int64 seekPosition = -1;
-            EBMLElement segment = get_ChildElementIDandSize(reader, 0x18538067, 0, reader.BaseStream.Length);   // Segment ref. 468
+            EBMLElement segment = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Segment, 0, reader.BaseStream.Length);   // Segment ref. 468
             if(segment == null) {return(-1);}
-            EBMLElement seekHead = get_ChildElementIDandSize(reader, 0x114D9B74, segment.DataPosition, segment.DataPosition+segment.Size);   // SeekHead ref. 468
+            EBMLElement seekHead = get_ChildElementIDandSize(reader, Matroska.IDNumbers.SeekHead, segment.DataPosition, segment.DataPosition+segment.Size);   // SeekHead ref. 468
             if(seekHead == null) {return(-1);}
             bool foundTime = false;
             Int64 position = seekHead.DataPosition;
             Int64 endPosition = seekHead.DataPosition + seekHead.Size;
             while(!foundTime)
             {
-                EBMLElement seek = get_ChildElementIDandSize(reader, 0x4DBB, position, endPosition);   // Seek
+                EBMLElement seek = get_ChildElementIDandSize(reader, Matroska.IDNumbers.Seek, position, endPosition);   // Seek
                 if(seek == null) {return(-1);}
                 EBMLElement seekID = get_ChildElement(reader, 0x53AB, seek.DataPosition, seek.DataPosition + seek.Size);  // SeekID
                 if(seekID == null) {return(-1);}
