@@ -2645,7 +2645,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
                 vc_release_image(phIRData16);
                 IRData16 = returnVal;
-                rc = (int)0; // PhantomWrapper.VC_RES_OK
+                rc = VC_RES_OK;
             }
             catch (Exception error)
             {
@@ -2681,7 +2681,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
                 IRPrevHeader = (VC_IRB_IRPREVIEW_HEADER)PhantomWrapper.ConvertBufferToObject(ref hh, typeof(PhantomWrapper.VC_IRB_IRPREVIEW_HEADER), true);
 
-                rc = 0; // PhantomWrapper.VC_RES_OK
+                rc = VC_RES_OK;
             }
             catch
             {
@@ -2808,7 +2808,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                 IRData16 = returnVal;
 
                 IRHeader = (VC_IRB_IRDATA_HEADER)PhantomWrapper.ConvertBufferToObject(ref hIRHeader, typeof(VC_IRB_IRDATA_HEADER_v2), true);
-                rc = 0; // PhantomWrapper.VC_RES_OK
+                rc = VC_RES_OK;
             }
             catch (Exception error)
             {
@@ -2887,7 +2887,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
                 IRHeader = (VC_IRB_IRDATA_HEADER)PhantomWrapper.ConvertBufferToObject(ref hIRHeader, typeof(VC_IRB_IRDATA_HEADER_v2), true);
 
-                rc = 0; // PhantomWrapper.VC_RES_OK
+                rc = VC_RES_OK;
             }
             catch (Exception error)
             {
@@ -2947,7 +2947,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                         definitions = new string(arChars);
                     }
                 }
-                rc = 0; // PhantomWrapper.VC_RES_OK
+                rc = VC_RES_OK;
             }
             catch (Exception error)
             {
