@@ -194,7 +194,7 @@ namespace Selmetra.Thermography.GigE {
 				int localPort = localEp.Port;
 				byte[] localIP = localEp.Address.GetAddressBytes();
 				UInt32 localIP_32 = 0;
-				localIP_32 += (UInt32)localIP[(int)0] << (3 * 8);
+				localIP_32 += (UInt32)localIP[0] << (3 * 8);
 				localIP_32 += (UInt32)localIP[(int)1] << (2 * 8);
 				localIP_32 += (UInt32)localIP[(int)2] << (1 * 8);
 				localIP_32 += (UInt32)localIP[(int)3];
@@ -286,7 +286,7 @@ namespace Selmetra.Thermography.GigE {
 				int localPort = localEp.Port;
 				byte[] localIP = localEp.Address.GetAddressBytes();
 				UInt32 localIP_32 = 0;
-				localIP_32 += (UInt32)localIP[(int)0] << (3 * 8);
+				localIP_32 += (UInt32)localIP[0] << (3 * 8);
 				localIP_32 += (UInt32)localIP[(int)1] << (2 * 8);
 				localIP_32 += (UInt32)localIP[(int)2] << (1 * 8);
 				localIP_32 += (UInt32)localIP[(int)3];
@@ -367,7 +367,7 @@ namespace Selmetra.Thermography.GigE {
 				UInt32 localIP_32 = 0;
 				// Packs the local IPv4 address big-endian into one UInt32. Example: bytes
 				// {1,2,3,4} give 0x01020304.
-				localIP_32 += (UInt32)localIP[(int)0] << (3 * 8);
+				localIP_32 += (UInt32)localIP[0] << (3 * 8);
 				localIP_32 += (UInt32)localIP[(int)1] << (2 * 8);
 				localIP_32 += (UInt32)localIP[(int)2] << (1 * 8);
 				localIP_32 += (UInt32)localIP[(int)3];

@@ -713,7 +713,7 @@ namespace Selmetra.Thermography.IRAccess
             element_Offsets.Data_Position = binaryWriter.BaseStream.Position;
 
             //  write TimeCodeScale (TimeBase) - value of 1000000 is needed for milli-second operations on positions
-            Byte[] timeBase = this.getIntAsBytes(1000000, (int)3);
+            Byte[] timeBase = this.getIntAsBytes(1000000, 3);
             Byte[] timeBaseBuf = this.buildElement(Matroska.IDNumbers.TimecodeScale, timeBase);
             binaryWriter.Write(timeBaseBuf);
 

@@ -1587,8 +1587,7 @@ namespace Selmetra.Thermography.IRAccess
 
         private bool ConvertData(Dictionary<string, object> dictionary)
         {
-            bool converted = false;
-            return converted;
+            return false;
         }
 
         public IRLoadable SaveAsRAMFile(IRFileExObject rootObject)
@@ -2288,7 +2287,7 @@ namespace Selmetra.Thermography.IRAccess
                 info.maxDisplayableTempC = info.calRangeMaxTempC;
                 info.geminiUInverseCurves.Clear();
 
-                for (int j = 0; j < (int)1; j++)
+                for (int j = 0; j < 1; j++)
                 {
                     GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB desc = new GEMINI_UINVERSE_CURVE_DESCRIPTOR_VGPB();
                     // Counts E(T) = 0.05·T² + 20·T + 1000: 0 °C gives 1000, 100 °C gives 3500.
@@ -2319,7 +2318,7 @@ namespace Selmetra.Thermography.IRAccess
             palette.paletteScaleMode = PaletteScaleMode.PSM_AUTO;
 
             palette.paletteScheme = PaletteSchemes.PALSCHEME_BLUERED;
-            palette.paletteSize = (int)1024;
+            palette.paletteSize = 1024;
             palette.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS;
             palette.tempAlarmRangeMaxTempC = 90;
             palette.tempAlarmRangeMinTempC = 10.0f;

@@ -3782,8 +3782,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
         public int DeleteSpecifiedMarkers(IR_MARKER_TYPE typeOfMarkersToDelete)
         {
-            int result = -1;
-            return (result);
+            return -1;
         }
 
         public bool MarkersVisible

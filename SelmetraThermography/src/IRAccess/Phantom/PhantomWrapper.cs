@@ -3007,7 +3007,7 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                 // true. The flag starts at a non-zero sentinel, so it reads true if the call never
                 // writes it.
                 outOfCalRangeParam = (rs_outOfCalRange == PhantomWrapper.VC_RES_OK) ? false : true;
-                pixelTemperature = (double)rs_pixelTemperature;
+                pixelTemperature = rs_pixelTemperature;
             }
             catch { rc = PhantomWrapper.VC_RES_RE_CALCULATION_ERROR; }
 
