@@ -2605,12 +2605,12 @@ namespace Selmetra.Thermography.IRAccess.Phantom
        
         public static int IRBW_vc3_irb_get_data_length(string Filename, 
             ref UInt32 lenIRPreview, ref UInt32 lenIR, ref UInt32 lenVIS, ref UInt32 lenAudio, ref UInt32 lenDefinitions,
-            ref UInt32 irPixelCount)
+            ref UInt32 irFrameCount)
         {
             int rc = -1;
             try
             {
-                rc = INTERNAL_vc3_irb_get_data_length(Filename, ref lenIRPreview, ref lenIR, ref lenVIS, ref lenAudio, ref lenDefinitions, ref irPixelCount);
+                rc = INTERNAL_vc3_irb_get_data_length(Filename, ref lenIRPreview, ref lenIR, ref lenVIS, ref lenAudio, ref lenDefinitions, ref irFrameCount);
             }
             catch { rc = PhantomWrapper.VC_RES_FILE_READ_ERROR; }
 

@@ -357,17 +357,17 @@ namespace Selmetra.Thermography.IRAccess.Streaming
 
             // Live-mode arguments passed to vc_irbonline_set_livemode; requestedImageType is sent
             // as its numeric value.
-            uint ringSpeed = 0;
-            uint sens = 2;
-            uint port = 2;
+            uint skipIR = 0;
+            uint skipVIS = 2;
+            uint skipRGB = 2;
 
             int rc = 0;
 
             rc = PhantomWrapper.vc_irbonline_set_livemode(CurrentConnectedDevice.CameraHandle, 
                                                           (uint)requestedImageType, 
-                                                          ringSpeed, 
-                                                          sens, 
-                                                          port);
+                                                          skipIR, 
+                                                          skipVIS, 
+                                                          skipRGB);
             // A 50 ms pause after changing the mode and after starting the grab, before frames are
             // polled.
             Thread.Sleep(50);

@@ -175,9 +175,9 @@ namespace IRAccess.GigE.Communications
         /// Despite the parameter name, this takes a stream channel listener and closes the stream
         /// connection keyed by its host address.
         /// </summary>
-        public bool CloseStreamChannel(GigEVision_StreamChannelListener controlChannelListener)
+        public bool CloseStreamChannel(GigEVision_StreamChannelListener streamChannelListener)
         {
-            return GigEVision_StreamChannelAgent.CloseCameraConnection(controlChannelListener.GigEVision_Host_IPAddress);
+            return GigEVision_StreamChannelAgent.CloseCameraConnection(streamChannelListener.GigEVision_Host_IPAddress);
         }
 
         public System.Collections.Concurrent.ConcurrentDictionary<string, GigEVision_StreamChannelListener> GenICam_StreamChannel_ListenerList
