@@ -14,14 +14,6 @@ namespace Selmetra.Thermography.GigE
         {
         }
 
-        /// <summary>
-        /// The finalizer leaves the shared static listeners running; they are closed only by
-        /// StopThreads.
-        /// </summary>
-        ~GenICam_ControlChannelAgent()
-        {
-        }
-
         static public void StopThreads()
         {
             _stopRequested = true;

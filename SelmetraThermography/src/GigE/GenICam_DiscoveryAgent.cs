@@ -57,14 +57,6 @@ namespace Selmetra.Thermography.GigE
             CreateListenerThreads();
             _checkAvailableCamerasTimer = new Timer(CheckAvailableCamerasTimerEventProcessor, null, 0, TimerInterval);
         }
-
-        /// <summary>
-        /// Everything is static, so the finalizer leaves discovery running for the other
-        /// instances; it is stopped only by StopThreads.
-        /// </summary>
-        ~GenICam_DiscoveryAgent()
-        {
-        }
         
         /// <summary>
         /// Tells all DiscoveryClients to stop

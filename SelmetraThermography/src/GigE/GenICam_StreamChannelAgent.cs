@@ -18,10 +18,6 @@ namespace Selmetra.Thermography.GigE
         public GenICam_StreamChannelAgent()
         {}
 
-        ~GenICam_StreamChannelAgent()
-        {
-        }
-
         public static void StopThreads()
         {
             _stopRequested = true;
