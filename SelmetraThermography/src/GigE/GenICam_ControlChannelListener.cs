@@ -30,6 +30,11 @@ namespace Selmetra.Thermography.GigE
         /// reads of this size.
         /// </summary>
         private const int MaxBytesPerMemread          = 512;
+        /// <summary>
+        /// How long a caller waits for its ack. A request still unanswered then is dropped, so a
+        /// camera that went away blocks neither its caller nor the requests queued behind it.
+        /// </summary>
+        private const int RequestTimeoutInMilliseconds = 2000;
        
         private string[] _xmlDescriptionUrls                = null;
 
@@ -61,8 +66,8 @@ namespace Selmetra.Thermography.GigE
             ReadRegister(GenICam_Utils.HeartbeatTimeout_REG, waitForResult);
         }
         /// <summary>
-        /// Blocks until the ack arrives when waitForResult is true. On no reply or an unparsable
-        /// reply it returns a default ack. Callers check ack or data before use.
+        /// Blocks until the ack arrives, at most RequestTimeoutInMilliseconds, when waitForResult is
+        /// true. On no reply or an unparsable reply it returns a default ack. Callers check ack or data before use.
         /// </summary>
         public GenICam_Utils.CMD_HEADER_READMEM_ACK ReadMem(uint address, uint byteCount, bool waitForResult)
         {
@@ -89,7 +94,8 @@ namespace Selmetra.Thermography.GigE
             {
                 // With waitForResult false CritSection is null, and this call throws. Callers here
                 // always pass true.
-                record.CritSection.WaitOne();
+                if (!record.CritSection.WaitOne(RequestTimeoutInMilliseconds))
+                    DropRequest(record);
                 result = record.Result;
             }
             if (result != null)
@@ -127,10 +133,13 @@ namespace Selmetra.Thermography.GigE
             }
             if (record != null)
             {
-                // Waits with no timeout. If the camera never answers, the caller blocks while the
-                // timer keeps resending.
-                if (record.CritSection != null)
-                    record.CritSection.WaitOne();
+                // Waits up to RequestTimeoutInMilliseconds while the timer keeps resending. A
+                // request the camera never answers is then dropped and reported as an error.
+                if (record.CritSection != null && !record.CritSection.WaitOne(RequestTimeoutInMilliseconds))
+                {
+                    DropRequest(record);
+                    cmdAck.status = (ushort)GenICam_Utils.Status.ERROR;
+                }
 
                 byte[] result = record.Result;
                 if (result != null)
@@ -166,8 +175,11 @@ namespace Selmetra.Thermography.GigE
             }
             if (record != null)
             {
-                if (record.CritSection != null)
-                    record.CritSection.WaitOne();
+                if (record.CritSection != null && !record.CritSection.WaitOne(RequestTimeoutInMilliseconds))
+                {
+                    DropRequest(record);
+                    cmdAck.status = (ushort)GenICam_Utils.Status.ERROR;
+                }
 
                 byte[] result = record.Result;
                 if (result != null)
@@ -753,7 +765,8 @@ namespace Selmetra.Thermography.GigE
                     if (record != null)
                     {
                         record.Result = receiveBytes;
-                        record.CritSection.Release();
+                        // Null once the caller has stopped waiting (DropRequest).
+                        record.CritSection?.Release();
                     }
                 }
             }
@@ -845,19 +858,41 @@ namespace Selmetra.Thermography.GigE
 
         private bool SendNextRequest()
         {
-            if (this._currentRequest == null)
+            // Ticks overlap when a send takes longer than the interval. The lock keeps a second
+            // tick from replacing the request that the first one took.
+            lock (this)
             {
-                SendQueueRecord queueRecord;
-                // An empty queue leaves the current request null, and ResendRequest then returns
-                // false.
-                _outboundRequests.TryDequeue(out queueRecord);
-                if (queueRecord != null)
+                if (this._currentRequest == null)
                 {
-                    this._currentRequest = queueRecord;
+                    SendQueueRecord queueRecord;
+                    // An empty queue leaves the current request null, and ResendRequest then
+                    // returns false.
+                    _outboundRequests.TryDequeue(out queueRecord);
+                    if (queueRecord != null)
+                    {
+                        this._currentRequest = queueRecord;
+                    }
+                    return ResendRequest();
                 }
-                return ResendRequest();
             }
             return false;
+        }
+
+        /// <summary>
+        /// Gives up on a request whose ack did not come in time. It is no longer resent, and if
+        /// it is still queued it goes out once with no ack awaited, so the requests behind it are
+        /// sent.
+        /// </summary>
+        private void DropRequest(SendQueueRecord record)
+        {
+            lock (this)
+            {
+                record.CritSection = null;
+                if (this._currentRequest == record)
+                {
+                    this._currentRequest = null;
+                }
+            }
         }
 
         private bool ResendRequest()

@@ -19,6 +19,11 @@ namespace Selmetra.Thermography.GigE
         private Timer _checkProtocolProgressTimer;
 
         private const int TimerIntervalInMilliseconds = 10;
+        /// <summary>
+        /// How long a caller waits for its ack. A request still unanswered then is dropped, so a
+        /// camera that went away blocks neither its caller nor the requests queued behind it.
+        /// </summary>
+        private const int RequestTimeoutInMilliseconds = 2000;
 
         private int _deviceControlChannelPort = 3956;
         private int _heartbeatIntervalInMilliseconds = 100;
@@ -70,7 +75,10 @@ namespace Selmetra.Thermography.GigE
             //then wait for the response.
             if (sendRecord != null)
             {
-                sendRecord.CritSection.WaitOne();
+                if (!sendRecord.CritSection.WaitOne(RequestTimeoutInMilliseconds))
+                {
+                    DropRequest(sendRecord);
+                }
                 receiveBytes = sendRecord.Result;
             }
 
@@ -110,7 +118,10 @@ namespace Selmetra.Thermography.GigE
             //then wait for the response.
             if (sendRecord != null)
             {
-                sendRecord.CritSection.WaitOne();
+                if (!sendRecord.CritSection.WaitOne(RequestTimeoutInMilliseconds))
+                {
+                    DropRequest(sendRecord);
+                }
                 receiveBytes = sendRecord.Result;
             }
 
@@ -151,9 +162,10 @@ namespace Selmetra.Thermography.GigE
             //then wait for the response.
             if (sendRecord != null)
             {
-                if (sendRecord.CritSection != null)
+                if (sendRecord.CritSection != null && !sendRecord.CritSection.WaitOne(RequestTimeoutInMilliseconds))
                 {
-                    sendRecord.CritSection.WaitOne();
+                    DropRequest(sendRecord);
+                    ret.status = (UInt16)GenICam_Utils.Status.ERROR;
                 }
                 receiveBytes = sendRecord.Result;
             }
@@ -196,9 +208,10 @@ namespace Selmetra.Thermography.GigE
             //then wait for the response.
             if (sendRecord != null)
             {
-                if (sendRecord.CritSection != null)
+                if (sendRecord.CritSection != null && !sendRecord.CritSection.WaitOne(RequestTimeoutInMilliseconds))
                 {
-                    sendRecord.CritSection.WaitOne();
+                    DropRequest(sendRecord);
+                    ret.status = (UInt16)GenICam_Utils.Status.ERROR;
                 }
                 receiveBytes = sendRecord.Result;
             }
@@ -1038,6 +1051,23 @@ namespace Selmetra.Thermography.GigE
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Gives up on a request whose ack did not come in time. It is no longer resent, and if
+        /// it is still queued it goes out once with no ack awaited, so the requests behind it are
+        /// sent.
+        /// </summary>
+        private void DropRequest(SendQueueRecord record)
+        {
+            lock (this)
+            {
+                record.CritSection = null;
+                if (_currentRequest == record)
+                {
+                    _currentRequest = null;
+                }
+            }
         }
 
         private bool ResendRequest()

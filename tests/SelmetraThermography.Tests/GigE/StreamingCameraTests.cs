@@ -224,6 +224,27 @@ namespace Selmetra.Thermography.Tests.GigE
         }
 
         [Fact]
+        public void RequestToACameraThatDoesNotAnswerFailsAndTheChannelGoesOn()
+        {
+            var listener = new GenICam_ControlChannelListener("127.0.0.1", "127.0.0.14");
+            try
+            {
+                // Nothing answers on 127.0.0.14 yet: the request gives up and reports an error.
+                Assert.NotEqual(0, Within20s(() => listener.WriteRegister(GenICam_Utils.CCP_REG, 2, true)).status);
+                using (var camera = new GigeCameraStandIn(IPAddress.Parse("127.0.0.14")))
+                {
+                    GenICam_Utils.CMD_HEADER_READREGISTER_ACK ack = Within20s(() => listener.ReadRegister(GenICam_Utils.CCP_REG, true));
+                    Assert.Equal(0, ack.status);
+                    Assert.Equal(new uint[] { 0 }, ack.data);
+                }
+            }
+            finally
+            {
+                listener.CloseConnection();
+            }
+        }
+
+        [Fact]
         public void CloseReleasesControlAndStopsTheStream()
         {
             Connect();
