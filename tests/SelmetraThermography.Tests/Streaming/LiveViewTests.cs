@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Selmetra.Thermography.IRAccess;
 using Selmetra.Thermography.IRAccess.OAImageImplementation;
 using Selmetra.Thermography.IRAccess.Phantom;
@@ -45,6 +46,13 @@ namespace Selmetra.Thermography.Tests.Streaming
             Assert.Equal(frames.Length, frames.Select(f => f.IrbIRHeader.FrameId).Distinct().Count());
             Assert.All(frames, f => Assert.Equal(640 * 480 * 2, f.PixelDataInBytes.Length));
             Assert.Null(PhantomWrapper.vc_irbonline_grab_ir(handle, false));
+
+            // Grabbing IR alone, the camera sends no RGB frames: the RGB grab says so instead of waiting.
+            PhantomWrapper.vc_irbonline_image_grab(handle);
+            Task<int> rgb = Task.Run(() => PhantomWrapper.vc_irbonline_image_grab_latest_rgb(handle, out byte[] pixels, out uint width, out uint height, true));
+            Assert.True(rgb.Wait(5000));
+            Assert.Equal(PhantomWrapper.VC_RES_NO_IMAGE, rgb.Result);
+            PhantomWrapper.vc_irbonline_image_grab_stop(handle);
             Assert.True(camera.Close());
         }
 

@@ -2213,12 +2213,12 @@ namespace Selmetra.Thermography.IRAccess.Phantom
 
                     IntPtr p_imgLen = new IntPtr(&imgLen);
 
-                    // This loop has no retry limit. It retries until the camera returns VC_RES_OK,
-                    // and stops early when live mode is off or the connection is lost.
+                    // Retries every 10 ms while the camera has no new frame yet. Any other answer,
+                    // a frame or an error such as no live mode or no image of this kind, ends it.
                     do
                     {
                         retval = INTERNAL_vc_irbonline_image_grab_latest_vis(CamNr, ref phpImg, hVISHeader, OnlyNew ? 1 : 0);
-                        if (retval == VC_RES_OK || retval == VC_RES_NO_LIVE || retval == VC_RES_NO_CONNECTION)
+                        if (retval != VC_RES_NO_NEW_IMAGE)
                         {
                             break;
                         }
@@ -2281,12 +2281,12 @@ namespace Selmetra.Thermography.IRAccess.Phantom
                     IntPtr p_imgLen = new IntPtr(&imgLen);
                     IntPtr p_imgWidth = new IntPtr(&imgWidth);
                     IntPtr p_imgHeight = new IntPtr(&imgHeight);
-                    // Like the vis variant, this loop retries every 10 ms until the camera delivers
-                    // an RGB frame, and stops early when live mode is off or the connection is lost.
+                    // Like the vis variant, this loop retries every 10 ms only while the camera has
+                    // no new RGB frame yet.
                     do
                     {
                         retval = INTERNAL_vc_irbonline_image_grab_latest_rgb(CamNr, ref phpImg, p_imgWidth, p_imgHeight, OnlyNew? 1 : 0);
-                        if (retval == VC_RES_OK || retval == VC_RES_NO_LIVE || retval == VC_RES_NO_CONNECTION)
+                        if (retval != VC_RES_NO_NEW_IMAGE)
                         {
                             break;
                         }
