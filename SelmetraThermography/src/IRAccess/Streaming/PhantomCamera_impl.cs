@@ -104,10 +104,11 @@ namespace Selmetra.Thermography.IRAccess.Streaming
             _cameraNativeResolution = GetCameraResolution();
 
             bool rangeInfoLoaded = false;
+            int queriesLeft = 3;
 
-            // Repeats the "?calibs" query with no limit until the reply is non-empty, so a camera
-            // that never answers blocks this call forever.
-            while (!rangeInfoLoaded)
+            // Repeats the "?calibs" query until the reply is non-empty, three times at most, so a
+            // camera that never answers leaves RangeInfo null instead of blocking Open.
+            while (!rangeInfoLoaded && queriesLeft-- > 0)
             {
                 // Get Camera Range Info (Calibration Ranges) for this device -- returns range strings
                 //
