@@ -124,8 +124,8 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                         System.Threading.Thread.Sleep(100);
                     }
 
-                    // did we exit? (we're done)
-                    rtn = process.HasExited;
+                    // did it exit, and without an error? (we're done)
+                    rtn = process.HasExited && process.ExitCode == 0;
 
                     // close the startup process
                     process.Close();
@@ -146,16 +146,16 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                 bw.DoWork += new DoWorkEventHandler(RunFFMPEG);
                 bw.WorkerReportsProgress = true;
                 // The order must match the unpacking in RunFFMPEG: output file, timeout, start
-                // info, duration in ms.
-                object[] inputObjects = { outputFile, timeout, startInfo, duration };
+                // info, duration in ms, and the outcome that the worker leaves there.
+                object[] inputObjects = { outputFile, timeout, startInfo, duration, false };
                 bw.RunWorkerAsync(inputObjects);
                 // let the user know of what's going on
                 PopUpFormProgressBar pfpb = new PopUpFormProgressBar(bw);
                 pfpb.StartPosition = FormStartPosition.CenterParent;
                 // Blocks this thread until the form closes itself once progress exceeds 98.
                 pfpb.ShowDialog();
-                // Returned whatever the conversion's outcome was.
-                return true;
+                // True once the converter has exited without an error, as on the short path.
+                return (bool)inputObjects[4];
             }
 
 
@@ -221,14 +221,17 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                         // "time=hh:mm:ss.ff", and splitting on space, comma and '=' leaves the
                         // value in the token after "time".
                         string line = sr.ReadLine();
-                        if (line.Contains("time"))
+                        if (line != null && line.Contains("time"))
                         {
                             string[] parts = line.Split(new Char[] { ' ', ',', '='});
                             for (int idx2 = 0; idx2 < parts.Length; idx2++)
                             {
-                                if (parts[idx2].Contains("time"))
+                                // Tokens that are no time, such as the date after "creation_time"
+                                // or "time=N/A", are skipped.
+                                TimeSpan elapsed;
+                                if (parts[idx2].Contains("time") && TimeSpan.TryParse(parts[idx2 + 1], out elapsed))
                                 {
-                                    currentDuration = convertToMS(parts[idx2 + 1]); // get the value
+                                    currentDuration = (int)elapsed.TotalMilliseconds; // get the value
                                 }
                             }
 
@@ -248,13 +251,15 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                     }
                 }
                 
+                inputObjects[4] = process.HasExited && process.ExitCode == 0;
                 // close the startup process
                 process.Close();
                 ((BackgroundWorker)sender).ReportProgress(100); // on success, make it NOW
             }
             catch (Exception ep)
             {
-                // Bail out w/ all the error handling that comes with a failure
+                // Bail out w/ all the error handling that comes with a failure; the dialog closes.
+                ((BackgroundWorker)sender).ReportProgress(100);
             }
         }
 
