@@ -40,8 +40,11 @@ namespace Selmetra.Thermography.Tests.OAImageImplementation
                     Assert.Equal((counts[x, y] / 100.0 - 0.1 * 293.15) / 0.9 - 273.15, greyBody[x, y], 2);
                 }
             }
-            // The point path converts through the table built for the same settings.
+            // The point path converts through the table built for the same settings, also when
+            // a table for other settings was built after it.
+            Assert.Equal(blackBody[320, 240], temperatures.GetTemperatureValueCelsius(frame.FrameIndex, new System.Drawing.Point(320, 240), EBTShim.New(1.0, 20.0, 1.0)), 2);
             Assert.Equal(greyBody[320, 240], temperatures.GetTemperatureValueCelsius(frame.FrameIndex, new System.Drawing.Point(320, 240), EBTShim.New(0.9, 20.0, 1.0)), 2);
+            Assert.Equal(blackBody[320, 240], temperatures.GetTemperatureValueCelsius(frame.FrameIndex, new System.Drawing.Point(320, 240), EBTShim.New(1.0, 20.0, 1.0)), 2);
         }
 
         [Fact]

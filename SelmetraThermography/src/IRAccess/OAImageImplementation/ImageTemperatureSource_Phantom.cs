@@ -22,13 +22,14 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
         private CalibrationInfo _cal = null;
         /// <summary>
         /// _minEnergy and _maxEnergy start at 0 and 65535 and are overwritten by each lookup table
-        /// build, so they describe whichever table was built last.
+        /// build; a cached table restores its own minimum when it is reused.
         /// </summary>
         private int _minEnergy = 0;
         private int _maxEnergy = 65535;
 
         // Dictionary mapping combinations of e, bgTemp, and Tr to power-to-temperature conversion tables.
         private Dictionary<string, float[]> _energyToTempTables = new Dictionary<string, float[]>();
+        private Dictionary<string, int> _energyToTempTableMinEnergies = new Dictionary<string, int>();
 
         // Dictionary mapping combinations of frame index, e, bgTemp, and tr to image temperature data.
         private Dictionary<string, float[,]> _cachedFrameTemperatures = new Dictionary<string, float[,]>();
@@ -359,8 +360,13 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                 {
                     // Cache the results so we don't have to continually recompute.
                     _energyToTempTables[table_key] = vmaxtempsum;
+                    _energyToTempTableMinEnergies[table_key] = _minEnergy;
                 }
                 _energyToTempTables.TryGetValue(table_key, out aReturn);
+            }
+            else
+            {
+                _minEnergy = _energyToTempTableMinEnergies[table_key];
             }
 
             return aReturn;
@@ -676,9 +682,8 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                     }
                 }
 
-                // If the range is still inverted, this size is zero or negative and the array
-                // allocation throws.
-                int numPixels = maxCalRangePixel - minCalRangePixel + 1;
+                // If the range is still inverted, there is no table: its size is zero.
+                int numPixels = Math.Max(0, maxCalRangePixel - minCalRangePixel + 1);
 
                 aReturn = new float[numPixels];
 
