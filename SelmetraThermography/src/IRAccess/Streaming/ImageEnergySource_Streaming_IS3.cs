@@ -503,13 +503,13 @@ namespace IRAccess.Streaming
                         for (int i = lookupFrameNumber; i <= movieFrameNumber; ++i)
                         {
                             long lookupPosition = getIRDataBlockPosition(i);
-                            // Position 0 means no block. outBytes then keeps the previous bytes,
-                            // or stays null on the first pass, in which case the MemoryStream
-                            // below throws.
-                            if (lookupPosition > 0)
+                            // Position 0 means no block: the frame has no IR data of its own, and
+                            // nothing is decoded for it.
+                            if (lookupPosition <= 0)
                             {
-                                outBytes = matroskaParse.getIRData(_is3Reader, lookupPosition);
+                                continue;
                             }
+                            outBytes = matroskaParse.getIRData(_is3Reader, lookupPosition);
 
                             // Get the actual raw data (handle it being in a still actually)
                             using (MemoryStream ms = new MemoryStream(outBytes))
