@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using Selmetra.Thermography.IRAccess;
+using Selmetra.Thermography.IRAccess.OAImageImplementation;
 using Selmetra.Thermography.IRAccess.ProtocolBuffers;
 using Selmetra.Thermography.LibSupport;
 using Xunit;
@@ -225,6 +226,9 @@ namespace Selmetra.Thermography.Tests
                 Assert.Contains(Pixels(), p => _temps[p.X, p.Y] > 30 && _temps[p.X, p.Y] < 60);
                 Assert.All(Pixels(30, 60), p => Assert.Equal(_temps[p.X, p.Y] > 30 && _temps[p.X, p.Y] < 60, ir.GetPixel(p.X, p.Y).ToArgb() == Color.Lime.ToArgb()));
             }
+            // The alarm settings' isotherm mode switches it off too.
+            ((IRColorAlarmSettings_Implementation)image.Palette.ColorAlarmSettings).IsothermMode = false;
+            Assert.False(image.Palette.IsIsothermsEnabled);
         }
 
         [Fact]
@@ -251,6 +255,9 @@ namespace Selmetra.Thermography.Tests
                     Assert.All(Pixels(20, 80), p => Assert.Equal(rule.Value(_temps[p.X, p.Y]), ir.GetPixel(p.X, p.Y).A == 0));
                 }
             }
+            // Outside without its high boundary leaves the alarm below the low one.
+            ((IRColorAlarmSettings_Implementation)alarm).EnableHighBoundary(false);
+            Assert.Equal(ColorAlarmRangeSelection.ColorAlarmRangeBelow, alarm.AlarmRange);
         }
 
         [Fact]

@@ -110,7 +110,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
 
             set
             {
-                PaletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM;
+                // Switching off clears the mode only when isotherm is on, as EnableIsotherms does.
+                if (value || IsothermMode)
+                {
+                    PaletteData.tempAlarmMode = value ? TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM : TEMP_ALARM_MODE.TEMP_ALARM_DISABLED;
+                }
             }
         }
 
@@ -551,7 +555,7 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
             // transition below changes it.
             TEMP_ALARM_MODE oldMode = PaletteData.tempAlarmMode;
             // Enabling turns disabled into above-max and below-min into between; other modes stay.
-            // Disabling turns above-max into disabled and between into below-min; outside,
+            // Disabling turns above-max into disabled and either two-boundary mode into below-min;
             // below-min, disabled and isotherm stay.
             if (enable)
             {
@@ -584,11 +588,11 @@ namespace Selmetra.Thermography.IRAccess.OAImageImplementation
                         PaletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_DISABLED;
                         break;
                     case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BETWEEN_MIN_MAX_THRESHOLDS:
+                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS:
                         PaletteData.tempAlarmMode = TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD;
                         break;
                     case TEMP_ALARM_MODE.TEMP_ALARM_DISABLED:
                     case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_BELOW_MIN_THRESHOLD:
-                    case TEMP_ALARM_MODE.TEMP_ALARM_ENABLED_OUTSIDE_MIN_MAX_THRESHOLDS:
                     case TEMP_ALARM_MODE.TEMP_ALARM_ISOTHERM:
                         //No change
                         break;
