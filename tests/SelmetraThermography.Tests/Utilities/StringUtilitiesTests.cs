@@ -17,6 +17,13 @@ namespace Selmetra.Thermography.Tests.Utilities
         }
 
         [Fact]
+        public void JsonDequoteUndoesJsonEnquote()
+        {
+            string text = "say \"hot\"\tat C:\\ir";
+            Assert.Equal(text, StringUtilities.JsonDequote(StringUtilities.JsonEnquote(text)));
+        }
+
+        [Fact]
         public void NameWithoutHexSizeIsRefused()
         {
             Assert.False(StringUtilities.ParseSizeEncodingFilename("Audio.wav", out Size size));

@@ -146,13 +146,15 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Removes the "" that JsonEnquote adds and undoes its escapes
+        /// </summary>
         public static string JsonDequote(string s)
         {
-            // Null or empty input gives the same pair of quotes that JsonEnquote returns for it,
-            // and the result is also wrapped in double quotes.
+            // Null or empty input gives an empty string.
             if (s == null || s.Length == 0)
             {
-                return "\"\"";
+                return string.Empty;
             }
 
             char c, c1;
@@ -160,7 +162,11 @@ namespace Selmetra.Thermography.IRAccess.Utilities
             int len = s.Length;
             StringBuilder sb = new StringBuilder(len + 4);
 
-            sb.Append('"');
+            if (len >= 2 && s[0] == '"' && s[len - 1] == '"')
+            {
+                s = s.Substring(1, len - 2);
+                len = s.Length;
+            }
             for (i = 0; i < len; i += 1)
             {
                 c = s[i];
@@ -200,7 +206,6 @@ namespace Selmetra.Thermography.IRAccess.Utilities
                     sb.Append(c);
                 }
             }
-            sb.Append('"');
             return sb.ToString();
         }
     }
