@@ -301,7 +301,8 @@ namespace Selmetra.Thermography.GigE
         /// <summary>
         /// Sets up stream channel streamNumber's destination on the camera, pokes the camera from a
         /// new local UDP socket, opens the listener, then points the camera at that listener's
-        /// address and port. Returns null on any failed register write.
+        /// address and port. Returns null on any failed register write, or when the listener could
+        /// not open its socket.
         /// </summary>
         public GenICam_StreamChannelListener OpenStreamChannel(GenICam_DiscoveredDevice device, int streamNumber)
         {
@@ -367,8 +368,9 @@ namespace Selmetra.Thermography.GigE
             Thread.Sleep(500);
 
             // Overwrites the destination set above with the listener's own address and port. On
-            // failure the opened connection is closed so it does not leak.
-            if (0 != this.WriteRegister(GenICam_Utils.SCDAx_REG, result.ClientIp, true).status)
+            // failure, or with no port because the listener's socket could not be set up, the
+            // opened connection is closed so it does not leak.
+            if (result.ClientPort == 0 || 0 != this.WriteRegister(GenICam_Utils.SCDAx_REG, result.ClientIp, true).status)
             {
                 GenICam_StreamChannelAgent.CloseCameraConnection(device.HostAddress);
                 return null;

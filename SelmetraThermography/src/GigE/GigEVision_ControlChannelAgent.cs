@@ -14,18 +14,6 @@ namespace Selmetra.Thermography.GigE
     /// </summary>
     public GigEVision_ControlChannelAgent() { }
 
-    /// <summary>
-    ///  <listheader><description>Method : ~GigEVision_ControlChannelAgent()</description></listheader>
-    ///  <para/> <description> Destructor </description>
-    ///  <para/> Closes all control channel connections when the GigEVision_ControlChannelAgent instance is destroyed
-    /// </summary>
-    ~GigEVision_ControlChannelAgent()
-    {
-      // The listener list is static and shared by all instances, so finalizing any one instance
-      // closes every control channel in the process.
-      StopThreads();
-    }
-
     public static void StopThreads()
     {
       // Close all connections
