@@ -67,7 +67,8 @@ namespace Selmetra.Thermography.GigE
         }
         /// <summary>
         /// Blocks until the ack arrives, at most RequestTimeoutInMilliseconds, when waitForResult is
-        /// true. On no reply or an unparsable reply it returns a default ack. Callers check ack or data before use.
+        /// true. On no reply or an unparsable reply it returns a default ack. Callers check ack or
+        /// data before use.
         /// </summary>
         public GenICam_Utils.CMD_HEADER_READMEM_ACK ReadMem(uint address, uint byteCount, bool waitForResult)
         {
